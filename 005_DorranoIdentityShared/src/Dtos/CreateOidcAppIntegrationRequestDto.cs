@@ -1,0 +1,20 @@
+namespace Dorrano.Identity.Shared.Dtos;
+
+#region
+
+using System.Diagnostics.CodeAnalysis;
+
+#endregion
+
+[SuppressMessage("Style", "IDE0079:Remove unnecessary suppression")]
+[SuppressMessage("ReSharper", "UnusedAutoPropertyAccessor.Global")]
+public record CreateOidcAppIntegrationRequestDto
+{
+    /// <summary>
+    /// Creation needs both the shared app details, including access assignment, and the OIDC
+    /// settings.
+    /// </summary>
+    public required AppIntegrationBasicInfoDto AppIntegrationBasicInfoDto { get; set; }
+
+    public required OidcBasicInfoDto OidcBasicInfoDto { get; set; }
+}

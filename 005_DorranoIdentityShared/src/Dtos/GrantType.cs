@@ -1,0 +1,1 @@
+namespace Dorrano.Identity.Shared.Dtos{public class GrantType{public const string Implicit="implicit";public const string Hybrid="hybrid";public const string Code="authorization_code";public const string ClientCredentials="client_credentials";public const string Password="password";public const string RefreshToken="refresh_token";}}

@@ -1,0 +1,1 @@
+namespace Dorrano.Identity.Shared.Dtos{public enum HostingType{Cloud,OnPrem}}

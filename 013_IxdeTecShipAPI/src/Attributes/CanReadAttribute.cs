@@ -1,0 +1,18 @@
+namespace IxdeTec.Ship.API.Attributes
+{
+    using System;
+    using IxdeTec.Ship.Application.Dtos.Account;
+    using Microsoft.AspNetCore.Mvc;
+
+    /// <summary>
+    /// Grants access when the user holds at least Read level on any one of the listed permissions.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
+    public class CanReadAttribute : TypeFilterAttribute
+    {
+        public CanReadAttribute(params Permission[] permission) : base(typeof(CanAccessFilter))
+        {
+            Arguments = [permission, PermissionLevel.Read];
+        }
+    }
+}

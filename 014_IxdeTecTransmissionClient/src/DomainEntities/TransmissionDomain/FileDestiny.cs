@@ -1,0 +1,10 @@
+namespace IxdeTec.Transmission.Client.DomainEntities.TransmissionDomain;
+
+/// <summary>
+/// Direction of a file transfer.
+/// </summary>
+public enum FileDestiny
+{
+    Upload,
+    Download
+}

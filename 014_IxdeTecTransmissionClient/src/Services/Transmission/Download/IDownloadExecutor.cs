@@ -1,0 +1,12 @@
+using LanvoTec;
+
+namespace IxdeTec.Transmission.Client.Services.Transmission.Download;
+
+/// <summary>
+/// A null result means no counts were produced.
+/// </summary>
+public interface IDownloadExecutor
+{
+    /// <returns>(Number of downloaded replication files, number of downloaded mail files)</returns>
+    Task<(int, int)?> ExecuteAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,9 @@
+namespace IxdeTec.Transmission.Client.Services.Transmission.Upload.Handlers;
+
+/// <summary>
+/// Acts on the record it was created for.
+/// </summary>
+public interface IUploadStatusHandler
+{
+    Task HandleAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+namespace BranoLin.Client.Configuration;
+
+public class GetClientSecretsOptions
+{
+    public int MaximumRetries { get; set; } = 10;
+
+    public int WaitBeforeRetry { get; set; } = 5;
+}
