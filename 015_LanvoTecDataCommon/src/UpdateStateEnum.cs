@@ -7,6 +7,10 @@ namespace LanvoTec.Data.Common
     {
         Started,
         Finished,
-        Error
+        Error,
+        NotInitialized = Started,
+        Success = Finished,
+        Complete = Finished,
+        Failed = Error
     }
 }

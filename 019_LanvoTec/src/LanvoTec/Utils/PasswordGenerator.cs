@@ -9,7 +9,7 @@ namespace LanvoTec.Utils
     /// </summary>
     public static class PasswordGenerator
     {
-        public const string ValidChars = "abcdefghijklmnopqursuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+        public const string ValidChars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
         public const string SpecialChars = "!@£$%^&*()#€";
 
         /// <summary>

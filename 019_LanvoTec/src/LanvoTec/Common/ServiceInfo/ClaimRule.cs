@@ -1,0 +1,9 @@
+namespace LanvoTec.Common.ServiceInfo
+{
+    public enum ClaimRule
+    {
+        NoRestriction,
+        OneInstallationPerConfig,
+        OneConfigPerInstallation
+    }
+}
