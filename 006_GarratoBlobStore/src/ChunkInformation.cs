@@ -8,7 +8,7 @@ public struct ChunkInformation
     public static ChunkInformation Empty { get; } = new ChunkInformation(string.Empty, 0, 0);
     private string _hashOfHash;
 
-    public ChunkInformation(string hash, short level, int length)
+    public ChunkInformation(string hash, short level, int length = 0)
     {
         _hashOfHash = null;
         Hash = hash;

@@ -49,7 +49,7 @@ public static class HashingTools
         return ComputeHashStr((ReadOnlySpan<byte>)span);
     }
 
-    public static IEnumerable<string> CreateHashOfHash(IEnumerable<string> hashes)
+    public static IEnumerable<string> CreateHashOfHash(this IEnumerable<string> hashes)
     {
         // Lazy: each hash is processed only when the sequence is enumerated.
         return hashes.Select(hash => CreateHashOfHash(hash));

@@ -6,8 +6,8 @@ using Akka.Hosting;
 using Garrato.BlobStore;
 using Garrato.BlobStore.Configuration;
 using Garrato.BlobStore.Persistence.Sqlite.Actors;
-using Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
-using Garrato.BlobStore.Persistence.Sqlite.Actors.Responses;
+using static Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
+using static Garrato.BlobStore.Persistence.Sqlite.Actors.Responses;
 using Garrato.BlobStore.Persistence.Sqlite.Providers;
 using Garrato.BlobStore.Persistence.Sqlite.Services;
 using OneOf;
@@ -160,7 +160,7 @@ public class SqliteBlobStorePersistence : IBlobStorePersistence
         return result switch
         {
             Actors.Commands.BlobInformation blobInformation => (OneOf<BlobInformation, NotFound>)new
-                Garrato.BlobStore.BlobInformation(blobInformation.BlobStoreId,
+                Garrato.BlobStore.Persistence.BlobInformation(blobInformation.BlobStoreId,
                     blobInformation.BlobKey,
                     blobInformation.BlobLevel,
                     blobInformation.AssumedLength.GetValueOrDefault()),

@@ -5,7 +5,7 @@ using System.Threading;
 namespace Garrato.BlobStore.Client;
 
 [OneOf.GenerateOneOf]
-public partial class SyncReturnValues : OneOf.OneOfBase<ValueTuple<long, long>, SyncReport>;
+public partial class SyncReturnValues : OneOf.OneOfBase<(long TotalBytes, long BytesTransferred), SyncReport>;
 
 public interface ISyncPullClient
 {

@@ -35,7 +35,7 @@ public static class SourceExtensions
     /// </summary>
     public static Source<ChunkInformation, T> ConstructHashList<T>(this Source<ByteChunk, T> source)
     {
-        return source.StatefulSelectMany(() =>
+        return source.StatefulSelectMany<ByteChunk, ChunkInformation, T>(() =>
         {
             var producer = new HashListProducer();
 

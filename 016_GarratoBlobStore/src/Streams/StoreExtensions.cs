@@ -93,7 +93,7 @@ public static class StoreExtensions
         {
             // Materialized once so the list stored and the list passed on are the same objects.
             var list = byteChunks as ICollection<ByteChunk> ?? byteChunks.ToList();
-            await blobStorePersistence.StoreChunks(list);
+            await blobStorePersistence.StoreChunks(list, true, CancellationToken.None);
             return list.AsEnumerable();
         });
     }
@@ -120,6 +120,12 @@ public static class StoreExtensions
 
             if (!wasAdded)
             {
+                if (byteChunk.ChunkInformation.Level == 0)
+                {
+                    report.DuplicatedBytes += byteChunk.Data.Length;
+                    report.DuplicatedChunks++;
+                }
+
                 // Dropped repeats are disposed here since nothing downstream will see them.
                 byteChunk.Dispose();
             }

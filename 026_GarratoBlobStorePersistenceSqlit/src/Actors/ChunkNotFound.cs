@@ -1,4 +1,3 @@
-using Garrato.BlobStore.Abstraction.Models;
 using Akka.Actor;
 
 namespace Garrato.BlobStore.Persistence.Sqlite.Actors;

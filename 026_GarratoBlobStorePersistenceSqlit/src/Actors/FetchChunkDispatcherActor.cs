@@ -2,7 +2,7 @@ using Akka.Actor;
 using Akka.DependencyInjection;
 using Akka.Event;
 using Garrato.BlobStore.Configuration;
-using Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
+using static Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
 using Garrato.BlobStore.Persistence.Sqlite.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -35,11 +35,11 @@ public sealed class FetchChunkDispatcherActor : ReceiveActor
         // The configured store root is joined with the container path, and forward slashes become
         // backslashes; a null root leaves the container path as given.
         string path = Path.Combine(_configuration.ChunkStorePath ?? "", command.ContainerPath).Replace('/', '\\');
-        // A read buffer goes to Origin, not Sender, so the reply reaches whoever first asked; a
-        // read error instead goes back to Sender as a Status.Failure.
+        // Both the read buffer and a read error go to Origin, not Sender, so the reply reaches
+        // whoever first asked.
         _fileService.GetChunk(path, command.Offset, command.Length).Switch(
             buffer => command.Origin.Tell(new FetchedChunk(command.Hash, buffer, command.ChunkLength)),
-            error => Sender.Tell(new Status.Failure(new Exception(error.Value))));
+            error => command.Origin.Tell(new Status.Failure(new Exception(error.Value))));
     }
 
     protected override void PostStop()

@@ -3,10 +3,8 @@ using Akka.DependencyInjection;
 using Akka.Event;
 using Garrato.BlobStore.Actors;
 using Garrato.BlobStore.Configuration;
-using Garrato.BlobStore.Exceptions;
 using Microsoft.Extensions.DependencyInjection;
 
-using Garrato.BlobStore.Providers;
 
 namespace Garrato.BlobStore.Persistence.Sqlite.Actors;
 

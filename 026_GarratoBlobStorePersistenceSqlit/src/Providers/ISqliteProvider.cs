@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Data;
-using Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
-using Garrato.BlobStore.Providers;
+using static Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
 using OneOf;
 using OneOf.Types;
 

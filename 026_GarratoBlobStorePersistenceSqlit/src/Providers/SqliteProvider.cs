@@ -2,7 +2,7 @@ using System.Collections.Immutable;
 using System.Data;
 using Dapper;
 using Garrato.BlobStore.Configuration;
-using Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
+using static Garrato.BlobStore.Persistence.Sqlite.Actors.Commands;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using OneOf;

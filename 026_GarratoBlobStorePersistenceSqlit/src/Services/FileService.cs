@@ -13,6 +13,7 @@ public class FileService : IFileService
         // MemoryBuffer. On success the rented memory belongs to the MemoryBuffer, and every
         // failure path disposes it here.
         var memory = MemoryPool<byte>.Shared.Rent(length);
+        path = RewritePath(path);
         try
         {
             // FileShare.ReadWrite lets this read open the file while WriteChunk holds it open for

@@ -205,7 +205,7 @@ public class MongoDbBlobStorePersistence : IBlobStorePersistence
 
             // The stored document carries no level, so -1 is reported. Results follow database
             // order, not the order of the requested hashes.
-            yield return new ByteChunk(buffer, new ChunkInformation(entry.Key, Level: -1, (int)entry.Size));
+            yield return new ByteChunk(buffer, new ChunkInformation(entry.Key, level: -1, (int)entry.Size));
         }
     }
 
