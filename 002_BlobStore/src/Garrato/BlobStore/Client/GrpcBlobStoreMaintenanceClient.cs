@@ -38,7 +38,7 @@ public class GrpcBlobStoreMaintenanceClient (Garrato.BlobStore.Grpc.BlobStoreMai
         return result.UpdateCount;
     }
 
-    public async Task IncrementTopLevelChunksRefCountAsync (Guid topKeyExternalKey, int changeAmount, CancellationToken cancellationToken = default)
+    public async Task IncrementTopLevelChunksRefCountAsync (Guid topKeyExternalKey, int changeAmount = 1, CancellationToken cancellationToken = default)
     {
         await client.IncrementTopLevelChunksRefCountAsync(new IncrementTopLevelChunksRefCountRequest { ExternalKey = ByteString.CopyFrom(topKeyExternalKey.ToByteArray()) }, cancellationToken: cancellationToken);
     }

@@ -29,7 +29,7 @@ public sealed class GrpcBlobStoreSyncPullClient : ISyncPullClient
     public async IAsyncEnumerable<SyncReturnValues> Pull(Guid blobStoreId, bool force, Guid correlationId, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         ulong dataTransfered = 0;
-        var metadata = new Grpc.Core.Metadata { { "X-Correlation-Id", correlationId.ToString() } };
+        var metadata = new global::Grpc.Core.Metadata { { "X-Correlation-Id", correlationId.ToString() } };
         // The call gets a fixed six-hour deadline, after which gRPC ends it whatever the progress.
         using var serverStream = pullClient.Pull(metadata, DateTime.UtcNow.AddHours(6));
         ChunkInformation? rootChunkInformation = default;
@@ -83,7 +83,7 @@ public sealed class GrpcBlobStoreSyncPullClient : ISyncPullClient
 
                                     // Level -1 marks a received chunk whose level is not known
                                     // from the transfer message.
-                                    return new ByteChunk(memoryBuffer, new Garrato.BlobStore.ChunkInformation(i.Key, -1, i.Data.Memory.Length));
+                                    return new ByteChunk(memoryBuffer, new Garrato.BlobStore.ChunkInformation(i.Key, -1, i.RawLength));
                                 })
                                     .ToList();
                                 await pullClientCallbackHandlers.TransferChunks(chunks, cancellationToken);

@@ -59,8 +59,10 @@ public sealed class FetchCommand : AsyncCommand<FetchSettings>
 
         s.Stop();
 
-        // Output.Length is read from this FileInfo, which may hold a size captured before the
-        // write unless it is refreshed.
+        // Output.Length is read from this FileInfo, which holds the state captured before the
+        // write, so it is refreshed once the written bytes are flushed.
+        await stream.FlushAsync();
+        settings.Output.Refresh();
         AnsiConsole.MarkupLine(
             $"Fetched blob to file [Yellow]{settings.Output.FullName}[/] ({settings.Output.Length.Bytes()}) with id [Yellow]{settings.BlobId?.ToString() ?? settings.TopKey}[/]. Operation took [Yellow]{s.Elapsed.Humanize(precision: 1)}[/]",
             ConsoleColor.Green);

@@ -1,4 +1,3 @@
-using Garrato.BlobStore.Cli.Commands.Extensions;
 using Garrato.BlobStore.Cli.Settings;
 using Garrato.BlobStore.Client;
 using Humanizer;

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using Garrato.BlobStore.Cli.Settings;
 using Garrato.BlobStore.Client;
-using Garrato.BlobStore.Client.Options;
 using Grpc.Core;
 using Humanizer;
 using Spectre.Console;

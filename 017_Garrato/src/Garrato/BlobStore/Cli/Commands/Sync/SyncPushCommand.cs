@@ -1,4 +1,3 @@
-using Garrato.BlobStore.Cli.Commands.Extensions;
 using Garrato.BlobStore.Cli.Settings;
 using Garrato.BlobStore.Client;
 using Humanizer;
@@ -43,7 +42,7 @@ public sealed class SyncPushCommand : AsyncCommand<SyncPushSettings>
                 );
             }
         }
-        catch (Grpc.Core.RpcException e) when (e.StatusCode == Grpc.Core.StatusCode.Unimplemented)
+        catch (global::Grpc.Core.RpcException e) when (e.StatusCode == global::Grpc.Core.StatusCode.Unimplemented)
         {
             AnsiConsole.MarkupLine($"[Red]Cannot call sync push on server side.[/]");
             returnStatus = ReturnValues.Failure;
