@@ -115,8 +115,8 @@ namespace LanvoTec.RunAsService
                     services.AddHostedService<LifeTimeHostedService>()
                     .Configure<HostOptions>(opts => { opts.ShutdownTimeout = TimeSpan.FromSeconds(shutdownTimeoutSeconds); })
                     ;
-                    // serviceInfo may be null here; it is registered as given.
-                    services.AddSingleton(serviceInfo);
+                    // A null serviceInfo is registered as an empty one.
+                    services.AddSingleton(serviceInfo ?? new ServiceInfo());
                 });
 
             var host = hostBuilder.Build();
@@ -241,7 +241,7 @@ namespace LanvoTec.RunAsService
                 services.AddHostedService<LifeTimeHostedService>()
                 .Configure<HostOptions>(opts => { opts.ShutdownTimeout = TimeSpan.FromSeconds(shutdownTimeoutSeconds); })
                 ;
-                services.AddSingleton(serviceInfo);
+                services.AddSingleton(serviceInfo ?? new ServiceInfo());
             });
 
             if (isService == true)

@@ -18,7 +18,7 @@ namespace LanvoTec.Services.DigitalPlaformClient
         /// <summary>
         /// Passing true asks for a fresh token instead of a possibly reused one.
         /// </summary>
-        Task<string> GetToken(bool forceNewToken);
+        Task<string> GetToken(bool forceNewToken = false);
 
         /// <summary>
         /// The flag selects the gRPC form of the service address.

@@ -29,7 +29,7 @@ public class LanvoTecClientService : ILanvoTecClientService
     /// forceNewToken switches to a separate endpoint; the raw response body is returned as the
     /// token, unparsed.
     /// </summary>
-    public async Task<string> GetToken(bool forceNewToken)
+    public async Task<string> GetToken(bool forceNewToken = false)
     {
         _logger.LogDebug("Getting token");
 

@@ -23,7 +23,7 @@ public class NetworkTestService : INetworkTestService
     {
         try
         {
-            var url = await _lanvoTecClientService.GetServerUrl();
+            var url = await _lanvoTecClientService.GetServerUrl(string.Empty);
             return await CanConnectToHost(url.Host, url.Port);
         }
         catch
