@@ -1,7 +1,7 @@
 using LanvoTec.Handlers;
 using Garrato.BlobStore.Configuration;
-using Garrato.BlobStore.Proto.Sync.PullService;
-using Garrato.BlobStore.Proto.Sync.PushService;
+using static Garrato.BlobStore.Proto.Sync.PullService;
+using static Garrato.BlobStore.Proto.Sync.PushService;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Grpc.Net.ClientFactory;

@@ -21,6 +21,7 @@ using LanvoTec.Services.DigitalPlaformClient;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
 using Garrato.BlobStore.Client;
+using Status = Grpc.Core.Status;
 
 #nullable enable
 namespace Garrato.BlobStore.Client.Service.Grpc;
@@ -74,7 +75,7 @@ public sealed class BlobStoreGrpcServer : Garrato.BlobStore.Grpc.BlobStore.BlobS
 
             var result = Source
                 .Channel<ByteChunk>(bufferSize: 16)
-                .StoreChunks(parallelism: 4, actorSystem.Materializer(), blobStorePersistence);
+                .StoreChunks(parallelization: 4, actorSystem.Materializer(), blobStorePersistence);
 
             var pipe = new Pipe(new PipeOptions(pauseWriterThreshold: 65536, resumeWriterThreshold: 32768));
             // Chunks are cut at 32736 bytes, just under the pipe's resume threshold of 32768.
@@ -139,7 +140,10 @@ public sealed class BlobStoreGrpcServer : Garrato.BlobStore.Grpc.BlobStore.BlobS
             var cts = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
             await using var registration = hostApplicationLifetime.ApplicationStopping.Register(() => cts.Cancel());
 
-            var result = await blobStorePersistence.GetBlobInformationAsync(blobStoreId, cts.Token);
+            // A top key with its level addresses the tree directly, without a blob id.
+            var result = string.IsNullOrEmpty(request.TopKey)
+                ? await blobStorePersistence.GetBlobInformationAsync(blobStoreId, cts.Token)
+                : new Persistence.BlobInformation(blobStoreId, request.TopKey, (short)request.TopLevel, 0);
 
             await result.Match(
                 async blobInformation =>
@@ -172,10 +176,8 @@ public sealed class BlobStoreGrpcServer : Garrato.BlobStore.Grpc.BlobStore.BlobS
                 },
                 _ =>
                 {
-                    // A missing blob surfaces as TopKeyNotFoundException rather than an
-                    // RpcException, so the caller sees whatever status the gRPC layer gives an
-                    // unhandled exception.
-                    throw new TopKeyNotFoundException();
+                    // A missing blob is reported to the caller as NotFound.
+                    throw new RpcException(new Status(StatusCode.NotFound, "Blob not found"));
                 });
         }
     }
@@ -321,7 +323,7 @@ public sealed class BlobStoreGrpcServer : Garrato.BlobStore.Grpc.BlobStore.BlobS
         {
             // Any failure, including NotFound and cancellation, first clears the platform token
             // and is then rethrown as Internal with the original message.
-            await _lanvoTecClientService.GetToken(cleanUp: true);
+            await _lanvoTecClientService.GetToken(forceNewToken: true);
             logger.LogError(e, "An error occured while trying to push file");
             throw new RpcException(new Status(StatusCode.Internal, e.Message), e.Message);
         }
@@ -391,7 +393,7 @@ public sealed class BlobStoreGrpcServer : Garrato.BlobStore.Grpc.BlobStore.BlobS
             {
                 // Only failures not caught above reset the platform token before being reported as
                 // Internal.
-                await _lanvoTecClientService.GetToken(cleanUp: true);
+                await _lanvoTecClientService.GetToken(forceNewToken: true);
                 logger.LogError(e, "Pull file with id {BlobStoreId} failed", blobStoreId);
                 throw new RpcException(new Status(StatusCode.Internal, e.Message), e.Message);
             }

@@ -72,7 +72,10 @@ public sealed class BlobStoreUtilitiesService(
         var cts = CancellationTokenSource.CreateLinkedTokenSource(context.CancellationToken);
         await using var registration = _hostApplicationLifetime.ApplicationStopping.Register(() => cts.Cancel());
 
-        var blobInformationResult = await _blobStorePersistence.GetBlobInformationAsync(blobId, cts.Token);
+        // A top key with its level addresses the tree directly, without a blob id.
+        var blobInformationResult = string.IsNullOrEmpty(request.TopKey)
+            ? await _blobStorePersistence.GetBlobInformationAsync(blobId, cts.Token)
+            : new Persistence.BlobInformation(blobId, request.TopKey, (short)request.TopLevel, 0);
         var blobInformation = blobInformationResult.Match(
             blobInformation => blobInformation,
             _ => throw new TopKeyNotFoundException()
@@ -93,7 +96,7 @@ public sealed class BlobStoreUtilitiesService(
         // The reader is started before the stream runs. Otherwise the stream would block once the
         // channel holds 16 items, and Run would never finish.
         var grpcTask = WriteToGrpc(channel.Reader, responseStream, cts.Token);
-        await hashSource.RealiseAllHashes(blobInformation.Level, _blobStorePersistence, new RijandelEncryptionProvider())
+        hashSource.RealiseAllHashes(blobInformation.Level, _blobStorePersistence, new RijandelEncryptionProvider())
             .ToMaterialized(
                 Sink.FromWriter(channel.Writer, true),
                 Keep.None

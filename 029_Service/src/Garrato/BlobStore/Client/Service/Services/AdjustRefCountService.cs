@@ -28,7 +28,7 @@ public sealed class AdjustRefCountService : IRefCountService
     public async Task AdjustRefCount(Guid blobStoreId, short count, CancellationToken cancellationToken)
     {
         // An unknown blob id throws TopKeyNotFoundException instead of returning silently.
-        OneOf<BlobInformation, NotFound> info = await persistence.GetBlobInformationAsync(blobStoreId, cancellationToken);
+        OneOf<Persistence.BlobInformation, NotFound> info = await persistence.GetBlobInformationAsync(blobStoreId, cancellationToken);
         
         var blobInformation = info.Match(
             information => information,
