@@ -138,4 +138,30 @@ public sealed class BlobStoreJobTests(BlobStoreFixture store)
         Assert.Contains("ChunksTransferred:", pulled);
         Assert.Equal(File.ReadAllBytes(synced), File.ReadAllBytes(Fetched("-i", syncedId.ToString())));
     }
+
+    [Fact]
+    public async Task A_tree_chunk_that_cannot_be_read_fails_the_fetch_instead_of_hanging_it()
+    {
+        var id = BlobStoreFixture.StoredId(store.Cli("store", store.WriteFile("unreadable.bin", 300_000)));
+        var top = await ClientFactory.CreateUtilitiesClient(store.ServiceUri).GetBlobInformation(id).FirstAsync();
+        using var db = new SqliteConnection("Data Source=" + store.LocalDatabase);
+        db.Open();
+        using var command = db.CreateCommand();
+        command.CommandText = "UPDATE Blob SET Offset = Offset + $shift WHERE Key = $key";
+        command.Parameters.AddWithValue("$key", top.HashOfHash);
+        command.Parameters.AddWithValue("$shift", 1_000_000_000);
+        Assert.Equal(1, command.ExecuteNonQuery());
+        try
+        {
+            var fetch = ClientFactory.CreateClient(store.ServiceUri).FetchFile(new MemoryStream(), id, Guid.NewGuid());
+            Assert.Same(fetch, await Task.WhenAny(fetch, Task.Delay(TimeSpan.FromSeconds(30))));
+            await Assert.ThrowsAsync<RpcException>(() => fetch);
+        }
+        finally
+        {
+            // The other jobs walk every blob of the shared store.
+            command.Parameters["$shift"].Value = -1_000_000_000;
+            command.ExecuteNonQuery();
+        }
+    }
 }
