@@ -26,11 +26,60 @@ internal static class OracleSql
         var t = Tokenize(sql);
         var sb = new StringBuilder();
         var aliases = 0;
+        string target = null; // the alias of an UPDATE's or INSERT's table
+        var inSet = false;
+        var orderBy = false;
+        var columnAliases = ColumnAliases(t);
         for (var i = 0; i < t.Count; i++)
         {
             var tok = t[i];
+            var prev = Previous(t, i);
+            var next = Next(t, i);
+            if (tok.Kind == K.Word && (Is(tok, "UPDATE") || Is(tok, "INTO")) && next >= 0 && Next(t, next) is var a && a >= 0
+                && t[a].Kind == K.Word && !Is(t[next], "SET") && !Is(t[a], "SET") && !NotAlias.Contains(t[a].Text) && !Is(t[a], "USING") && !Is(t[a], "VALUES")
+                && !Is(t[a], "SELECT") && !(Is(tok, "INTO") && !(prev >= 0 && Is(t[prev], "INSERT"))))
+            {
+                // UPDATE t x SET x.c = … / INSERT INTO t x (x.c, …): PostgreSQL names the alias
+                // with AS and takes the target columns unqualified.
+                target = t[a].Text;
+                sb.Append(tok.Text).Append(' ').Append(t[next].Text).Append(" AS ").Append(QuoteIfReserved(target));
+                i = a;
+                continue;
+            }
+            if (target != null && tok.Kind == K.Word && tok.Text.Equals(target, StringComparison.OrdinalIgnoreCase) && next >= 0 && t[next].Text == "."
+                && (inSet && prev >= 0 && (Is(t[prev], "SET") || t[prev].Text == ",") || InsertColumns(t, i)))
+            {
+                i = next;
+                continue;
+            }
+            if (Is(tok, "BY") && prev >= 0 && Is(t[prev], "ORDER")) orderBy = true;
+            if (orderBy && tok.Kind == K.Word && prev >= 0 && t[prev].Text == "(" && columnAliases.TryGetValue(tok.Text, out var column))
+            {
+                // Oracle finds a column alias inside an ORDER BY expression; PostgreSQL only a bare one.
+                sb.Append(column);
+                continue;
+            }
+            if (Is(tok, "SET") && target != null) inSet = true;
+            if (Is(tok, "WHERE") || Is(tok, "RETURNING")) inSet = false;
+            if (tok.Kind == K.Word && Reserved.Contains(tok.Text) && (next >= 0 && t[next].Text == "." || prev >= 0 && t[prev].Kind == K.Word && !NotAlias.Contains(t[prev].Text)))
+            {
+                sb.Append(QuoteIfReserved(tok.Text));
+                continue;
+            }
+            if (tok.Kind == K.Word && NeedsAs.Contains(tok.Text) && prev >= 0 && (t[prev].Kind is K.Word or K.Num or K.Str or K.QId || t[prev].Text == ")")
+                && !Is(t[prev], "SELECT") && !Is(t[prev], "BY") && !Is(t[prev], "DISTINCT") && next >= 0 && (t[next].Text == "," || Is(t[next], "FROM")))
+            {
+                sb.Append("AS ").Append(tok.Text);
+                continue;
+            }
             switch (tok.Kind)
             {
+                case K.Word when Is(tok, "NOCACHE"):
+                    continue;
+                case K.Word when Is(tok, "GET_UTC_DATE") && (next < 0 || t[next].Text != "("):
+                    // Oracle calls a function without arguments without brackets.
+                    sb.Append(tok.Text).Append("()");
+                    continue;
                 case K.Bind:
                     var name = tok.Text[1..];
                     sb.Append('@').Append(names.FirstOrDefault(n => n.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? name);
@@ -104,6 +153,46 @@ internal static class OracleSql
             sb.Append(tok.Text);
         }
         return sb.ToString();
+    }
+
+    /// <summary>PostgreSQL keywords that Oracle SQL may use as table aliases.</summary>
+    private static readonly HashSet<string> Reserved = new(StringComparer.OrdinalIgnoreCase) { "DO", "ANALYSE", "ANALYZE" };
+
+    /// <summary>Keywords that PostgreSQL takes as a column alias only after AS.</summary>
+    private static readonly HashSet<string> NeedsAs = new(StringComparer.OrdinalIgnoreCase) { "DAY", "HOUR", "MINUTE", "MONTH", "YEAR", "SECOND" };
+
+    private static string QuoteIfReserved(string word) => Reserved.Contains(word) ? $"\"{word.ToLowerInvariant()}\"" : word;
+
+    /// <summary>Select-list aliases of plain columns: "x.COL Alias," gives Alias → x.COL.</summary>
+    private static Dictionary<string, string> ColumnAliases(List<Tok> t)
+    {
+        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        for (var k = 0; k + 2 < t.Count; k++)
+        {
+            if (t[k].Kind != K.Word || t[k + 1].Text != "." || t[k + 2].Kind != K.Word) continue;
+            var alias = Next(t, k + 2);
+            var after = alias >= 0 ? Next(t, alias) : -1;
+            if (alias > k + 3 && t[alias].Kind == K.Word && after >= 0 && (t[after].Text == "," || Is(t[after], "FROM")))
+                map.TryAdd(t[alias].Text, t[k].Text + "." + t[k + 2].Text);
+        }
+        return map;
+    }
+
+    /// <summary>True when token i stands inside the column list of INSERT INTO t x ( … ).</summary>
+    private static bool InsertColumns(List<Tok> t, int i)
+    {
+        var depth = 0;
+        for (var k = i - 1; k >= 0; k--)
+        {
+            if (t[k].Text == ")") depth++;
+            else if (t[k].Text == "(" && depth-- == 0)
+            {
+                var alias = Previous(t, k);
+                var into = alias >= 0 ? Previous(t, Previous(t, alias)) : -1;
+                return into >= 0 && Is(t[into], "INTO");
+            }
+        }
+        return false;
     }
 
     private static bool InReturning(List<Tok> t, int from)

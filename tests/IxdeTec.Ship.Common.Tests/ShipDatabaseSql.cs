@@ -1,0 +1,140 @@
+using System.Data;
+using System.Text;
+using System.Text.RegularExpressions;
+using Dapper;
+
+namespace IxdeTec.Ship.Common.Tests;
+
+/// <summary>
+/// The SQL of 003, 021 and 028 as the source holds it: each C# string literal that reads as a
+/// statement on the ship database, with interpolation holes filled by the values the code puts there.
+/// </summary>
+public static class ShipDatabaseSql
+{
+    public record Statement(string File, int Line, string Sql)
+    {
+        public override string ToString() => $"{File}:{Line}";
+    }
+
+    private static readonly Dictionary<string, string> Holes = new()
+    {
+        ["query.ServerName"] = "VES_SMTPPORT",
+        ["(startPriority > 1000 ? \">\" : \"<\")"] = ">",
+        ["row"] = "LOG_MANUALLOGOUT",
+        ["trafficWhere"] = "WHERE TRUNC(dt.TRA_FROM) > TRUNC(get_utc_date()) - :Days",
+        ["infoWhere"] = "WHERE TRUNC(dt2.TRS_DATE) > TRUNC(get_utc_date()) - :Days",
+        ["(int)CarrierVesselConfStatus.Active"] = "0",
+        ["(int)CarrierVesselConfStatus.Archived"] = "2",
+        ["gatewayFilter"] = "WHERE t.GatewayId = :GatewayId",
+        ["filter"] = "r.UserId IN :SpenderIds",
+        ["sql.Trim().TrimEnd(';')"] = "SELECT VES_NAME, VES_SERIAL FROM DV_VESSEL",
+        ["maxRows"] = "1000",
+        ["param.TableInfo.TableName"] = "DV_USER",
+        ["param.TableInfo.ColumnName"] = "USR_USERID",
+        ["folderId"] = "1",
+    };
+
+    private static readonly Regex Literal = new(
+        "(?<raw>\\$*\"\"\"(?<rt>[\\s\\S]*?)\"\"\")|(?<verb>(\\$@|@\\$|@)\"(?<vt>(?:[^\"]|\"\")*)\")|(?<reg>\\$?\"(?<gt>(?:\\\\.|[^\"\\\\\\n])*)\")|(?<c>//[^\\n]*|'(?:\\\\.|[^'\\\\])')",
+        RegexOptions.Compiled);
+
+    private static readonly Regex Sqlish = new(@"^\s*(SELECT|INSERT|UPDATE|DELETE|MERGE|WITH|CREATE\s+SEQUENCE)\b", RegexOptions.IgnoreCase);
+
+    public static IEnumerable<Statement> Extract(string root, params string[] folders)
+    {
+        foreach (var folder in folders)
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(root, folder), "*.cs", SearchOption.AllDirectories).Order())
+        {
+            var text = File.ReadAllText(file);
+            foreach (Match m in Literal.Matches(text))
+            {
+                if (m.Groups["c"].Success) continue;
+                var interpolated = m.Value.StartsWith('$') || m.Value.StartsWith("@$");
+                var sql = m.Groups["raw"].Success ? m.Groups["rt"].Value
+                    : m.Groups["verb"].Success ? m.Groups["vt"].Value.Replace("\"\"", "\"")
+                    : Regex.Unescape(m.Groups["gt"].Value);
+                if (!Sqlish.IsMatch(sql) || !Regex.IsMatch(sql, @"\b(DV_\w+|DUAL|IMAPFOLDER_)", RegexOptions.IgnoreCase)) continue;
+                if (interpolated)
+                    sql = Regex.Replace(sql, @"\{([^{}]*)\}", h => Holes.TryGetValue(h.Groups[1].Value, out var v) ? v : h.Value)
+                        .Replace("IMAPFOLDER_1 START", "IMAPFOLDER_2 START"); // seed.sql made folder 1's
+                sql = sql.Replace("@where", "WHERE 1 = 1").Replace("__status__", "do.OBM_STATUS");
+                var line = text.AsSpan(0, m.Index).Count('\n') + 1;
+                yield return new Statement(Path.GetRelativePath(root, file), line, sql);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Parameters for each bind: lists for IN :x, output binds for RETURNING … INTO, and otherwise a
+    /// value of the type the bind's name or its column gives.
+    /// </summary>
+    public static DynamicParameters Parameters(string sql, IReadOnlyDictionary<string, string> columnTypes)
+    {
+        var bare = Regex.Replace(sql, "'[^']*'", "''");
+        var parameters = new DynamicParameters();
+        var into = Regex.Match(bare, @"\bRETURNING\b.*?\bINTO\b(?<b>.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        var columns = BindColumns(bare);
+        foreach (var name in Regex.Matches(bare, @"(?<![:\w]):([A-Za-z_]\w*)").Select(m => m.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase))
+        {
+            if (into.Success && Regex.IsMatch(into.Groups["b"].Value, $@":{name}\b"))
+                parameters.Add(name, dbType: DbType.Int64, direction: ParameterDirection.Output);
+            else if (Regex.IsMatch(bare, $@"\bIN\s*:{name}\b", RegexOptions.IgnoreCase))
+                parameters.Add(name, Regex.IsMatch(name, "Ip|Address|Email|Name", RegexOptions.IgnoreCase) ? new[] { "10.0.0.1", "10.0.0.2" } : new long[] { 1, 2 });
+            else
+                parameters.Add(name, Value(name, columns.TryGetValue(name, out var c) && columnTypes.TryGetValue(c, out var t) ? t : null));
+        }
+        return parameters;
+    }
+
+    private static object Value(string name, string columnType)
+    {
+        if (Regex.IsMatch(name, @"(Date|Time|Now|Today|Tomorrow|^expire|^(Week|Month|Day|Query)Start)$", RegexOptions.IgnoreCase)) return DateTime.UtcNow;
+        if (Regex.IsMatch(name, @"Id$", RegexOptions.IgnoreCase) && columnType is null or "bigint") return 1L;
+        if (Regex.IsMatch(name, @"^(webmail|\w+AddressBook)$", RegexOptions.IgnoreCase)) return 24; // (int)Permission
+        return columnType switch
+        {
+            "bigint" => 1L,
+            "integer" or "smallint" => 1,
+            "numeric" => 1.5m,
+            "timestamp without time zone" or "date" => DateTime.UtcNow,
+            null when !Regex.IsMatch(name, "Name|Email|Ip|Host|Address|Password|Path|Subject|Body|Text|Key|Value|Alias|String|Description|Destination|Source|Mask|Receiver|Sender|Mail(To|From|CC|BCC)|Filename|Location|Model|Manufacturer|Username|Revision|Charset|Encoding|Mime|Regex", RegexOptions.IgnoreCase) => 1,
+            _ => "x",
+        };
+    }
+
+    /// <summary>The column each bind is compared with or stored in, where the SQL says so.</summary>
+    private static Dictionary<string, string> BindColumns(string sql)
+    {
+        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (Match m in Regex.Matches(sql, @"(?:\w+\.)?([A-Z]{3}_\w+)\s*(?:=|<>|!=|<=|>=|<|>)\s*:(\w+)", RegexOptions.IgnoreCase))
+            map.TryAdd(m.Groups[2].Value, m.Groups[1].Value.ToLowerInvariant());
+        foreach (Match m in Regex.Matches(sql, @":(\w+)\s*(?:=|<>|!=|<=|>=|<|>)\s*(?:\w+\.)?([A-Z]{3}_\w+)", RegexOptions.IgnoreCase))
+            map.TryAdd(m.Groups[1].Value, m.Groups[2].Value.ToLowerInvariant());
+        var insert = Regex.Match(sql, @"INSERT\s+INTO\s+\w+\s*\((?<c>[^)]*)\)\s*VALUES\s*\((?<v>.*)\)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        if (insert.Success)
+        {
+            var cols = insert.Groups["c"].Value.Split(',').Select(c => c.Trim().ToLowerInvariant()).ToList();
+            var values = TopLevel(insert.Groups["v"].Value);
+            for (var k = 0; k < Math.Min(cols.Count, values.Count); k++)
+                foreach (Match b in Regex.Matches(values[k], @"(?<![:\w]):(\w+)"))
+                    map.TryAdd(b.Groups[1].Value, cols[k]);
+        }
+        return map;
+    }
+
+    private static List<string> TopLevel(string list)
+    {
+        var items = new List<string>();
+        var sb = new StringBuilder();
+        var depth = 0;
+        foreach (var ch in list)
+        {
+            if (ch == '(') depth++;
+            if (ch == ')') depth--;
+            if (ch == ',' && depth == 0) { items.Add(sb.ToString()); sb.Clear(); continue; }
+            sb.Append(ch);
+        }
+        items.Add(sb.ToString());
+        return items;
+    }
+}
