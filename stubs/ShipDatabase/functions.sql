@@ -2,17 +2,15 @@
 -- schema.sql; plus what Oracle has built in and orafce lacks (date ± days, SYS_EXTRACT_UTC).
 SET search_path = g4vessel, public, oracle, pg_catalog;
 
--- Oracle date arithmetic: a date plus or minus a number of days.
+-- Oracle date arithmetic: a date plus or minus a number of days 
 CREATE FUNCTION add_days(d timestamp, days numeric) RETURNS timestamp
     LANGUAGE sql IMMUTABLE AS $$ SELECT d + days * interval '1 day' $$;
 CREATE FUNCTION subtract_days(d timestamp, days numeric) RETURNS timestamp
     LANGUAGE sql IMMUTABLE AS $$ SELECT d - days * interval '1 day' $$;
 CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = numeric, FUNCTION = add_days);
 CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = numeric, FUNCTION = subtract_days);
-CREATE FUNCTION add_days(d timestamp, days integer) RETURNS timestamp
-    LANGUAGE sql IMMUTABLE AS $$ SELECT d + days * interval '1 day' $$;
-CREATE FUNCTION subtract_days(d timestamp, days integer) RETURNS timestamp
-    LANGUAGE sql IMMUTABLE AS $$ SELECT d - days * interval '1 day' $$;
+CREATE FUNCTION add_days(timestamp, integer) RETURNS timestamp LANGUAGE sql IMMUTABLE AS 'SELECT add_days($1, $2::numeric)';
+CREATE FUNCTION subtract_days(timestamp, integer) RETURNS timestamp LANGUAGE sql IMMUTABLE AS 'SELECT subtract_days($1, $2::numeric)';
 CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = add_days);
 CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = subtract_days);
 
