@@ -11,7 +11,8 @@ namespace IxdeTec.Ship.Common.Tests;
 /// </summary>
 public static class ShipDatabaseSql
 {
-    public record Statement(string File, int Line, string Sql)
+    /// <summary>A statement, with the type names its Dapper call maps the rows to.</summary>
+    public record Statement(string File, int Line, string Sql, string[] ReadAs)
     {
         public override string ToString() => $"{File}:{Line}";
     }
@@ -38,6 +39,8 @@ public static class ShipDatabaseSql
         "(?<raw>\\$*\"\"\"(?<rt>[\\s\\S]*?)\"\"\")|(?<verb>(\\$@|@\\$|@)\"(?<vt>(?:[^\"]|\"\")*)\")|(?<reg>\\$?\"(?<gt>(?:\\\\.|[^\"\\\\\\n])*)\")|(?<c>//[^\\n]*|'(?:\\\\.|[^'\\\\])')",
         RegexOptions.Compiled);
 
+    private static readonly Regex ReaderCall = new(@"\.Query(?:First|Single)?(?:OrDefault)?(?:Async)?<([\w.?, ]+)>\s*\(", RegexOptions.Compiled);
+
     private static readonly Regex Sqlish = new(@"^\s*(SELECT|INSERT|UPDATE|DELETE|MERGE|WITH|CREATE\s+SEQUENCE)\b", RegexOptions.IgnoreCase);
 
     public static IEnumerable<Statement> Extract(string root, params string[] folders)
@@ -59,7 +62,11 @@ public static class ShipDatabaseSql
                         .Replace("IMAPFOLDER_1 START", "IMAPFOLDER_2 START"); // seed.sql made folder 1's
                 sql = sql.Replace("@where", "WHERE 1 = 1").Replace("__status__", "do.OBM_STATUS");
                 var line = text.AsSpan(0, m.Index).Count('\n') + 1;
-                yield return new Statement(Path.GetRelativePath(root, file), line, sql);
+                var call = ReaderCall.Match(text, m.Index + m.Length);
+                var readAs = call.Success && call.Index - m.Index < 3000
+                    ? call.Groups[1].Value.Split(',').Select(a => a.Trim().TrimEnd('?').Split('.')[^1]).ToArray()
+                    : [];
+                yield return new Statement(Path.GetRelativePath(root, file), line, sql, readAs);
             }
         }
     }
@@ -136,5 +143,62 @@ public static class ShipDatabaseSql
         }
         items.Add(sb.ToString());
         return items;
+    }
+
+    /// <summary>Property types of the classes and records in the given folders, by class name.</summary>
+    public static Dictionary<string, Dictionary<string, string>> Properties(string root, params string[] folders)
+    {
+        var types = new Dictionary<string, Dictionary<string, string>>();
+        foreach (var folder in folders)
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(root, folder), "*.cs", SearchOption.AllDirectories))
+        {
+            var text = File.ReadAllText(file);
+            var heads = Regex.Matches(text, @"\b(?:class|record)\s+(\w+)(?:\s*\((?<p>[^)]*)\))?");
+            for (var k = 0; k < heads.Count; k++)
+            {
+                var props = types.TryGetValue(heads[k].Groups[1].Value, out var known) ? known : types[heads[k].Groups[1].Value] = new(StringComparer.OrdinalIgnoreCase);
+                var body = text[heads[k].Index..(k + 1 < heads.Count ? heads[k + 1].Index : text.Length)];
+                foreach (Match p in Regex.Matches(heads[k].Groups["p"].Value + "," + body, @"(?:public\s+(?:required\s+)?|[(,]\s*)([\w?<>]+)\s+(\w+)\s*(?:\{\s*get|[,)=]|$)"))
+                    props.TryAdd(p.Groups[2].Value, p.Groups[1].Value.TrimEnd('?'));
+            }
+        }
+        return types;
+    }
+
+    private static readonly Dictionary<string, Type> Primitives = new()
+    {
+        ["string"] = typeof(string), ["int"] = typeof(int), ["long"] = typeof(long), ["short"] = typeof(short),
+        ["double"] = typeof(double), ["decimal"] = typeof(decimal), ["float"] = typeof(float), ["DateTime"] = typeof(DateTime),
+    };
+
+    /// <summary>
+    /// Why Dapper could not put a row into the reader's types (null when it could): each column whose
+    /// name is a property gets a value that converts to the property's type; a scalar read takes the
+    /// first column.
+    /// </summary>
+    public static string Mismatch(IDictionary<string, object> row, string[] readAs, Dictionary<string, Dictionary<string, string>> types)
+    {
+        if (readAs.Length == 1 && (Primitives.ContainsKey(readAs[0]) || readAs[0] == "bool"))
+            return Converts(row.Values.FirstOrDefault(), readAs[0]) ? null : $"{row.Keys.First()} as {readAs[0]}";
+        foreach (var (column, value) in row)
+            foreach (var type in readAs)
+                if (types.TryGetValue(type, out var props) && props.TryGetValue(column, out var propertyType) && !Converts(value, propertyType))
+                    return $"{column} ({value?.GetType().Name}) into {type}.{column} ({propertyType})";
+        return null;
+    }
+
+    private static bool Converts(object value, string type)
+    {
+        if (value is null) return true;
+        try
+        {
+            if (type == "bool") return Convert.ToInt32(value) is var _; // the BoolHandler reads 1/0
+            if (Primitives.TryGetValue(type, out var t)) Convert.ChangeType(value, t);
+            return true;
+        }
+        catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException)
+        {
+            return false;
+        }
     }
 }

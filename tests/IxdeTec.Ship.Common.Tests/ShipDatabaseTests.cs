@@ -51,7 +51,9 @@ public class ShipDatabaseTests(ITestOutputHelper output)
     [Fact]
     public async Task EveryStatementOfTheShipProgramsRuns()
     {
-        var statements = ShipDatabaseSql.Extract(Root(), "003_IxdeTecShipCommon", "021_IxdeTecShipWorkerService", "028_IxdeTecShipApplication").ToList();
+        string[] folders = ["003_IxdeTecShipCommon", "021_IxdeTecShipWorkerService", "028_IxdeTecShipApplication"];
+        var statements = ShipDatabaseSql.Extract(Root(), folders).ToList();
+        var types = ShipDatabaseSql.Properties(Root(), folders);
         using var scope = Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<DbConnection>();
         var columnTypes = (await db.QueryAsync<(string, string)>(
@@ -66,7 +68,12 @@ public class ShipDatabaseTests(ITestOutputHelper output)
             {
                 var parameters = ShipDatabaseSql.Parameters(statement.Sql, columnTypes);
                 if (statement.Sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase) || statement.Sql.TrimStart().StartsWith("WITH", StringComparison.OrdinalIgnoreCase))
-                    rows += (await db.QueryAsync(statement.Sql, parameters, transaction)).Count();
+                {
+                    var read = (await db.QueryAsync(statement.Sql, parameters, transaction)).Cast<IDictionary<string, object>>().ToList();
+                    rows += read.Count;
+                    if (read.Select(r => ShipDatabaseSql.Mismatch(r, statement.ReadAs, types)).FirstOrDefault(m => m != null) is { } mismatch)
+                        failures.Add($"{statement}: {mismatch}");
+                }
                 else
                     await db.ExecuteAsync(statement.Sql, parameters, transaction);
                 if (CannotRun.ContainsKey(statement.ToString())) failures.Add($"{statement}: runs now, drop it from CannotRun");
