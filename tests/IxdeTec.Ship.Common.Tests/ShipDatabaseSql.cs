@@ -96,11 +96,13 @@ public static class ShipDatabaseSql
     private static object Value(string name, string columnType)
     {
         if (Regex.IsMatch(name, @"(Date|Time|Now|Today|Tomorrow|^expire|^(Week|Month|Day|Query)Start)$", RegexOptions.IgnoreCase)) return DateTime.UtcNow;
-        if (Regex.IsMatch(name, @"Id$", RegexOptions.IgnoreCase) && columnType is null or "bigint") return 1L;
+        // Ids of seed.sql: vessel 7, every other first row 7000000001.
+        if (Regex.IsMatch(name, @"^(Vessel|Ship)Id$", RegexOptions.IgnoreCase)) return 7L;
+        if (Regex.IsMatch(name, @"Id$", RegexOptions.IgnoreCase) && columnType is null or "bigint") return 7000000001L;
         if (Regex.IsMatch(name, @"^(webmail|\w+AddressBook)$", RegexOptions.IgnoreCase)) return 24; // (int)Permission
         return columnType switch
         {
-            "bigint" => 1L,
+            "bigint" => 7000000001L,
             "integer" or "smallint" => 1,
             "numeric" => 1.5m,
             "timestamp without time zone" or "date" => DateTime.UtcNow,
