@@ -43,8 +43,15 @@ public static class ShipDatabaseSql
 
     private static readonly Regex Sqlish = new(@"^\s*(SELECT|INSERT|UPDATE|DELETE|MERGE|WITH|CREATE\s+SEQUENCE)\b", RegexOptions.IgnoreCase);
 
+    private static readonly Regex Fragment = new(@"^\s*(WHERE|AND|ORDER\s+BY)\b", RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// The statements, and each with the WHERE/AND/ORDER BY pieces that the code adds to it: a piece
+    /// goes to the last statement of its file, or into the mail templates' @where.
+    /// </summary>
     public static IEnumerable<Statement> Extract(string root, params string[] folders)
     {
+        var literals = new List<(Statement Statement, bool Piece)>();
         foreach (var folder in folders)
         foreach (var file in Directory.EnumerateFiles(Path.Combine(root, folder), "*.cs", SearchOption.AllDirectories).Order())
         {
@@ -56,18 +63,37 @@ public static class ShipDatabaseSql
                 var sql = m.Groups["raw"].Success ? m.Groups["rt"].Value
                     : m.Groups["verb"].Success ? m.Groups["vt"].Value.Replace("\"\"", "\"")
                     : Regex.Unescape(m.Groups["gt"].Value);
-                if (!Sqlish.IsMatch(sql) || !Regex.IsMatch(sql, @"\b(DV_\w+|DUAL|IMAPFOLDER_)", RegexOptions.IgnoreCase)) continue;
+                var piece = Fragment.IsMatch(sql) && Regex.IsMatch(sql, @":\w|\b\w+\.\w+_") && !Holes.ContainsValue(sql);
+                if (!piece && (!Sqlish.IsMatch(sql) || !Regex.IsMatch(sql, @"\b(DV_\w+|DUAL|IMAPFOLDER_)", RegexOptions.IgnoreCase))) continue;
                 if (interpolated)
                     sql = Regex.Replace(sql, @"\{([^{}]*)\}", h => Holes.TryGetValue(h.Groups[1].Value, out var v) ? v : h.Value)
                         .Replace("IMAPFOLDER_1 START", "IMAPFOLDER_2 START"); // seed.sql made folder 1's
-                sql = sql.Replace("@where", "WHERE 1 = 1").Replace("__status__", "do.OBM_STATUS");
                 var line = text.AsSpan(0, m.Index).Count('\n') + 1;
                 var call = ReaderCall.Match(text, m.Index + m.Length);
                 var readAs = call.Success && call.Index - m.Index < 3000
                     ? call.Groups[1].Value.Split(',').Select(a => a.Trim().TrimEnd('?').Split('.')[^1]).ToArray()
                     : [];
-                yield return new Statement(Path.GetRelativePath(root, file), line, sql, readAs);
+                literals.Add((new Statement(Path.GetRelativePath(root, file), line, sql.Replace("__status__", "do.OBM_STATUS"), readAs), piece));
             }
+        }
+        var templates = literals.Where(l => l.Statement.Sql.Contains("@where")).Select(l => l.Statement).ToList();
+        Statement last = null;
+        foreach (var (statement, piece) in literals)
+        {
+            if (last?.File != statement.File) last = null;
+            if (piece)
+            {
+                var alias = Regex.Match(statement.Sql, @"\b(do|di)\.").Groups[1].Value;
+                var target = last ?? templates.FirstOrDefault(t => alias != "" && t.Sql.Contains($"FROM DV_{(alias == "do" ? "OUTBOUND" : "INBOUND")}MAIL {alias}"));
+                if (target == null) continue;
+                var sql = target.Sql.Contains("@where") ? target.Sql.Replace("@where", statement.Sql) : target.Sql + " " + statement.Sql;
+                last = statement with { Sql = sql, ReadAs = target.ReadAs.Length > 0 ? target.ReadAs : statement.ReadAs };
+            }
+            else
+            {
+                last = statement;
+            }
+            yield return last with { Sql = last.Sql.Replace("@where", "WHERE 1 = 1") };
         }
     }
 

@@ -46,6 +46,8 @@ public class ShipDatabaseTests(ITestOutputHelper output)
     {
         // The select list ends in a comma before FROM, which Oracle rejects as well (ORA-00936).
         ["028_IxdeTecShipApplication/src/Domain/Mail/ToShip/Queries/ListUserMailQuery.cs:28"] = "given SQL is not valid",
+        ["028_IxdeTecShipApplication/src/Domain/Mail/ToShip/Queries/ListUserMailQuery.cs:34"] = "the same, with its Days filter",
+        ["028_IxdeTecShipApplication/src/Domain/Mail/ToShip/Queries/ListUserMailQuery.cs:38"] = "the same, with its ORDER BY",
     };
 
     [Fact]
@@ -89,7 +91,7 @@ public class ShipDatabaseTests(ITestOutputHelper output)
         }
         output.WriteLine($"{statements.Count} statements, {statements.Count - failures.Count - CannotRun.Count} ran, {rows} rows read");
         failures.ForEach(output.WriteLine);
-        Assert.True(statements.Count > 250, $"only {statements.Count} statements found");
+        Assert.True(statements.Count > 270, $"only {statements.Count} statements found");
         Assert.Empty(failures);
     }
 
