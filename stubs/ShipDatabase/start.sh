@@ -26,7 +26,8 @@ if [ -z "$(psql -tAc "SELECT 1 FROM pg_database WHERE datname='shipdb'")" ]; the
   psql -c "CREATE ROLE g4vessel LOGIN PASSWORD 'g4vessel'" -c "CREATE DATABASE shipdb OWNER g4vessel"
   psql -d shipdb -c "CREATE EXTENSION orafce" -c "ALTER ROLE g4vessel IN DATABASE shipdb SET search_path = g4vessel, public, oracle, pg_catalog"
   for f in schema functions seed; do
-    as /usr/bin/psql -h "$dir" -p "$port" -U g4vessel -d shipdb -v ON_ERROR_STOP=1 -q -f "$here/$f.sql"
+    # Read by this shell, so the postgres user needs no access to the checkout.
+    as /usr/bin/psql -h "$dir" -p "$port" -U g4vessel -d shipdb -v ON_ERROR_STOP=1 -q < "$here/$f.sql"
   done
 fi
 echo "ship database on 127.0.0.1:$port, database shipdb, user g4vessel/g4vessel"
