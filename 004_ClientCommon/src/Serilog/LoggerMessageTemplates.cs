@@ -13,7 +13,7 @@ namespace Client.Common.Serilog
         /// </summary>
         [LoggerMessage(1, LogLevel.Debug,
             "[{ClassName}] Uploading Chunk: {ChunkNumber} for UploadId: {UploadId}")]
-        public static partial void LogUploadedChunkInfo(ILogger logger, string className, string chunkNumber,
+        public static partial void LogUploadedChunkInfo(this ILogger logger, string className, string chunkNumber,
             string uploadId);
     }
 }
