@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Dapper;
 using IxdeTec.Ship.Common.Domain.Queries;
 using IxdeTec.Ship.Common.Oracle;
@@ -77,7 +78,12 @@ public class ShipDatabaseTests(ITestOutputHelper output)
                         failures.Add($"{statement}: {mismatch}");
                 }
                 else
+                {
                     await db.ExecuteAsync(statement.Sql, parameters, transaction);
+                    // RETURNING … INTO hands the new row's id back through its output bind.
+                    foreach (var name in parameters.ParameterNames.Where(n => Regex.IsMatch(statement.Sql, $@"\bINTO\s+:{n}\b", RegexOptions.IgnoreCase)))
+                        if (parameters.Get<long?>(name) is null) failures.Add($"{statement}: no value in :{name}");
+                }
                 if (CannotRun.ContainsKey(statement.ToString())) failures.Add($"{statement}: runs now, drop it from CannotRun");
             }
             catch (Exception e) when (!CannotRun.ContainsKey(statement.ToString()))
