@@ -28,7 +28,7 @@ internal static class OracleSql
         var aliases = 0;
         string target = null; // the alias of an UPDATE's or INSERT's table
         var inSet = false;
-        var orderBy = false;
+        int depth = 0, orderBy = -1; // the bracket depth of the last ORDER BY, while in it
         var columnAliases = ColumnAliases(t);
         for (var i = 0; i < t.Count; i++)
         {
@@ -52,8 +52,10 @@ internal static class OracleSql
                 i = next;
                 continue;
             }
-            if (Is(tok, "BY") && prev >= 0 && Is(t[prev], "ORDER")) orderBy = true;
-            if (orderBy && tok.Kind == K.Word && prev >= 0 && t[prev].Text == "(" && columnAliases.TryGetValue(tok.Text, out var column))
+            depth += tok.Text == "(" ? 1 : tok.Text == ")" ? -1 : 0;
+            if (depth < orderBy) orderBy = -1;
+            if (Is(tok, "BY") && prev >= 0 && Is(t[prev], "ORDER")) orderBy = depth;
+            if (orderBy >= 0 && tok.Kind == K.Word && prev >= 0 && t[prev].Text == "(" && columnAliases.TryGetValue(tok.Text, out var column))
             {
                 // Oracle finds a column alias inside an ORDER BY expression; PostgreSQL only a bare one.
                 sb.Append(column);
@@ -114,11 +116,11 @@ internal static class OracleSql
                     // WHERE ROWNUM <= n (the whole condition of its query) → LIMIT n
                     var op = Next(t, rn);
                     var stop = op + 1;
-                    for (var depth = 0; stop < t.Count; stop++)
+                    for (var level = 0; stop < t.Count; stop++)
                     {
-                        if (t[stop].Text == "(") depth++;
-                        else if (t[stop].Text == ")" && --depth < 0) break;
-                        else if (t[stop].Text == ";" && depth == 0) break;
+                        if (t[stop].Text == "(") level++;
+                        else if (t[stop].Text == ")" && --level < 0) break;
+                        else if (t[stop].Text == ";" && level == 0) break;
                     }
                     var limit = Join(t, op + 1, stop, names, into).Trim();
                     sb.Append("LIMIT ").Append(t[op].Text == "<" ? $"({limit}) - 1" : limit).Append(' ');
@@ -140,7 +142,8 @@ internal static class OracleSql
                     }
                     i = j - 1;
                     continue;
-                case K.Punct when tok.Text == "(" && Previous(t, i) is var p && p >= 0 && (Is(t[p], "FROM") || Is(t[p], "JOIN")):
+                case K.Punct when tok.Text == "(" && Previous(t, i) is var p && p >= 0 && (Is(t[p], "FROM") || Is(t[p], "JOIN"))
+                                  && next >= 0 && (Is(t[next], "SELECT") || Is(t[next], "WITH")):
                     // Oracle lets a subquery in FROM go without a name; PostgreSQL 15 does not.
                     var close = Match(t, i);
                     sb.Append(Join(t, i, close + 1, names, into));
