@@ -118,6 +118,7 @@ namespace LanvoTec.Client.API.Controllers
 
         [HttpGet]
         [Route("blobStorageLocation")]
+        [Route("/BlobStorageLocation")]
         [ProducesResponseType(200, Type = typeof(string))]
         [ProducesResponseType(400)]
         [ProducesResponseType(404)]

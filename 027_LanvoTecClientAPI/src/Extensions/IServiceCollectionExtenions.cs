@@ -1,9 +1,7 @@
 using System;
 using System.Net.Http;
 using System.Reflection;
-using AutoMapper;
 using LanvoTec.Client.API.HostedServices.CarrierDetection.Services;
-using LanvoTec.Client.API.Hubs;
 using LanvoTec.Client.API.Infrastructure;
 using LanvoTec.Client.API.Infrastructure.Filters;
 using LanvoTec.Client.API.Infrastructure.Handlers;
@@ -12,14 +10,8 @@ using LanvoTec.Client.API.Services;
 using LanvoTec.Client.API.Services.Authentication;
 using LanvoTec.Client.API.Services.Base;
 using LanvoTec.Client.API.Services.Config;
-using LanvoTec.Client.API.Services.ConfigStorage;
 using LanvoTec.Client.API.Services.Cryptography;
-using LanvoTec.Client.API.Services.Installation;
 using LanvoTec.Client.API.Services.InstallationInfo;
-using LanvoTec.Client.API.Services.LiveLinkConnection;
-using LanvoTec.Client.API.Services.MonitorMessages;
-using LanvoTec.Client.API.Services.Notifications;
-using LanvoTec.Client.API.Services.PendingMessages;
 using LanvoTec.Client.API.Services.UnattendedInstallation;
 using LanvoTec.Handlers;
 using LanvoTec.Services.DigitalPlaformClient;
@@ -32,7 +24,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Polly;
-using LanvoTec.Client.API.Infrastructure.Middlewares;
+using AuthHandler = LanvoTec.Client.API.Infrastructure.Handlers.AuthHandler;
 
 namespace LanvoTec.Client.API.Extensions
 {

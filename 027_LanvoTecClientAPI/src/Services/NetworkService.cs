@@ -13,7 +13,7 @@ public class NetworkService : INetworkService
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
     }
-    public async Task<(bool Ok, IPAddress[] Addresses)> ResolveDns(string hostname)
+    public async Task<(bool Success, IPAddress[] Ips)> ResolveDns(string hostname)
     {
         //Check if input hostname is already IP-address
         try

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using System;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace LanvoTec.Client.API.Infrastructure.ConfigMigrations
 {
-    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::LanvoTec.Client.API.Infrastructure.ConfigMigrations.ConfigContext))]
+    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(global::LanvoTec.Client.API.Infrastructure.ConfigContext))]
     [global::Microsoft.EntityFrameworkCore.Migrations.Migration("20191011113641_AddServiceVersionOrder")]
     partial class AddServiceVersionOrder
     {

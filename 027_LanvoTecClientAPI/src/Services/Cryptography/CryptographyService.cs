@@ -25,7 +25,7 @@ namespace LanvoTec.Client.API.Services.Cryptography
 
     }
 
-    public async Task<(bool Success, EncryptedMessageDto? EncryptedMessageDto)> EncryptMessage(MessageDto messageDto)
+    public async Task<(bool success, EncryptedMessageDto? message)> EncryptMessage(MessageDto messageDto)
     {
       if (string.IsNullOrWhiteSpace(messageDto?.Message))
       {
@@ -60,7 +60,7 @@ namespace LanvoTec.Client.API.Services.Cryptography
       return (true, new EncryptedMessageDto(encryptedMessage));
     }
 
-    public async Task<(bool Success, MessageDto? Message)> DecryptMessage(EncryptedMessageDto encryptedMessageDto)
+    public async Task<(bool success, MessageDto? message)> DecryptMessage(EncryptedMessageDto encryptedMessageDto)
     {
       if (string.IsNullOrWhiteSpace(encryptedMessageDto?.EncryptedMessage))
       {

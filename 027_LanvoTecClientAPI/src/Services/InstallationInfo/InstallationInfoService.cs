@@ -1,5 +1,4 @@
 using LanvoTec.Client.API.Infrastructure;
-using LanvoTec.Client.API.Infrastructure.Caching;
 using LanvoTec.Client.API.Infrastructure.HttpClientUtils;
 using LanvoTec.Client.API.Model.InstallationInfo;
 using LanvoTec.Client.API.Services.Authentication;

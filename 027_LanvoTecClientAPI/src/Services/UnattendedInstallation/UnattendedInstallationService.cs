@@ -1,6 +1,5 @@
 using LanvoTec.Client.API.Exceptions;
 using LanvoTec.Client.API.Infrastructure;
-using LanvoTec.Client.API.Infrastructure.Caching;
 using LanvoTec.Client.API.Infrastructure.HttpClientUtils;
 using LanvoTec.Client.API.Services.Base;
 using LanvoTec.Client.API.Services.UnattendedInstallation.Dto;
