@@ -79,8 +79,7 @@ public class UnattendedInstallationController : ControllerBase
         }
         catch (UnattendedActivationException ex)
         {
-            // The exception object itself becomes the 400 response body.
-            return BadRequest(ex);
+            return BadRequest(ex.Message);
         }
     }
 }

@@ -151,6 +151,7 @@ namespace LanvoTec.Client.API.HostedServices.CarrierDetection
     public Guid Id { get; }
     public string ProviderName { get; }
     public string CarrierName { get; set; }
+    public Guid ConfigurationId { get; set; }
     public System.Net.IPAddress IpAddress { get; }
     public int Port { get; }
 

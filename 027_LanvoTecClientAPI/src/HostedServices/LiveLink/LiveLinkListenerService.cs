@@ -4,6 +4,7 @@ using LanvoTec.Client.API.Infrastructure.Messages;
 using LanvoTec.Client.API.Model.Config.API;
 using LanvoTec.Client.API.Services.Base;
 using LanvoTec.Client.API.Services.Authentication;
+using LanvoTec.Client.API.Services.InstallationInfo;
 using LanvoTec.Data.Common.Json;
 using LanvoTec.Messages;
 using MediatR;
@@ -46,6 +47,7 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
                 using var scope = _serviceProvider.CreateScope();
 
                 var liveLinkUrl = await GetLiveLinkUrl(scope, cancellationToken);
+                await PublishInstallationInfo(scope);
                 var connection = new Connection(scope.ServiceProvider.GetRequiredService<IAuthService>(), scope.ServiceProvider.GetRequiredService<IConnectionStatusProvider>(), _logger, liveLinkUrl);
                 connection.Notification += EventHandler;
                 await connection.WaitForNotificationsAsync(cancellationToken);
@@ -111,6 +113,23 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
                     _logger.LogWarning("Could not send message with topic {topic} and message {message}. Got exception {exception}", dto.Topic, dto.Message, e.Message);
                 else
                     _logger.LogWarning("Could not send message with topic {topic} and message {message} to services {services}. Got exception {exception}", dto.Topic, dto.Message, string.Join(", ", dto.ServiceNames), e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Hands the cloud's installation info (installation id, carriers) to its handlers before each
+        /// connection attempt; a failure is logged and the attempt goes on.
+        /// </summary>
+        private async Task PublishInstallationInfo(IServiceScope scope)
+        {
+            try
+            {
+                var installationInfo = await scope.ServiceProvider.GetRequiredService<IInstallationInfoService>().GetInstallationInfo();
+                await scope.ServiceProvider.GetRequiredService<IMediator>().Publish(new InstallationInfoChangedMessage(installationInfo));
+            }
+            catch (Exception e)
+            {
+                _logger.LogWarning("Unable to get installation info. Error: {message}", e.Message);
             }
         }
 

@@ -45,7 +45,7 @@ public class HttpGlobalExceptionFilter : IExceptionFilter
             // only the generic message.
             if (_environment.IsDevelopment())
             {
-                json.Exception = context.Exception;
+                json.Exception = context.Exception.ToString();
             }
 
             context.Result = new InternalServerErrorObjectResult(json);
@@ -58,7 +58,7 @@ public class HttpGlobalExceptionFilter : IExceptionFilter
 
     private class JsonException
     {
-        public object Exception;
-        public string[] Messages;
+        public object Exception { get; set; }
+        public string[] Messages { get; set; }
     }
 }

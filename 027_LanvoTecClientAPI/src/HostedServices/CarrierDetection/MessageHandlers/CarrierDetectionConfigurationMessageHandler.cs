@@ -54,12 +54,14 @@ namespace LanvoTec.Client.API.HostedServices.CarrierDetection.MessageHandlers
     }
     
     /// <summary>
-    /// Deletion uses the configuration's own Id, while add and change key the entry by Provider.Id.
+    /// The message names the configuration's own Id, while entries are keyed by Provider.Id, so the
+    /// entries made from that configuration are looked up by it.
     /// </summary>
     private void HandleDelete(CarrierDetectionConfigurationMessage notification)
     {
       _logger.LogDebug("Handling delete Carrier Detection configuration");
-      _carrierDetectionContainer.Delete(notification.Configuration.Id);
+      foreach (var carrier in _carrierDetectionContainer.GetAll().Where(c => c.ConfigurationId == notification.Configuration.Id))
+        _carrierDetectionContainer.Delete(carrier.Id);
     }
 
     /// <summary>
@@ -77,7 +79,7 @@ namespace LanvoTec.Client.API.HostedServices.CarrierDetection.MessageHandlers
         var ip = IPAddress.Parse(ipString);
         // A missing port becomes 0, which yields a carrier whose probe will fail.
         var port = configuration?.Provider?.IpAndPort?.Port ?? 0;
-        return new CarrierInfo(id, providerName, carrierName, ip, port);
+        return new CarrierInfo(id, providerName, carrierName, ip, port) { ConfigurationId = configuration.Id };
       }
       catch (Exception e)
       {
