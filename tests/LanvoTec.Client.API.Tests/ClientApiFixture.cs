@@ -6,7 +6,9 @@ using System.Text.Json.Nodes;
 using LanvoTec.Client.API;
 using LanvoTec.Client.API.Extensions;
 using LanvoTec.Client.API.Infrastructure;
+using LanvoTec.Services.DigitalPlaformClient;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -31,6 +33,8 @@ public class ClientApiFixture : IAsyncLifetime
     public HttpClient Cloud { get; private set; }
     public HttpClient Api { get; private set; }
     public IServiceProvider Services => _factory.Services;
+    public Guid CloudInstallationId { get; private set; }
+    public LanvoTecClientService ClientService { get; private set; }
     public string Identity { get; } = "ship-" + Guid.NewGuid().ToString("N")[..8];
     public const string Password = "secret";
 
@@ -52,7 +56,8 @@ public class ClientApiFixture : IAsyncLifetime
         _cloud.BeginOutputReadLine();
         Cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
         await WaitFor(async () => (await Cloud.GetAsync("stub/livelink/connections")).IsSuccessStatusCode);
-        (await Cloud.PostAsJsonAsync("stub/installations", new { Identity, Password, Name = "Ship One" })).EnsureSuccessStatusCode();
+        var registered = await Cloud.PostAsJsonAsync("stub/installations", new { Identity, Password, Name = "Ship One" });
+        CloudInstallationId = (await registered.Content.ReadFromJsonAsync<JsonObject>())!["installationId"]!.GetValue<Guid>();
 
         await BeforeStart();
 
@@ -63,6 +68,7 @@ public class ClientApiFixture : IAsyncLifetime
         _factory.UseKestrel();
         _factory.StartServer();
         Api = new HttpClient { BaseAddress = new Uri(ApiUrl) };
+        ClientService = new LanvoTecClientService(new HttpClient { BaseAddress = new Uri(ApiUrl) }, NullLogger<LanvoTecClientService>.Instance);
 
         if (StoreInstallation)
         {
