@@ -168,6 +168,13 @@ public class ClientApiTests(MainFixture fx) : IClassFixture<MainFixture>
         await rotation.StopAsync(default);
         Assert.Contains("MLKEM768", (await fx.CloudRequests("/v1/installationinfo/RotatingPublicKey"))[0]!["body"]!.GetValue<string>());
 
+        // A fresh key is not rotated again before KeyRotationIntervalInDays has passed.
+        var again = ActivatorUtilities.CreateInstance<KeyRotationService>(fx.Services);
+        await again.StartAsync(default);
+        await Task.Delay(2000);
+        await again.StopAsync(default);
+        Assert.Single(await fx.CloudRequests("/v1/installationinfo/RotatingPublicKey"));
+
         var encrypted = await fx.ClientService.EncryptMessage(new MessageDto("ship secret"), default);
         Assert.DoesNotContain("ship secret", encrypted!.EncryptedMessage);
         var decrypted = await fx.ClientService.DecryptMessage(encrypted, default);
