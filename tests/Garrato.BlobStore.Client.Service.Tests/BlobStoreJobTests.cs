@@ -20,7 +20,7 @@ public sealed class BlobStoreJobTests(BlobStoreFixture store)
     [Fact]
     public void Store_then_fetch_by_id_and_by_top_key_gives_the_same_bytes_for_a_multilevel_blob()
     {
-        var file = store.WriteFile("big.bin", 3_000_000);
+        var file = store.WriteFile("big.bin", 12_000_000);
         var id = BlobStoreFixture.StoredId(store.Cli("store", file));
 
         var blob = ClientFactory.CreateUtilitiesClient(store.ServiceUri).ListBlobs(1000).ToBlockingEnumerable()
