@@ -11,7 +11,8 @@ using Microsoft.AspNetCore.SignalR;
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton<CloudState>();
 builder.Services.AddSingleton<IUserIdProvider, InstallationUserIdProvider>();
-builder.Services.AddSignalR().AddMessagePackProtocol();
+// 027 sends a keep-alive every 1.5 minutes: keep a client twice that long after its last message.
+builder.Services.AddSignalR(o => o.ClientTimeoutInterval = TimeSpan.FromMinutes(3)).AddMessagePackProtocol();
 builder.Services.AddRequestDecompression();
 
 var app = builder.Build();

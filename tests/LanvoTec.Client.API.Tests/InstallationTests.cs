@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using LanvoTec.Client.API.Infrastructure.Entities;
+using LanvoTec.Client.API.Repositories;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace LanvoTec.Client.API.Tests;
 
@@ -26,6 +29,29 @@ public class InstallationTests(NoInstallationFixture fx) : IClassFixture<NoInsta
         Assert.False(string.IsNullOrEmpty(await fx.Api.GetStringAsync("InstallationInfo/hostname")));
         // The password is kept as Base64 and still signs in with the identity server.
         Assert.False(string.IsNullOrEmpty(await fx.ClientService.GetToken()));
+    }
+
+    [Fact]
+    public async Task A_second_installation_replaces_the_first_with_its_service_versions_and_keys()
+    {
+        (await fx.Api.PutAsJsonAsync("InstallationInfo", new { fx.Identity, Password = ClientApiFixture.Password, Name = "Ship One" })).EnsureSuccessStatusCode();
+        await fx.ClientService.PutServiceInformation("1.0.0", "First.Service", "1.0.0", default);
+        using (var scope = fx.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<InstallationRepository>().AddRotatingKey("private", "public", RotatingKeyType.MLKEM768);
+        }
+
+        var second = "ship-" + Guid.NewGuid().ToString("N")[..8];
+        (await fx.Cloud.PostAsJsonAsync("stub/installations", new { Identity = second, Password = "other", Name = "Ship Two" })).EnsureSuccessStatusCode();
+        var put = await fx.Api.PutAsJsonAsync("InstallationInfo", new { Identity = second, Password = "other", Name = "Ship Two" });
+
+        Assert.Equal(HttpStatusCode.Created, put.StatusCode);
+        Assert.Equal(second, await fx.Api.GetStringAsync("InstallationInfo/identity"));
+        Assert.Equal(HttpStatusCode.NotFound, (await fx.ClientService.GetServiceInformation("First.Service", default)).Error);
+        // The new installation takes the same service name again, and signs in as itself.
+        await fx.ClientService.PutServiceInformation("2.0.0", "First.Service", "2.0.0", default);
+        Assert.Equal("2.0.0", (await fx.ClientService.GetServiceInformation("First.Service", default)).Value.Version);
+        await ClientApiFixture.WaitFor(async () => (await fx.CloudRequests("/v1/serviceInfo/service")).Any(r => r!["identity"]?.GetValue<string>() == second));
     }
 
     [Fact]

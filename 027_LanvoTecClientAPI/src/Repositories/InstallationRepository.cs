@@ -78,6 +78,10 @@ namespace LanvoTec.Client.API.Repositories
         /// </summary>
         public async Task SetInstallation(Installation installation)
         {
+            // The old record's service versions, rotating keys and token go with it
+            _context.ServiceVersions.RemoveRange(await _context.ServiceVersions.ToArrayAsync());
+            _context.RotatingKeys.RemoveRange(await _context.RotatingKeys.ToArrayAsync());
+            _context.Token.RemoveRange(await _context.Token.ToArrayAsync());
             _context.Installation.RemoveRange(await _context.Installation.ToArrayAsync());
             await _context.Installation.AddAsync(installation);
             await _context.SaveChangesAsync();
