@@ -34,11 +34,9 @@ using IxdeTec.Ship.Common.Mediation;
 using IxdeTec.Ship.Common.Oracle;
 using IxdeTec.Ship.Common.Sqlite;
 using LanvoTec;
-using LanvoTec.ClientLink.LogsPush;
 using LanvoTec.ClientNotification;
-using LanvoTec.ReportVersion;
 using LanvoTec.Services.DigitalPlaformClient;
-using Duende.AspNetCore.Authentication.OAuth2Introspection;
+using IdentityModel.AspNetCore.OAuth2Introspection;
 using FluentValidation;
 using MediatR;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -320,6 +318,7 @@ public class Startup
             endpoints.MapGrpcService<UserActivityBaseImpl>();
             endpoints.MapGrpcService<KestrelPortImpl>();
             endpoints.MapGrpcService<FeatureFlagBaseImpl>();
+            endpoints.MapGrpcService<LinkIntegrationBaseImpl>();
             endpoints.MapGrpcReflectionService();
             
             endpoints.MapHub<NotificationHub>("/api/notificationHub").RequireAuthorization();

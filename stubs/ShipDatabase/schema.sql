@@ -779,3 +779,7 @@ CREATE SEQUENCE DV_TRANSMISSION_SEQ;
 CREATE SEQUENCE DV_VESSELEQUIPMENT_SEQ;
 CREATE SEQUENCE DV_WEB4SEARULEDEST_SEQ;
 CREATE SEQUENCE DV_WEB4SEARULE_SEQ;
+
+-- Ship API (issue 9): columns that only the added handlers read.
+-- How many devices a group's members may log on to the Internet at once (BaseHandler.GetMaxNumberOfDevices).
+ALTER TABLE DV_USERGROUP ADD COLUMN USG_MAXDEVICES INTEGER;

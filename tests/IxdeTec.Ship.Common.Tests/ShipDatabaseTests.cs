@@ -45,10 +45,6 @@ public class ShipDatabaseTests(ITestOutputHelper output)
     /// </summary>
     private static readonly Dictionary<string, string> CannotRun = new()
     {
-        // The select list ends in a comma before FROM, which Oracle rejects as well (ORA-00936).
-        ["028_IxdeTecShipApplication/src/Domain/Mail/ToShip/Queries/ListUserMailQuery.cs:28"] = "given SQL is not valid",
-        ["028_IxdeTecShipApplication/src/Domain/Mail/ToShip/Queries/ListUserMailQuery.cs:34"] = "the same, with its Days filter",
-        ["028_IxdeTecShipApplication/src/Domain/Mail/ToShip/Queries/ListUserMailQuery.cs:38"] = "the same, with its ORDER BY",
     };
 
     [Fact]

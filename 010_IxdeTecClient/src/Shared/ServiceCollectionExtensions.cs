@@ -38,6 +38,13 @@ public static class ServiceCollectionExtensions
         return services;
     }
 
+    /// <summary>Binds <typeparamref name="TOptions"/> to a configuration section, chainable like the registrations above.</summary>
+    public static IServiceCollection Configure<TOptions>(this IServiceCollection services, IConfigurationSection configuration)
+        where TOptions : class
+    {
+        return OptionsConfigurationServiceCollectionExtensions.Configure<TOptions>(services, configuration);
+    }
+
     /// <summary>
     /// Binds the Kestrel endpoint "KestrelListenUrl" to the port that the Ship API keeps for
     /// <paramref name="serverName"/>. Needs a KestrelPort client and a CustomConfigurationSource.

@@ -22,7 +22,12 @@ namespace IxdeTec.Ship.API.Attributes
     [AttributeUsage(AttributeTargets.Method)]
     public class Audit : TypeFilterAttribute
     {
-        public Audit(string description, bool storeRequestArguments = true) : base(typeof(AuditableAttribute))
+        /// <remarks>
+        /// isMandatory, saveInCloud and isSpecificationOptional are taken from the callers' marks;
+        /// the user-activity entry is the same for each.
+        /// </remarks>
+        public Audit(string description, bool storeRequestArguments = true, bool isMandatory = false,
+            bool saveInCloud = false, bool isSpecificationOptional = false) : base(typeof(AuditableAttribute))
         {
             Arguments = new object[] { description, storeRequestArguments };
         }

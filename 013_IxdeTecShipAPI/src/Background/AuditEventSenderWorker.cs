@@ -109,11 +109,11 @@ public class AuditEventSenderWorker : BackgroundService
         // NOTE: this functionality is hardcoded here to avoid having to restart the background service when tokens expire
         await using var scope = _serviceProvider.CreateAsyncScope();
         var dpService = scope.ServiceProvider.GetRequiredService<ILanvoTecClientService>();
-        var token = await dpService.GetToken(forceNew: false);
+        var token = await dpService.GetToken(forceNewToken: false);
         var client = _httpClientFactory.CreateClient();
         // A factory client starts without a base address, so the server URL for the named service
         // is always resolved here.
-        client.BaseAddress ??= await dpService.GetServerUrl(serviceName, forceNew: false);
+        client.BaseAddress ??= await dpService.GetServerUrl(serviceName);
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
     }

@@ -4,7 +4,6 @@ using IxdeTec.Ship.Application.Domain.Account.Queries;
 using IxdeTec.Ship.Application.Domain.Password.Commands;
 using IxdeTec.Ship.Application.Domain.Password.ResetPassword.Commands;
 using IxdeTec.Ship.Application.Domain.Password.ResetPassword.Queries;
-using IxdeTec.Ship.Application.Domain.PasswordPolicy.Commands;
 using IxdeTec.Ship.Application.Domain.PasswordPolicy.Queries;
 using IxdeTec.Ship.Application.Dtos.Password;
 using IxdeTec.Ship.Application.Dtos.Password.ResetPassword;

@@ -149,7 +149,7 @@ namespace IxdeTec.Ship.API.Grpc
                     IsStationary = account.IsStationary,
                     FromDate = Timestamp.FromDateTime(hire.FromDate),
                     ToDate = Timestamp.FromDateTime(hire.ToDate),
-                    Status = hire.Status,
+                    Status = (HireStatus)hire.Status,
                     ValidAccount = true,
                     Email = account.Email,
                     AccountId = account.Id
@@ -162,7 +162,7 @@ namespace IxdeTec.Ship.API.Grpc
                 var reply = new GetAccountHireReply
                 {
                     ValidAccount = true,
-                    Status = HireStatus.Deleted,
+                    Status = HireStatus.None,
                     Email = account.Email,
                     AccountId = account.Id
                 };
@@ -367,7 +367,7 @@ namespace IxdeTec.Ship.API.Grpc
                 FromDate = Timestamp.FromDateTime(DateTime.SpecifyKind(hire.FromDate, DateTimeKind.Utc)),
                 ToDate = Timestamp.FromDateTime(DateTime.SpecifyKind(hire.ToDate, DateTimeKind.Utc)),
                 HireId = hire.Id,
-                Status = hire.Status
+                Status = (HireStatus)hire.Status
             };
         }
 

@@ -70,7 +70,7 @@ public class LiveConnectionBaseImpl : LiveConnection.LiveConnectionBase
                 // is dispatched.
                 _icmStatusTracker.RecordClientMessage();
 
-                if (requestStream.Current.DataCase == ClientRequest.DataOneofCase.Ready)
+                if (requestStream.Current.DataCase == ClientRequest.DataOneofCase.InitiateConnection)
                 {
                     // A second Ready on the same link fails the whole call with FailedPrecondition
                     // instead of being ignored.

@@ -44,7 +44,7 @@ namespace IxdeTec.Ship.API.Background.OneTime
                 // For example, with priorities 2 and 1 among usable carriers, the one with
                 // priority 1 is chosen.
                 var carrier = carriers
-                    .Where(carrier => !carrier.Disabled && carrier.EquipmentRowStatus == EquipmentRowStatus.AvailableForUse)
+                    .Where(carrier => !carrier.Disabled && carrier.EquipmentRowStatus == (int)EquipmentRowStatus.AvailableForUse)
                     .MinBy(carrier => carrier.Priority);
                 // When no carrier qualifies, nothing is sent and the existing default stays
                 // unchanged.

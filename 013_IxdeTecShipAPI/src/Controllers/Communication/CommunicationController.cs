@@ -1,8 +1,6 @@
 using IxdeTec.Ship.API.Attributes;
 using IxdeTec.Ship.Application.Domain.Communication.Equipment.Commands;
-using IxdeTec.Ship.Application.Domain.Communication.Equipment.Commands.Handlers;
 using IxdeTec.Ship.Application.Domain.Communication.Equipment.Queries;
-using IxdeTec.Ship.Application.Domain.Communication.Equipment.Queries.Handlers;
 using IxdeTec.Ship.Application.Dtos.Account;
 using IxdeTec.Ship.Application.Dtos.Communication.Equipment;
 using IxdeTec.Ship.Application.Infrastructure;

@@ -1,14 +1,9 @@
 using IxdeTec.Ship.API.Attributes;
 using IxdeTec.Ship.Application.Domain.FileTransfer.FromShip.Commands;
-using IxdeTec.Ship.Application.Domain.FileTransfer.FromShip.Commands.Handlers;
 using IxdeTec.Ship.Application.Domain.FileTransfer.FromShip.Queries;
-using IxdeTec.Ship.Application.Domain.FileTransfer.FromShip.Queries.Handlers;
 using IxdeTec.Ship.Application.Domain.FileTransfer.Queries;
-using IxdeTec.Ship.Application.Domain.FileTransfer.Queries.Handlers;
 using IxdeTec.Ship.Application.Domain.FileTransfer.ToShip.Commands;
-using IxdeTec.Ship.Application.Domain.FileTransfer.ToShip.Commands.Handlers;
 using IxdeTec.Ship.Application.Domain.FileTransfer.ToShip.Queries;
-using IxdeTec.Ship.Application.Domain.FileTransfer.ToShip.Queries.Handlers;
 using IxdeTec.Ship.Application.Domain.Shared;
 using IxdeTec.Ship.Application.Dtos.Account;
 using IxdeTec.Ship.Application.Dtos.FileTransfer;

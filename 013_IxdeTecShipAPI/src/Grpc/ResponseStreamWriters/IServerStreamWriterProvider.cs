@@ -2,15 +2,15 @@ namespace IxdeTec.Ship.API.Grpc.ResponseStreamWriters;
 
 using System.Threading;
 using IxdeTec.Client.LiveConnection;
-using Grpc.Core;
+using global::Grpc.Core;
 
 /// <summary>
 /// Holds one response stream for one client at a time; Release clears it only when the caller still
 /// owns it.
 /// </summary>
-public interface IServerStreamWriterProvider<out TResponse>
+public interface IServerStreamWriterProvider<TResponse>
 {
-    (IServerStreamWriter<ServerReply> resplonsStreamWriter, CancellationToken cancellationToken) Get();
+    (IServerStreamWriter<TResponse> Stream, CancellationToken CancellationToken) Get();
 
     /// <summary>
     /// Sets the provider's IServerStreamWriter that is used to communicate updates to the client.
@@ -25,5 +25,5 @@ public interface IServerStreamWriterProvider<out TResponse>
     /// as it may lead to producers acting irresponsibly.
     /// </summary>
     /// <param name="owner">The IServerStreamWriter that wants to release ownership of the response stream.</param>
-    void Release(IServerStreamWriter<ServerReply> owner);
+    void Release(IServerStreamWriter<TResponse> owner);
 }

@@ -125,7 +125,7 @@ public class IcmClient
             e.IsProblem,
             e.User,
             (includeMails && e.Mails.Count > 0
-                ? e.Mails.Select(m => new IcmActivityMailDto(m.Id, m.Subject, m.From, m.To, m.SizeBytes)).ToList()
+                ? e.Mails.Select(m => new IcmActivityMailDto(m.Id, m.Subject, m.From, m.To, (long)m.SizeBytes)).ToList()
                 : null)!);
 
     private async Task<ClientRequest?> RequestAsync(Func<long, ServerReply> request, TimeSpan timeout,

@@ -217,7 +217,7 @@ public class IcmStatusTracker : BackgroundService, IIcmStatusTracker
             waiting > 0 ? snapshot.Outbound!.OldestQueuedAt : null,
             lastSentAt,
             lastReceivedAt,
-            snapshot.ClientConnected && instantMode?.Status == IcmServiceStatus.ConfiguredAndEnabled);
+            snapshot.ClientConnected && instantMode?.Status == Application.Dtos.Connection.ConnectionStatus.ConnectionInProgress);
     }
 
     private void NotifyChanged()

@@ -50,18 +50,18 @@ public class IcmSyncService
         // A null status counts as off, the same as TurnedOn being false.
         if (instantModeStatus?.TurnedOn != true)
         {
-            return new IcmSyncResult(IcmSyncOutcome.InstantModeOff, null);
+            return new IcmSyncResult(IcmSyncOutcome.IcmOff);
         }
 
         if (!_tracker.GetSnapshot().ClientConnected)
         {
-            return new IcmSyncResult(IcmSyncOutcome.ClientNotConnected, null);
+            return new IcmSyncResult(IcmSyncOutcome.ClientNotConnected);
         }
 
         var liveConnection = await _shipApiCacheProvider.GetLiveConnectionAsync();
-        if (liveConnection?.Status != LiveConnectionStatus.Connected)
+        if (liveConnection?.Status != Application.Dtos.Connection.ConnectionStatus.ConnectionInProgress)
         {
-            return new IcmSyncResult(IcmSyncOutcome.Offline, null);
+            return new IcmSyncResult(IcmSyncOutcome.Offline);
         }
 
         // The time is taken before the send so the returned time marks the request rather than
@@ -72,7 +72,7 @@ public class IcmSyncService
         {
             // A send that does not go through is reported as not connected, because the client may
             // have dropped after the earlier check.
-            return new IcmSyncResult(IcmSyncOutcome.ClientNotConnected, null);
+            return new IcmSyncResult(IcmSyncOutcome.ClientNotConnected);
         }
 
         // Fire and forget: the caller gets Accepted without waiting for uploads, and failures are

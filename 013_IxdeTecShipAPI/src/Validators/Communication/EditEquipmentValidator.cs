@@ -1,8 +1,6 @@
 using IxdeTec.Ship.API.Validators.Shared;
 using IxdeTec.Ship.Application.Domain.Shared;
-using IxdeTec.Ship.Application.Dtos.Authentication;
 using IxdeTec.Ship.Application.Dtos.Communication.Equipment;
-using IxdeTec.Ship.Application.Dtos.Vessel.Modem;
 using FluentValidation;
 using JetBrains.Annotations;
 using MediatR;

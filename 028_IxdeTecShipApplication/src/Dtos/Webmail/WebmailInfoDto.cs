@@ -1,4 +1,3 @@
-using LanvoTec.Client.Common.Dtos.Webmail;
 
 namespace IxdeTec.Ship.Application.Dtos.Webmail;
 

@@ -6,7 +6,7 @@ public interface ITermsAndConditionsService
     /// <summary>
     /// Both parts of the tuple may be null, for example when no terms are stored.
     /// </summary>
-    Task<(string?, string?)> GetTermsAndConditions(CancellationToken cancellationToken);
+    Task<(string? Revision, string? Content)> GetTermsAndConditions(CancellationToken cancellationToken);
     /// <summary>
     /// Stores content under the given revision; the bool reports success.
     /// </summary>

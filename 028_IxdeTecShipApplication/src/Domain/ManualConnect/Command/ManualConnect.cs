@@ -1,3 +1,4 @@
+using MediatR;
 using IxdeTec.Ship.Application.Dtos.ManualConnect;
 
 namespace IxdeTec.Ship.Application.Domain.ManualConnect.Command;

@@ -1,3 +1,4 @@
+using MediatR;
 using IxdeTec.Ship.Application.Dtos.ManualConnect;
 using Dapper;
 using System.Data.Common;

@@ -1,6 +1,5 @@
 using IxdeTec.Ship.Application.Dtos.Login;
 using IxdeTec.Ship.Application.Infrastructure;
-using IxdeTec.Ship.Common.Domain.Service;
 using MediatR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

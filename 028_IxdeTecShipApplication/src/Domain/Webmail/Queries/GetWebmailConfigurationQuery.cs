@@ -1,4 +1,3 @@
-using IxdeTec.Ship.Application.Dtos.Webmail.Configuration;
 using MediatR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

@@ -1,6 +1,5 @@
 using Dapper;
 using System.Data.Common;
-using IxdeTec.Ship.Application.Configurations;
 using IxdeTec.Ship.Application.Dtos.Webmail;
 using Microsoft.Extensions.Logging;
 

@@ -1,4 +1,3 @@
-using IxdeTec.Ship.Application.Configurations;
 using IxdeTec.Ship.Application.Dtos.Account;
 using IxdeTec.Ship.Application.Dtos.Webmail;
 using Dapper;

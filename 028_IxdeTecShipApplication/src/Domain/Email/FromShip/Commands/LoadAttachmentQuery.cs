@@ -1,3 +1,4 @@
+using MediatR;
 namespace IxdeTec.Ship.Application.Domain.Email.FromShip.Commands;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using MediatR;
 using IxdeTec.Ship.Application.Dtos.Mail.FromShip;
 
 namespace IxdeTec.Ship.Application.Domain.Email.FromShip.Commands;

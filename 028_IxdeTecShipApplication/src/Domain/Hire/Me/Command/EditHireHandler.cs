@@ -16,9 +16,9 @@ public class EditHireHandler : HireHandler, IRequestHandler<EditHireCommand, Err
 
     public async Task<ErrorResult> Handle(EditHireCommand command, CancellationToken cancellationToken)
     {
-        // Edit moves the end date of the existing hire. Any other type leaves the hire as it is
+        // DateExtended moves the end date of the existing hire. Any other type leaves the hire as it is
         // and creates a pre-hire awaiting approval.
-        if (command.EditType == EditType.Edit)
+        if (command.EditType == EditType.DateExtended)
         {
             var result = await UpdateHire(command.HireId, command.ToDate, cancellationToken);
 
@@ -31,7 +31,7 @@ public class EditHireHandler : HireHandler, IRequestHandler<EditHireCommand, Err
         {
             // The pre-hire starts the day after HireInfo.FromDate, e.g. a hire from 3 May gives a
             // pre-hire from 4 May, running to the requested end date.
-            var hire = await CreatePreHire(command.UserId, command.HireInfo.FromDate.AddDays(1), command.ToDate, cancellationToken);
+            var hire = await CreatePreHire(command.User.Id, command.HireInfo.FromDate.AddDays(1), command.ToDate, cancellationToken);
 
             if (hire == null)
             {

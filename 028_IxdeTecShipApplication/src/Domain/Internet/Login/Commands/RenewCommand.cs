@@ -1,6 +1,5 @@
 using System.Net;
 using IxdeTec.Ship.Application.Infrastructure;
-using IxdeTec.Ship.Common.Configuration;
 using Dapper;
 using MediatR;
 using Microsoft.Extensions.Options;

@@ -1,6 +1,4 @@
 using System.Data.Common;
-using IxdeTec.Ship.Application.Domain.Internet.Carrier;
-using IxdeTec.Ship.Application.Dtos.Internet.Carrier;
 using IxdeTec.Ship.Application.Dtos.Internet.Quota;
 using IxdeTec.Ship.Application.Dtos.Login;
 using IxdeTec.Ship.Application.Infrastructure;

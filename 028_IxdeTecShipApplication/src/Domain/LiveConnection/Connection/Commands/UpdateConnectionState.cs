@@ -35,7 +35,7 @@ public class UpdateConnectionStateHandler : BaseHandler, IRequestHandler<UpdateC
         var currentLiveConnection = await _shipApiCacheProvider.GetLiveConnectionAsync();
         switch (command.UpdateConnectionState.DataCase)
         {
-            case UpdateConnectionState.DataOneofCase.Opened:
+            case UpdateConnectionState.DataOneofCase.Established:
                 if (currentLiveConnection == null || currentLiveConnection.Status != ConnectionStatus.ConnectionInProgress)
                 {
                     // Results of the create and close commands are ignored, so a database failure

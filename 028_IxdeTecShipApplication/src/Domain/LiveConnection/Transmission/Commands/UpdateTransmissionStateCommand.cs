@@ -77,7 +77,7 @@ public class UpdateTransmissionStateHandler(
 
         switch (transmissionState.DataCase)
         {
-            case TransmissionState.DataOneofCase.Full:
+            case TransmissionState.DataOneofCase.Started:
 
                 liveTransmissionDto.StartTime = DateTime.UtcNow;
                 liveTransmissionDto.Status = TransmissionStatus.Started;

@@ -3,7 +3,6 @@ using MediatR;
 using System.Data.Common;
 using Dapper;
 using IxdeTec.Ship.Application.Dtos;
-using IxdeTec.Ship.Application.Helper;
 
 namespace IxdeTec.Ship.Application.Domain.Mail.FromShip.Commands;
 

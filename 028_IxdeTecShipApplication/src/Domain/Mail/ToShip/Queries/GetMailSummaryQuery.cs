@@ -1,3 +1,4 @@
+using MediatR;
 using IxdeTec.Ship.Application.Dtos.Mail.ToShip;
 using System.Data.Common;
 using Dapper;

@@ -25,7 +25,7 @@ namespace IxdeTec.Ship.Application.Domain.Mail.ToShip.Queries
 
         public async Task<IEnumerable<MailDto>> Handle(ListUserMailQuery query, CancellationToken cancellationToken)
         {
-            var sql = "SELECT ibm.IBM_INBOUNDMAILID Id,\r\n                               ibm.IBM_TIME Time,\r\n                               ibm.IBM_TO Receivers,\r\n                               ibm.IBM_FROM Sender,\r\n                               ibm.IBM_SUBJECT Subject,\r\n                               ibm.IBM_COMPSIZE TotalSize,\r\n                               ibm.IBM_STATUS Status,\r\n                               ibm.IBM_CC Cc,\r\n                               ibm.IBM_BCC Bcc,\r\n                        FROM DV_INBOUNDMAIL ibm, DV_MAILRECIPIENT mrp\r\n                        WHERE mrp.USR_USERID = :UserId\r\n                              AND ibm.IBM_INBOUNDMAILID = mrp.IBM_INBOUNDMAILID";
+            var sql = "SELECT ibm.IBM_INBOUNDMAILID Id,\r\n                               ibm.IBM_TIME Time,\r\n                               ibm.IBM_TO Receivers,\r\n                               ibm.IBM_FROM Sender,\r\n                               ibm.IBM_SUBJECT Subject,\r\n                               ibm.IBM_COMPSIZE TotalSize,\r\n                               ibm.IBM_STATUS Status,\r\n                               ibm.IBM_CC Cc,\r\n                               ibm.IBM_BCC Bcc\r\n                        FROM DV_INBOUNDMAIL ibm, DV_MAILRECIPIENT mrp\r\n                        WHERE mrp.USR_USERID = :UserId\r\n                              AND ibm.IBM_INBOUNDMAILID = mrp.IBM_INBOUNDMAILID";
             if (query.Days > 0)
             {
                 // Days is subtracted before TRUNC, so the window starts at midnight Days + 1 days

@@ -1,3 +1,4 @@
+using MediatR;
 using Dapper;
 using System.Data.Common;
 

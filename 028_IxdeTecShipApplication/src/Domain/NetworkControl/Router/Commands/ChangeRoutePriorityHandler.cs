@@ -23,7 +23,7 @@ public class ChangeRoutePriorityHandler : BaseHandler, IRequestHandler<ChangeRou
             // First throws if the id is not among the routes, so an unknown id surfaces as an
             // exception rather than an ErrorResult.
             var route = routes.First(r => r.Id == command.Id);
-            var result = command.Action == ChangeRoutePriorityCommand.PriorityAction.Increase ? 
+            var result = command.Action == ChangePriorityAction.Increase ? 
                 await IncreasePriority(route, routes) : 
                 await DecreasePriority(route, routes);
             if (result != null) return result;

@@ -6,7 +6,6 @@ using System.Data.Common;
 
 namespace IxdeTec.Ship.Application.Domain.NetworkControl.Setup.Commands;
 
-public record UpdateSetupCommand(SetupDto Setup) : IRequest<ErrorResult>;
 
 public class UpdateSetupHandler(DbConnection dbConnection) : BaseHandler(dbConnection), IRequestHandler<UpdateSetupCommand, ErrorResult>
 {

@@ -1,0 +1,8 @@
+using IxdeTec.Ship.Application.Dtos.Carrier;
+using MediatR;
+
+namespace IxdeTec.Ship.Application.Domain.Carrier.Queries;
+
+public class GetAvailableCarriersQuery : IRequest<IEnumerable<BaseCarrierDto>>
+{
+}

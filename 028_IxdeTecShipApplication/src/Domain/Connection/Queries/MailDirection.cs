@@ -1,0 +1,7 @@
+namespace IxdeTec.Ship.Application.Domain.Connection.Queries;
+
+public enum MailDirection
+{
+    Inbound,
+    Outbound
+}

@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace IxdeTec.Ship.Application.Domain.NetworkControl.Commands;
+
+public class EditNetworkControlIsEnabledCommand : IRequest<ErrorResult>
+{
+    public bool Enable { get; set; }
+}

@@ -1,0 +1,10 @@
+using IxdeTec.Ship.Application.Dtos.NetworkControl;
+using MediatR;
+
+namespace IxdeTec.Ship.Application.Domain.NetworkControl.Dhcp.Commands;
+
+public class UpdateDhcpSettingsCommand : IRequest<ErrorResult>
+{
+    public long Id { get; set; }
+    public DhcpServerSettingDto Setting { get; set; }
+}

@@ -1,0 +1,10 @@
+using IxdeTec.Ship.Application.Dtos.NetworkControl.Firewall;
+using MediatR;
+
+namespace IxdeTec.Ship.Application.Domain.NetworkControl.Firewall.Commands;
+
+public class EditFirewallCommand : IRequest<ErrorResult>
+{
+    public long Id { get; set; }
+    public CreateFirewallDto Firewall { get; set; }
+}

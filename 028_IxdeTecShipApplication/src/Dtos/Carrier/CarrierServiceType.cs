@@ -1,0 +1,5 @@
+namespace IxdeTec.Ship.Application.Dtos.Carrier;
+
+public enum CarrierServiceType
+{
+}

@@ -1,0 +1,7 @@
+namespace IxdeTec.Ship.Application.Dtos.FileTransfer;
+
+public enum FileTransferDirection
+{
+    FromShip,
+    ToShip
+}

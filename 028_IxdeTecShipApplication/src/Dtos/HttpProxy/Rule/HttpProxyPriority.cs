@@ -1,0 +1,5 @@
+namespace IxdeTec.Ship.Application.Dtos.HttpProxy.Rule;
+
+public enum HttpProxyPriority
+{
+}

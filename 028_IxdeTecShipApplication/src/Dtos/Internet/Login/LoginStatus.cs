@@ -1,0 +1,5 @@
+namespace IxdeTec.Ship.Application.Dtos.Internet.Login;
+
+public enum LoginStatus
+{
+}

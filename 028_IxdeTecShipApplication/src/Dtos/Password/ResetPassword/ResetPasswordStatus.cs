@@ -1,0 +1,5 @@
+namespace IxdeTec.Ship.Application.Dtos.Password.ResetPassword;
+
+public enum ResetPasswordStatus
+{
+}
