@@ -87,6 +87,11 @@ public class Program
     /// </summary>
     internal static bool IsRunningAsLocalSystem()
     {
+        // LocalSystem is a Windows account; elsewhere (Mono on Linux, which has no user SIDs) no
+        // process runs as it.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            return false;
+
         WindowsIdentity identity = WindowsIdentity.GetCurrent();
 
         WindowsPrincipal principal = new WindowsPrincipal(identity);

@@ -18,6 +18,10 @@ namespace LanvoTec.ClientNotification
         /// <summary>
         /// Joined with commas, for example "A,B", to form the X-DP-MESSAGES header value.
         /// </summary>
+#if NETFRAMEWORK
+        public override string ToString() => string.Join(",", MessageTypes);
+#else
         public override string ToString() => new StringBuilder().AppendJoin(',', MessageTypes).ToString();
+#endif
     }
 }

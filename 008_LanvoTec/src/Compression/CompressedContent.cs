@@ -68,7 +68,11 @@ namespace LanvoTec.Compression
             }
             else if (_encodingType == "br")
             {
+#if NETFRAMEWORK
+                compressedStream = new BrotliSharpLib.BrotliStream(stream, CompressionMode.Compress, leaveOpen: true);
+#else
                 compressedStream = new BrotliStream(stream, _compressionLevel, leaveOpen: true);
+#endif
             }
 
             // Disposing the compressor flushes its final block; without it the body would be

@@ -18,6 +18,10 @@ public static class HttpResponseMessageExtensions
         if (response.StatusCode >= HttpStatusCode.BadRequest && response.StatusCode < HttpStatusCode.InternalServerError)
             throw new ArgumentException(message);
 
+#if NETFRAMEWORK
+        throw new HttpRequestException(message);
+#else
         throw new HttpRequestException(message, null, response.StatusCode);
+#endif
     }
 }

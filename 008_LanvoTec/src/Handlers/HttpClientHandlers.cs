@@ -9,6 +9,10 @@ public static class HttpClientHandlers
     /// </summary>
     public static HttpMessageHandler CompressionHandler()
     {
+#if NETFRAMEWORK
+        return new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
+#else
         return new HttpClientHandler { AutomaticDecompression = DecompressionMethods.All };
+#endif
     }
 }

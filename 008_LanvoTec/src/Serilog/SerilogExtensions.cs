@@ -136,7 +136,12 @@ namespace LanvoTec.Serilog
                 // Information events from Microsoft.AspNetCore too.
                 foreach (var nfKvPair in config.NamespaceFilters)
                 {
+#if NETFRAMEWORK
+                    var ns = nfKvPair.Key;
+                    var namespacelevel = nfKvPair.Value;
+#else
                     var (ns, namespacelevel) = nfKvPair;
+#endif
                     cfg.MinimumLevel.Override(ns, namespacelevel);
                 }
             },

@@ -27,7 +27,12 @@ public static class CredentialEncryption
 
         // A fresh random nonce on each call, so the same text encrypts to a different value every
         // time.
+#if NETFRAMEWORK
+        using (var random = System.Security.Cryptography.RandomNumberGenerator.Create())
+            random.GetBytes(buffer, 0, NonceSize);
+#else
         System.Security.Cryptography.RandomNumberGenerator.Fill(nonce);
+#endif
         using var aes = new System.Security.Cryptography.AesGcm(Key, TagSize);
         aes.Encrypt(nonce, plaintext, ciphertext, tag);
 

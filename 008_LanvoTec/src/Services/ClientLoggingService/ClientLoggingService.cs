@@ -103,9 +103,13 @@ public class ClientLoggingService : IClientLoggingService
                 // Disposed before throwing, since the retry drops this response.
                 response.Dispose();
                 
+#if NETFRAMEWORK
+                throw new HttpRequestException($"Server responded with {(int)statusCode} ({reason}) when sending logs.");
+#else
                 throw new HttpRequestException($"Server responded with {(int)statusCode} ({reason}) when sending logs.",
                     null,
                     statusCode);
+#endif
             }
 
             return response;

@@ -3,7 +3,9 @@ using System.Threading.Tasks;
 
 using LanvoTec.Services.DigitalPlaformClient.Dto;
 
+#if !NETFRAMEWORK
 using DotNext;
+#endif
 
 using System.Net;
 using System;
@@ -43,6 +45,7 @@ namespace LanvoTec.Services.DigitalPlaformClient
 
         Task<bool> GetConnectionStatus(CancellationToken cancellationToken);
 
+#if !NETFRAMEWORK
         /// <summary>
         /// Failures come back as the HTTP status code instead of an exception.
         /// </summary>
@@ -53,6 +56,7 @@ namespace LanvoTec.Services.DigitalPlaformClient
         /// code.
         /// </summary>
         Task<Result<bool, HttpStatusCode>> TestHttpProxyConnection(Uri url, Uri webProxyUrl, CancellationToken cancellationToken);
+#endif
         Task PostDesktopNotification(NotificationDto notification, CancellationToken cancellationToken);
 
         /// <summary>

@@ -5,7 +5,9 @@ using System.Text.Json.Nodes;
 using LanvoTec.Extensions;
 using LanvoTec.Services.DigitalPlaformClient.Dto;
 using LanvoTec.Utils;
+#if !NETFRAMEWORK
 using DotNext;
+#endif
 using Microsoft.Extensions.Logging;
 
 namespace LanvoTec.Services.DigitalPlaformClient;
@@ -124,6 +126,7 @@ public class LanvoTecClientService : ILanvoTecClientService
         await response.CheckForHttpErrors();
     }
 
+#if !NETFRAMEWORK
     /// <summary>
     /// Failure status codes come back as the Result's error instead of throwing.
     /// </summary>
@@ -167,6 +170,7 @@ public class LanvoTecClientService : ILanvoTecClientService
         bool serviceInfoDto = await response.Content.ReadFromJsonAsync<bool>(cancellationToken);
         return serviceInfoDto;
     }
+#endif
 
     public async Task<string> GetBlobStorageLocation()
     {
@@ -207,7 +211,11 @@ public class LanvoTecClientService : ILanvoTecClientService
         _logger.LogDebug("Retrieving installation id");
         using var response = await _httpClient.GetAsync("InstallationInfo/InstallationId", cancellationToken);
         response.EnsureSuccessStatusCode();
+#if NETFRAMEWORK
+        var idString = await response.Content.ReadAsStringAsync();
+#else
         var idString = await response.Content.ReadAsStringAsync(cancellationToken);
+#endif
         // Throws FormatException if the body is not a plain Guid string.
         return Guid.Parse(idString);
     }

@@ -1,12 +1,16 @@
 using System;
 using LanvoTec;
+#if !NETFRAMEWORK
 using LanvoTec.HostedServices;
 using LanvoTec.Options;
 using LanvoTec.Services.FetchVersionService;
+#endif
 using LanvoTec.Utils;
 using MediatR;
+#if !NETFRAMEWORK
 using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
+#endif
 
 namespace Microsoft.Extensions.DependencyInjection;
 /// <summary>
@@ -14,6 +18,7 @@ namespace Microsoft.Extensions.DependencyInjection;
 /// </summary>
 public static class IServiceCollectionExtensions
 {
+#if !NETFRAMEWORK
 	public static IServiceCollection AddLanvoTecSwagger(this IServiceCollection services, Action<SwaggerOptions> options)
 	{
 		if (options == null)
@@ -65,6 +70,7 @@ public static class IServiceCollectionExtensions
 		services.AddScoped<IFetchVersion, FileFetchServiceVersion>();
 		return services;
 	}
+#endif
 
 	public static IServiceCollection AddPushLogsOnRequestFromServer(this IServiceCollection services)
 	{
