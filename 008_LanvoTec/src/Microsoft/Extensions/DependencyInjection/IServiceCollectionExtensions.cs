@@ -80,11 +80,15 @@ public static class IServiceCollectionExtensions
 		// Sets a process-wide flag, so it stays true for the whole process once this registration
 		// has run.
 		Features.RetrieveLogs = true;
+		// On net48 these files are compiled into the program itself (007), whose own scan registers
+		// the handlers; a second scan of that assembly would run each handler twice.
+#if !NETFRAMEWORK
 		services.AddMediatR((MediatRServiceConfiguration config) =>
 		{
 			// Scans this library's assembly, so the MediatR handlers defined here get registered.
 			config.RegisterServicesFromAssembly(System.Reflection.Assembly.GetExecutingAssembly());
 		});
+#endif
 		// Handlers added to the client pipeline must be registered themselves. Transient lifetime
 		// gives each pipeline its own instance.
 		services.AddTransient<LanvoTec.Handlers.BrotliCompressionDelegatingHandler>();
