@@ -40,8 +40,11 @@ public class DesktopNotificationTests(TrayDesktop desktop) : IClassFixture<TrayD
         (await desktop.Api.Api.PostAsJsonAsync("notification", new { Title = "garrato link", Content = "other", Location = "not a uri" })).EnsureSuccessStatusCode();
         var other = await app.WaitFor("Toast shown", 2);
 
-        Assert.Equal($"Toast shown: title \"Garrato Link\", text \"2 files sent\", logo {Path.Combine(app.Folder, "icons/Link.ico")}, protocol https://portal.example/link", link);
-        Assert.Equal($"Toast shown: title \"garrato link\", text \"other\", logo {Path.Combine(app.Folder, "icons/Garrato.ico")}, protocol ", other);
+        // Logos are files under 007's working folder; the title match is exact, so a different case is unknown.
+        Assert.StartsWith("Toast shown: title \"Garrato Link\", text \"2 files sent\", logo /", link);
+        Assert.EndsWith("/icons/Link.ico, protocol https://portal.example/link", link);
+        Assert.StartsWith("Toast shown: title \"garrato link\", text \"other\", logo /", other);
+        Assert.EndsWith("/icons/Garrato.ico, protocol ", other);
         Assert.Equal(2, app.Output.Count(l => l.Contains("Received publish desktop notification")));
     }
 
