@@ -1,6 +1,5 @@
 using IxdeTec.Client.Shared.Infrastructure;
 using IxdeTec.Ship.Common.Domain.Queries;
-using IxdeTec.Ship.Common.Infrastructure;
 using IxdeTec.Ship.Common.Mediation;
 using IxdeTec.Ship.Common.Oracle;
 using IxdeTec.Ship.Worker.Service.BackgroundServices;
@@ -34,6 +33,8 @@ class Program
         var host = LanvoTec.Serilog.SerilogExtensions.UseLanvoTecLogging(Microsoft.Extensions.Hosting.WindowsServiceLifetimeHostBuilderExtensions.UseWindowsService(Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder(args)).ConfigureServices(
             (context, services) =>
             {
+                Utils.ConfiguredDataDir = context.Configuration["DataDir"];
+
                 Microsoft.Extensions.DependencyInjection.ServiceCollectionExtensions.AddMediatR(services, config =>
                 {
                     config.RegisterServicesFromAssemblies(typeof(Program).Assembly,

@@ -40,12 +40,17 @@ public static class Utils
       return tempMessageDirectory;
    }
 
+   /// <summary>
+   /// The DataDir setting, read at start; it stands in for the registry off Windows.
+   /// </summary>
+   public static string? ConfiguredDataDir { get; set; }
+
    public static string? GetRegistryDataDir()
    {
       var isWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
-      // The registry exists only on Windows. Other platforms get null.
-      if (!isWindows) return null;
+      // The registry exists only on Windows. Other platforms get the DataDir setting.
+      if (!isWindows) return ConfiguredDataDir;
       var ddsDataDir = Registry
          .GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\GARRATO\\DGS\\", "DataDir", null);
       

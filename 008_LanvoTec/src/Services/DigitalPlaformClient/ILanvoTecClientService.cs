@@ -40,6 +40,7 @@ namespace LanvoTec.Services.DigitalPlaformClient
 
         Task<Guid> GetInstallationId(CancellationToken cancellationToken);
         Task<UnattendedInstallationDto> ActivateUnattendedInstallation(string activationCode, CancellationToken cancellationToken);
+        Task<UnattendedInstallationDto> GetUnattendedInstallation(CancellationToken cancellationToken);
 
         Task<bool> GetConnectionStatus(CancellationToken cancellationToken);
 

@@ -226,6 +226,18 @@ public class LanvoTecClientService : ILanvoTecClientService
         return unattendedInstallationDto!;
     }
 
+    public async Task<UnattendedInstallationDto> GetUnattendedInstallation(CancellationToken cancellationToken)
+    {
+        _logger.LogDebug("Retrieving unattended installation");
+        // The client gives the stored installation one field per route.
+        var installationId = await GetInstallationId(cancellationToken);
+        var identity = await _httpClient.GetStringAsync("InstallationInfo/identity", cancellationToken);
+        var name = await _httpClient.GetStringAsync("InstallationInfo/name", cancellationToken);
+        Guid.TryParse(identity, out var username);
+
+        return new UnattendedInstallationDto { InstallationId = installationId, Username = username, Name = name };
+    }
+
     public async Task<bool> GetConnectionStatus(CancellationToken cancellationToken)
     {
         _logger.LogDebug("Getting connection status");

@@ -14,7 +14,7 @@ namespace IxdeTec.Ship.Worker.Service.Domain.FileStorage;
 /// </summary>
 public record InsertIntoFileStorage(string FilePath) : IRequest<(long fileStorageId, string fullFilePath, bool fileCreated)>;
 
-public class InsertIntoFileStorageHandler(IMediator _mediator, DbConnection _dbConnection, ILogger<InsertIntoFileStorage> _logger) : IRequestHandler<InsertIntoFileStorage, (long, string, bool)>
+public class InsertIntoFileStorageHandler(IMediator _mediator, DbConnection _dbConnection, ILogger<InsertIntoFileStorage> _logger) : IRequestHandler<InsertIntoFileStorage, (long fileStorageId, string fullFilePath, bool fileCreated)>
 {
     public async Task<(long fileStorageId, string fullFilePath, bool fileCreated)> Handle(InsertIntoFileStorage request, CancellationToken cancellationToken)
     {

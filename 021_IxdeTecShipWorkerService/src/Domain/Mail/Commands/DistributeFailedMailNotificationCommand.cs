@@ -1,5 +1,4 @@
 using System.Net;
-using IxdeTec.Ship.Worker.Service.Db.Repositories;
 using IxdeTec.Ship.Worker.Service.Entities.Account;
 using IxdeTec.Ship.Worker.Service.Entities.Mail;
 using MediatR;

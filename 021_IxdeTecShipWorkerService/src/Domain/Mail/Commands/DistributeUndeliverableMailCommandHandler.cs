@@ -98,7 +98,7 @@ public static class SenderNotification
         mimeMessage.From.Add(mailboxAddress);
         mimeMessage.To.Add(mailboxAddress);
         mimeMessage.Subject = subject;
-        mimeMessage.MessageId = MimeUtils.GenerateMessageId();
+        mimeMessage.MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId();
         mimeMessage.Date = DateTimeOffset.UtcNow;
         mimeMessage.Headers.Add(HeaderId.XMailer, $$"""with garrato; {{DateTime.UtcNow:R}}""");
         mimeMessage.Body = new BodyBuilder()
