@@ -37,7 +37,9 @@ app.Use(async (context, next) =>
     state.Requests.Enqueue(new ReceivedRequest(context.Request.Method, path, identity, body, DateTimeOffset.UtcNow));
 
     var open = path.EndsWith("/v1/Health", StringComparison.OrdinalIgnoreCase)
-               || path.Contains("/v1/UnattendedInstallation/", StringComparison.OrdinalIgnoreCase);
+               || path.Contains("/v1/UnattendedInstallation/", StringComparison.OrdinalIgnoreCase)
+               || path.EndsWith("/v1/ActivationCode", StringComparison.OrdinalIgnoreCase)
+               || path.EndsWith("/v1/LinkIntegration/Failure", StringComparison.OrdinalIgnoreCase);
     if (identity == null && !open)
     {
         context.Response.StatusCode = 401;
@@ -114,6 +116,8 @@ api.MapPut("UnattendedInstallation/:Activate", (JsonObject request) =>
     state.Installations[installation.Identity] = installation;
     return Results.Json(new { installation.InstallationId, Username = installation.Identity, installation.Name });
 });
+
+app.MapLinkIntegration(state);
 
 // ---- client logging ----
 app.MapPost("/api/dp-client-logging-public-api/v1/clientLogs/publish", () => Results.Ok());

@@ -18,8 +18,8 @@ public class DisableExpiredRoleAppPasswordsHandler : IRequestHandler<DisableExpi
 
   public async Task Handle(DisableExpiredRoleAppPasswords request, CancellationToken cancellationToken)
   {
-    // Marks deleted every role app password whose creator has no hire period covering today's UTC
-    // date. The TO_CHAR/to_date pair removes the time part, so the first and last hire days count
+    // Marks deleted every role app password not yet deleted whose creator has no hire period
+    // covering today's UTC date; one already deleted keeps its deletion time. The TO_CHAR/to_date pair removes the time part, so the first and last hire days count
     // as covered.
     var query = @"UPDATE DV_ROLEAPPPASSWORD dr 
 SET dr.RAP_DELETED_AT = :UtcNow
@@ -29,7 +29,8 @@ WHERE USR_USERID_CREATOR NOT IN (
 	WHERE 
 	    to_date(TO_CHAR(:UtcNow, 'DDMMYYYY'), 'DDMMYYYY') >= hir.hir_from
 	    AND to_date(TO_CHAR(:UtcNow, 'DDMMYYYY'), 'DDMMYYYY') <= hir.hir_to
-)";
+)
+AND dr.RAP_DELETED_AT IS NULL";
 
     await _dbConnection.ExecuteAsync(query, new { UtcNow = DateTime.UtcNow });
   }
