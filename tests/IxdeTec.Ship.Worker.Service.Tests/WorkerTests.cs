@@ -149,29 +149,37 @@ public class WorkerTests(WorkerFixture fx) : IClassFixture<WorkerFixture>
         Assert.Contains(uploads, u => u["logLines"]!.AsArray().Any(l => l!.GetValue<string>().Contains("MailStorageCleanupService")));
     }
 
-    [Fact]
-    public async Task Cleanup_jobs_empty_the_pop_forward_and_oracle_folders_as_their_settings_say()
-    {
-        using var scope = fx.WorkerServices.CreateScope();
-        var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
+    private IMediator Mediator() => fx.WorkerServices.CreateScope().ServiceProvider.GetRequiredService<IMediator>();
 
-        // PopCleanupJob: POP is on; the crew's group has no POP, so its drop folder goes.
+    [Fact]
+    public async Task PopCleanupJob_removes_the_drop_folders_of_users_without_pop()
+    {
+        var mediator = Mediator();
+        // POP is on; the crew's group has no POP, so its drop folder goes.
         var indir = Path.Combine(fx.DataDir, "smtp", "indir");
         Directory.CreateDirectory(Path.Combine(indir, "7000000003"));
         Directory.CreateDirectory(Path.Combine(indir, "7000000001"));
         Assert.True(await mediator.Send(new DeletePopFoldersCommand()));
         Assert.False(Directory.Exists(Path.Combine(indir, "7000000003")));
         Assert.True(Directory.Exists(Path.Combine(indir, "7000000001")));
+    }
 
-        // SmtpForwardCleanupJob: with relay off the forward folder is emptied.
+    [Fact]
+    public async Task SmtpForwardCleanupJob_empties_the_forward_folder_when_relay_is_off()
+    {
+        var mediator = Mediator();
         var forward = Path.Combine(fx.DataDir, "smtp", "forward");
         await File.WriteAllTextAsync(Path.Combine(forward, "f1.eml"), "x");
         await fx.Db("UPDATE DV_VESSEL SET VES_SMTPRELAYSUPPORT = 0");
         Assert.True(await mediator.Send(new DeleteSmtpForwardFoldersCommand()));
         Assert.Empty(Directory.GetFiles(forward));
+    }
 
-        // OracleCleanupJob: files past 30 days go from the trace and listener folders of the
-        // oraclexe tree beside the data folder; newer ones stay.
+    [Fact]
+    public async Task OracleCleanupJob_deletes_old_trace_and_listener_files_of_the_oraclexe_tree_beside_the_data_folder()
+    {
+        var mediator = Mediator();
+        // Files past 30 days go; newer ones stay.
         var diag = Path.Combine(fx.Root, "oraclexe", "app", "oracle", "diag");
         var files = new[] { "rdbms/xe/xe/trace/old.trc", "rdbms/xe/xe/trace/new.trc", "tnslsnr/ship/listener/alert/log_1.xml", "tnslsnr/ship/listener/trace/old.trc" }
             .Select(f => Path.Combine(diag, f)).ToArray();

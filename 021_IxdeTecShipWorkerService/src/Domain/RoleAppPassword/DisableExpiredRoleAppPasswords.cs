@@ -19,8 +19,8 @@ public class DisableExpiredRoleAppPasswordsHandler : IRequestHandler<DisableExpi
   public async Task Handle(DisableExpiredRoleAppPasswords request, CancellationToken cancellationToken)
   {
     // Marks deleted every role app password not yet deleted whose creator has no hire period
-    // covering today's UTC date; one already deleted keeps its deletion time. The TO_CHAR/to_date pair removes the time part, so the first and last hire days count
-    // as covered.
+    // covering today's UTC date; one already deleted keeps its deletion time. The TO_CHAR/to_date
+    // pair removes the time part, so the first and last hire days count as covered.
     var query = @"UPDATE DV_ROLEAPPPASSWORD dr 
 SET dr.RAP_DELETED_AT = :UtcNow
 WHERE USR_USERID_CREATOR NOT IN (
