@@ -78,13 +78,11 @@ namespace LanvoTec.Client.API.Repositories
         /// </summary>
         public async Task SetInstallation(Installation installation)
         {
-            // The old installation's services, keys and token go with it, as in GetInstallation's
-            // wipe; left behind, its services fail the foreign key.
-            var installations = await _context.Installation.Include(i => i.Services).Include(i => i.RotatingKeys).ToArrayAsync();
-            _context.ServiceVersions.RemoveRange(installations.SelectMany(i => i.Services));
-            _context.RotatingKeys.RemoveRange(installations.SelectMany(i => i.RotatingKeys));
-            _context.Installation.RemoveRange(installations);
+            // The old record's service versions, rotating keys and token go with it
+            _context.ServiceVersions.RemoveRange(await _context.ServiceVersions.ToArrayAsync());
+            _context.RotatingKeys.RemoveRange(await _context.RotatingKeys.ToArrayAsync());
             _context.Token.RemoveRange(await _context.Token.ToArrayAsync());
+            _context.Installation.RemoveRange(await _context.Installation.ToArrayAsync());
             await _context.Installation.AddAsync(installation);
             await _context.SaveChangesAsync();
         }
