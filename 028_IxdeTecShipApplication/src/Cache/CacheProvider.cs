@@ -44,8 +44,7 @@ public class ShipApiCacheProvider : IShipApiCacheProvider
         _serviceProvider = serviceProvider;
         _logger = logger;
 
-        // These configured expirations are built but never passed to a cache Set call, so they
-        // have no effect.
+        // The configured expirations, applied by SetLiveConnection.
         _memoryCacheOptions = new MemoryCacheEntryOptions()
         {
             SlidingExpiration = cacheConfiguration.Value.SlidingExpiration, 
@@ -74,11 +73,13 @@ public class ShipApiCacheProvider : IShipApiCacheProvider
     
     public void SetLiveConnection(LiveConnectionDto liveConnectionDto)
     {
-        // NeverRemove keeps the entry through memory compaction, and since no expiration is set it
-        // lives until replaced.
+        // NeverRemove keeps the entry through memory compaction; it lives until replaced or until
+        // the configured expiration.
         var options = new MemoryCacheEntryOptions()
         {
-             Priority = CacheItemPriority.NeverRemove
+             Priority = CacheItemPriority.NeverRemove,
+             SlidingExpiration = _memoryCacheOptions.SlidingExpiration,
+             AbsoluteExpirationRelativeToNow = _memoryCacheOptions.AbsoluteExpirationRelativeToNow
         };
         
         _memoryCache.Set(nameof(LiveConnectionDto), liveConnectionDto, options);
