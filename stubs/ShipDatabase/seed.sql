@@ -177,3 +177,11 @@ BEGIN
         PERFORM setval('g4vessel.' || s.sequencename, 100);
     END LOOP;
 END $$;
+
+-- Ship API (issue 9): the ship's IMO number and installation date, and its antivirus application:
+-- a to-ship file transfer into the folder "Antivirus" of the data folder.
+UPDATE DV_VESSEL SET VES_IMONUMBER = '9074729', VES_INSTALLATIONDATE = TIMESTAMP '2024-03-01 00:00:00',
+    TPI_AVTHIRDPARTYINID = 7000000002;
+INSERT INTO DV_THIRDPARTYIN (TPI_THIRDPARTYINID, VES_VESSELID, USR_USERID, TPI_APPNAME, TPI_DIRNAME, TPI_ROWSTATUS, TPI_OVERWRITE,
+    TPI_EXECUTEABLE, TPI_BACKUPSEPARATE, TPI_NOTIFYSENDER)
+VALUES (7000000002, 7, 7000000001, 'Antivirus', 'Antivirus', 0, 1, 0, 0, 0);

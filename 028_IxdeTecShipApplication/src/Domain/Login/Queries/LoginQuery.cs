@@ -119,7 +119,7 @@ public class LoginQueryHandler : BaseHandler, IRequestHandler<LoginQuery, LoginR
 
         if (query.HttpContext != null)
         {
-            await SignIn(query.HttpContext, user, query.RememberMe);
+            await SignIn(query.HttpContext, user, credentials.IsAppPassword ? credentials.CreatorAccountId : user.Id, query.RememberMe);
         }
 
         return response;
@@ -210,11 +210,16 @@ public class LoginQueryHandler : BaseHandler, IRequestHandler<LoginQuery, LoginR
         return hasher.VerifyHashedPassword(null!, authentication.Sha256Password, password) != PasswordVerificationResult.Failed;
     }
 
-    private static Task SignIn(HttpContext httpContext, User user, bool rememberMe)
+    /// <summary>
+    /// "sub" is the signed-in account; "originsub" the person behind it: the creator of the role
+    /// app password used, else the account itself.
+    /// </summary>
+    private static Task SignIn(HttpContext httpContext, User user, long originId, bool rememberMe)
     {
         var claims = new List<Claim>
         {
             new("sub", user.Id.ToString()),
+            new("originsub", originId.ToString()),
             new(ClaimTypes.Name, user.Name ?? user.Email),
             new(ClaimTypes.Email, user.Email)
         };
