@@ -188,3 +188,5 @@ VALUES (7000000002, 7, 7000000001, 'Antivirus', 'Antivirus', 0, 1, 0, 0, 0);
 -- Function 51 (write) names who approves password reset requests (ApproversOfRequestResetPasswordQuery).
 INSERT INTO DV_FUNCTION (FUN_FUNCTIONID, FUN_FUNCTIONNAME) VALUES (51, 'ApproveResetPassword');
 INSERT INTO DV_PERMISSIONFUNCTION (USG_USERGROUPID, USR_USERID, FUN_FUNCTIONID, PEF_ALLOWTYPE) VALUES (7000000001, NULL, 51, 2);
+-- Received-mail addresses go to the address book when USR_ADDRCPTTOADDRBOOK is 2 (IsAddressSavingEnabledQuery).
+UPDATE DV_USER SET USR_ADDRCPTTOADDRBOOK = 2 WHERE USR_ADDRCPTTOADDRBOOK = 1;
