@@ -177,3 +177,16 @@ BEGIN
         PERFORM setval('g4vessel.' || s.sequencename, 100);
     END LOOP;
 END $$;
+
+-- Ship API (issue 9): the ship's IMO number and installation date, and its antivirus application:
+-- a to-ship file transfer into the folder "Antivirus" of the data folder.
+UPDATE DV_VESSEL SET VES_IMONUMBER = '9074729', VES_INSTALLATIONDATE = TIMESTAMP '2024-03-01 00:00:00',
+    TPI_AVTHIRDPARTYINID = 7000000002;
+INSERT INTO DV_THIRDPARTYIN (TPI_THIRDPARTYINID, VES_VESSELID, USR_USERID, TPI_APPNAME, TPI_DIRNAME, TPI_ROWSTATUS, TPI_OVERWRITE,
+    TPI_EXECUTEABLE, TPI_BACKUPSEPARATE, TPI_NOTIFYSENDER)
+VALUES (7000000002, 7, 7000000001, 'Antivirus', 'Antivirus', 0, 1, 0, 0, 0);
+-- Function 51 (write) names who approves password reset requests (ApproversOfRequestResetPasswordQuery).
+INSERT INTO DV_FUNCTION (FUN_FUNCTIONID, FUN_FUNCTIONNAME) VALUES (51, 'ApproveResetPassword');
+INSERT INTO DV_PERMISSIONFUNCTION (USG_USERGROUPID, USR_USERID, FUN_FUNCTIONID, PEF_ALLOWTYPE) VALUES (7000000001, NULL, 51, 2);
+-- Received-mail addresses go to the address book when USR_ADDRCPTTOADDRBOOK is 2 (IsAddressSavingEnabledQuery).
+UPDATE DV_USER SET USR_ADDRCPTTOADDRBOOK = 2 WHERE USR_ADDRCPTTOADDRBOOK = 1;
