@@ -21,6 +21,7 @@ public class CarrierTests(ShipApiFixture fixture)
     [Fact]
     public async Task CarrierListsFilterAndNeedConnectionManagement()
     {
+        await CommunicationTests.Reset();
         var admin = await fixture.SignedIn("admin@ship.example", "Admin123!");
 
         var carriers = await admin.GetFromJsonAsync<JsonArray>("api/v1/Carrier");
