@@ -99,7 +99,7 @@ public class LinkTransfer : BackgroundService
             writer.Write(topic);
             writer.Write(mime);
         }
-        await ws.SendAsync(temp, WebSocketMessageType.Binary, true, stoppingToken);
+        await ws.SendAsync(new ArraySegment<byte>(temp, 0, totalSize), WebSocketMessageType.Binary, true, stoppingToken);
         _bufferPool.Return(temp);
 
         lock (_sockets)
@@ -280,7 +280,7 @@ public class LinkTransfer : BackgroundService
                 else
                 {
                     _logger.LogWarning("Failed to send task {TransferTaskId}. Error: {ErrorMessage}. Retrying..", transferTask.Id, e.Message);
-                    await Task.Delay(TimeSpan.FromSeconds(10));
+                    await Task.Delay(TimeSpan.FromSeconds(10), combined.Token);
                 }
             }
         }

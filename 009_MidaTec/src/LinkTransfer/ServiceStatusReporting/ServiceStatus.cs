@@ -60,9 +60,9 @@ public class ServiceStatusHostedService : BackgroundService
             {
                 await ReportServiceStatus(stoppingToken);
                 _serviceStatus.ClearSentTransferTasks();
-                await Task.Delay(TimeSpan.FromSeconds(60));
+                await Task.Delay(TimeSpan.FromSeconds(60), stoppingToken);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!stoppingToken.IsCancellationRequested)
             {
                 _logger.LogWarning("Failed to send status report: {ErrorMessage}", exception.Message);
             }
