@@ -10,8 +10,8 @@ public class Node
 {
     public Guid Id;
     /// <summary>
-    /// Holds one list node per allowed carrier plus one for the Guid.Empty list, so a task can be
-    /// unlinked from every queue at once.
+    /// Holds one list node per allowed carrier, so a task can be unlinked from every queue at
+    /// once.
     /// </summary>
     public LinkedListNode<Node>[]AppearsInList;
 }

@@ -182,9 +182,7 @@ namespace MidaTec
             // A task already handed out is journaled again but not queued a second time.
             if(!_inTransit.Contains(taskId))
             {
-                // The extra slot holds the node in the Guid.Empty list, which tracks every queued
-                // task.
-                LinkedListNode<Node>[] references = new LinkedListNode<Node>[allowedCarriers.Length + 1];
+                LinkedListNode<Node>[] references = new LinkedListNode<Node>[allowedCarriers.Length];
                 Node n = new Node() {Id = taskId, AppearsInList = references};
                 int index = 0;
                 foreach(var c in allowedCarriers)
@@ -205,18 +203,6 @@ namespace MidaTec
                     wh.Set();
                     index++;
                 }
-                if (!_carrierLists.TryGetValue(Guid.Empty, out LinkedList<Node>? refList))
-                {
-                    _carrierLists.Add(Guid.Empty, refList = new LinkedList<Node>());
-                }
-                LinkedListNode<Node> ref_nn = new LinkedListNode<Node>(n);
-                references[index] = ref_nn;
-                refList.AddLast(ref_nn);
-                if(!_emptyTableWaitHandles.TryGetValue(Guid.Empty, out EventWaitHandle? ref_wh))
-                {
-                    _emptyTableWaitHandles.Add(Guid.Empty, ref_wh = new EventWaitHandle(true, EventResetMode.ManualReset));
-                }
-                ref_wh.Set();
             }
             _journalMap[taskId] = _currentJournal;
             _currentJournalSize++;
@@ -280,8 +266,8 @@ namespace MidaTec
                         if (list.Count != 0)
                         {
                             LinkedListNode<Node> first = list.First!;
-                            // Unlinks the task from every carrier list and the Guid.Empty list, so
-                            // no other carrier can take it.
+                            // Unlinks the task from every carrier list, so no other carrier can
+                            // take it.
                             foreach(LinkedListNode<Node> reference in first.Value.AppearsInList)
                             {
                                 reference.List!.Remove(reference);
