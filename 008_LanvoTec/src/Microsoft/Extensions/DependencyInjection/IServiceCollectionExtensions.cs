@@ -1,12 +1,16 @@
 using System;
 using LanvoTec;
+#if !NETFRAMEWORK
 using LanvoTec.HostedServices;
 using LanvoTec.Options;
 using LanvoTec.Services.FetchVersionService;
+#endif
 using LanvoTec.Utils;
 using MediatR;
+#if !NETFRAMEWORK
 using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
+#endif
 
 namespace Microsoft.Extensions.DependencyInjection;
 /// <summary>
@@ -14,6 +18,7 @@ namespace Microsoft.Extensions.DependencyInjection;
 /// </summary>
 public static class IServiceCollectionExtensions
 {
+#if !NETFRAMEWORK
 	public static IServiceCollection AddLanvoTecSwagger(this IServiceCollection services, Action<SwaggerOptions> options)
 	{
 		if (options == null)
@@ -65,6 +70,7 @@ public static class IServiceCollectionExtensions
 		services.AddScoped<IFetchVersion, FileFetchServiceVersion>();
 		return services;
 	}
+#endif
 
 	public static IServiceCollection AddPushLogsOnRequestFromServer(this IServiceCollection services)
 	{
@@ -74,11 +80,15 @@ public static class IServiceCollectionExtensions
 		// Sets a process-wide flag, so it stays true for the whole process once this registration
 		// has run.
 		Features.RetrieveLogs = true;
+		// On net48 these files are compiled into the program itself (007), whose own scan registers
+		// the handlers; a second scan of that assembly would run each handler twice.
+#if !NETFRAMEWORK
 		services.AddMediatR((MediatRServiceConfiguration config) =>
 		{
 			// Scans this library's assembly, so the MediatR handlers defined here get registered.
 			config.RegisterServicesFromAssembly(System.Reflection.Assembly.GetExecutingAssembly());
 		});
+#endif
 		// Handlers added to the client pipeline must be registered themselves. Transient lifetime
 		// gives each pipeline its own instance.
 		services.AddTransient<LanvoTec.Handlers.BrotliCompressionDelegatingHandler>();
