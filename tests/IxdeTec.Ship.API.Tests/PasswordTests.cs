@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Dapper;
 
 namespace IxdeTec.Ship.API.Tests;
 
@@ -56,8 +57,15 @@ public class PasswordTests(ShipApiFixture fixture)
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsync($"api/v1/Password/ResetPassword/{crews}/:Reject", null)).StatusCode);
 
         // The approved reset sets the password to the e-mail address; the rejected one changes nothing.
-        await fixture.SignedIn("captain@ship.example", "captain@ship.example");
-        await fixture.SignedIn("crew@ship.example", "Crew123!");
+        try
+        {
+            await fixture.SignedIn("captain@ship.example", "captain@ship.example");
+            await fixture.SignedIn("crew@ship.example", "Crew123!");
+        }
+        finally
+        {
+            await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_USER SET USR_HASHEDANDSALTEDPWD = NULL WHERE USR_USERID = 7000000002"));
+        }
 
         Assert.Empty((await admin.GetFromJsonAsync<JsonArray>("api/v1/Password/PendingResetPassword"))!);
         var history = (await admin.GetFromJsonAsync<JsonArray>("api/v1/Password/ResetPasswordHistory"))!;
