@@ -31,6 +31,7 @@ public class ShipApiCollection : ICollectionFixture<ShipApiFixture>;
 public class ShipApiFixture : IAsyncLifetime
 {
     private Process _cloud;
+    private Process _serviceManager;
     private Process _client;
     private WebApplicationFactory<Startup> _factory;
 
@@ -38,6 +39,7 @@ public class ShipApiFixture : IAsyncLifetime
     public string GrpcUrl { get; private set; }
     public string ClientUrl { get; private set; }
     public string CloudUrl { get; private set; }
+    public HttpClient ServiceManager { get; private set; }
     public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "shipapi-data-" + Guid.NewGuid().ToString("N")[..8]);
     public HttpClient Cloud { get; private set; }
     public HttpClient Client { get; private set; }
@@ -72,6 +74,17 @@ public class ShipApiFixture : IAsyncLifetime
         (await Cloud.PostAsJsonAsync("stub/installations", new { Identity = identity, Password = "secret", Name = "MV Example" }))
             .EnsureSuccessStatusCode();
 
+        // The ship's service manager stand-in (manual connect), started as README does.
+        var serviceManager = new ProcessStartInfo("dotnet", "ServiceManager.dll")
+        {
+            WorkingDirectory = Path.Combine(RepoRoot(), "stubs", "ServiceManager", "bin", configuration, "net10.0"),
+            RedirectStandardOutput = true
+        };
+        ServiceManager = new HttpClient { BaseAddress = new Uri($"http://localhost:{FreePort()}/") };
+        serviceManager.Environment["Kestrel__Endpoints__Http__Url"] = ServiceManager.BaseAddress.ToString();
+        _serviceManager = Start(serviceManager);
+        await WaitFor(async () => (await ServiceManager.GetAsync("stub/requests")).IsSuccessStatusCode);
+
         ClientUrl = $"http://localhost:{FreePort()}/";
         var client = new ProcessStartInfo("dotnet",
             $"LanvoTec.Client.API.dll -c --database {Path.Combine(DataDir, "client.sqlite3")}")
@@ -98,7 +111,7 @@ public class ShipApiFixture : IAsyncLifetime
     {
         Channel?.Dispose();
         if (_factory != null) await _factory.DisposeAsync();
-        foreach (var process in new[] { _client, _cloud })
+        foreach (var process in new[] { _client, _cloud, _serviceManager })
         {
             if (process == null) continue;
             process.Kill();
@@ -205,6 +218,7 @@ public class ShipApiFixture : IAsyncLifetime
                 ["Kestrel:Endpoints:Http:Url"] = fixture.RestUrl,
                 ["Kestrel:Endpoints:Grpc:Url"] = fixture.GrpcUrl,
                 ["ServiceAddressOptions:LinkClientAddress"] = fixture.ClientUrl.TrimEnd('/'),
+                ["ServiceManagerOptions:ServiceManagerUrl"] = fixture.ServiceManager.BaseAddress.ToString(),
                 ["DataDir"] = fixture.DataDir,
             }));
             builder.ConfigureServices(services =>
