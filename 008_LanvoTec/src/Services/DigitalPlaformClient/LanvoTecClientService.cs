@@ -239,8 +239,8 @@ public class LanvoTecClientService : ILanvoTecClientService
         _logger.LogDebug("Retrieving unattended installation");
         // The client gives the stored installation one field per route.
         var installationId = await GetInstallationId(cancellationToken);
-        var identity = await _httpClient.GetStringAsync("InstallationInfo/identity", cancellationToken);
-        var name = await _httpClient.GetStringAsync("InstallationInfo/name", cancellationToken);
+        var identity = await _httpClient.GetStringAsync("InstallationInfo/identity");
+        var name = await _httpClient.GetStringAsync("InstallationInfo/name");
         Guid.TryParse(identity, out var username);
 
         return new UnattendedInstallationDto { InstallationId = installationId, Username = username, Name = name };
