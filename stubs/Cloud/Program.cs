@@ -173,6 +173,7 @@ stub.MapGet("requests", (string path) =>
     state.Requests.Where(x => path == null || x.Path.Contains(path, StringComparison.OrdinalIgnoreCase)));
 
 app.MapLinkTransfer(state);
+app.MapNetworkControl();
 
 app.Run();
 

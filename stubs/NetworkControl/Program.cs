@@ -11,7 +11,7 @@ using Npgsql;
 
 var port = Environment.GetEnvironmentVariable("NC_PORT") ?? "4559";
 var database = Environment.GetEnvironmentVariable("SHIPDB_CONNECTION")
-    ?? $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("SHIPDB_PORT") ?? "5433"};Database=shipdb;Username=g4vessel;Password=g4vessel";
+    ?? $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("SHIPDB_PORT") ?? "5433"};Database=shipdb;Username=g4vessel;Password=g4vessel;Pooling=false";
 var state = new NetworkControlState(database);
 await state.RefreshAsync();
 

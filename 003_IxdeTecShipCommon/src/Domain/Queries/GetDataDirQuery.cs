@@ -33,10 +33,11 @@ public class GetDataDirQueryHandler : IRequestHandler<GetDataDirQuery, string>
 
             return Task.FromResult(result);
         }
-        // Off Windows there is no registry: the DataDir setting stands in for it where given.
-        if (_configuration["DataDir"] is string dataDir)
+        // Off Windows there is no registry: the "DataDir" setting names the folder where given.
+        var dataDir = _configuration["DataDir"];
+        if (!string.IsNullOrEmpty(dataDir))
         {
-            return Task.FromResult(dataDir);
+            return Task.FromResult(Path.GetFullPath(dataDir));
         }
         // Callers rely on this exception type to fall back to another folder.
         throw new NotImplementedException();

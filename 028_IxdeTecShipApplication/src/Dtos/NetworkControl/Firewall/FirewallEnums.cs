@@ -7,8 +7,12 @@ public enum RuleType
     Ship
 }
 
+/// <summary>DV_ONLINEACCESSRIGHT.OLA_PRIORITY: rules are resolved by priority, 1 first.</summary>
 public enum FirewallPriority
 {
+    High = 1,
+    Normal = 2,
+    Low = 3
 }
 
 /// <summary>DV_SERVICE.SER_PROTOCOL.</summary>

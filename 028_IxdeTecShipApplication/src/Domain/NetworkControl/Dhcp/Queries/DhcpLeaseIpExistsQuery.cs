@@ -1,3 +1,7 @@
+using IxdeTec.Ship.Application.Infrastructure;
+using Dapper;
+using System.Data.Common;
+using System.Net;
 using IxdeTec.Ship.Application.Dtos.NetworkControl;
 using MediatR;
 
@@ -8,4 +12,14 @@ public class DhcpLeaseIpExistsQuery : IRequest<bool>
 {
     public long Id { get; set; }
     public string Ip { get; set; }
+}
+
+public class DhcpLeaseIpExistsHandler(DbConnection dbConnection) : BaseHandler(dbConnection), IRequestHandler<DhcpLeaseIpExistsQuery, bool>
+{
+    public async Task<bool> Handle(DhcpLeaseIpExistsQuery query, CancellationToken cancellationToken)
+    {
+        const string sql = "SELECT COUNT(*) FROM DV_DHCPLEASE WHERE DHL_IPADDRESS = :Ip AND DHL_DHCPLEAESEID <> :Id";
+
+        return await _dbConnection.ExecuteScalarAsync<int>(sql, new { query.Ip, query.Id }) > 0;
+    }
 }

@@ -1,3 +1,6 @@
+using Dapper;
+using System.Data.Common;
+using System.Net;
 using IxdeTec.Ship.Application.Dtos.NetworkControl;
 using IxdeTec.Ship.Application.Infrastructure;
 using MediatR;
@@ -10,4 +13,41 @@ namespace IxdeTec.Ship.Application.Domain.NetworkControl.Router.Internal.Command
 public class CreateInternalRouteCommand : IRequest<(long Id, ErrorResult Result)>
 {
     public CreateInternalRouteDto InternalRoute { get; set; }
+}
+
+public class CreateInternalRouteHandler(DbConnection dbConnection) : BaseHandler(dbConnection), IRequestHandler<CreateInternalRouteCommand, (long Id, ErrorResult Result)>
+{
+    /// <summary>
+    /// The new route goes last among the internal routes (ranks < 999) of the ship's Network Control.
+    /// </summary>
+    public async Task<(long Id, ErrorResult Result)> Handle(CreateInternalRouteCommand command, CancellationToken cancellationToken)
+    {
+        var route = command.InternalRoute;
+        var vesselId = await GetVesselId();
+        var id = await _dbConnection.ExecuteScalarAsync<long>(
+            "SELECT (:VesselId * 1000000000) + DV_DUACORETUNNEL_SEQ.NEXTVAL FROM DUAL", new { VesselId = vesselId });
+        var rank = await _dbConnection.ExecuteScalarAsync<int>(
+            "SELECT NVL(MAX(DCT_TUNNELRANK), 0) + 1 FROM DV_DUACORETUNNEL WHERE DCT_TUNNELRANK < 999 AND NVL(DCT_ROWSTATUS, 0) < 2");
+
+        var query = @"INSERT INTO DV_DUACORETUNNEL (DCT_DUACORETUNNELID, DUA_DUACOREID, DCT_TUNNELRANK, DCT_ROWSTATUS, DCT_ADAPTERIP, DCT_SOURCENETMASK, DCT_DESTNETMASK, DCT_NAT, DCT_BLOCK, DCT_DESCRIPTION)
+                      SELECT :Id, DUA_DUACOREID, :Rank, 0, :AdapterIp, :Source, :Destination, :Nat, :Block, :Description
+                      FROM DV_DUACORECONFIG WHERE VES_VESSELID = :VesselId";
+
+        var rows = await _dbConnection.ExecuteAsync(query, new
+        {
+            Id = id,
+            Rank = rank,
+            VesselId = vesselId,
+            route.AdapterIp,
+            route.Source,
+            route.Destination,
+            route.Description,
+            Nat = route.Nat ? 1 : 0,
+            Block = route.Block ? 1 : 0
+        });
+
+        return rows == 1
+            ? (id, ErrorResult.Success())
+            : (0, ErrorResult.Failure(HttpStatusCode.BadRequest, "Could not create internal route"));
+    }
 }
