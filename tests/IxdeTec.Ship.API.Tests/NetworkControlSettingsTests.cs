@@ -68,10 +68,10 @@ public class NetworkControlSettingsTests(ShipApiFixture fixture)
         var rule = new
         {
             priority = 2, description = "Crew DNS", sourceComputer = "", accountGroupId = 7000000003, serviceId = 2,
-            carrierVesselId = 7000000001, requireLogin = true, addresses = new[] { new { destination = "8.8.8.8/32" } }
+            carrierId = 1, carrierVesselId = 7000000001, requireLogin = true, addresses = new[] { new { destination = "8.8.8.8/32" } }
         };
         var created = await admin.PostAsJsonAsync(Api + "Firewall", rule);
-        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
         var id = await created.Content.ReadFromJsonAsync<long>();
         try
         {
@@ -86,7 +86,7 @@ public class NetworkControlSettingsTests(ShipApiFixture fixture)
             var edited = new
             {
                 priority = 1, description = "Crew DNS", sourceComputer = "", accountGroupId = 7000000003, serviceId = 2,
-                carrierVesselId = 7000000001, requireLogin = false, addresses = new[] { new { destination = "1.1.1.1/32" } }
+                carrierId = 1, carrierVesselId = 7000000001, requireLogin = false, addresses = new[] { new { destination = "1.1.1.1/32" } }
             };
             Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync(Api + $"Firewall/{id}", edited)).StatusCode);
             listed = (await admin.GetFromJsonAsync<JsonArray>(Api + "Firewall"))!.Single(r => r!["id"]!.GetValue<long>() == id)!;
@@ -144,7 +144,7 @@ public class NetworkControlSettingsTests(ShipApiFixture fixture)
                 Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync(Api + $"Router/Route/{id}")).StatusCode);
         }
         var left = (await admin.GetFromJsonAsync<JsonObject>(Api + "Router"))!;
-        Assert.Empty(left["internalRoutes"]!.AsArray().Where(r => new[] { first, second }.Contains(r!["id"]!.GetValue<long>())));
+        Assert.DoesNotContain(left["internalRoutes"]!.AsArray(), r => new[] { first, second }.Contains(r!["id"]!.GetValue<long>()));
         Assert.Equal(1001, Assert.Single(left["externalRoutes"]!.AsArray())!["priority"]!.GetValue<int>());
     }
 

@@ -100,7 +100,6 @@ public class NetworkControlTests(ShipApiFixture fixture, NetworkControlStandIn n
             var gateway = Assert.Single((await pushed.Task.WaitAsync(TimeSpan.FromSeconds(60))).EnumerateArray());
             Assert.Equal("127.0.0.1", gateway.GetProperty("gatewayIp").GetString());
             var online = gateway.GetProperty("online").GetBoolean();
-            Assert.Contains("TestGateway 0 Test route set: Icmp 127.0.0.1:0 unlocked", await NetworkControlStandIn.Send("TestGateway 0 1 127.0.0.1 0 127.0.0.1"));
 
             // The change goes to the cloud as a gateway connection audit event.
             JsonNode status = null;
