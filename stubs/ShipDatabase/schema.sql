@@ -786,6 +786,9 @@ ALTER TABLE DV_USERGROUP ADD COLUMN USG_MAXDEVICES INTEGER;
 -- Ship worker (021): the per-user statistics key it composes (year, day, vessel, user id) runs past
 -- the 18 digits of BIGINT; the ship's NUMBER column holds it.
 ALTER TABLE DV_MAILUSERSTATISTICS ALTER COLUMN MUS_USERSTATID TYPE NUMERIC;
+-- The ship's IMO number and installation date (GetShipInfoQuery).
+ALTER TABLE DV_VESSEL ADD COLUMN VES_IMONUMBER VARCHAR(4000);
+ALTER TABLE DV_VESSEL ADD COLUMN VES_INSTALLATIONDATE TIMESTAMP;
 -- Network Control (issue 12): the DHCP servers (ranges) with their options and leases, and the sequences
 -- of the rows the ship API creates (routes, firewall rules and their destinations, DHCP rows).
 CREATE TABLE DV_DHCPRANGE (
