@@ -206,6 +206,8 @@ public class ShipApiFixture : IAsyncLifetime
                 ["Kestrel:Endpoints:Grpc:Url"] = fixture.GrpcUrl,
                 ["ServiceAddressOptions:LinkClientAddress"] = fixture.ClientUrl.TrimEnd('/'),
                 ["DataDir"] = fixture.DataDir,
+                // The Network Control gateway worker tests its gateways every 2 s (60 s by default).
+                ["NetworkControl:Ping:IntervalMs"] = "2000",
             }));
             builder.ConfigureServices(services =>
             {
