@@ -13,10 +13,9 @@ namespace IxdeTec.Ship.API.Tests;
 [Collection(nameof(ShipApiCollection))]
 public class CarrierTests(ShipApiFixture fixture)
 {
-    /// <summary>Network Control on or off, at a host where nothing listens (127.0.0.9) when on.</summary>
-    public static Task NetworkControl(bool enabled) => ShipApiFixture.Database(db => db.ExecuteAsync(
-        "UPDATE DV_DUACORECONFIG SET DUA_PRAUTOSTART = :enabled, DUA_DUACOREIPADR = :ip",
-        new { enabled = enabled ? 1 : 0, ip = enabled ? "127.0.0.9" : "127.0.0.1" }));
+    /// <summary>Network Control on or off and its host; the seed has it on at 127.0.0.1.</summary>
+    public static Task NetworkControl(bool enabled, string ip = "127.0.0.1") => ShipApiFixture.Database(db => db.ExecuteAsync(
+        "UPDATE DV_DUACORECONFIG SET DUA_PRAUTOSTART = :enabled, DUA_DUACOREIPADR = :ip", new { enabled = enabled ? 1 : 0, ip }));
 
     [Fact]
     public async Task CarrierListsFilterAndNeedConnectionManagement()
@@ -75,8 +74,8 @@ public class CarrierTests(ShipApiFixture fixture)
             Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("api/v1/Carrier/CurrentCarrierId?destinationIp=192.0.2.10")).StatusCode);
             await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_VESSEL SET VES_DEFAULTCARRIERVESSELID = 7000000001"));
 
-            // Network Control on but not answering.
-            await NetworkControl(true);
+            // Network Control on but not answering (nothing listens on 127.0.0.9).
+            await NetworkControl(true, "127.0.0.9");
             Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("api/v1/Carrier/CurrentCarrierId?destinationIp=192.0.2.10")).StatusCode);
             var unavailable = await Assert.ThrowsAsync<RpcException>(() =>
                 carrier.GetCurrentCarrierAsync(new GetCurrentCarrierRequest { DestinationIp = "192.0.2.10" }).ResponseAsync);
@@ -85,7 +84,7 @@ public class CarrierTests(ShipApiFixture fixture)
         finally
         {
             await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_VESSEL SET VES_DEFAULTCARRIERVESSELID = 7000000001"));
-            await NetworkControl(false);
+            await NetworkControl(true);
         }
     }
 
@@ -113,5 +112,46 @@ public class CarrierTests(ShipApiFixture fixture)
             (iridium["hostname"]!.GetValue<string>(), iridium["port"]!.GetValue<int>(), iridium["equipmentIp"]!.GetValue<string>()));
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PutAsJsonAsync("api/v1/Carrier/7000000999/:Edit",
             new { tlsEnabled = true, hostname = "x", port = 1 })).StatusCode);
+    }
+}
+
+/// <summary>The current carrier as Network Control (the stand-in) routes a destination.</summary>
+[Collection(nameof(ShipApiCollection))]
+public class CurrentCarrierNetworkControlTests(ShipApiFixture fixture) : IClassFixture<NetworkControlStandIn>
+{
+    [Fact]
+    public async Task FirstRouteToTheDestinationWithAnApprovedGatewayWins()
+    {
+        var carrier = new Carrier.CarrierClient(fixture.Channel);
+        async Task<ulong> Current(string destination) =>
+            (await carrier.GetCurrentCarrierAsync(new GetCurrentCarrierRequest { DestinationIp = destination })).CarrierId;
+        try
+        {
+            await CarrierTests.NetworkControl(true);
+            // Iridium routes 192.0.2.0/24 first, but Network Control lists no gateway of it (both share 127.0.0.1).
+            await ShipApiFixture.Database(db => db.ExecuteAsync(@"
+                INSERT INTO DV_DUACORETUNNEL (DCT_DUACORETUNNELID, DUA_DUACOREID, CVC_CARRIERVESSELID, DCT_DESCRIPTION, DCT_TUNNELRANK,
+                    DCT_ROWSTATUS, DCT_DESTNETMASK, DCT_BLOCK)
+                VALUES (7000009001, 7000000001, 7000000002, 'Test route', 1, 0, '192.0.2.0/24', 0)"));
+            Assert.Equal(7000000001UL, await Current("192.0.2.10"));
+
+            // Its own gateway approved: 192.0.2.10 goes through Iridium, anything else through the VSAT default route.
+            await ShipApiFixture.Database(db => db.ExecuteAsync(
+                "UPDATE DV_VESSELEQUIPMENT SET VEQ_GATEWAYIP = '127.0.0.11' WHERE VEQ_VESSELEQUIPMENTID = 7000000002"));
+            Assert.StartsWith("OK", await NetworkControlStandIn.Send("RefreshFromDb"));
+            Assert.Equal(7000000002UL, await Current("192.0.2.10"));
+            Assert.Equal(7000000001UL, await Current("198.51.100.1"));
+
+            // Withdrawn by Network Control: back to the VSAT.
+            Assert.StartsWith("OK", await NetworkControlStandIn.Send("SetGateway 0 127.0.0.11"));
+            Assert.Equal(7000000001UL, await Current("192.0.2.10"));
+        }
+        finally
+        {
+            await ShipApiFixture.Database(db => db.ExecuteAsync(@"
+                DELETE FROM DV_DUACORETUNNEL WHERE DCT_DUACORETUNNELID = 7000009001;
+                UPDATE DV_VESSELEQUIPMENT SET VEQ_GATEWAYIP = '127.0.0.1' WHERE VEQ_VESSELEQUIPMENTID = 7000000002"));
+            await NetworkControlStandIn.Send("RefreshFromDb");
+        }
     }
 }

@@ -220,6 +220,8 @@ public class ShipApiFixture : IAsyncLifetime
                 ["ServiceAddressOptions:LinkClientAddress"] = fixture.ClientUrl.TrimEnd('/'),
                 ["ServiceManagerOptions:ServiceManagerUrl"] = fixture.ServiceManager.BaseAddress.ToString(),
                 ["DataDir"] = fixture.DataDir,
+                // The Network Control gateway worker tests its gateways every 2 s (60 s by default).
+                ["NetworkControl:Ping:IntervalMs"] = "2000",
             }));
             builder.ConfigureServices(services =>
             {
