@@ -121,3 +121,15 @@ CREATE FUNCTION quota.ip_pending_trans(user_id numeric) RETURNS numeric
 CREATE FUNCTION days_between(a timestamp, b timestamp) RETURNS numeric
     LANGUAGE sql IMMUTABLE AS $$ SELECT EXTRACT(EPOCH FROM a OPERATOR(pg_catalog.-) b) / 86400 $$;
 CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = timestamp, FUNCTION = days_between);
+
+-- Hire (issue 10): a pre-hire starts pending (PHI_APPROVESTATUS 0, what the pending lists read); an approved one
+-- (status 1) becomes the user's sign-on period in DV_HIRE, with an id in the ship's scheme.
+ALTER TABLE DV_PREHIRE ALTER COLUMN PHI_APPROVESTATUS SET DEFAULT 0;
+CREATE FUNCTION prehire_approved() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+  INSERT INTO DV_HIRE (HIR_HIREID, USR_USERID, VES_VESSELID, HIR_VESSELNAME, HIR_FROM, HIR_TO)
+  VALUES (NEW.VES_VESSELID * 1000000000 + nextval('dv_hire_seq'), NEW.USR_USERID, NEW.VES_VESSELID, NEW.PHI_VESSELNAME, NEW.PHI_FROM, NEW.PHI_TO);
+  RETURN NEW;
+END $$;
+CREATE TRIGGER DV_PREHIRE_APPROVED AFTER UPDATE OF PHI_APPROVESTATUS ON DV_PREHIRE
+  FOR EACH ROW WHEN (NEW.PHI_APPROVESTATUS = 1 AND OLD.PHI_APPROVESTATUS IS DISTINCT FROM 1) EXECUTE FUNCTION prehire_approved();

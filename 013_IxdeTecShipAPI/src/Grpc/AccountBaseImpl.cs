@@ -147,8 +147,8 @@ namespace IxdeTec.Ship.API.Grpc
                 var reply = new GetAccountHireReply
                 {
                     IsStationary = account.IsStationary,
-                    FromDate = Timestamp.FromDateTime(hire.FromDate),
-                    ToDate = Timestamp.FromDateTime(hire.ToDate),
+                    FromDate = Timestamp.FromDateTime(DateTime.SpecifyKind(hire.FromDate, DateTimeKind.Utc)),
+                    ToDate = Timestamp.FromDateTime(DateTime.SpecifyKind(hire.ToDate, DateTimeKind.Utc)),
                     Status = (HireStatus)hire.Status,
                     ValidAccount = true,
                     Email = account.Email,

@@ -2,8 +2,8 @@ namespace IxdeTec.Ship.Application.Infrastructure;
 
 public enum RespondAction
 {
-    Approve,
-    Reject
+    Approve = 1,
+    Reject = 2
 }
 
 public enum PriorityAction

@@ -1,0 +1,77 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Access.Client.Shared;
+using Dapper;
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Net.Client;
+
+namespace IxdeTec.Ship.API.Tests;
+
+[Collection(nameof(ShipJobsCollection))]
+public class HireTests(ShipJobsFixture ship)
+{
+    /// <summary>A new crew member (group Crew, whose sign-on needs approval) with password "Crew123!".</summary>
+    private async Task<(long Id, string Email)> NewCrewMember()
+    {
+        await using var db = ship.Database();
+        var id = await db.ExecuteScalarAsync<long>("SELECT MAX(USR_USERID) + 1 FROM DV_USER");
+        var email = $"crew{id}@ship.example";
+        await db.ExecuteAsync(@"INSERT INTO DV_USER (USR_USERID, VES_VESSELID, COM_COMPANYID, USR_NAME, USR_EMAIL, USR_CRYPTED_PASSWORD, USR_ROWSTATUS,
+            USR_VESSELUSER, USR_ADMINUSER, USR_FORCECHANGEPASSWORD, USR_CANNOTCHANGEPW, USR_TACAPPROVED)
+            VALUES (:id, 7, 1, :name, :email, md5('Crew123!'), 0, 0, 0, 0, 0, 1)", new { id, name = "Crew " + id, email });
+        await db.ExecuteAsync("INSERT INTO DV_USERGROUPMEMBER (USG_USERGROUPID, USR_USERID) VALUES (7000000003, :id)", new { id });
+        return (id, email);
+    }
+
+    [Fact]
+    public async Task CrewAsksToSignOnAndTheApprovedOneIsActiveTheRejectedOneNot()
+    {
+        var admin = await ship.Admin();
+        var grpc = new Account.AccountClient(GrpcChannel.ForAddress(ship.Server.BaseAddress,
+            new GrpcChannelOptions { HttpHandler = ship.Server.CreateHandler() }));
+        var toDate = DateTime.UtcNow.Date.AddDays(30);
+
+        var (approvedId, approvedEmail) = await NewCrewMember();
+        var crew = await ship.SignIn(approvedEmail, "Crew123!");
+        var asked = await (await crew.PostAsJsonAsync("api/v1/Hire/Me/Create", new { ToDate = toDate })).Content.ReadFromJsonAsync<JsonObject>();
+        Assert.Equal(0, (int)asked["status"]); // pending
+        var hireId = (long)asked["id"];
+        Assert.Equal(hireId, (long)(await crew.GetFromJsonAsync<JsonObject>("api/v1/Hire/Me/Hire"))["id"]);
+        var pending = await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Pending");
+        Assert.Contains(pending, h => (long)h["id"] == hireId);
+        var viaGrpc = await grpc.GetAccountHireAsync(new GetAccountHireRequest { Username = approvedEmail });
+        Assert.Equal(HireStatus.Pending, viaGrpc.Status);
+
+        Assert.True((await admin.PutAsync($"api/v1/Hire/Crew/{hireId}/:Approve", null)).IsSuccessStatusCode);
+        var mine = await crew.GetFromJsonAsync<JsonObject>("api/v1/Hire/Me/Hire");
+        Assert.Equal(1, (int)mine["status"]); // active
+        Assert.Equal(toDate, (DateTime)mine["toDate"]);
+        Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Active"), h => (long)h["userId"] == approvedId);
+        Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Pending"), h => (long)h["id"] == hireId);
+        viaGrpc = await grpc.GetAccountHireAsync(new GetAccountHireRequest { Username = approvedEmail });
+        Assert.Equal(HireStatus.Active, viaGrpc.Status);
+        Assert.Equal(toDate, viaGrpc.ToDate.ToDateTime());
+        // Asking again while active gives the active period back.
+        var again = await grpc.RegisterHireAsync(new RegisterHireRequest { AccountId = approvedId, ToDate = Timestamp.FromDateTime(toDate.AddDays(5)) });
+        Assert.Equal(HireStatus.Active, again.Status);
+        Assert.Equal(toDate, again.ToDate.ToDateTime());
+
+        // The crew member extends the period: a later end date for a group that needs approval is
+        // a new sign-on request.
+        var extended = await crew.PutAsync($"api/v1/Hire/:Edit?userId={approvedId}&hireId={(long)mine["id"]}&toDate={toDate.AddDays(10):yyyy-MM-dd}", null);
+        Assert.True(extended.IsSuccessStatusCode, await extended.Content.ReadAsStringAsync());
+        Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Pending"),
+            h => (long)h["userId"] == approvedId && (DateTime)h["toDate"] == toDate.AddDays(10));
+        Assert.Equal(toDate, (DateTime)(await crew.GetFromJsonAsync<JsonObject>("api/v1/Hire/Me/Hire"))["toDate"]);
+
+        var (rejectedId, rejectedEmail) = await NewCrewMember();
+        var registered = await grpc.RegisterHireAsync(new RegisterHireRequest { AccountId = rejectedId, ToDate = Timestamp.FromDateTime(toDate) });
+        Assert.Equal(HireStatus.Pending, registered.Status);
+        Assert.True((await admin.PutAsync($"api/v1/Hire/Crew/{registered.HireId}/:Reject", null)).IsSuccessStatusCode);
+        var rejected = await ship.SignIn(rejectedEmail, "Crew123!");
+        Assert.Equal(HttpStatusCode.NoContent, (await rejected.GetAsync("api/v1/Hire/Me/Hire")).StatusCode);
+        Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Active"), h => (long)h["userId"] == rejectedId);
+        Assert.Equal(HireStatus.None, (await grpc.GetAccountHireAsync(new GetAccountHireRequest { Username = rejectedEmail })).Status);
+    }
+}
