@@ -177,3 +177,7 @@ BEGIN
         PERFORM setval('g4vessel.' || s.sequencename, 100);
     END LOOP;
 END $$;
+
+-- Hire (issue 10): GetHireByIdQuery looks an id up in DV_HIRE and DV_PREHIRE together, so pre-hire ids are kept
+-- in a range of their own (an approved pre-hire becomes a hire with a DV_HIRE_SEQ id).
+SELECT setval('dv_prehire_seq', 500000000);
