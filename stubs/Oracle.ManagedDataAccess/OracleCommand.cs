@@ -73,6 +73,10 @@ public sealed class OracleCommand : DbCommand
             case Enum e:
                 value = Convert.ChangeType(e, Enum.GetUnderlyingType(e.GetType()));
                 break;
+            case ushort or uint or ulong:
+                // Oracle NUMBER takes unsigned values; PostgreSQL has no unsigned types.
+                value = Convert.ToDecimal(value);
+                break;
         }
         np.Value = value;
         return np;

@@ -783,3 +783,6 @@ CREATE SEQUENCE DV_WEB4SEARULE_SEQ;
 -- Ship API (issue 9): columns that only the added handlers read.
 -- How many devices a group's members may log on to the Internet at once (BaseHandler.GetMaxNumberOfDevices).
 ALTER TABLE DV_USERGROUP ADD COLUMN USG_MAXDEVICES INTEGER;
+-- The ship's IMO number and installation date (GetShipInfoQuery).
+ALTER TABLE DV_VESSEL ADD COLUMN VES_IMONUMBER VARCHAR(4000);
+ALTER TABLE DV_VESSEL ADD COLUMN VES_INSTALLATIONDATE TIMESTAMP;

@@ -1,5 +1,6 @@
 namespace IxdeTec.Ship.Application.Infrastructure;
 
+/// <summary>An answer to a pending request, stored as its status (0 stays pending).</summary>
 public enum RespondAction
 {
     Approve = 1,
