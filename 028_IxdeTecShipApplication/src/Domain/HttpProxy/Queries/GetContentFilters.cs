@@ -27,8 +27,8 @@ public class GetContentFiltersHandler : BaseHandler, IRequestHandler<GetContentF
                                WFP_DESC Description,
                                WFP_REDIRECTTO RedirectUrl,
                                DECODE(WFP_FILTERPOLICYID, :companyContentFilterId, 1, 0) IsCompanyDefault,
-                               (SELECT COUNT(1) FROM DV_W4SFILTERPOLICYENTRY dpe WHERE dpe.WFP_FILTERPOLICYID = dp.WFP_FILTERPOLICYID AND dpe.WFE_BLOCK = 1) CategoriesBlocked,
-                               (SELECT COUNT(1) FROM DV_W4SFILTERPOLICYENTRY dpe WHERE dpe.WFP_FILTERPOLICYID = dp.WFP_FILTERPOLICYID AND dpe.WFE_BLOCK = 0) CategoriesAllowed
+                               (SELECT COUNT(1) FROM DV_W4SFILTERPOLICYENTRY dpe WHERE dpe.WFP_FILTERPOLICYID = dp.WFP_FILTERPOLICYID AND dpe.WFE_BLOCK = 1) Blocked,
+                               (SELECT COUNT(1) FROM DV_W4SFILTERPOLICYENTRY dpe WHERE dpe.WFP_FILTERPOLICYID = dp.WFP_FILTERPOLICYID AND dpe.WFE_BLOCK = 0) Allowed
                         FROM DV_W4SFILTERPOLICY dp";
 
         // The company default id has to be fetched first because it is bound as a parameter of the
