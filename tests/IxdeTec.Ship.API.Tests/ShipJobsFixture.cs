@@ -67,6 +67,13 @@ public class ShipJobsFixture : WebApplicationFactory<Startup>
     public Task<HttpClient> Captain() => SignIn("captain@ship.example", "Captain123!");
     public Task<HttpClient> Crew() => SignIn("crew@ship.example", "Crew123!");
 
+    public static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+
     /// <summary>A connection to the ship database, as the handlers open it.</summary>
     public DbConnection Database()
     {
