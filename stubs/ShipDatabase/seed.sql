@@ -180,7 +180,7 @@ END $$;
 
 -- Hire (issue 10): GetHireByIdQuery looks an id up in DV_HIRE and DV_PREHIRE together, so pre-hire ids are kept
 -- in a range of their own (an approved pre-hire becomes a hire with a DV_HIRE_SEQ id).
-SELECT setval('dv_prehire_seq', 500000000);
+DO $$ BEGIN PERFORM setval('dv_prehire_seq', 500000000); END $$;
 -- HTTP proxy (issue 10): a cloud proxy server and a content filter policy to choose (the settings must name both).
 INSERT INTO DV_SHOREPROXY (SPX_SHOREPROXYID, SPX_DESCRIPTION, SPX_ROWSTATUS) VALUES (1, 'Cloud proxy Europe', 0);
 INSERT INTO DV_W4SFILTERPOLICY (WFP_FILTERPOLICYID, WFP_NAME, WFP_DESC, WFP_REDIRECTTO) VALUES (1, 'Family safe', 'Blocks adult content', NULL);

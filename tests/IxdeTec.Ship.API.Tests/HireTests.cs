@@ -74,4 +74,38 @@ public class HireTests(ShipJobsFixture ship)
         Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Active"), h => (long)h["userId"] == rejectedId);
         Assert.Equal(HireStatus.None, (await grpc.GetAccountHireAsync(new GetAccountHireRequest { Username = rejectedEmail })).Status);
     }
+
+    [Fact]
+    public async Task StaffSignsCrewOnAndOffAndCrewEndsTheirOwn()
+    {
+        var admin = await ship.Admin();
+        var (userId, email) = await NewCrewMember();
+        var today = DateTime.UtcNow.Date;
+        Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/WithoutHire"), c => (long)c["id"] == userId);
+        async Task<long> Create(DateTime from)
+        {
+            var created = await admin.PostAsJsonAsync("api/v1/Hire/Crew/Create", new { Id = userId, FromDate = from, ToDate = today.AddDays(20) });
+            Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+            return (long)(await created.Content.ReadFromJsonAsync<JsonObject>())["id"];
+        }
+
+        // A period not started yet is removed outright.
+        var later = await Create(today.AddDays(2));
+        Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/History"), h => (long)h["id"] == later);
+        Assert.True((await admin.DeleteAsync($"api/v1/Hire/Crew/DeleteHire?hireId={later}")).IsSuccessStatusCode);
+        Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/History"), h => (long)h["id"] == later);
+
+        // A running one, ended by the crew member, ends today; someone else's can't be ended.
+        var count = await admin.GetFromJsonAsync<JsonObject>("api/v1/Hire/Count");
+        var running = await Create(today);
+        Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Active"), h => (long)h["id"] == running);
+        Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/WithoutHire"), c => (long)c["id"] == userId);
+        Assert.Equal((int)count["hireCount"] + 1, (int)(await admin.GetFromJsonAsync<JsonObject>("api/v1/Hire/Count"))["hireCount"]);
+        var crew = await ship.SignIn(email, "Crew123!");
+        Assert.Equal(HttpStatusCode.Forbidden, (await crew.PutAsync("api/v1/Hire/Me/:Delete?hireId=7000000002", null)).StatusCode);
+        Assert.True((await crew.PutAsync($"api/v1/Hire/Me/:Delete?hireId={running}", null)).IsSuccessStatusCode);
+        Assert.Equal(today, (DateTime)(await crew.GetFromJsonAsync<JsonArray>("api/v1/Hire/Me/ListHire")).Single(h => (long)h["id"] == running)["toDate"]);
+        Assert.NotNull(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew"));
+        Assert.NotNull(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/Next"));
+    }
 }
