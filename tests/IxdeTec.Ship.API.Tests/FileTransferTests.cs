@@ -3,13 +3,13 @@ using System.Text.Json.Nodes;
 
 namespace IxdeTec.Ship.API.Tests;
 
-[Collection(nameof(ShipJobsCollection))]
-public class FileTransferTests(ShipJobsFixture ship)
+[Collection(nameof(ShipApiCollection))]
+public class FileTransferTests(ShipApiFixture ship)
 {
     [Fact]
     public async Task TransfersJobsAndConfigurationsBothWays()
     {
-        var admin = await ship.Admin();
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
 
         // The seeded files of today: 4096 bytes from the ship, 8192 to it.
         Assert.Equal(4096, (long)(await admin.GetFromJsonAsync<JsonObject>("api/v1/FileTransfer/Transfers?days=7&direction=FromShip"))["totalSize"]);

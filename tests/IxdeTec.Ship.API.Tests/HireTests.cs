@@ -4,17 +4,17 @@ using System.Text.Json.Nodes;
 using Access.Client.Shared;
 using Dapper;
 using Google.Protobuf.WellKnownTypes;
-using Grpc.Net.Client;
 
 namespace IxdeTec.Ship.API.Tests;
 
-[Collection(nameof(ShipJobsCollection))]
-public class HireTests(ShipJobsFixture ship)
+[Collection(nameof(ShipApiCollection))]
+public class HireTests(ShipApiFixture ship)
 {
     /// <summary>A new crew member (group Crew, whose sign-on needs approval) with password "Crew123!".</summary>
     private async Task<(long Id, string Email)> NewCrewMember()
     {
-        await using var db = ship.Database();
+        return await ShipApiFixture.Database(async db =>
+        {
         var id = await db.ExecuteScalarAsync<long>("SELECT MAX(USR_USERID) + 1 FROM DV_USER");
         var email = $"crew{id}@ship.example";
         await db.ExecuteAsync(@"INSERT INTO DV_USER (USR_USERID, VES_VESSELID, COM_COMPANYID, USR_NAME, USR_EMAIL, USR_CRYPTED_PASSWORD, USR_ROWSTATUS,
@@ -22,18 +22,18 @@ public class HireTests(ShipJobsFixture ship)
             VALUES (:id, 7, 1, :name, :email, md5('Crew123!'), 0, 0, 0, 0, 0, 1)", new { id, name = "Crew " + id, email });
         await db.ExecuteAsync("INSERT INTO DV_USERGROUPMEMBER (USG_USERGROUPID, USR_USERID) VALUES (7000000003, :id)", new { id });
         return (id, email);
+        });
     }
 
     [Fact]
     public async Task CrewAsksToSignOnAndTheApprovedOneIsActiveTheRejectedOneNot()
     {
-        var admin = await ship.Admin();
-        var grpc = new Account.AccountClient(GrpcChannel.ForAddress(ship.Server.BaseAddress,
-            new GrpcChannelOptions { HttpHandler = ship.Server.CreateHandler() }));
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
+        var grpc = new Account.AccountClient(ship.Channel);
         var toDate = DateTime.UtcNow.Date.AddDays(30);
 
         var (approvedId, approvedEmail) = await NewCrewMember();
-        var crew = await ship.SignIn(approvedEmail, "Crew123!");
+        var crew = await ship.SignedIn(approvedEmail, "Crew123!");
         var asked = await (await crew.PostAsJsonAsync("api/v1/Hire/Me/Create", new { ToDate = toDate })).Content.ReadFromJsonAsync<JsonObject>();
         Assert.Equal(0, (int)asked["status"]); // pending
         var hireId = (long)asked["id"];
@@ -69,7 +69,7 @@ public class HireTests(ShipJobsFixture ship)
         var registered = await grpc.RegisterHireAsync(new RegisterHireRequest { AccountId = rejectedId, ToDate = Timestamp.FromDateTime(toDate) });
         Assert.Equal(HireStatus.Pending, registered.Status);
         Assert.True((await admin.PutAsync($"api/v1/Hire/Crew/{registered.HireId}/:Reject", null)).IsSuccessStatusCode);
-        var rejected = await ship.SignIn(rejectedEmail, "Crew123!");
+        var rejected = await ship.SignedIn(rejectedEmail, "Crew123!");
         Assert.Equal(HttpStatusCode.NoContent, (await rejected.GetAsync("api/v1/Hire/Me/Hire")).StatusCode);
         Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Active"), h => (long)h["userId"] == rejectedId);
         Assert.Equal(HireStatus.None, (await grpc.GetAccountHireAsync(new GetAccountHireRequest { Username = rejectedEmail })).Status);
@@ -78,7 +78,7 @@ public class HireTests(ShipJobsFixture ship)
     [Fact]
     public async Task StaffSignsCrewOnAndOffAndCrewEndsTheirOwn()
     {
-        var admin = await ship.Admin();
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
         var (userId, email) = await NewCrewMember();
         var today = DateTime.UtcNow.Date;
         Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/WithoutHire"), c => (long)c["id"] == userId);
@@ -101,7 +101,7 @@ public class HireTests(ShipJobsFixture ship)
         Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Active"), h => (long)h["id"] == running);
         Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/WithoutHire"), c => (long)c["id"] == userId);
         Assert.Equal((int)count["hireCount"] + 1, (int)(await admin.GetFromJsonAsync<JsonObject>("api/v1/Hire/Count"))["hireCount"]);
-        var crew = await ship.SignIn(email, "Crew123!");
+        var crew = await ship.SignedIn(email, "Crew123!");
         Assert.Equal(HttpStatusCode.Forbidden, (await crew.PutAsync("api/v1/Hire/Me/:Delete?hireId=7000000002", null)).StatusCode);
         Assert.True((await crew.PutAsync($"api/v1/Hire/Me/:Delete?hireId={running}", null)).IsSuccessStatusCode);
         Assert.Equal(today, (DateTime)(await crew.GetFromJsonAsync<JsonArray>("api/v1/Hire/Me/ListHire")).Single(h => (long)h["id"] == running)["toDate"]);

@@ -4,13 +4,13 @@ using System.Text.Json.Nodes;
 
 namespace IxdeTec.Ship.API.Tests;
 
-[Collection(nameof(ShipJobsCollection))]
-public class HttpProxyTests(ShipJobsFixture ship)
+[Collection(nameof(ShipApiCollection))]
+public class HttpProxyTests(ShipApiFixture ship)
 {
     [Fact]
     public async Task ProxySettingsAndRulesAreKept()
     {
-        var admin = await ship.Admin();
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
 
         var proxy = await admin.GetFromJsonAsync<JsonObject>("api/v1/HttpProxy");
         var cacheSize = (int)proxy["cacheSizeMb"] + 1;

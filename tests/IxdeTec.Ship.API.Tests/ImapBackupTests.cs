@@ -10,8 +10,8 @@ namespace IxdeTec.Ship.API.Tests;
 /// Backup and restore through the IMAP backup service stand-in (stubs/StartPack, started as README
 /// does, on its fixed port 4535) on the IMAP store of the ship database.
 /// </summary>
-[Collection(nameof(ShipJobsCollection))]
-public class ImapBackupTests(ShipJobsFixture ship) : IAsyncLifetime
+[Collection(nameof(ShipApiCollection))]
+public class ImapBackupTests(ShipApiFixture ship) : IAsyncLifetime
 {
     private Process _startPack;
     private readonly string _backupDir = Directory.CreateTempSubdirectory("startpack-").FullName;
@@ -19,7 +19,7 @@ public class ImapBackupTests(ShipJobsFixture ship) : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var bin = AppContext.BaseDirectory.TrimEnd('/');
-        var startPackBin = Path.Combine(ShipJobsFixture.RepoRoot(), "stubs", "StartPack", "bin", Path.GetFileName(Path.GetDirectoryName(bin)), "net10.0");
+        var startPackBin = Path.Combine(ShipApiFixture.RepoRoot(), "stubs", "StartPack", "bin", Path.GetFileName(Path.GetDirectoryName(bin)), "net10.0");
         var start = new ProcessStartInfo("dotnet", $"StartPack.dll --backup-dir {_backupDir}") { WorkingDirectory = startPackBin, RedirectStandardOutput = true };
         start.Environment["SHIPDB_PORT"] = Environment.GetEnvironmentVariable("SHIPDB_PORT") ?? "5433";
         _startPack = Process.Start(start);
@@ -36,11 +36,10 @@ public class ImapBackupTests(ShipJobsFixture ship) : IAsyncLifetime
     /// <summary>The JSON messages a WebSocket route sends to the signed-in administrator, until it closes or one is the last wanted.</summary>
     private async Task<List<JsonObject>> Messages(string path, Func<JsonObject, bool> last)
     {
-        var login = await ship.Server.CreateClient().PostAsJsonAsync("api/v1/Authentication/Login", new { Username = "admin@ship.example", Password = "Admin123!" });
-        var cookie = string.Join("; ", login.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
-        var client = ship.Server.CreateWebSocketClient();
-        client.ConfigureRequest = request => request.Headers.Cookie = cookie;
-        var socket = await client.ConnectAsync(new Uri(ship.Server.BaseAddress, path), CancellationToken.None);
+        var login = await ship.Rest().PostAsJsonAsync("api/v1/Authentication/Login", new { Username = "admin@ship.example", Password = "Admin123!" });
+        var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("Cookie", string.Join("; ", login.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0])));
+        await socket.ConnectAsync(new Uri(new Uri(ship.RestUrl.Replace("http", "ws")), path), CancellationToken.None);
         var messages = new List<JsonObject>();
         var buffer = new byte[4096];
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -60,10 +59,8 @@ public class ImapBackupTests(ShipJobsFixture ship) : IAsyncLifetime
     [Fact]
     public async Task TheStoreIsBackedUpAndRestored()
     {
-        var admin = await ship.Admin();
-        string store;
-        await using (var db = ship.Database())
-            store = await db.ExecuteScalarAsync<string>("SELECT FSH_HOSTPATH FROM DV_FILESTORAGEHOST WHERE FSH_FILESTORAGEHOSTID = 1");
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
+        var store = await ShipApiFixture.Database(db => db.ExecuteScalarAsync<string>("SELECT FSH_HOSTPATH FROM DV_FILESTORAGEHOST WHERE FSH_FILESTORAGEHOSTID = 1"));
         var message = Path.Combine(store, "imap-test-" + Guid.NewGuid().ToString("N"), "1.eml");
         Directory.CreateDirectory(Path.GetDirectoryName(message));
         var content = "Subject: Backup me\r\n\r\n" + new string('x', 5000);

@@ -5,19 +5,19 @@ using Dapper;
 
 namespace IxdeTec.Ship.API.Tests;
 
-[Collection(nameof(ShipJobsCollection))]
-public class ImapFolderTests(ShipJobsFixture ship)
+[Collection(nameof(ShipApiCollection))]
+public class ImapFolderTests(ShipApiFixture ship)
 {
     [Fact]
     public async Task FolderAccessIsGrantedChangedAndRemovedByTheOwnerOnly()
     {
-        var admin = await ship.Admin();
-        long folderId;
-        await using (var db = ship.Database())
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
+        var folderId = await ShipApiFixture.Database(async db =>
         {
-            folderId = await db.ExecuteScalarAsync<long>("SELECT DV_IMAPFOLDER_SEQ.NEXTVAL FROM DUAL");
+            var folderId = await db.ExecuteScalarAsync<long>("SELECT DV_IMAPFOLDER_SEQ.NEXTVAL FROM DUAL");
             await db.ExecuteAsync("INSERT INTO DV_IMAPFOLDER (IMF_IMAPFOLDERID, IMF_UID, USR_USERID, IMF_FOLDERNAME, IMF_INBOX) VALUES (:folderId, 1, 7000000001, 'Reports', 0)", new { folderId });
-        }
+            return folderId;
+        });
         async Task<JsonObject> Folder() => (await admin.GetFromJsonAsync<JsonArray>("api/v1/Imap/Folder")).Single(f => (long)f["id"] == folderId).AsObject();
         Assert.Empty(Folder().Result["sharedWith"].AsArray());
 

@@ -6,8 +6,8 @@ using MimeKit;
 
 namespace IxdeTec.Ship.API.Tests;
 
-[Collection(nameof(ShipJobsCollection))]
-public class MailTests(ShipJobsFixture ship)
+[Collection(nameof(ShipApiCollection))]
+public class MailTests(ShipApiFixture ship)
 {
     /// <summary>An outbound mail of the crew member, waiting for approval: its MIME file (with an attachment) and its row.</summary>
     private async Task<long> NewMailNeedingApproval(string subject, byte[] attachment)
@@ -19,23 +19,26 @@ public class MailTests(ShipJobsFixture ship)
         var body = new BodyBuilder { TextBody = "Hello from the ship" };
         body.Attachments.Add("report.bin", attachment, new ContentType("application", "octet-stream"));
         message.Body = body.ToMessageBody();
+        Directory.CreateDirectory(ship.DataDir);
         var file = Path.Combine(ship.DataDir, Guid.NewGuid().ToString("N") + ".mim");
         await message.WriteToAsync(file);
 
-        await using var db = ship.Database();
+        return await ShipApiFixture.Database(async db =>
+        {
         var id = await db.ExecuteScalarAsync<long>("SELECT 7000000000 + DV_OUTBOUNDMAIL_SEQ.NEXTVAL FROM DUAL");
         await db.ExecuteAsync(@"INSERT INTO DV_OUTBOUNDMAIL (OBM_OUTBOUNDMAILID, VES_VESSELID, USR_USERID, OBM_FROM, OBM_TO, OBM_SUBJECT, OBM_TIME,
             OBM_STATUS, OBM_PRIORITY, OBM_COMPSIZE, OBM_UNCOMPSIZE, OBM_FILENAME)
             VALUES (:id, 7, 7000000003, 'crew@ship.example', 'family@shore.example', :subject, :time, 14, 1, :size, :size, :file)",
             new { id, subject, time = DateTime.UtcNow, size = new FileInfo(file).Length, file });
         return id;
+        });
     }
 
     [Fact]
     public async Task OutboundMailsAreViewedApprovedAndRejected()
     {
-        var admin = await ship.Admin();
-        var crew = await ship.Crew();
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
+        var crew = await ship.SignedIn("crew@ship.example", "Crew123!");
         var bytes = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
         var first = await NewMailNeedingApproval("Photos", bytes);
         var second = await NewMailNeedingApproval("Letter", [1, 2, 3]);
@@ -75,8 +78,8 @@ public class MailTests(ShipJobsFixture ship)
     [Fact]
     public async Task SentAndReceivedMailsAreListed()
     {
-        var admin = await ship.Admin();
-        var captain = await ship.Captain();
+        var admin = await ship.SignedIn("admin@ship.example", "Admin123!");
+        var captain = await ship.SignedIn("captain@ship.example", "Captain123!");
         var from = DateTime.UtcNow.AddDays(-3).ToString("yyyy-MM-dd");
         var to = DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd");
 
