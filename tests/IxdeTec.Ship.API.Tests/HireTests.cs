@@ -43,6 +43,10 @@ public class HireTests(ShipApiFixture ship)
         var viaGrpc = await grpc.GetAccountHireAsync(new GetAccountHireRequest { Username = approvedEmail });
         Assert.Equal(HireStatus.Pending, viaGrpc.Status);
 
+        // The captain's side may move the requested end, not before its start.
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsync($"api/v1/Hire/Crew/{hireId}/:Edit?toDate={DateTime.UtcNow.Date.AddDays(-1):yyyy-MM-dd}", null)).StatusCode);
+        toDate = toDate.AddDays(2);
+        Assert.True((await admin.PutAsync($"api/v1/Hire/Crew/{hireId}/:Edit?toDate={toDate:yyyy-MM-dd}", null)).IsSuccessStatusCode);
         Assert.True((await admin.PutAsync($"api/v1/Hire/Crew/{hireId}/:Approve", null)).IsSuccessStatusCode);
         var mine = await crew.GetFromJsonAsync<JsonObject>("api/v1/Hire/Me/Hire");
         Assert.Equal(1, (int)mine["status"]); // active
