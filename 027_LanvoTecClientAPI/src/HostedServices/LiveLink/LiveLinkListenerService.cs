@@ -47,7 +47,12 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
                 using var scope = _serviceProvider.CreateScope();
 
                 var liveLinkUrl = await GetLiveLinkUrl(scope, cancellationToken);
-                await PublishInstallationInfo(scope);
+                if (!await PublishInstallationInfo(scope))
+                {
+                    // Without the installation info the installation id and carriers stay unknown: try again.
+                    await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+                    continue;
+                }
                 var connection = new Connection(scope.ServiceProvider.GetRequiredService<IAuthService>(), scope.ServiceProvider.GetRequiredService<IConnectionStatusProvider>(), _logger, liveLinkUrl);
                 connection.Notification += EventHandler;
                 await connection.WaitForNotificationsAsync(cancellationToken);
@@ -118,18 +123,20 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
 
         /// <summary>
         /// Hands the cloud's installation info (installation id, carriers) to its handlers before each
-        /// connection attempt; a failure is logged and the attempt goes on.
+        /// connection attempt; a failure is logged and returns false, so the attempt waits and starts again.
         /// </summary>
-        private async Task PublishInstallationInfo(IServiceScope scope)
+        private async Task<bool> PublishInstallationInfo(IServiceScope scope)
         {
             try
             {
                 var installationInfo = await scope.ServiceProvider.GetRequiredService<IInstallationInfoService>().GetInstallationInfo();
                 await scope.ServiceProvider.GetRequiredService<IMediator>().Publish(new InstallationInfoChangedMessage(installationInfo));
+                return true;
             }
             catch (Exception e)
             {
                 _logger.LogWarning("Unable to get installation info. Error: {message}", e.Message);
+                return false;
             }
         }
 
