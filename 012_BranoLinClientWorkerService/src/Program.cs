@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
-using Access.Client.Shared.Account;
+using static Access.Client.Shared.Account;
 using IxdeTec.Client.Shared.Extensions;
 using IxdeTec.Client.Shared.Infrastructure;
 using LanvoTec.ClientNotification;

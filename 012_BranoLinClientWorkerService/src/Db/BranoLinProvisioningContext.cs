@@ -1,4 +1,3 @@
-using BranoLin.Client.Common.Exceptions;
 using BranoLin.Client.Worker.Service.Db.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Design;

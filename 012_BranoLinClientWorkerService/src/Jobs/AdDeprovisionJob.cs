@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Quartz;
 using Serilog.Context;
 using BranoLin.Client.Worker.Service.Services;
-using BranoLin.Client.Worker.Service.Utils;
 
 
 namespace BranoLin.Client.Worker.Service.Jobs
