@@ -166,7 +166,6 @@ namespace BranoLin.Client.Worker.Service.Migrations
                                 .HasColumnType("INTEGER");
 
                             b1.Property<bool>("DisableDeprovisionedUsers")
-                                .ValueGeneratedOnAdd()
                                 .HasColumnType("INTEGER")
                                 .HasDefaultValue(true);
 

@@ -54,7 +54,7 @@ public partial class AdProvisioningConfigurationEntityConfiguration : IEntityTyp
         navigationBuilder.Property(p => p.DeleteFromInactiveOuEnabled).IsRequired();
         navigationBuilder.Property(p => p.InactiveOuPathRetentionDays);
         // Rows lacking the column get true, so deprovisioned users are disabled unless turned off; the
-        // sentinel true lets an explicit false be written on insert instead of the default.
-        navigationBuilder.Property(p => p.DisableDeprovisionedUsers).IsRequired().HasDefaultValue(true).HasSentinel(true);
+        // value itself is always written, so a false (or a change back to true) is not taken for "unset".
+        navigationBuilder.Property(p => p.DisableDeprovisionedUsers).IsRequired().HasDefaultValue(true).ValueGeneratedNever();
     }
 }

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace BranoLin.Client.Worker.Service.Migrations
 {
     [DbContext(typeof(BranoLinProvisioningContext))]
-    [Migration("20261214004547_InitialCreate")]
+    [Migration("20261214005051_InitialCreate")]
     partial class InitialCreate
     {
         /// <inheritdoc />
@@ -169,7 +169,6 @@ namespace BranoLin.Client.Worker.Service.Migrations
                                 .HasColumnType("INTEGER");
 
                             b1.Property<bool>("DisableDeprovisionedUsers")
-                                .ValueGeneratedOnAdd()
                                 .HasColumnType("INTEGER")
                                 .HasDefaultValue(true);
 
