@@ -48,9 +48,10 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
             ["ServiceAddressOptions:LinkClientAddress"] = ApiUrl.TrimEnd('/'),
             ["ServiceAddressOptions:ShipApiGrpcAddress"] = ShipApiGrpcAddress,
         });
-        await _worker.StartAsync();
+        // the scheduler exists before the host starts it, so the recorder sees the first scheduled run too
         Scheduler = await _worker.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
         Scheduler.ListenerManager.AddJobListener(Runs);
+        await _worker.StartAsync();
     }
 
     protected virtual Task BeforeWorkerStart() => Task.CompletedTask;
