@@ -24,9 +24,11 @@ public class JobFailureHandlerTests(FailingConfigFixture fx) : IClassFixture<Fai
         }
 
         // after the fourth failure no retry is left and the count starts again
-        Assert.Empty(await fx.Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals("RetryTriggers")));
-        // (the job store takes the job's data map back just after the listeners ran)
+        // (the job store takes back the data map and drops the spent trigger just after the listeners ran)
         await LanvoTec.Client.API.Tests.ClientApiFixture.WaitFor(async () =>
-            (await fx.Scheduler.GetJobDetail(new JobKey("GetConfigJob")))!.JobDataMap.GetIntValue("NumTries") == 0, 5);
+            (await fx.Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals("RetryTriggers"))).Count == 0
+            && (await fx.Scheduler.GetJobDetail(new JobKey("GetConfigJob")))!.JobDataMap.GetIntValue("NumTries") == 0, 5);
+        await Task.Delay(TimeSpan.FromSeconds(6));
+        Assert.Equal(4, fx.Runs.Count("GetConfigJob"));
     }
 }
