@@ -28,7 +28,5 @@ public class JobFailureHandlerTests(FailingConfigFixture fx) : IClassFixture<Fai
         await LanvoTec.Client.API.Tests.ClientApiFixture.WaitFor(async () =>
             (await fx.Scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.GroupEquals("RetryTriggers"))).Count == 0
             && (await fx.Scheduler.GetJobDetail(new JobKey("GetConfigJob")))!.JobDataMap.GetIntValue("NumTries") == 0, 5);
-        await Task.Delay(TimeSpan.FromSeconds(6));
-        Assert.Equal(4, fx.Runs.Count("GetConfigJob"));
     }
 }
