@@ -8,7 +8,7 @@ public static class Configs
     public const string AdminPassword = "Prov1sioner!";
 
     public static object Ad(Guid id, string name, long[] groups = null, bool disableDeprovisionedUsers = true,
-        int retentionDays = 30, (string Rank, string Group)[] mappings = null, string host = "dc.ship.local") => new
+        bool moveToInactiveOu = true, int retentionDays = 30, (string Rank, string Group)[] mappings = null, string host = "dc.ship.local") => new
     {
         Id = id,
         AdProvisioningConfiguration = new
@@ -21,7 +21,7 @@ public static class Configs
                 OuSettingsDto = new
                 {
                     OuPath = "OU=Crew",
-                    MoveToInactiveOuEnabled = true,
+                    MoveToInactiveOuEnabled = moveToInactiveOu,
                     InactiveOuPath = "OU=Inactive",
                     DeleteFromInactiveOuEnabled = true,
                     InactiveOuPathRetentionDays = retentionDays,

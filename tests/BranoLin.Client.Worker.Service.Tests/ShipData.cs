@@ -58,7 +58,7 @@ public sealed class ShipData : IAsyncDisposable
             await Run($"DELETE FROM {table} WHERE {column} BETWEEN @first AND @last", ("first", First), ("last", Last));
     }
 
-    private static async Task Run(string sql, params (string Name, object Value)[] parameters)
+    private async Task Run(string sql, params (string Name, object Value)[] parameters)
     {
         await using var connection = new NpgsqlConnection(ConnectionString);
         await connection.OpenAsync();

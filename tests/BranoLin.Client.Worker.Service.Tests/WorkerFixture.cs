@@ -52,9 +52,11 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
         Scheduler = await _worker.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
         Scheduler.ListenerManager.AddJobListener(Runs);
         await _worker.StartAsync();
+        await AfterWorkerStart();
     }
 
     protected virtual Task BeforeWorkerStart() => Task.CompletedTask;
+    protected virtual Task AfterWorkerStart() => Task.CompletedTask;
 
     /// <summary>027 keeps the names of the programs that connect to its /clientLink hub here.</summary>
     protected override void ConfigureServices(IServiceCollection services) =>
@@ -67,7 +69,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
         await WaitFor(() => Task.FromResult(ConnectedClients.Contains("GarratoDorranoOnPrem.Client")), 40);
     }
 
-    public new async Task DisposeAsync()
+    public virtual new async Task DisposeAsync()
     {
         await _worker.StopAsync();
         _worker.Dispose();
