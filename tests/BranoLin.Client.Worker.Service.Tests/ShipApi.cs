@@ -1,4 +1,6 @@
 using IxdeTec.Ship.API;
+using IxdeTec.Ship.API.Background;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -30,9 +32,14 @@ public sealed class ShipApi(string grpcUrl, string linkClientAddress) : WebAppli
         Host.CreateDefaultBuilder().ConfigureWebHostDefaults(web => web.UseStartup<Startup>());
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        // 013's UDP listeners take fixed ports, which another ship API on this machine may hold: a
-        // listener that cannot bind ends alone instead of stopping the host
-        builder.ConfigureServices(services => services.Configure<HostOptions>(o => o.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore))
+        // The service manager's UDP listener takes a fixed port that another ship API on this machine (or
+        // another test) may hold; the Account service needs none of it, so this host leaves it out, and a
+        // background worker that fails ends alone instead of stopping the host.
+        builder.ConfigureTestServices(services =>
+            {
+                services.Remove(services.Single(d => d.ServiceType == typeof(IHostedService) && d.ImplementationType == typeof(ServiceManagerUdpWorker)));
+                services.Configure<HostOptions>(o => o.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore);
+            })
         .ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
         {
             ["Kestrel:Endpoints:Grpc:Url"] = grpcUrl,
