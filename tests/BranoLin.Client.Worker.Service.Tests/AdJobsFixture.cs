@@ -19,7 +19,7 @@ namespace BranoLin.Client.Worker.Service.Tests;
 public class AdJobsFixture : WorkerFixture
 {
     public const long DeckGroup = 7017000001, EngineGroup = 7017000002, GalleyGroup = 7017000003, OtherGroup = 7017000004;
-    public const long Anna = 7017000011, Bert = 7017000012, Carl = 7017000013, Dora = 7017000014, Fred = 7017000015;
+    public const long Anna = 7017000011, Bert = 7017000012, Carl = 7017000013, Dora = 7017000014, Fred = 7017000015, Jana = 7017000016;
     public const long Gina = 7017000021, Hans = 7017000022, Emil = 7017000023, Ivan = 7017000024;
     public const string Password = "Crew-Pass1";
     public static readonly Guid DeckConfig = Guid.NewGuid(), GalleyConfig = Guid.NewGuid();
@@ -47,6 +47,7 @@ public class AdJobsFixture : WorkerFixture
         await WaitFor(async () => (await CloudRequests("/v1/installationinfo/RotatingPublicKey")).Count > 0);
         await rotation.StopAsync(default);
         var password = (await ClientService.EncryptMessage(new MessageDto(Password), default))!.EncryptedMessage;
+        var shortPassword = (await ClientService.EncryptMessage(new MessageDto("Short1"), default))!.EncryptedMessage;
 
         Ship = await ShipData.Open();
         foreach (var (id, name) in new[] { (DeckGroup, "AD deck"), (EngineGroup, "AD engine"), (GalleyGroup, "AD galley"), (OtherGroup, "AD other") })
@@ -56,6 +57,7 @@ public class AdJobsFixture : WorkerFixture
         await Ship.User(Carl, "Carl", "Nye", ShipData.AbleSeaman, DeckGroup, password, stationary: true);
         await Ship.User(Dora, "Dora", "Ott", ShipData.AbleSeaman, DeckGroup, password, hire: false);
         await Ship.User(Fred, "Fred", "Pike", ShipData.AbleSeaman, OtherGroup, password);
+        await Ship.User(Jana, "Jana", "Vos", ShipData.AbleSeaman, EngineGroup, shortPassword);
         await Ship.User(Gina, "Gina", "Ross", ShipData.Captain, DeckGroup, password);
         await Ship.User(Hans, "Hans", "Sand", ShipData.AbleSeaman, DeckGroup, password);
         await Ship.User(Emil, "Emil", "Tell", ShipData.AbleSeaman, GalleyGroup, password);

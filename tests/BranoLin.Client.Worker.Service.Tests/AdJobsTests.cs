@@ -33,6 +33,9 @@ public class AdJobsTests(AdJobsFixture fx) : IClassFixture<AdJobsFixture>
         Assert.Null(fx.User("dora@ship.example"));
         Assert.Null(fx.User("fred@ship.example"));
         Assert.Null(await Tracked(Carl));
+        // a password the domain's policy refuses: skipped, the others go on
+        Assert.Null(fx.User("jana@ship.example"));
+        Assert.Null(await Tracked(Jana));
 
         // a new rank moves the membership
         await fx.Ship.SetRank(Bert, ShipData.Captain);
