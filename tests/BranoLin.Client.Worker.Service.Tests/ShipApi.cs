@@ -40,7 +40,8 @@ public sealed class ShipApi(string grpcUrl, string linkClientAddress) : WebAppli
                 services.Remove(services.Single(d => d.ServiceType == typeof(IHostedService) && d.ImplementationType == typeof(ServiceManagerUdpWorker)));
                 services.Configure<HostOptions>(o => o.BackgroundServiceExceptionBehavior = BackgroundServiceExceptionBehavior.Ignore);
             })
-        .ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+        // only these settings, as 013's Program sets its own sources
+        .ConfigureAppConfiguration(config => { config.Sources.Clear(); config.AddInMemoryCollection(new Dictionary<string, string>
         {
             ["Kestrel:Endpoints:Grpc:Url"] = grpcUrl,
             ["Kestrel:Endpoints:Grpc:Protocols"] = "Http2",
@@ -51,5 +52,5 @@ public sealed class ShipApi(string grpcUrl, string linkClientAddress) : WebAppli
             ["OracleSettings:Password"] = "g4vessel",
             ["ServiceAddressOptions:LinkClientAddress"] = linkClientAddress,
             ["ServiceAddressOptions:AccessClientAddress"] = $"http://localhost:{LanvoTec.Client.API.Tests.ClientApiFixture.FreePort()}",
-        }));
+        }); });
 }
