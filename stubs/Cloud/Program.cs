@@ -38,7 +38,9 @@ app.Use(async (context, next) =>
     state.Requests.Enqueue(new ReceivedRequest(context.Request.Method, path, identity, body, DateTimeOffset.UtcNow));
 
     var open = path.EndsWith("/v1/Health", StringComparison.OrdinalIgnoreCase)
-               || path.Contains("/v1/UnattendedInstallation/", StringComparison.OrdinalIgnoreCase);
+               || path.Contains("/v1/UnattendedInstallation/", StringComparison.OrdinalIgnoreCase)
+               || path.EndsWith("/v1/ActivationCode", StringComparison.OrdinalIgnoreCase)
+               || path.EndsWith("/v1/LinkIntegration/Failure", StringComparison.OrdinalIgnoreCase);
     if (identity == null && !open)
     {
         context.Response.StatusCode = 401;
@@ -116,6 +118,8 @@ api.MapPut("UnattendedInstallation/:Activate", (JsonObject request) =>
     return Results.Json(new { installation.InstallationId, Username = installation.Identity, installation.Name });
 });
 
+app.MapLinkIntegration(state);
+
 // ---- client logging ----
 app.MapPost("/api/dp-client-logging-public-api/v1/clientLogs/publish", () => Results.Ok());
 
@@ -167,6 +171,8 @@ stub.MapPost("livelink/notify", async (NotifyDto dto, string identity, IHubConte
 stub.MapGet("livelink/connections", () => state.LiveLinkConnections);
 stub.MapGet("requests", (string path) =>
     state.Requests.Where(x => path == null || x.Path.Contains(path, StringComparison.OrdinalIgnoreCase)));
+
+app.MapLinkTransfer(state);
 
 app.Run();
 
