@@ -78,6 +78,29 @@ WHERE dl.LOG_LOGGEDON = 1";
         }
 
         /// <summary>
+        /// The newest login matching the condition, in the shape GetActiveLogins gives; null when none.
+        /// </summary>
+        protected Task<InternetLoginDto> GetLogin(string condition, object param)
+        {
+            string sqlString = @"SELECT dl.LOG_LOGINID Id,
+    dl.USR_USERID UserId,
+    du.USR_EMAIL UserEmail,
+    dl.LOG_IPADDRESS IpAddress,
+    dl.LOG_LOGONTIME LogonTime,
+    dl.LOG_LOGOUTTIME LogOutTime,
+    dl.CVC_CARRIERVESSELID CarrierVesselId,
+    dl.LOG_THROTTLEBYTESPERSEC * 8 ThrottleBitsPerSec,
+    dl.LOG_USERTHROTTLEBYTESPERSEC * 8 UserThrottleBitsPerSec,
+    ROUND((dl.LOG_LOGONEXPIRE - get_utc_date())*86400) RemainingTimeSec,
+    0 Status
+FROM DV_LOGIN dl
+INNER JOIN DV_USER du ON du.USR_USERID = dl.USR_USERID
+WHERE " + condition + @"
+ORDER BY dl.LOG_LOGONTIME DESC";
+            return _dbConnection.QueryFirstOrDefaultAsync<InternetLoginDto>(sqlString, param);
+        }
+
+        /// <summary>
         /// Returns the users timeout value.
         /// </summary>
         public async Task<int> GetTimeout(long userId)

@@ -50,7 +50,7 @@ public class InternetQuotaHandler : BaseHandler
                     TO_DATE(TO_CHAR(SYS_EXTRACT_UTC(SYSTIMESTAMP), 'DD.MM.YYYY'), 'DD.MM.YYYY'), 1) AS PriceItem
                 FROM dual";
 
-        int priceItem = await _dbConnection.QueryFirstAsync<int>(priceSql,
+        long priceItem = await _dbConnection.QueryFirstAsync<long>(priceSql,
             new { carrierId, userId });
 
         // A price item of 0 means the user has no quota for this carrier; the result then has zero

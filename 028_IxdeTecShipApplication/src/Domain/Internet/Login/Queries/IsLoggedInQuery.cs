@@ -1,3 +1,4 @@
+using System.Data.Common;
 using IxdeTec.Ship.Application.Dtos.Internet.Login;
 using MediatR;
 
@@ -8,4 +9,11 @@ public class IsLoggedInQuery : IRequest<InternetLoginDto>
 {
     public long UserId { get; set; }
     public string IpAddress { get; set; }
+}
+
+public class IsLoggedInHandler(DbConnection dbConnection) : LoginHandler(dbConnection), IRequestHandler<IsLoggedInQuery, InternetLoginDto>
+{
+    public Task<InternetLoginDto> Handle(IsLoggedInQuery query, CancellationToken cancellationToken)
+        => GetLogin("dl.LOG_LOGGEDON = 1 AND dl.LOG_IPADDRESS = :ipAddress AND dl.USR_USERID = :userId",
+            new { ipAddress = query.IpAddress, userId = query.UserId });
 }

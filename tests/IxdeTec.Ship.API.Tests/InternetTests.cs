@@ -1,0 +1,107 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Dapper;
+using IxdeTec.Ship.Application.Services.TermsAndConditions;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace IxdeTec.Ship.API.Tests;
+
+/// <summary>Crew Internet login, quota, traffic and terms through 013, with stubs/NetworkControl running.</summary>
+[Collection(nameof(ShipApiCollection))]
+public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn networkControl) : IClassFixture<NetworkControlStandIn>
+{
+    private const string Api = "api/v1/Internet/";
+    private const long Gateway = 7000000001;
+
+    private static Task DeleteLogins() =>
+        ShipApiFixture.Database(db => db.ExecuteAsync("DELETE FROM DV_LOGIN WHERE LOG_LOGINID <> 7000000001"));
+
+    [Fact]
+    public async Task CrewLogsInIsSeenRenewsAndLogsOut()
+    {
+        await DeleteLogins();
+        var crew = await fixture.SignedIn("crew@ship.example", "Crew123!");
+        try
+        {
+            Assert.Equal("false", await crew.GetStringAsync(Api + "Login/IsLoggedIn"));
+            Assert.Equal("false", await crew.GetStringAsync(Api + "Login/IsSomeoneLoggedIn"));
+
+            // No IP given: the requester's own address (127.0.0.1); Network Control re-reads the database.
+            var login = await crew.PostAsync(Api + $"Login?carrierVesselId={Gateway}", null);
+            Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
+            var id = await login.Content.ReadFromJsonAsync<long>();
+
+            var row = (await crew.GetFromJsonAsync<JsonObject>(Api + $"Login/{id}"))!;
+            Assert.Equal("127.0.0.1", row["ipAddress"]!.GetValue<string>());
+            Assert.Equal(Gateway, row["carrierVesselId"]!.GetValue<long>());
+            // The crew price item caps the speed at 125000 bytes/s; the timeout is the Crew group's 60 minutes.
+            Assert.Equal(1000000, row["throttleBitsPerSec"]!.GetValue<long>());
+            Assert.InRange(row["remainingTimeSec"]!.GetValue<int>(), 3500, 3660);
+            Assert.Equal(id, (await crew.GetFromJsonAsync<JsonObject>(Api + "Login/IsLoggedIn"))!["id"]!.GetValue<long>());
+            var someone = (await crew.GetFromJsonAsync<JsonObject>(Api + "Login/IsSomeoneLoggedIn"))!;
+            Assert.Equal("crew@ship.example", someone["userInfo"]!["email"]!.GetValue<string>());
+            Assert.Equal(id, someone["loginInfo"]!["id"]!.GetValue<long>());
+            Assert.Contains((await crew.GetFromJsonAsync<JsonArray>(Api + "Login/Active"))!, l => l!["id"]!.GetValue<long>() == id);
+            Assert.Equal(HttpStatusCode.NotFound, (await crew.GetAsync(Api + "Login/1")).StatusCode);
+
+            Assert.Equal(id, await (await crew.PostAsync(Api + "Login/Renew", null)).Content.ReadFromJsonAsync<long>());
+            Assert.Equal("true", await (await crew.PostAsync(Api + "Login/Logout", null)).Content.ReadAsStringAsync());
+            Assert.Equal("false", await crew.GetStringAsync(Api + "Login/IsLoggedIn"));
+            Assert.True((await crew.GetFromJsonAsync<JsonObject>(Api + $"Login/{id}"))!["remainingTimeSec"]!.GetValue<int>() <= 0);
+        }
+        finally
+        {
+            await DeleteLogins();
+        }
+    }
+
+    [Fact]
+    public async Task LoginIsRefusedForATakenIpAForbiddenGatewayUsedUpQuotaAndUnacceptedTerms()
+    {
+        await DeleteLogins();
+        var crew = await fixture.SignedIn("crew@ship.example", "Crew123!");
+        var captain = await fixture.SignedIn("captain@ship.example", "Captain123!");
+        var terms = fixture.Services.GetRequiredService<ITermsAndConditionsService>();
+        try
+        {
+            // The crew may use the VSAT gateway (its group has a price item there), the captain none.
+            var gateway = Assert.Single((await crew.GetFromJsonAsync<JsonArray>(Api + "Login/Gateways"))!)!;
+            Assert.Equal(Gateway, gateway["id"]!.GetValue<long>());
+            Assert.Equal("VSAT", gateway["carrier"]!.GetValue<string>());
+            Assert.Equal(500, gateway["freeQuota"]!.GetValue<double>());
+            Assert.True(gateway["topUpAllowed"]!.GetValue<bool>());
+            Assert.Equal(1000, gateway["maxSpeedHintKbps"]!.GetValue<long>());
+            Assert.Empty((await captain.GetFromJsonAsync<JsonArray>(Api + "Login/Gateways"))!);
+            var refused = await captain.PostAsync(Api + $"Login?ipAddress=10.0.0.42&carrierVesselId={Gateway}", null);
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("Invalid gateway provided", await refused.Content.ReadAsStringAsync());
+
+            // An address someone else holds (the seeded crew login on 10.0.0.23).
+            var taken = await captain.PostAsync(Api + "Login?ipAddress=10.0.0.23", null);
+            Assert.Equal(HttpStatusCode.Conflict, taken.StatusCode);
+            Assert.Contains("Someone else is logged in", await taken.Content.ReadAsStringAsync());
+
+            // 500 MB free a month less this month's traffic; with 10 MB free the seeded traffic uses it up.
+            await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_QUOTAPRICEITEM SET QPI_FREEALLOWANCE = 10 WHERE QPI_QUOTAPRICEITEMID = 7000000001"));
+            var overQuota = await crew.PostAsync(Api + $"Login?ipAddress=10.0.0.43&carrierVesselId={Gateway}", null);
+            Assert.Equal(HttpStatusCode.Forbidden, overQuota.StatusCode);
+            await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_QUOTAPRICEITEM SET QPI_FREEALLOWANCE = 500 WHERE QPI_QUOTAPRICEITEMID = 7000000001"));
+
+            // Terms with a revision the crew member has not accepted.
+            await terms.UpdateTermsAndConditions("rev-login", "Be nice.");
+            var unaccepted = await crew.PostAsync(Api + $"Login?ipAddress=10.0.0.43&carrierVesselId={Gateway}", null);
+            Assert.Equal(HttpStatusCode.Forbidden, unaccepted.StatusCode);
+            Assert.Contains("terms and conditions", await unaccepted.Content.ReadAsStringAsync());
+            await terms.UpdateTermsAndConditions(string.Empty, string.Empty);
+
+            Assert.Equal(HttpStatusCode.OK, (await crew.PostAsync(Api + $"Login?ipAddress=10.0.0.43&carrierVesselId={Gateway}", null)).StatusCode);
+        }
+        finally
+        {
+            await terms.UpdateTermsAndConditions(string.Empty, string.Empty);
+            await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_QUOTAPRICEITEM SET QPI_FREEALLOWANCE = 500 WHERE QPI_QUOTAPRICEITEMID = 7000000001"));
+            await DeleteLogins();
+        }
+    }
+}
