@@ -104,4 +104,67 @@ public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn network
             await DeleteLogins();
         }
     }
+
+    private static Task ResetQuota() => ShipApiFixture.Database(db => db.ExecuteAsync(@"
+        DELETE FROM DV_TRANSACTIONDETAIL WHERE TAC_TRANSACTIONID <> 7000000001;
+        DELETE FROM DV_TRANSACTION WHERE TAC_TRANSACTIONID <> 7000000001;
+        UPDATE DV_USER SET USR_DISABLE_TOP_UP_AFTER = NULL WHERE USR_USERID = 7000000003;
+        UPDATE DV_USER SET USR_IPTIMEOUT = 0 WHERE USR_USERID = 7000000001"));
+
+    [Fact]
+    public async Task APurchaseShowsInBalanceAndTransactionsAndASellTakesItBack()
+    {
+        await ResetQuota();
+        var crew = await fixture.SignedIn("crew@ship.example", "Crew123!");
+        var admin = await fixture.SignedIn("admin@ship.example", "Admin123!");
+        var dates = $"fromDate={DateTime.UtcNow.AddDays(-1):yyyy-MM-dd}&toDate={DateTime.UtcNow.AddDays(1):yyyy-MM-dd}";
+        async Task<double> Balance() => (await crew.GetFromJsonAsync<JsonObject>(Api + $"Traffic/Me/Quota?methodId={Gateway}"))!["userBalance"]!.GetValue<double>();
+        try
+        {
+            var overview = (await crew.GetFromJsonAsync<JsonObject>(Api + "Quota/Overview"))!;
+            Assert.True(overview["mbQuotaEnabled"]!.GetValue<bool>());
+            var carrier = (await crew.GetFromJsonAsync<JsonObject>(Api + $"Quota/Carrier?carrierId={Gateway}"))!;
+            Assert.Equal(500, carrier["freeQuota"]!.GetValue<double>());
+            Assert.Equal("Month", carrier["periodName"]!.GetValue<string>());
+            // Without a carrier: the one Network Control routes the Internet through.
+            Assert.Equal(Gateway, (await crew.GetFromJsonAsync<JsonObject>(Api + "Quota/Carrier"))!["carrierId"]!.GetValue<long>());
+            Assert.Equal(HttpStatusCode.OK, (await crew.GetAsync(Api + "Quota/IsEverythingOk")).StatusCode);
+
+            var before = await Balance();
+            Assert.Equal(HttpStatusCode.OK, (await crew.PostAsJsonAsync(Api + "Quota/Purchase", new { amount = 50 })).StatusCode);
+            Assert.Equal(before + 50, await Balance());
+            var purchase = Assert.Single((await crew.GetFromJsonAsync<JsonArray>(Api + $"Quota/Transactions?{dates}"))!)!;
+            Assert.Equal("Top-up", purchase["type"]!.GetValue<string>());
+            Assert.Equal("Self-service", purchase["typeDetail"]!.GetValue<string>());
+            Assert.Equal(50, purchase["topUpValue"]!.GetValue<double>());
+            Assert.Single((await admin.GetFromJsonAsync<JsonArray>(Api + $"Quota/Admin/Transactions?{dates}"))!);
+            Assert.Equal(HttpStatusCode.Forbidden, (await crew.PostAsJsonAsync(Api + "Quota/Sell", new { buyerId = 7000000003, amount = 10 })).StatusCode);
+
+            Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync(Api + "Quota/Sell", new { buyerId = 7000000003, amount = -50 })).StatusCode);
+            Assert.Equal(before, await Balance());
+            var sale = (await crew.GetFromJsonAsync<JsonArray>(Api + $"Quota/Transactions?{dates}"))!.Select(t => t!["soldBy"]!.GetValue<long>());
+            Assert.Contains(7000000001, sale);
+
+            // Top-up switched off for the crew member since yesterday: refused until next month.
+            Assert.True((await crew.GetFromJsonAsync<JsonObject>(Api + "Quota/IsTopUpAllowed"))!["isTopUpAllowed"]!.GetValue<bool>());
+            Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync(Api + "Quota/TopUpDisableDate",
+                new { userIds = new[] { 7000000003 }, disableAfterDate = DateTime.UtcNow.AddDays(-1) })).StatusCode);
+            Assert.False((await admin.GetFromJsonAsync<JsonObject>(Api + "Quota/IsTopUpAllowedForUser?userId=7000000003"))!["isTopUpAllowed"]!.GetValue<bool>());
+            Assert.Equal(HttpStatusCode.Forbidden, (await crew.PostAsJsonAsync(Api + "Quota/Purchase", new { amount = 50 })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync(Api + "Quota/TopUpDisableDate?userIds=7000000003")).StatusCode);
+            Assert.True((await crew.GetFromJsonAsync<JsonObject>(Api + "Quota/IsTopUpAllowed"))!["isTopUpAllowed"]!.GetValue<bool>());
+
+            // The Crew group fixes the timeout; the administrators' group leaves it to the user.
+            Assert.False(await crew.GetFromJsonAsync<bool>(Api + "Quota/TimeoutConfig"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await crew.PostAsync(Api + "Quota/Timeout?ipTimeout=30", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync(Api + "Quota/Timeout?ipTimeout=30", null)).StatusCode);
+            Assert.Equal(30, await admin.GetFromJsonAsync<int>(Api + "Quota/Timeout"));
+            Assert.Contains((await admin.GetFromJsonAsync<JsonArray>(Api + "Quota/Users"))!, u => u!.ToJsonString().Contains("7000000003"));
+            Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync(Api + "Quota/Transactions/Detailed")).StatusCode);
+        }
+        finally
+        {
+            await ResetQuota();
+        }
+    }
 }
