@@ -167,4 +167,63 @@ public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn network
             await ResetQuota();
         }
     }
+
+    [Fact]
+    public async Task TrafficMadeForTheRunShowsInTheUsageAnswers()
+    {
+        const int megabytes = 4;
+        await DeleteLogins();
+        var crew = await fixture.SignedIn("crew@ship.example", "Crew123!");
+        var admin = await fixture.SignedIn("admin@ship.example", "Admin123!");
+        var today = DateTime.UtcNow.Date;
+        async Task<JsonObject> Megabytes() => (await crew.GetFromJsonAsync<JsonObject>(Api + $"Traffic/Me/Megabyte?methodId={Gateway}"))!["usageInfo"]!.AsObject();
+        async Task<double> FreeUsed() => (await crew.GetFromJsonAsync<JsonObject>(Api + $"Traffic/Me/Quota?methodId={Gateway}"))!["freeQuotaUsed"]!.GetValue<double>();
+        async Task<int> Today() => (await crew.GetFromJsonAsync<JsonObject>(Api + "Traffic/Me/DailyUsage"))!["carrierUsage"]![Gateway.ToString()]![0]!["megabyteUsage"]!.GetValue<int>();
+        async Task<int> Period() => (await crew.GetFromJsonAsync<JsonObject>(Api + $"Traffic/Me/PeriodUsage?fromDate={today:yyyy-MM-dd}&toDate={today.AddDays(1):yyyy-MM-dd}"))!["carrierUsage"]![Gateway.ToString()]!["megabyteUsage"]!.GetValue<int>();
+        async Task<long> GatewayToday() => (await admin.GetFromJsonAsync<JsonArray>(Api + "Traffic/UsagePerGateway"))!.Single(g => g!["gatewayId"]!.GetValue<long>() == Gateway)!["bytesToday"]!.GetValue<long>();
+        async Task<long> HourlyFrom() => (await admin.GetFromJsonAsync<JsonArray>(Api + "Traffic/UsagePerHour"))!.Sum(r => (long)r!["bytesFrom"]!.GetValue<int>());
+        async Task<long> DailyFrom() => (await admin.GetFromJsonAsync<JsonArray>(Api + "Traffic/UsagePerDay?days=7"))!.Sum(r => (long)r!["bytesFrom"]!.GetValue<int>());
+        try
+        {
+            var (month, week, day, hour) = await Megabytes() is var m
+                ? (m["month"]!.GetValue<double>(), m["week"]!.GetValue<double>(), m["day"]!.GetValue<double>(), m["hour"]!.GetValue<double>())
+                : default;
+            var (freeUsed, daily, period, gateway, hourly, perDay) = (await FreeUsed(), await Today(), await Period(), await GatewayToday(), await HourlyFrom(), await DailyFrom());
+
+            // 1 MB from the ship and 3 MB to it, in this hour through the VSAT gateway.
+            await ShipApiFixture.Database(db => db.ExecuteAsync($@"INSERT INTO DV_TRAFFIC (USR_USERID, CVC_CARRIERVESSELID, TRA_FROM, TRA_BYTESFROMVESSEL, TRA_BYTESTOVESSEL)
+                VALUES (7000000003, {Gateway}, date_trunc('hour', get_utc_date()), 1048576, 3145728)"));
+
+            var after = await Megabytes();
+            Assert.Equal(month + megabytes, after["month"]!.GetValue<double>());
+            Assert.Equal(week + megabytes, after["week"]!.GetValue<double>());
+            Assert.Equal(day + megabytes, after["day"]!.GetValue<double>());
+            Assert.Equal(hour + megabytes, after["hour"]!.GetValue<double>());
+            Assert.Equal(freeUsed + megabytes, await FreeUsed());
+            Assert.Equal(daily + megabytes, await Today());
+            Assert.Equal(period + megabytes, await Period());
+            Assert.Equal(gateway + megabytes * 1048576, await GatewayToday());
+            Assert.Equal(hourly + 1048576, await HourlyFrom());
+            Assert.Equal(perDay + 1048576, await DailyFrom());
+            Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync(Api + "UsagePerHour")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync(Api + "UsagePerDay?days=7")).StatusCode);
+            Assert.Contains("crew@ship.example", await admin.GetStringAsync(Api + "Traffic/UsagePerUser"));
+            Assert.Equal(HttpStatusCode.Forbidden, (await crew.GetAsync(Api + "Traffic/UsagePerUser")).StatusCode);
+
+            // No time quota for the crew; the forecast needs a login and traffic since its logon.
+            Assert.Equal(HttpStatusCode.BadRequest, (await crew.GetAsync(Api + "Traffic/Me/Time")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await crew.GetAsync(Api + "Traffic/Me/PredictedUsage")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await crew.PostAsync(Api + $"Login?carrierVesselId={Gateway}", null)).StatusCode);
+            await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_LOGIN SET LOG_LOGONTIME = get_utc_date() - 2/24.0 WHERE LOG_IPADDRESS = '127.0.0.1'"));
+            var predicted = (await crew.GetFromJsonAsync<JsonObject>(Api + "Traffic/Me/PredictedUsage"))!;
+            Assert.True(predicted["usageRatePerHour"]!.GetValue<double>() > 0);
+            Assert.NotNull(predicted["estimatedEmptyTime"]);
+        }
+        finally
+        {
+            await ShipApiFixture.Database(db => db.ExecuteAsync(
+                "DELETE FROM DV_TRAFFIC WHERE USR_USERID = 7000000003 AND TRA_BYTESFROMVESSEL = 1048576 AND TRA_BYTESTOVESSEL = 3145728"));
+            await DeleteLogins();
+        }
+    }
 }

@@ -23,10 +23,10 @@ public class GetTrafficQuotaQuery : IRequest<(TrafficQuotaDto, ErrorResult)> {
 
 /// <summary>
 /// The user's megabytes on one carrier (MethodId, else the carrier of the user's login from
-/// IpAddress) in the current quota period: the free allowance is used first, then the top-ups
+/// IpAddress, else the carrier that currently serves the Internet) in the current quota period: the free allowance is used first, then the top-ups
 /// (transaction types 2 and 3) bought in the period; the balance is what is left of both.
 /// </summary>
-public class GetTrafficQuotaHandler(DbConnection dbConnection) : InternetQuotaHandler(dbConnection), IRequestHandler<GetTrafficQuotaQuery, (TrafficQuotaDto, ErrorResult)> {
+public class GetTrafficQuotaHandler(DbConnection dbConnection, IMediator mediator) : InternetQuotaHandler(dbConnection), IRequestHandler<GetTrafficQuotaQuery, (TrafficQuotaDto, ErrorResult)> {
 
     public async Task<(TrafficQuotaDto, ErrorResult)> Handle(GetTrafficQuotaQuery query, CancellationToken cancellationToken) {
 
@@ -36,8 +36,14 @@ public class GetTrafficQuotaHandler(DbConnection dbConnection) : InternetQuotaHa
             if (login?.UserId == query.UserId)
                 carrierId = login.CarrierVesselId;
         }
-        if (carrierId == null)
-            return ErrorResult.Failure<TrafficQuotaDto>(HttpStatusCode.BadRequest, "No carrier given and no login from the IP address");
+        if (carrierId == null) {
+            var (carrier, error) = await mediator.Send(new Domain.Carrier.Queries.GetCurrentCarrierQuery(), cancellationToken);
+            if (error != null)
+                return ErrorResult.Failure<TrafficQuotaDto>(error);
+            if (carrier == null)
+                return ErrorResult.Failure<TrafficQuotaDto>(HttpStatusCode.NotFound, "No carrier serves the Internet");
+            carrierId = carrier.Id;
+        }
 
         var quota = await GetQuotaInfo(query.UserId, carrierId.Value);
         var periodStart = quota.PeriodDetails.PeriodStart;
