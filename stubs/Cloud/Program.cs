@@ -174,6 +174,7 @@ stub.MapGet("requests", (string path) =>
 
 app.MapLinkTransfer(state);
 app.MapNetworkControl();
+app.MapTermsAndConditions();
 
 app.Run();
 

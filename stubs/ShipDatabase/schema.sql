@@ -837,3 +837,6 @@ ALTER TABLE DV_OUTBOUNDMAIL ADD COLUMN CON_CONNECTIONID BIGINT;
 -- issue13: Internet login ids
 CREATE SEQUENCE DV_LOGIN_SEQ;
 CREATE SEQUENCE DV_TRANSACTION_SEQ;
+
+-- issue13: the accepted terms and conditions revision is a string (AcceptTermsAndConditions, VerifyTermsAndConditionsQuery)
+ALTER TABLE DV_USER ALTER COLUMN USR_TACAPPROVED TYPE VARCHAR(4000);

@@ -29,7 +29,7 @@ public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn network
 
             // No IP given: the requester's own address (127.0.0.1); Network Control re-reads the database.
             var login = await crew.PostAsync(Api + $"Login?carrierVesselId={Gateway}", null);
-            Assert.True(login.IsSuccessStatusCode, await login.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.OK, login.StatusCode);
             var id = await login.Content.ReadFromJsonAsync<long>();
 
             var row = (await crew.GetFromJsonAsync<JsonObject>(Api + $"Login/{id}"))!;
@@ -48,7 +48,7 @@ public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn network
             Assert.Equal(id, await (await crew.PostAsync(Api + "Login/Renew", null)).Content.ReadFromJsonAsync<long>());
             Assert.Equal("true", await (await crew.PostAsync(Api + "Login/Logout", null)).Content.ReadAsStringAsync());
             Assert.Equal("false", await crew.GetStringAsync(Api + "Login/IsLoggedIn"));
-            Assert.True((await crew.GetFromJsonAsync<JsonObject>(Api + $"Login/{id}"))!["remainingTimeSec"]!.GetValue<int>() <= 0);
+            Assert.NotNull((await crew.GetFromJsonAsync<JsonObject>(Api + $"Login/{id}"))!["logoutTime"]);
         }
         finally
         {
@@ -223,6 +223,45 @@ public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn network
         {
             await ShipApiFixture.Database(db => db.ExecuteAsync(
                 "DELETE FROM DV_TRAFFIC WHERE USR_USERID = 7000000003 AND TRA_BYTESFROMVESSEL = 1048576 AND TRA_BYTESTOVESSEL = 3145728"));
+            await DeleteLogins();
+        }
+    }
+
+    [Fact]
+    public async Task TermsFromTheCloudAreShownAndAcceptedBeforeLogin()
+    {
+        await DeleteLogins();
+        var crew = await fixture.SignedIn("crew@ship.example", "Crew123!");
+        async Task<string> Revision() => (await crew.GetFromJsonAsync<JsonObject>(Api + "TermsAndConditions"))!["revisionId"]!.GetValue<string>();
+        async Task Publish(string revisionId, string content)
+        {
+            await fixture.Cloud.PutAsJsonAsync("stub/termsAndConditions", new { revisionId, content });
+            await ShipApiFixture.WaitFor(async () => await fixture.Client.GetFromJsonAsync<bool>("liveLinkNotification"), 60);
+            // The cloud tells the ship over LiveLink; 027 passes it on and the ship API fetches the terms.
+            await fixture.Cloud.PostAsJsonAsync("stub/livelink/notify", new
+            {
+                topic = "NetworkControl.QuotaTermsAndConditions", message = "{}", serviceNames = new[] { "GarratoIxdeTecShipApi.Client" }
+            });
+            await ShipApiFixture.WaitFor(async () => await Revision() == revisionId);
+        }
+        try
+        {
+            await Publish("rev-7", "Use the Internet kindly.");
+            var terms = (await crew.GetFromJsonAsync<JsonObject>(Api + "TermsAndConditions"))!;
+            Assert.True(terms["hasTermsAndConditions"]!.GetValue<bool>());
+            Assert.Equal("Use the Internet kindly.", terms["content"]!.GetValue<string>());
+            Assert.Equal(HttpStatusCode.Forbidden, (await crew.PostAsync(Api + "Login?ipAddress=10.0.0.44", null)).StatusCode);
+
+            Assert.Equal(HttpStatusCode.OK, (await crew.PutAsync(Api + "TermsAndConditions?revision=rev-7", null)).StatusCode);
+            var acceptance = Assert.Single((await fixture.Cloud.GetFromJsonAsync<JsonArray>("stub/termsAndConditions/accepted"))!)!;
+            Assert.Equal(7000000003, acceptance["UserId"]!.GetValue<long>());
+            Assert.Equal("rev-7", acceptance["Revision"]!.GetValue<string>());
+            Assert.Equal(HttpStatusCode.OK, (await crew.PostAsync(Api + "Login?ipAddress=10.0.0.44", null)).StatusCode);
+        }
+        finally
+        {
+            await Publish(string.Empty, string.Empty);
+            await ShipApiFixture.Database(db => db.ExecuteAsync("UPDATE DV_USER SET USR_TACAPPROVED = '0' WHERE USR_USERID = 7000000003"));
             await DeleteLogins();
         }
     }
