@@ -835,3 +835,10 @@ ALTER TABLE DV_INBOUNDMAIL ADD COLUMN CON_CONNECTIONID BIGINT;
 ALTER TABLE DV_OUTBOUNDMAIL ADD COLUMN CON_CONNECTIONID BIGINT;
 -- IMAP folder access (issue 10): a folder may be shared with an account group as well as with a user.
 ALTER TABLE DV_IMAPFOLDERACCESS ADD COLUMN USG_USERGROUPID BIGINT;
+
+-- issue13: Internet login ids
+CREATE SEQUENCE DV_LOGIN_SEQ;
+CREATE SEQUENCE DV_TRANSACTION_SEQ;
+
+-- issue13: the accepted terms and conditions revision is a string (AcceptTermsAndConditions, VerifyTermsAndConditionsQuery)
+ALTER TABLE DV_USER ALTER COLUMN USR_TACAPPROVED TYPE VARCHAR(4000);
