@@ -33,6 +33,7 @@ public static class ShipDatabaseSql
         ["param.TableInfo.TableName"] = "DV_USER",
         ["param.TableInfo.ColumnName"] = "USR_USERID",
         ["folderId"] = "1",
+        ["condition"] = "dl.LOG_LOGINID = :loginId",
     };
 
     private static readonly Regex Literal = new(
@@ -41,53 +42,69 @@ public static class ShipDatabaseSql
 
     private static readonly Regex ReaderCall = new(@"\.Query(?:First|Single)?(?:OrDefault)?(?:Async)?<([\w.?, ]+)>\s*\(", RegexOptions.Compiled);
 
+    /// <summary>A reader call whose first argument the literal is (or a constant joined to it).</summary>
+    private static readonly Regex ReaderCallBefore = new(@"\.Query(?:First|Single)?(?:OrDefault)?(?:Async)?<(\([^()]*\)|[\w.?, ]+)>\s*\(\s*(?:(?:\w+\.)?\w+\s*\+\s*)?$", RegexOptions.Compiled);
+
     private static readonly Regex Sqlish = new(@"^\s*(SELECT|INSERT|UPDATE|DELETE|MERGE|WITH|CREATE\s+SEQUENCE)\b", RegexOptions.IgnoreCase);
 
     private static readonly Regex Fragment = new(@"^\s*(WHERE|AND|ORDER\s+BY)\b", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// The statements, and each with the WHERE/AND/ORDER BY pieces that the code adds to it: a piece
-    /// goes to the last statement of its file, or into the mail templates' @where.
+    /// goes to the constant it is joined to, into the mail templates' @where when handed to a
+    /// Get…Where method, else to the last statement of its file. Literals joined around a variable
+    /// (" + condition + ") are one statement with the hole filled.
     /// </summary>
     public static IEnumerable<Statement> Extract(string root, params string[] folders)
     {
-        var literals = new List<(Statement Statement, bool Piece)>();
+        var literals = new List<(Statement Statement, bool Piece, string Const, string Base, bool Direct, bool ToTemplate)>();
         foreach (var folder in folders)
         foreach (var file in Directory.EnumerateFiles(Path.Combine(root, folder), "*.cs", SearchOption.AllDirectories).Order())
         {
             var text = File.ReadAllText(file);
-            foreach (Match m in Literal.Matches(text))
+            var matches = Literal.Matches(text).Where(m => !m.Groups["c"].Success).ToList();
+            for (var k = 0; k < matches.Count; k++)
             {
-                if (m.Groups["c"].Success) continue;
-                var interpolated = m.Value.StartsWith('$') || m.Value.StartsWith("@$");
-                var sql = m.Groups["raw"].Success ? m.Groups["rt"].Value
-                    : m.Groups["verb"].Success ? m.Groups["vt"].Value.Replace("\"\"", "\"")
-                    : Regex.Unescape(m.Groups["gt"].Value);
+                var m = matches[k];
+                var first = m;
+                var sql = Text(m);
+                while (k + 1 < matches.Count
+                       && Regex.Match(text[(m.Index + m.Length)..matches[k + 1].Index], @"^\s*\+\s*(\w+)\s*\+\s*$") is { Success: true } join
+                       && Holes.TryGetValue(join.Groups[1].Value, out var hole))
+                {
+                    m = matches[++k];
+                    sql += hole + Text(m);
+                }
                 var piece = Fragment.IsMatch(sql) && Regex.IsMatch(sql, @":\w|\b\w+\.\w+_") && !Holes.ContainsValue(sql);
                 if (!piece && (!Sqlish.IsMatch(sql) || !Regex.IsMatch(sql, @"\b(DV_\w+|DUAL|IMAPFOLDER_)", RegexOptions.IgnoreCase))) continue;
-                if (interpolated)
-                    sql = Regex.Replace(sql, @"\{([^{}]*)\}", h => Holes.TryGetValue(h.Groups[1].Value, out var v) ? v : h.Value)
-                        .Replace("IMAPFOLDER_1 START", "IMAPFOLDER_2 START"); // seed.sql made folder 1's
-                var line = text.AsSpan(0, m.Index).Count('\n') + 1;
+                var line = text.AsSpan(0, first.Index).Count('\n') + 1;
+                var before = text[Math.Max(0, first.Index - 300)..first.Index];
+                var direct = ReaderCallBefore.Match(before);
                 var call = ReaderCall.Match(text, m.Index + m.Length);
-                var readAs = call.Success && call.Index - m.Index < 3000
-                    ? call.Groups[1].Value.Split(',').Select(a => a.Trim().TrimEnd('?').Split('.')[^1]).ToArray()
+                var readAs = direct.Success ? (direct.Groups[1].Value.StartsWith('(') ? [] : Types(direct.Groups[1].Value))
+                    : call.Success && call.Index - m.Index < 3000 ? Types(call.Groups[1].Value)
                     : [];
-                literals.Add((new Statement(Path.GetRelativePath(root, file), line, sql.Replace("__status__", "do.OBM_STATUS"), readAs), piece));
+                literals.Add((new Statement(Path.GetRelativePath(root, file), line, sql.Replace("__status__", "do.OBM_STATUS"), readAs), piece,
+                    Regex.Match(before, @"\bconst\s+string\s+(\w+)\s*=\s*$").Groups[1].Value,
+                    Regex.Match(before, @"(\w+\.)?\w+(?=\s*\+\s*$)").Value,
+                    direct.Success, Regex.IsMatch(before, @"\w+Where\(\s*$")));
             }
         }
         var templates = literals.Where(l => l.Statement.Sql.Contains("@where")).Select(l => l.Statement).ToList();
         Statement last = null;
-        foreach (var (statement, piece) in literals)
+        foreach (var (statement, piece, _, @base, direct, toTemplate) in literals)
         {
             if (last?.File != statement.File) last = null;
             if (piece)
             {
                 var alias = Regex.Match(statement.Sql, @"\b(do|di)\.").Groups[1].Value;
-                var target = last ?? templates.FirstOrDefault(t => alias != "" && t.Sql.Contains($"FROM DV_{(alias == "do" ? "OUTBOUND" : "INBOUND")}MAIL {alias}"));
+                var constant = @base == "" ? null
+                    : literals.FirstOrDefault(l => l.Const != "" && (@base.EndsWith("." + l.Const) || @base == l.Const && l.Statement.File == statement.File)).Statement;
+                var target = constant ?? (toTemplate ? null : last)
+                    ?? templates.FirstOrDefault(t => alias != "" && t.Sql.Contains($"FROM DV_{(alias == "do" ? "OUTBOUND" : "INBOUND")}MAIL {alias}"));
                 if (target == null) continue;
                 var sql = target.Sql.Contains("@where") ? target.Sql.Replace("@where", statement.Sql) : target.Sql + " " + statement.Sql;
-                last = statement with { Sql = sql, ReadAs = target.ReadAs.Length > 0 ? target.ReadAs : statement.ReadAs };
+                last = statement with { Sql = sql, ReadAs = direct || target.ReadAs.Length == 0 ? statement.ReadAs : target.ReadAs };
             }
             else
             {
@@ -96,6 +113,19 @@ public static class ShipDatabaseSql
             yield return last with { Sql = last.Sql.Replace("@where", "WHERE 1 = 1") };
         }
     }
+
+    /// <summary>A literal's text, interpolation holes filled.</summary>
+    private static string Text(Match m)
+    {
+        var sql = m.Groups["raw"].Success ? m.Groups["rt"].Value
+            : m.Groups["verb"].Success ? m.Groups["vt"].Value.Replace("\"\"", "\"")
+            : Regex.Unescape(m.Groups["gt"].Value);
+        if (!m.Value.StartsWith('$') && !m.Value.StartsWith("@$")) return sql;
+        return Regex.Replace(sql, @"\{([^{}]*)\}", h => Holes.TryGetValue(h.Groups[1].Value, out var v) ? v : h.Value)
+            .Replace("IMAPFOLDER_1 START", "IMAPFOLDER_2 START"); // seed.sql made folder 1's
+    }
+
+    private static string[] Types(string list) => list.Split(',').Select(a => a.Trim().TrimEnd('?').Split('.')[^1]).ToArray();
 
     /// <summary>
     /// Parameters for each bind: lists for IN :x, output binds for RETURNING … INTO, and otherwise a
@@ -121,7 +151,8 @@ public static class ShipDatabaseSql
 
     private static object Value(string name, string columnType)
     {
-        if (Regex.IsMatch(name, @"(Date|Time|Now|Today|Tomorrow|^expire|^(Week|Month|Day|Query)Start)$", RegexOptions.IgnoreCase)) return DateTime.UtcNow;
+        if (columnType is null or "timestamp without time zone" or "date" &&
+            Regex.IsMatch(name, @"(Date|Time|Now|Today|Tomorrow|^expire|^(Week|Month|Day|Query|Period)Start)$", RegexOptions.IgnoreCase)) return DateTime.UtcNow;
         // Ids of seed.sql: vessel 7, every other first row 7000000001.
         if (Regex.IsMatch(name, @"^(Vessel|Ship)Id$", RegexOptions.IgnoreCase)) return 7L;
         if (Regex.IsMatch(name, @"Id$", RegexOptions.IgnoreCase) && columnType is null or "bigint") return 7000000001L;
