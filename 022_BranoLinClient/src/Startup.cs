@@ -5,19 +5,15 @@ using Access.Client.Shared;
 
 using IxdeTec.Client.Shared.Extensions;
 
-using LanvoTec.Checksum;
 using LanvoTec.ClientNotification;
 using LanvoTec.DatabaseMigration;
-using LanvoTec.Services.ClientLog;
 using LanvoTec.Services.DigitalPlaformClient;
 
 using BranoLin.Client.Common.Configuration;
-using BranoLin.Client.Common.Extensions;
 using BranoLin.Client.Configuration;
 using BranoLin.Client.CrewAuth;
 using BranoLin.Client.Data;
 using BranoLin.Client.Extensions;
-using BranoLin.Client.Models;
 using BranoLin.Client.ScheduledJobs;
 using BranoLin.Client.Services;
 using BranoLin.Client.Validations;
@@ -247,7 +243,7 @@ public class Startup
                 {
                     o.SubjectTokenTypes.Clear();
                     o.SubjectTokenTypes.Add(OpenIddictConstants.TokenTypeIdentifiers.AccessToken); // accept crew_session tokens as if they were access tokens
-                    o.SubjectTokenTypes.Add(OpenIddictConstants.TokenTypeIdentifiers.Jwt); // accept JwtBearerToken as if they were JWT tokens
+                    o.SubjectTokenTypes.Add(OpenIddictConstants.TokenTypeIdentifiers.GenericJsonWebToken); // accept JwtBearerToken as if they were JWT tokens
                     o.ActorTokenTypes.Clear(); // no actor tokens are supported in our authentication flows
                 });
                 // Crew vessel validation: validates vessel API key for token exchange with crew token type

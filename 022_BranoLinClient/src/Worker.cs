@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using Access.Client.Shared;
-using Access.Client.Shared.ConfigKeyValue;
+using static Access.Client.Shared.ConfigKeyValue;
 using BranoLin.Client.Data;
 using BranoLin.Client.Configuration;
 using BranoLin.Client.Utils;

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Access.Client.Shared.Dtos;
 using IxdeTec.Client.Mail;
-using IxdeTec.Client.Mail.Mail;
+using static IxdeTec.Client.Mail.Mail;
 using BranoLin.Client.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Access.Client.Shared;
-using Access.Client.Shared.Account;
+using static Access.Client.Shared.Account;
 using BranoLin.Client.Utils;
 using Microsoft.AspNetCore.Authentication;
 using OpenIddict.Abstractions;

@@ -38,9 +38,9 @@ public sealed class CrewAuthEnvironment
 	/// </summary>
 	public async Task<string?> GetIssuerAsync()
 	{
-		// The cache is skipped so that a vessel moved to another platform is seen on the next call
-		// rather than after the cache expires.
-		var platformUrl = await linkClient.GetServerUrl("", useCache: false);
+		// The link client is asked on every call, so a vessel moved to another platform is seen on
+		// the next call.
+		var platformUrl = await linkClient.GetServerUrl("");
 		// The lookup uses the host only and ignores case, so scheme, port and path of the platform
 		// URL do not change the result.
 		var issuer = IssuerFor(platformUrl);

@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
+using UserActivity = BranoLin.Client.Domain.UserActivity;
 
 namespace BranoLin.Client.Services;
 

@@ -27,8 +27,8 @@ public static class ClaimHelper
     {
         var claims = new List<Claim>();
         claims.AddRange(GetClaimsFromUser(user));
-        claims.Add(new Claim(CustomClaimTypes.OriginSub, originUser.Id.ToString()));
-        claims.Add(new Claim(CustomClaimTypes.OriginEmail, originUser.Email));
+        claims.Add(new Claim(AccessClientClaims.OriginSub, originUser.Id.ToString()));
+        claims.Add(new Claim(AccessClientClaims.OriginEmail, originUser.Email));
         return [.. claims];
     }
 
@@ -42,10 +42,10 @@ public static class ClaimHelper
             .SetClaim(OpenIddictConstants.Claims.Subject, user.Id.ToString(CultureInfo.InvariantCulture))
             .SetClaim(OpenIddictConstants.Claims.Email, user.Email)
             .SetClaim(OpenIddictConstants.Claims.Name, user.Name)
-            .SetClaim(CustomClaimTypes.SessionId, sessionId)
-            .SetClaim(CustomClaimTypes.Rank, user.Rank ?? string.Empty)
-            .SetClaim(CustomClaimTypes.OriginSub, originSub)
-            .SetClaim(CustomClaimTypes.OriginEmail, originEmail);
+            .SetClaim(AccessClientClaims.SessionId, sessionId)
+            .SetClaim(AccessClientClaims.Rank, user.Rank ?? string.Empty)
+            .SetClaim(AccessClientClaims.OriginSub, originSub)
+            .SetClaim(AccessClientClaims.OriginEmail, originEmail);
 
         return identity;
     }

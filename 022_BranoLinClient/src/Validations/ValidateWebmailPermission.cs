@@ -1,4 +1,5 @@
-using Access.Client.Shared.Account;
+using Access.Client.Shared;
+using static Access.Client.Shared.Account;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
 using OpenIddict.Server;

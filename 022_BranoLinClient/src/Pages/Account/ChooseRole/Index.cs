@@ -3,7 +3,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Access.Client.Shared;
-using Access.Client.Shared.Account;
+using static Access.Client.Shared.Account;
 using BranoLin.Client.Domain;
 using BranoLin.Client.Extensions;
 using BranoLin.Client.Services;
@@ -107,7 +107,7 @@ namespace BranoLin.Client.Pages.Account.ChooseRole
                     var claimsIdentity = new ClaimsIdentity(claims, "Cookies");
                     var claimsPrincipal = new ClaimsPrincipal(claimsIdentity);
 
-                    await _userActivityService.StoreUserActivity(UserActivityAccessDetailsHelper.Success, claimsPrincipal,
+                    await _userActivityService.StoreUserActivity(UserActivityAccessDetailsHelper.Success, claimsPrincipal, true,
                         clientId: PageModelHelper.GetClientIdFromReturnUrl(Input.ReturnUrl));
 
                     // A persistent cookie lasts beyond the browser session.

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using Access.Client.Shared;
-using Access.Client.Shared.Account;
+using static Access.Client.Shared.Account;
 using Grpc.Core;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Access.Client.Shared;
-using Access.Client.Shared.Account;
+using static Access.Client.Shared.Account;
 using Access.Client.Shared.Dtos;
 using BranoLin.Client.Domain;
 using BranoLin.Client.Extensions;
@@ -126,18 +126,18 @@ namespace BranoLin.Client.Pages.Account.Login
                 await _userActivityService.StoreUserActivity(
                     UserActivityAccessDetailsHelper.Failed(e.Status.Detail),
                     claimsPrincipal,
-                    logActivityAsFailed: true,
+                    isOAuth: true,
                     clientId: PageModelHelper.GetClientIdFromReturnUrl(Input.ReturnUrl));
 
                 // PermissionDenied shows the dialog saying direct login is disabled;
                 // Unauthenticated shows the server's own message.
-                if (e.StatusCode == StatusCode.PermissionDenied)
+                if (e.StatusCode == Grpc.Core.StatusCode.PermissionDenied)
                 {
                     ShowUserDirectLoginForbidden();
                     return Page();
                 }
 
-                if (e.StatusCode == StatusCode.Unauthenticated)
+                if (e.StatusCode == Grpc.Core.StatusCode.Unauthenticated)
                 {
                     ModelState.AddModelError("Input.Username", e.Status.Detail);
                     return Page();

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Access.Client.Shared;
-using Access.Client.Shared.Account;
+using static Access.Client.Shared.Account;
 using Access.Client.Shared.Dtos;
 using BranoLin.Client.Domain;
 using BranoLin.Client.Extensions;
@@ -51,7 +51,7 @@ namespace BranoLin.Client.Pages.Account.RequestSignOn
 
             var accountHire = await _accountClient.GetAccountHireAsync(new GetAccountHireRequest { Username = Account.Email });
 
-            if (accountHire.Status == HireStatus.AwaitingApproval)
+            if (accountHire.Status == HireStatus.Pending)
             {
                 return RedirectToPage("/Account/RequestSignOn/Pending/Index", new { Input?.ReturnUrl });
             }
@@ -98,14 +98,14 @@ namespace BranoLin.Client.Pages.Account.RequestSignOn
                 {
                     Id = userInfo.Id,
                     Email = userInfo.Email
-                });
+                }, true);
 
-                if (result.Status == HireStatus.Approved)
+                if (result.Status == HireStatus.Active)
                 {
                     return RedirectToPage("/Account/ChooseRole/Index", new { Input.ReturnUrl });
                 }
 
-                if (result.Status == HireStatus.AwaitingApproval)
+                if (result.Status == HireStatus.Pending)
                 {
                     return RedirectToPage("/Account/RequestSignOn/Pending/Index", new { Input.ReturnUrl });
                 }

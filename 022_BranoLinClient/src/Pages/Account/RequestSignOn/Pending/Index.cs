@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using Access.Client.Shared;
-using Access.Client.Shared.Account;
+using static Access.Client.Shared.Account;
 using BranoLin.Client.Domain;
 using BranoLin.Client.Extensions;
 using Microsoft.AspNetCore.Authentication;
@@ -36,7 +36,7 @@ namespace BranoLin.Client.Pages.Account.RequestSignOn.Pending
 
             var accountHire = await _accountClient.GetAccountHireAsync(new GetAccountHireRequest { Username = Account.Email });
 
-            if (accountHire.Status == HireStatus.Approved)
+            if (accountHire.Status == HireStatus.Active)
             {
                 return RedirectToPage("/Account/ChooseRole/Index", new { Input?.ReturnUrl });
             }
@@ -44,7 +44,7 @@ namespace BranoLin.Client.Pages.Account.RequestSignOn.Pending
             // A rejected or expired request ends the setup login, so the user has to log in again
             // and can make a new request.
             if (accountHire.Status == HireStatus.Rejected ||
-                accountHire.Status == HireStatus.Expired)
+                accountHire.Status == HireStatus.None)
             {
                 await HttpContext.SignOutAsync("RoleInitialSetup");
                 return RedirectToPage("/Account/Login/Index", new { Input?.ReturnUrl });
