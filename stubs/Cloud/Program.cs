@@ -167,6 +167,7 @@ stub.MapGet("livelink/connections", () => state.LiveLinkConnections);
 stub.MapGet("requests", (string path) =>
     state.Requests.Where(x => path == null || x.Path.Contains(path, StringComparison.OrdinalIgnoreCase)));
 
+app.MapCrewAuth();
 app.Run();
 
 /// <summary>LiveLink users are installations, named by the identity behind their token.</summary>

@@ -10,6 +10,12 @@ public class CrewAuthOptions
 
     public int DpopProofMaxAgeSeconds { get; set; } = 300;
 
+    /// <summary>
+    /// Crew.Auth issuers of platforms beyond the fixed deployments (platform host to issuer), for a
+    /// link client connected to another platform, such as the cloud stand-in of a local run.
+    /// </summary>
+    public Dictionary<string, string> IssuersByPlatformHost { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
     public TimeSpan ClockSkew => TimeSpan.FromSeconds(ClockSkewSeconds);
     public TimeSpan DpopProofMaxAge => TimeSpan.FromSeconds(DpopProofMaxAgeSeconds);
 }

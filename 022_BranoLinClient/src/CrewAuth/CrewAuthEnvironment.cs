@@ -1,5 +1,7 @@
 using LanvoTec.Services.DigitalPlaformClient;
+using BranoLin.Client.Configuration;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace BranoLin.Client.CrewAuth;
 
@@ -12,6 +14,7 @@ public sealed class CrewAuthEnvironment
 {
 	private readonly ILanvoTecClientService linkClient;
 	private readonly ILogger<CrewAuthEnvironment> logger;
+	private readonly IOptions<CrewAuthOptions> options;
 
 	/// <summary>Fixed deployment facts: the Crew.Auth each link client's platform belongs to.</summary>
 	private static readonly Dictionary<string, string> IssuersByPlatformHost = new(StringComparer.OrdinalIgnoreCase)
@@ -24,10 +27,11 @@ public sealed class CrewAuthEnvironment
 	/// <summary>
 	/// Scoped or not, it holds no state of its own; every call asks the link client again.
 	/// </summary>
-	public CrewAuthEnvironment(ILanvoTecClientService linkClient, ILogger<CrewAuthEnvironment> logger)
+	public CrewAuthEnvironment(ILanvoTecClientService linkClient, ILogger<CrewAuthEnvironment> logger, IOptions<CrewAuthOptions> options)
 	{
 		this.linkClient = linkClient;
 		this.logger = logger;
+		this.options = options;
 	}
 
 	/// <summary>The Crew.Auth issuer belonging to a platform, or <see langword="null"/> if the platform is unknown.</summary>
@@ -43,7 +47,7 @@ public sealed class CrewAuthEnvironment
 		var platformUrl = await linkClient.GetServerUrl("");
 		// The lookup uses the host only and ignores case, so scheme, port and path of the platform
 		// URL do not change the result.
-		var issuer = IssuerFor(platformUrl);
+		var issuer = IssuerFor(platformUrl) ?? options.Value.IssuersByPlatformHost.GetValueOrDefault(platformUrl.Host);
 		// An unknown platform is logged and returned as null; callers decide whether that is an
 		// error.
 		if (issuer is null)

@@ -1,0 +1,179 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using BranoLin.Client;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Quartz;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BranoLin.Client.Tests;
+
+/// <summary>
+/// The cloud stand-in and 027 as processes (README's start), with an installation stored, and
+/// 022 started in-process through its own Program/Startup on real ports (HTTP/1.1 and h2c),
+/// with a fresh database.
+/// </summary>
+public class IdentityProviderFixture : IAsyncLifetime
+{
+    private readonly List<Process> _processes = new();
+    private WebApplicationFactory<Startup> _factory;
+
+    public string CloudUrl { get; private set; }
+    public string LinkClientUrl { get; private set; }
+    public string Url { get; private set; }
+    public string GrpcUrl { get; private set; }
+    public string ShipApiGrpcUrl { get; protected set; } = "http://localhost:" + FreePort();
+    public string LinkTransferUrl { get; protected set; } = "http://localhost:" + FreePort();
+    public HttpClient Cloud { get; private set; }
+    public HttpClient LinkClient { get; private set; }
+    public IServiceProvider Services => _factory.Services;
+
+    public async Task InitializeAsync()
+    {
+        CloudUrl = $"http://localhost:{FreePort()}/";
+        StartProcess(Path.Combine("stubs", "Cloud"), "Cloud.dll", new() { ["Kestrel__Endpoints__Http__Url"] = CloudUrl });
+        Cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
+        await WaitFor(async () => (await Cloud.GetAsync("stub/livelink/connections")).IsSuccessStatusCode);
+        var identity = "ship-" + Guid.NewGuid().ToString("N")[..8];
+        (await Cloud.PostAsJsonAsync("stub/installations", new { identity, password = "secret", name = "Ship One" })).EnsureSuccessStatusCode();
+
+        LinkClientUrl = $"http://localhost:{FreePort()}/";
+        StartProcess("027_LanvoTecClientAPI", "LanvoTec.Client.API.dll", new()
+        {
+            ["Kestrel__Endpoints__Http__Url"] = LinkClientUrl,
+            ["CloudBaseUrl"] = CloudUrl,
+        }, "-c --database " + Path.Combine(Path.GetTempPath(), $"lanvotec-{Guid.NewGuid():N}.sqlite3"));
+        LinkClient = new HttpClient { BaseAddress = new Uri(LinkClientUrl) };
+        await WaitFor(async () => (await LinkClient.PutAsJsonAsync("InstallationInfo",
+            new { identity, password = "secret", name = "Ship One", blobStorageLocation = "/data/blobs" })).IsSuccessStatusCode, 60);
+
+        await BeforeStart();
+
+        Url = $"http://localhost:{FreePort()}/";
+        GrpcUrl = $"http://localhost:{FreePort()}/";
+        File.Delete("BranoLin.sqlite3");
+        _factory = new Factory(this);
+        _factory.UseKestrel();
+        _factory.StartServer();
+    }
+
+    protected virtual Task BeforeStart() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
+    {
+        if (_factory != null) await _factory.DisposeAsync();
+        foreach (var process in _processes)
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+    }
+
+    /// <summary>Starts a program of the repository from its build folder, as README does.</summary>
+    protected Process StartProcess(string folder, string dll, Dictionary<string, string> environment, string arguments = "")
+    {
+        var testBin = AppContext.BaseDirectory.TrimEnd('/');
+        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
+        var start = new ProcessStartInfo("dotnet", dll + " " + arguments)
+        {
+            WorkingDirectory = Path.Combine(RepoRoot(), folder, "bin", configuration, "net10.0"),
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var (key, value) in environment) start.Environment[key] = value;
+        var process = Process.Start(start);
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        _processes.Add(process);
+        return process;
+    }
+
+    /// <summary>Runs one of 022's Quartz jobs now and waits until it has finished.</summary>
+    public async Task RunJob(string name)
+    {
+        var scheduler = await Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
+        var done = new TaskCompletionSource();
+        var listener = new JobDoneListener(name, done);
+        scheduler.ListenerManager.AddJobListener(listener);
+        try
+        {
+            await scheduler.TriggerJob(new JobKey(name));
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            scheduler.ListenerManager.RemoveJobListener(listener.Name);
+        }
+    }
+
+    private sealed class JobDoneListener(string job, TaskCompletionSource done) : IJobListener
+    {
+        public string Name { get; } = "test-" + Guid.NewGuid();
+        public ValueTask JobToBeExecuted(IJobExecutionContext context, CancellationToken cancellationToken = default) => default;
+        public ValueTask JobExecutionVetoed(IJobExecutionContext context, CancellationToken cancellationToken = default) => default;
+        public ValueTask JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException, CancellationToken cancellationToken = default)
+        {
+            // A run of the job's own schedule may end meanwhile; only the run triggered here counts.
+            if (context.JobDetail.Key.Name == job && context.Trigger.Key.Name != job + "-trigger") done.TrySetResult();
+            return default;
+        }
+    }
+
+    public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            try
+            {
+                if (await condition()) return;
+            }
+            catch (Exception) when (DateTime.UtcNow < until)
+            {
+            }
+            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
+            await Task.Delay(200);
+        }
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+
+    private class Factory(IdentityProviderFixture fixture) : WebApplicationFactory<Startup>
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["Kestrel:Endpoints:Http:Url"] = fixture.Url,
+                ["Kestrel:Endpoints:Grpc:Url"] = fixture.GrpcUrl,
+                ["ServiceAddressOptions:LinkClientAddress"] = fixture.LinkClientUrl.TrimEnd('/'),
+                ["ServiceAddressOptions:ShipApiGrpcAddress"] = fixture.ShipApiGrpcUrl,
+                ["ServiceAddressOptions:LinkTransferAddress"] = fixture.LinkTransferUrl,
+                ["CrewAuth:IssuersByPlatformHost:localhost"] = fixture.CloudUrl + "crewauth",
+            }));
+        }
+    }
+}
