@@ -15,6 +15,9 @@ using Quartz;
 
 namespace BranoLin.Client.Tests;
 
+[CollectionDefinition("identity provider")]
+public class IdentityProviderCollection : ICollectionFixture<IdentityProviderFixture>;
+
 /// <summary>
 /// The cloud stand-in and 027 as processes (README's start), with an installation stored, and
 /// 022 started in-process through its own Program/Startup on real ports (HTTP/1.1 and h2c),

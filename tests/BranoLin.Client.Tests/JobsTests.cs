@@ -14,7 +14,8 @@ using OpenIddict.Abstractions;
 namespace BranoLin.Client.Tests;
 
 /// <summary>022's jobs that need the cloud (through 027) but not the Ship API.</summary>
-public class JobsTests(IdentityProviderFixture fx) : IClassFixture<IdentityProviderFixture>
+[Collection("identity provider")]
+public class JobsTests(IdentityProviderFixture fx)
 {
     [Fact]
     public async Task GetConfigJob_turns_the_cloud_apps_into_applications_and_deletes_removed_ones()
