@@ -19,9 +19,10 @@ namespace BranoLin.Client.Tests;
 public class IdentityProviderCollection : ICollectionFixture<IdentityProviderFixture>;
 
 /// <summary>
-/// The cloud stand-in and 027 as processes (README's start), with an installation stored, and
-/// 022 started in-process through its own Program/Startup on real ports (HTTP/1.1 and h2c),
-/// with a fresh database.
+/// The cloud stand-in, 027 and the Ship API (013, on the ship database stand-in at SHIPDB_PORT) as
+/// processes (README's start), with an installation stored, and 022 started in-process through its
+/// own Program/Startup on real ports (HTTP/1.1 and h2c), with a fresh database, once its Worker has
+/// registered the clients.
 /// </summary>
 public class IdentityProviderFixture : IAsyncLifetime
 {
@@ -32,7 +33,8 @@ public class IdentityProviderFixture : IAsyncLifetime
     public string LinkClientUrl { get; private set; }
     public string Url { get; private set; }
     public string GrpcUrl { get; private set; }
-    public string ShipApiGrpcUrl { get; protected set; } = "http://localhost:" + FreePort();
+    public string ShipApiUrl { get; private set; }
+    public string ShipApiGrpcUrl { get; private set; }
     public string LinkTransferUrl { get; protected set; } = "http://localhost:" + FreePort();
     public HttpClient Cloud { get; private set; }
     public HttpClient LinkClient { get; private set; }
@@ -40,6 +42,8 @@ public class IdentityProviderFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        Url = $"http://localhost:{FreePort()}/";
+        GrpcUrl = $"http://localhost:{FreePort()}/";
         CloudUrl = $"http://localhost:{FreePort()}/";
         StartProcess(Path.Combine("stubs", "Cloud"), "Cloud.dll", new() { ["Kestrel__Endpoints__Http__Url"] = CloudUrl });
         Cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
@@ -57,17 +61,68 @@ public class IdentityProviderFixture : IAsyncLifetime
         await WaitFor(async () => (await LinkClient.PutAsJsonAsync("InstallationInfo",
             new { identity, password = "secret", name = "Ship One", blobStorageLocation = "/data/blobs" })).IsSuccessStatusCode, 60);
 
-        await BeforeStart();
+        await StartShipApi();
 
-        Url = $"http://localhost:{FreePort()}/";
-        GrpcUrl = $"http://localhost:{FreePort()}/";
         File.Delete("BranoLin.sqlite3");
         _factory = new Factory(this);
         _factory.UseKestrel();
         _factory.StartServer();
+        await WaitFor(async () =>
+        {
+            await using var scope = Services.CreateAsyncScope();
+            var applications = scope.ServiceProvider.GetRequiredService<OpenIddict.Abstractions.IOpenIddictApplicationManager>();
+            return await applications.FindByClientIdAsync("emailclient") != null;
+        }, 60);
     }
 
-    protected virtual Task BeforeStart() => Task.CompletedTask;
+    /// <summary>
+    /// 013 reads only the appsettings.json of the folder it starts in: its own, with this run's
+    /// ports, the ship database's port and the addresses of 027 and 022.
+    /// </summary>
+    private async Task StartShipApi()
+    {
+        var own = Path.Combine(RepoRoot(), "013_IxdeTecShipAPI", "appsettings.json");
+        var settings = File.Exists(own) ? JsonNode.Parse(File.ReadAllText(own))!.AsObject() : new JsonObject();
+        ShipApiUrl = $"http://localhost:{FreePort()}/";
+        ShipApiGrpcUrl = $"http://localhost:{FreePort()}/";
+        var folder = Directory.CreateTempSubdirectory("ship-api-").FullName;
+        settings["Kestrel"] = new JsonObject
+        {
+            ["Endpoints"] = new JsonObject
+            {
+                ["Http"] = new JsonObject { ["Url"] = ShipApiUrl, ["Protocols"] = "Http1" },
+                ["Grpc"] = new JsonObject { ["Url"] = ShipApiGrpcUrl, ["Protocols"] = "Http2" },
+            },
+        };
+        settings["OracleSettings"] = new JsonObject
+        {
+            ["Host"] = "127.0.0.1", ["Port"] = ShipDatabase.Port, ["SID"] = "shipdb", ["Username"] = "g4vessel", ["Password"] = "g4vessel",
+        };
+        var addresses = settings["ServiceAddressOptions"] as JsonObject ?? new JsonObject();
+        addresses["LinkClientAddress"] = LinkClientUrl.TrimEnd('/');
+        addresses["AccessClientAddress"] = Url.TrimEnd('/');
+        addresses["AccessClientGrpcAddress"] = GrpcUrl.TrimEnd('/');
+        addresses["LinkTransferAddress"] = LinkTransferUrl;
+        settings["ServiceAddressOptions"] = addresses;
+        settings["DataDir"] = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
+        File.WriteAllText(Path.Combine(folder, "appsettings.json"), settings.ToJsonString());
+
+        StartProcess("013_IxdeTecShipAPI", "IxdeTec.Ship.API.dll", new(), "-c", folder);
+        using var channel = Grpc.Net.Client.GrpcChannel.ForAddress(ShipApiGrpcUrl);
+        var ship = new IxdeTec.Client.Ship.Ship.ShipClient(channel);
+        // Up once its gRPC endpoint answers at all.
+        await WaitFor(async () =>
+        {
+            try
+            {
+                await ship.GetShipInfoAsync(new Google.Protobuf.WellKnownTypes.Empty());
+            }
+            catch (Grpc.Core.RpcException e) when (e.StatusCode != Grpc.Core.StatusCode.Unavailable)
+            {
+            }
+            return true;
+        }, 90);
+    }
 
     public async Task DisposeAsync()
     {
@@ -79,14 +134,21 @@ public class IdentityProviderFixture : IAsyncLifetime
         }
     }
 
-    /// <summary>Starts a program of the repository from its build folder, as README does.</summary>
-    protected Process StartProcess(string folder, string dll, Dictionary<string, string> environment, string arguments = "")
+    /// <summary>The build folder of a program of the repository (the configuration of this test build).</summary>
+    private static string ProgramFolder(string folder)
     {
         var testBin = AppContext.BaseDirectory.TrimEnd('/');
         var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        var start = new ProcessStartInfo("dotnet", dll + " " + arguments)
+        return Path.Combine(RepoRoot(), folder, "bin", configuration, "net10.0");
+    }
+
+    /// <summary>Starts a program of the repository from its build folder, as README does.</summary>
+    private Process StartProcess(string folder, string dll, Dictionary<string, string> environment, string arguments = "",
+        string workingDirectory = null)
+    {
+        var start = new ProcessStartInfo("dotnet", Path.Combine(ProgramFolder(folder), dll) + " " + arguments)
         {
-            WorkingDirectory = Path.Combine(RepoRoot(), folder, "bin", configuration, "net10.0"),
+            WorkingDirectory = workingDirectory ?? ProgramFolder(folder),
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };

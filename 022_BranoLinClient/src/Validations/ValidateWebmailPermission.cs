@@ -56,7 +56,7 @@ public sealed class ValidateWebmailPermission : IOpenIddictServerHandler<OpenIdd
         // Try to get user ID from the principal subject
         var userIdClaim = result.Principal?.FindFirst("sub")?.Value;
         // The sub claim has to be a numeric account id. Anything else skips the check.
-        if (string.IsNullOrEmpty(userIdClaim) || !int.TryParse(userIdClaim, out var userId))
+        if (string.IsNullOrEmpty(userIdClaim) || !long.TryParse(userIdClaim, out var userId))
         {
             return;
         }
