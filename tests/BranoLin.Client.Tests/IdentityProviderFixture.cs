@@ -85,7 +85,7 @@ public class IdentityProviderFixture : IAsyncLifetime
         var settings = File.Exists(own) ? JsonNode.Parse(File.ReadAllText(own))!.AsObject() : new JsonObject();
         ShipApiUrl = $"http://localhost:{FreePort()}/";
         ShipApiGrpcUrl = $"http://localhost:{FreePort()}/";
-        var folder = Directory.CreateTempSubdirectory("ship-api-").FullName;
+        var folder = Directory.CreateTempSubdirectory("branolin-tests-ship-api-").FullName;
         settings["Kestrel"] = new JsonObject
         {
             ["Endpoints"] = new JsonObject

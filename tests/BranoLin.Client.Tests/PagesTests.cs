@@ -30,8 +30,7 @@ public class PagesTests(IdentityProviderFixture fx)
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             var failed = await db.UserActivities.Include(x => x.Application)
                 .Where(x => x.User.Email == "crew@ship.example" && x.Details.Contains("Failed login")).ToListAsync();
-            Assert.True(failed.Any(x => x.Application.ClientId == "shipgui"), string.Join("|", browser.Errors) + " rows: " +
-                string.Join("|", await db.UserActivities.Select(x => x.User.Email + x.Details).ToListAsync()));
+            Assert.Contains(failed, x => x.Application.ClientId == "shipgui");
         }
 
         // The seeded crew user has no role accounts, so the login goes straight back to the client.
@@ -183,7 +182,7 @@ public class PagesTests(IdentityProviderFixture fx)
         }
 
         var email = Unique("nomail");
-        await ShipDatabase.AddUser("No Mail", email, "NoMail123!", stationary: true);
+        await ShipDatabase.AddUser("No Mail", email, "NoMail123!", onHire: true);
         using (var browser = new Browser(fx.Url))
         {
             await browser.Authorize("roundcube", "openid email profile mail");

@@ -38,7 +38,7 @@ namespace IxdeTec.Ship.API.Grpc
                 Password = request.Password
             });
 
-            if (loginResult.LoginResult is LoginResult.InvalidCredentials or LoginResult.InvalidGroup or LoginResult.InvalidRoles or LoginResult.EmailNotValidated)
+            if (loginResult.LoginResult is LoginResult.InvalidEmailOrPassword or LoginResult.InvalidCredentials or LoginResult.InvalidGroup or LoginResult.InvalidRoles or LoginResult.EmailNotValidated)
                 throw new RpcException(new Status(StatusCode.Unauthenticated, "Invalid email or password"));
 
             if (loginResult.LoginResult == LoginResult.DirectLoginForbidden)
