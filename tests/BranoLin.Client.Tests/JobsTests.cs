@@ -13,7 +13,7 @@ using OpenIddict.Abstractions;
 
 namespace BranoLin.Client.Tests;
 
-/// <summary>022's jobs that need the cloud (through 027) but not the Ship API.</summary>
+/// <summary>022's Quartz jobs.</summary>
 [Collection("identity provider")]
 public class JobsTests(IdentityProviderFixture fx)
 {
@@ -62,6 +62,22 @@ public class JobsTests(IdentityProviderFixture fx)
             Assert.True(await manager.ValidateClientSecretAsync(app, "crew-secret"));
             Assert.True(await manager.HasPermissionAsync(app, OpenIddictConstants.Permissions.GrantTypes.Password));
             Assert.True(await manager.ValidateRedirectUriAsync(app, "http://localhost/crew/callback"));
+        }
+
+        // The app's password grant signs in a ship account through the Ship API.
+        using (var http = new HttpClient { BaseAddress = new Uri(fx.Url) })
+        {
+            FormUrlEncodedContent PasswordGrant(string password) => new(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password", ["client_id"] = clientId.ToString(), ["client_secret"] = "crew-secret",
+                ["username"] = "crew@ship.example", ["password"] = password, ["scope"] = "openid email profile",
+            });
+            var granted = await http.PostAsync("connect/token", PasswordGrant("Crew123!"));
+            Assert.Equal(HttpStatusCode.OK, granted.StatusCode);
+            Assert.NotNull((await granted.Content.ReadFromJsonAsync<JsonObject>())!["access_token"]);
+            var refused = await http.PostAsync("connect/token", PasswordGrant("wrong"));
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Equal("invalid_grant", (string)(await refused.Content.ReadFromJsonAsync<JsonObject>())!["error"]);
         }
 
         // The app is removed in the cloud: 027 hands out the new configuration after the

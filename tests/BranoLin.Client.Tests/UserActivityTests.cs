@@ -1,10 +1,15 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using Access.Client.Shared;
 using Access.Client.Shared.Dtos;
 using BranoLin.Client.Data;
+using Grpc.Core;
+using Grpc.Net.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using UserActivitySmtpDetails = Access.Client.Shared.Dtos.UserActivitySmtpDetails;
 
 namespace BranoLin.Client.Tests;
 
@@ -29,5 +34,63 @@ public class UserActivityTests(IdentityProviderFixture fx)
         Assert.Null(stored.Application);
         Assert.True(stored.User.IsPersonalLoginToStationaryAccount);
         Assert.Equal("Hello", JsonSerializer.Deserialize<UserActivityDetailsDto>(stored.Details).Smtp.Subject);
+    }
+
+    [Fact]
+    public async Task Bearer_reports_over_HTTP_and_gRPC_are_stored_and_SendUserActivityJob_hands_them_to_Link_Transfer()
+    {
+        using var browser = new Browser(fx.Url);
+        await browser.Authorize("shipgui", "openid email profile api mail");
+        var redirect = await browser.Submit(("Input.Username", "crew@ship.example"), ("Input.Password", "Crew123!"), ("Input.Button", "Login"));
+        var accessToken = (string)(await browser.RedeemCode(redirect, "shipgui"))["access_token"];
+
+        using var http = new HttpClient { BaseAddress = new Uri(fx.Url) };
+        var request = PagesTests.Bearer(HttpMethod.Post, "useractivity", accessToken);
+        request.Content = JsonContent.Create(new UserActivityDetailsDto { Imap = new UserActivityImapDetails { Subject = "Read over IMAP" } });
+        Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(request)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsJsonAsync("useractivity", new UserActivityDetailsDto())).StatusCode);
+
+        // As the SMTP server and the Ship API report over gRPC (h2c), with the user's token.
+        using var channel = GrpcChannel.ForAddress(fx.GrpcUrl);
+        var client = new UserActivity.UserActivityClient(channel);
+        await client.LogUserActivityAsync(new LogUserActivityRequest { Smtp = new Access.Client.Shared.UserActivitySmtpDetails { Status = "Sent", Subject = "Sent over SMTP" } },
+            new Metadata { { "Authorization", "Bearer " + accessToken } });
+        var refused = await Assert.ThrowsAsync<RpcException>(async () => await client.LogUserActivityAsync(new LogUserActivityRequest { ShipApi = new UserActivityShipApiDetails() }));
+        Assert.Equal(StatusCode.Unauthenticated, refused.StatusCode);
+
+        await using (var scope = fx.Services.CreateAsyncScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            var stored = await db.UserActivities.Include(x => x.Application).Where(x => x.User.Email == "crew@ship.example" && x.IsOAuth).ToListAsync();
+            Assert.Contains(stored, x => x.Details.Contains("Read over IMAP") && x.Application.ClientId == "shipgui");
+            Assert.Contains(stored, x => x.Details.Contains("Sent over SMTP") && x.Application.ClientId == "shipgui");
+        }
+
+        // Link Transfer (009) takes the batch with its three headers; what was sent is deleted.
+        using var linkTransfer = new HttpListener();
+        linkTransfer.Prefixes.Add(fx.LinkTransferUrl.TrimEnd('/') + "/");
+        linkTransfer.Start();
+        var received = Task.Run(async () =>
+        {
+            var context = await linkTransfer.GetContextAsync();
+            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+            var headers = context.Request.Headers;
+            context.Response.StatusCode = 200;
+            context.Response.Close();
+            return (Path: context.Request.Url!.AbsolutePath, Headers: headers, Body: body);
+        });
+        await fx.RunJob("SendUserActivityJob");
+        var sent = await received.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("/api/transfertask", sent.Path);
+        Assert.Equal("1", sent.Headers["Garrato-Transfer-Version"]);
+        Assert.Equal("im-auditlogs-user", sent.Headers["Garrato-Transfer-Topic"]);
+        Assert.Equal("application/json", sent.Headers["Garrato-Transfer-MIME"]);
+        var activities = JsonNode.Parse(sent.Body)!.AsArray();
+        Assert.Contains(activities, x => (string)x!["ClientId"] == "shipgui" && x["Details"]!["Smtp"]?["Subject"]?.GetValue<string>() == "Sent over SMTP");
+        await using (var scope = fx.Services.CreateAsyncScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            Assert.False(await db.UserActivities.AnyAsync(x => x.Details.Contains("Sent over SMTP")));
+        }
     }
 }
