@@ -107,21 +107,37 @@ public class IdentityProviderFixture : IAsyncLifetime
         settings["DataDir"] = Directory.CreateDirectory(Path.Combine(folder, "data")).FullName;
         File.WriteAllText(Path.Combine(folder, "appsettings.json"), settings.ToJsonString());
 
-        StartProcess("013_IxdeTecShipAPI", "IxdeTec.Ship.API.dll", new(), "-c", folder);
         using var channel = Grpc.Net.Client.GrpcChannel.ForAddress(ShipApiGrpcUrl);
         var ship = new IxdeTec.Client.Ship.Ship.ShipClient(channel);
-        // Up once its gRPC endpoint answers at all.
-        await WaitFor(async () =>
+        // 013 stops when a fixed port of its own (the service manager's UDP port) is held by another
+        // 013 on this machine; it is started again until it stays up.
+        var until = DateTime.UtcNow.AddMinutes(5);
+        while (true)
         {
+            var process = StartProcess("013_IxdeTecShipAPI", "IxdeTec.Ship.API.dll", new(), "-c", folder);
             try
             {
-                await ship.GetShipInfoAsync(new Google.Protobuf.WellKnownTypes.Empty());
+                // Up once its gRPC endpoint answers at all.
+                await WaitFor(async () =>
+                {
+                    if (process.HasExited) throw new ProcessExited();
+                    try
+                    {
+                        await ship.GetShipInfoAsync(new Google.Protobuf.WellKnownTypes.Empty());
+                    }
+                    catch (Grpc.Core.RpcException e) when (e.StatusCode != Grpc.Core.StatusCode.Unavailable)
+                    {
+                    }
+                    return true;
+                }, 90);
+                return;
             }
-            catch (Grpc.Core.RpcException e) when (e.StatusCode != Grpc.Core.StatusCode.Unavailable)
+            catch (ProcessExited) when (DateTime.UtcNow < until)
             {
+                _processes.Remove(process);
+                await Task.Delay(5000);
             }
-            return true;
-        }, 90);
+        }
     }
 
     public async Task DisposeAsync()
@@ -202,13 +218,15 @@ public class IdentityProviderFixture : IAsyncLifetime
             {
                 if (await condition()) return;
             }
-            catch (Exception) when (DateTime.UtcNow < until)
+            catch (Exception e) when (e is not ProcessExited && DateTime.UtcNow < until)
             {
             }
             if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
             await Task.Delay(200);
         }
     }
+
+    private sealed class ProcessExited : Exception;
 
     public static int FreePort()
     {
