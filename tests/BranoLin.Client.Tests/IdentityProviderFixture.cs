@@ -62,6 +62,7 @@ public class IdentityProviderFixture : IAsyncLifetime
             new { identity, password = "secret", name = "Ship One", blobStorageLocation = "/data/blobs" })).IsSuccessStatusCode, 60);
 
         await StartShipApi();
+        await StartLinkTransfer();
 
         File.Delete("BranoLin.sqlite3");
         _factory = new Factory(this);
@@ -73,6 +74,23 @@ public class IdentityProviderFixture : IAsyncLifetime
             var applications = scope.ServiceProvider.GetRequiredService<OpenIddict.Abstractions.IOpenIddictApplicationManager>();
             return await applications.FindByClientIdAsync("emailclient") != null;
         }, 60);
+    }
+
+    /// <summary>What Link Transfer (009) printed.</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> LinkTransferOutput { get; } = new();
+
+    /// <summary>Link Transfer (009) as README starts it, on a port of this run, in a folder of its own.</summary>
+    private async Task StartLinkTransfer()
+    {
+        var folder = Directory.CreateTempSubdirectory("branolin-tests-link-transfer-").FullName;
+        File.Copy(Path.Combine(ProgramFolder("009_MidaTec"), "appsettings.json"), Path.Combine(folder, "appsettings.json"));
+        StartProcess("009_MidaTec", "MidaTec.dll", new()
+        {
+            ["Kestrel__Endpoints__Http__Url"] = LinkTransferUrl,
+            ["ShipClientUrl"] = LinkClientUrl.TrimEnd('/'),
+        }, "--console", folder, LinkTransferOutput);
+        using var http = new HttpClient { BaseAddress = new Uri(LinkTransferUrl) };
+        await WaitFor(async () => (await http.GetAsync("api/transfertask/" + Guid.NewGuid())).StatusCode != 0, 60);
     }
 
     /// <summary>
@@ -160,7 +178,7 @@ public class IdentityProviderFixture : IAsyncLifetime
 
     /// <summary>Starts a program of the repository from its build folder, as README does.</summary>
     private Process StartProcess(string folder, string dll, Dictionary<string, string> environment, string arguments = "",
-        string workingDirectory = null)
+        string workingDirectory = null, System.Collections.Concurrent.ConcurrentQueue<string> output = null)
     {
         var start = new ProcessStartInfo("dotnet", Path.Combine(ProgramFolder(folder), dll) + " " + arguments)
         {
@@ -170,7 +188,7 @@ public class IdentityProviderFixture : IAsyncLifetime
         };
         foreach (var (key, value) in environment) start.Environment[key] = value;
         var process = Process.Start(start);
-        process.OutputDataReceived += (_, _) => { };
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) output?.Enqueue(e.Data); };
         process.ErrorDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();

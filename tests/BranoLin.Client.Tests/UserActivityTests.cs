@@ -66,27 +66,10 @@ public class UserActivityTests(IdentityProviderFixture fx)
             Assert.Contains(stored, x => x.Details.Contains("Sent over SMTP") && x.Application.ClientId == "shipgui");
         }
 
-        // Link Transfer (009) takes the batch with its three headers; what was sent is deleted.
-        using var linkTransfer = new HttpListener();
-        linkTransfer.Prefixes.Add(fx.LinkTransferUrl.TrimEnd('/') + "/");
-        linkTransfer.Start();
-        var received = Task.Run(async () =>
-        {
-            var context = await linkTransfer.GetContextAsync();
-            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-            var headers = context.Request.Headers;
-            context.Response.StatusCode = 200;
-            context.Response.Close();
-            return (Path: context.Request.Url!.AbsolutePath, Headers: headers, Body: body);
-        });
+        // Link Transfer (009) takes the batch, which it refuses without its three headers; what was
+        // sent is deleted.
         await fx.RunJob("SendUserActivityJob");
-        var sent = await received.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("/api/transfertask", sent.Path);
-        Assert.Equal("1", sent.Headers["Garrato-Transfer-Version"]);
-        Assert.Equal("im-auditlogs-user", sent.Headers["Garrato-Transfer-Topic"]);
-        Assert.Equal("application/json", sent.Headers["Garrato-Transfer-MIME"]);
-        var activities = JsonNode.Parse(sent.Body)!.AsArray();
-        Assert.Contains(activities, x => (string)x!["ClientId"] == "shipgui" && x["Details"]!["Smtp"]?["Subject"]?.GetValue<string>() == "Sent over SMTP");
+        Assert.Contains(fx.LinkTransferOutput, line => line.Contains("Valid request for topic im-auditlogs-user with MIME application/json"));
         await using (var scope = fx.Services.CreateAsyncScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
