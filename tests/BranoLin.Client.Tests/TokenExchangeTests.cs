@@ -59,7 +59,7 @@ public class TokenExchangeTests(IdentityProviderFixture fx)
         var introspection = await Introspect((string)tokens!["access_token"]);
         Assert.True((bool)introspection["active"]);
         Assert.Equal("7000000003", (string)introspection["sub"]);
-        Assert.Equal(jkt, (string)introspection["cnf"]!["jkt"]);
+        Assert.Equal(jkt, (string)introspection["dpop_jkt"]);
 
         // The same Crew.Auth token is spent; a proof signed by another key is refused.
         var replayed = await Exchange(subjectToken, Proof(dpopKey));
@@ -107,7 +107,7 @@ public class TokenExchangeTests(IdentityProviderFixture fx)
                 ["client_id"] = "workspace-native",
                 ["subject_token"] = subjectToken,
                 ["subject_token_type"] = "urn:ietf:params:oauth:token-type:jwt",
-                ["scope"] = "email profile",
+                ["scope"] = "email profile api mail",
             }),
         };
         request.Headers.Add("DPoP", proof);

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Security.Claims;
-using System.Text.Json;
 using Access.Client.Shared;
 using BranoLin.Client.CrewAuth;
 using BranoLin.Client.Utils;
@@ -180,9 +179,8 @@ public class AuthorizationController : Controller
             }
 
             var identity = await CreateIdentity(account, Guid.NewGuid().ToString(), null, null, request.GetScopes(), cancellationToken);
-            var jkt = principal.GetClaim(ValidateCrewVesselSubjectToken.DpopJktClaim);
-            identity.SetClaim(ValidateCrewVesselSubjectToken.DpopJktClaim, jkt);
-            identity.SetClaim("cnf", JsonSerializer.SerializeToElement(new { jkt }));
+            // The tokens stay bound to the DPoP key of the exchange.
+            identity.SetClaim(ValidateCrewVesselSubjectToken.DpopJktClaim, principal.GetClaim(ValidateCrewVesselSubjectToken.DpopJktClaim));
             identity.SetDestinations(GetDestinations);
             return SignIn(new ClaimsPrincipal(identity), OpenIddictServerAspNetCoreDefaults.AuthenticationScheme);
         }
