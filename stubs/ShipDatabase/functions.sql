@@ -121,3 +121,18 @@ CREATE FUNCTION quota.ip_pending_trans(user_id numeric) RETURNS numeric
 CREATE FUNCTION days_between(a timestamp, b timestamp) RETURNS numeric
     LANGUAGE sql IMMUTABLE AS $$ SELECT EXTRACT(EPOCH FROM a OPERATOR(pg_catalog.-) b) / 86400 $$;
 CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = timestamp, FUNCTION = days_between);
+
+-- Identity provider (022) sign-on approval: RespondHireCommand only marks the sign-on request approved
+-- (PHI_APPROVESTATUS 1); the ship database then holds it as the account's hire in DV_HIRE, where the hire
+-- lookups (GetMyHire, GetAccountHire, IS_USER_ONHIRE) find it.
+CREATE FUNCTION DV_PREHIRE_APPROVED() RETURNS trigger
+    LANGUAGE plpgsql AS $$
+BEGIN
+    INSERT INTO DV_HIRE (HIR_HIREID, USR_USERID, VES_VESSELID, HIR_VESSELNAME, HIR_FROM, HIR_TO)
+    VALUES (NEW.VES_VESSELID * 1000000000 + nextval('DV_HIRE_SEQ'), NEW.USR_USERID, NEW.VES_VESSELID,
+            NEW.PHI_VESSELNAME, NEW.PHI_FROM, NEW.PHI_TO);
+    RETURN NEW;
+END $$;
+CREATE TRIGGER DV_PREHIRE_APPROVED AFTER UPDATE OF PHI_APPROVESTATUS ON DV_PREHIRE
+    FOR EACH ROW WHEN (NEW.PHI_APPROVESTATUS = 1 AND OLD.PHI_APPROVESTATUS IS DISTINCT FROM 1)
+    EXECUTE FUNCTION DV_PREHIRE_APPROVED();
