@@ -833,6 +833,5 @@ CREATE TABLE DV_VESSELSCHEDULE (
 CREATE SEQUENCE DV_VESSELSCHEDULE_SEQ;
 ALTER TABLE DV_INBOUNDMAIL ADD COLUMN CON_CONNECTIONID BIGINT;
 ALTER TABLE DV_OUTBOUNDMAIL ADD COLUMN CON_CONNECTIONID BIGINT;
--- Identity provider (022) sign-on requests: CreatePreHire inserts DV_PREHIRE without PHI_APPROVESTATUS, and the
--- pending-hire lookups read a new request as 0 (awaiting approval), so the column defaults to 0.
-ALTER TABLE DV_PREHIRE ALTER COLUMN PHI_APPROVESTATUS SET DEFAULT 0;
+-- IMAP folder access (issue 10): a folder may be shared with an account group as well as with a user.
+ALTER TABLE DV_IMAPFOLDERACCESS ADD COLUMN USG_USERGROUPID BIGINT;
