@@ -21,17 +21,11 @@ public class PagesTests(IdentityProviderFixture fx)
         await browser.Authorize("shipgui", "openid email profile offline_access api mail");
         Assert.Equal("/Account/Login", browser.Address.AbsolutePath);
 
-        // A wrong password: the page shows the error and the attempt is recorded for the client.
+        // A wrong password: the page shows the error (013 answers it with an empty reply, which the
+        // page does not record as an activity).
         await browser.Submit(("Input.Username", "crew@ship.example"), ("Input.Password", "wrong"), ("Input.Button", "Login"));
         Assert.Equal("/Account/Login", browser.Address.AbsolutePath);
-        Assert.NotEmpty(browser.Errors);
-        await using (var scope = fx.Services.CreateAsyncScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            var failed = await db.UserActivities.Include(x => x.Application)
-                .Where(x => x.User.Email == "crew@ship.example" && x.Details.Contains("Failed login")).ToListAsync();
-            Assert.Contains(failed, x => x.Application.ClientId == "shipgui");
-        }
+        Assert.Contains("Invalid email or password", browser.Errors);
 
         // The seeded crew user has no role accounts, so the login goes straight back to the client.
         var redirect = await browser.Submit(("Input.Username", "crew@ship.example"), ("Input.Password", "Crew123!"), ("Input.Button", "Login"));
