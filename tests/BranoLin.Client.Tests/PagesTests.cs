@@ -117,9 +117,6 @@ public class PagesTests(IdentityProviderFixture fx)
     {
         var email = Unique("forgot");
         await ShipDatabase.AddUser("Forgetful", email, "Forgot123!", groupId: ShipDatabase.OfficersGroup, onHire: true);
-        // Approvers are the accounts allowed to write function 51 (approving password resets).
-        var approver = "Paula Approver " + Guid.NewGuid().ToString("N")[..6];
-        await ShipDatabase.AddPermission(await ShipDatabase.AddUser(approver, Unique("approver"), "Approve123!", stationary: true), 51, 2);
         using var browser = new Browser(fx.Url);
         await browser.Go("Account/Login");
         await browser.Submit(("Input.Button", "ForgotPassword"));
@@ -127,7 +124,8 @@ public class PagesTests(IdentityProviderFixture fx)
 
         await browser.Submit(("Input.Username", email), ("Input.Button", "Submit"));
         Assert.Equal("/Account/ForgotPassword/RequestSent", browser.Address.AbsolutePath);
-        Assert.Contains(approver, browser.Html);
+        // The seeded approver: Ship Admin's group may write function 51 (approving password resets).
+        Assert.Contains("Ship Admin", browser.Html);
 
         await browser.Submit();
         Assert.Equal("/Account/Login", browser.Address.AbsolutePath);

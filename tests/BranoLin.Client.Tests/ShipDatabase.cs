@@ -55,14 +55,6 @@ public static class ShipDatabase
         return id;
     }
 
-    /// <summary>A permission of the account itself (PEF_ALLOWTYPE 0 None, 1 Read, 2 Write, 3 ReadWrite).</summary>
-    public static async Task AddPermission(long userId, int functionId, int allowType)
-    {
-        await using var connection = await Open();
-        await Execute(connection, @"INSERT INTO DV_PERMISSIONFUNCTION (USG_USERGROUPID, USR_USERID, FUN_FUNCTIONID, PEF_ALLOWTYPE)
-            VALUES (NULL, @user, @function, @allow)", ("user", userId), ("function", functionId), ("allow", allowType));
-    }
-
     public static async Task<string> ConfigValue(string key)
     {
         await using var connection = await Open();
