@@ -175,7 +175,7 @@ stub.MapGet("requests", (string path) =>
 app.MapLinkTransfer(state);
 app.MapNetworkControl();
 app.MapTermsAndConditions();
-
+app.MapCrewAuth();
 app.Run();
 
 /// <summary>LiveLink users are installations, named by the identity behind their token.</summary>
