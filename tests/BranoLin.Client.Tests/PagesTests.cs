@@ -21,11 +21,16 @@ public class PagesTests(IdentityProviderFixture fx)
         await browser.Authorize("shipgui", "openid email profile offline_access api mail");
         Assert.Equal("/Account/Login", browser.Address.AbsolutePath);
 
-        // A wrong password: the page shows the error (013 answers it with an empty reply, which the
-        // page does not record as an activity).
+        // A wrong password: the page shows the error and records a failed login.
         await browser.Submit(("Input.Username", "crew@ship.example"), ("Input.Password", "wrong"), ("Input.Button", "Login"));
         Assert.Equal("/Account/Login", browser.Address.AbsolutePath);
         Assert.Contains("Invalid email or password", browser.Errors);
+        await using (var scope = fx.Services.CreateAsyncScope())
+        {
+            var details = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().UserActivities
+                .Where(x => x.User.Email == "crew@ship.example").Select(x => x.Details).ToListAsync();
+            Assert.Contains(details, d => d.Contains("Failed login"));
+        }
 
         // The seeded crew user has no role accounts, so the login goes straight back to the client.
         var redirect = await browser.Submit(("Input.Username", "crew@ship.example"), ("Input.Password", "Crew123!"), ("Input.Button", "Login"));

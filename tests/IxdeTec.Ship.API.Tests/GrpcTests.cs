@@ -27,8 +27,8 @@ public class GrpcTests(ShipApiFixture fixture)
         Assert.Equal(AuthenticationReply.ReplyOneofCase.SuccessfulAuthenticationReply, good.ReplyCase);
         Assert.Equal(7000000003, good.SuccessfulAuthenticationReply.AccountDto.Id);
         Assert.Equal("B-12", good.SuccessfulAuthenticationReply.AccountDto.UserFields["Cabin"]);
-        var bad = await account.AuthenticateAsync(new AuthenticationRequest { Username = "crew@ship.example", Password = "wrong" });
-        Assert.Equal(AuthenticationReply.ReplyOneofCase.None, bad.ReplyCase);
+        var bad = await Assert.ThrowsAsync<RpcException>(async () => await account.AuthenticateAsync(new AuthenticationRequest { Username = "crew@ship.example", Password = "wrong" }));
+        Assert.Equal(StatusCode.Unauthenticated, bad.StatusCode);
 
         var details = await account.GetAccountDetailsAsync(new GetAccountDetailsRequest { Email = "captain@ship.example" });
         Assert.Equal("Anna Captain", details.AccountDto.Name);

@@ -56,9 +56,11 @@ public class LoginQueryHandler : BaseHandler, IRequestHandler<LoginQuery, LoginR
 
     public async Task<LoginResponse> Handle(LoginQuery query, CancellationToken cancellationToken)
     {
+        // The web sign-in and the gRPC Authenticate each name a wrong e-mail or password their own way.
+        var invalid = query.HttpContext != null ? LoginResult.InvalidEmailOrPassword : LoginResult.InvalidCredentials;
         if (string.IsNullOrEmpty(query.Username) || string.IsNullOrEmpty(query.Password))
         {
-            return LoginResult.InvalidEmailOrPassword;
+            return invalid;
         }
 
         var user = await GetUser(query.Username);
@@ -66,7 +68,7 @@ public class LoginQueryHandler : BaseHandler, IRequestHandler<LoginQuery, LoginR
         // A deleted account counts as unknown; a disabled one is locked out.
         if (user == null || user.RowStatus >= 2)
         {
-            return LoginResult.InvalidEmailOrPassword;
+            return invalid;
         }
 
         if (user.RowStatus == 1)
@@ -79,7 +81,7 @@ public class LoginQueryHandler : BaseHandler, IRequestHandler<LoginQuery, LoginR
         if (!credentials.PasswordMatch)
         {
             // An app password whose creator is no longer on hire is refused as such.
-            return credentials.IsAppPassword ? LoginResult.InvalidCredentials : LoginResult.InvalidEmailOrPassword;
+            return credentials.IsAppPassword ? LoginResult.InvalidCredentials : invalid;
         }
 
         if (user.IsStationary)
