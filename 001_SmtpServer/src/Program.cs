@@ -3,6 +3,7 @@ using IxdeTec.Client.Shared.Configuration;
 using IxdeTec.Client.Shared.Extensions;
 using IxdeTec.Client.Shared.Infrastructure;
 using LanvoTec.ClientNotification;
+using Microsoft.AspNetCore.Connections;
 using LanvoTec.Serilog;
 using LanvoTec.Services.DigitalPlaformClient;
 using Serilog.Events;

@@ -1,6 +1,5 @@
 using Google.Protobuf;
 using Smtp.Server.Domain;
-using LanvoTec.identity.v1;
 
 namespace Smtp.Server.Services
 {

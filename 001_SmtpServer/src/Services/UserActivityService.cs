@@ -1,6 +1,6 @@
 using Access.Client.Shared;
 using Access.Client.Shared.Dtos;
-using Access.Client.Shared.UserActivity;
+using static Access.Client.Shared.UserActivity;
 using Grpc.Core;
 using MimeKit;
 using Smtp.Server.Domain;

@@ -27,6 +27,7 @@ public class SmtpCommandConstants {
     /// </summary>
     public static readonly byte[] DoubleLineEnding = Encoding.ASCII.GetBytes("\r\n\r\n");
     public static readonly byte[] ByeResponse = Encoding.ASCII.GetBytes("221 2.0.0 Bye\r\n");
+    public static readonly byte[] StartMailInputResponse = Encoding.ASCII.GetBytes("354 End data with <CR><LF>.<CR><LF>\r\n");
     public static readonly byte[] OkResponse = Encoding.ASCII.GetBytes("250 OK\r\n");
     public static readonly byte[] BadSyntaxResponse = Encoding.ASCII.GetBytes("500 5.5.2 Error: bad syntax\r\n");
     public static readonly byte[] MessageTooBigResponse = Encoding.ASCII.GetBytes("552 Message size exceeds fixed maximum message size\r\n");
