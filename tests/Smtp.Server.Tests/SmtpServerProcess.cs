@@ -21,9 +21,7 @@ public sealed class SmtpServerProcess : IDisposable
 
     public SmtpServerProcess(Dictionary<string, string> settings)
     {
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        Folder = Path.Combine(RepoRoot(), "001_SmtpServer", "bin", configuration, "net10.0");
+        Folder = OutputFolder();
         var start = new ProcessStartInfo(Path.Combine(Folder, "Smtp.Server"))
         {
             WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true
@@ -76,6 +74,13 @@ public sealed class SmtpServerProcess : IDisposable
             .Where(c => c[3] == "0A" && inodes.Contains(c[9]))
             .Select(c => Convert.ToInt32(c[1].Split(':')[1], 16))
             .Distinct().ToList();
+    }
+
+    /// <summary>001's output folder, of the configuration the tests are built in.</summary>
+    public static string OutputFolder()
+    {
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+        return Path.Combine(RepoRoot(), "001_SmtpServer", "bin", configuration, "net10.0");
     }
 
     public static int FreePort()

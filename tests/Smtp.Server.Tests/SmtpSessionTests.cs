@@ -1,3 +1,6 @@
+// The tests share 001's output folder (MimeMessages/, which each start cleans up): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Smtp.Server.Tests;
 
 /// <summary>
@@ -44,5 +47,23 @@ public class SmtpSessionTests : IDisposable
         var idle = System.Diagnostics.Stopwatch.StartNew();
         Assert.Null(await client.ReadLine());
         Assert.InRange(idle.Elapsed.TotalSeconds, 1.5, 10);
+    }
+}
+
+public class SmtpCleanupTests
+{
+    [Fact]
+    public async Task The_start_empties_the_temporary_mime_folder()
+    {
+        var stale = Path.Combine(SmtpServerProcess.OutputFolder(), "MimeMessages", "Temp", "stale.mim");
+        Directory.CreateDirectory(Path.GetDirectoryName(stale));
+        File.WriteAllText(stale, "Subject: left over\r\n\r\n");
+        using var server = new SmtpServerProcess(new()
+        {
+            ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://127.0.0.1:{SmtpServerProcess.FreePort()}",
+        });
+        await server.WaitForListening();
+        for (var i = 0; i < 50 && File.Exists(stale); i++) await Task.Delay(100);
+        Assert.False(File.Exists(stale));
     }
 }
