@@ -45,6 +45,11 @@ public class SmtpDataUnstufferTests
         var tooBig = await SmtpDataUnstuffer.UnstuffToStreamAsync(pipe.Reader, Stream.Null, 5, CancellationToken.None);
         Assert.Equal(SmtpDataReadStatus.MaxSizeExceeded, tooBig.Status);
 
+        // Over the limit but complete in one read: the end-of-data line is not left unread.
+        await pipe.Writer.WriteAsync(Encoding.ASCII.GetBytes("0123456789\r\n.\r\n"));
+        var complete = await SmtpDataUnstuffer.UnstuffToStreamAsync(pipe.Reader, Stream.Null, 5, CancellationToken.None);
+        Assert.Equal(new SmtpDataReadResult(SmtpDataReadStatus.Completed, 12), complete);
+
         await pipe.Writer.CompleteAsync();
         var cut = await SmtpDataUnstuffer.UnstuffToStreamAsync(pipe.Reader, Stream.Null, 100, CancellationToken.None);
         Assert.Equal(SmtpDataReadStatus.Disconnected, cut.Status);

@@ -49,14 +49,16 @@ public static partial class SmtpDataUnstuffer {
                     : buffer.End
             );
 
+            // Checked first, so MaxSizeExceeded always means the rest of the body is still to be
+            // read; a complete body over maxSize comes back Completed with its BytesWritten.
+            if (scan.IsComplete) {
+                return new SmtpDataReadResult(SmtpDataReadStatus.Completed, bytesWritten);
+            }
+
             // Important: maxSize must be enforced while reading,
             // not after the whole DATA body has been read.
             if (bytesWritten > maxSize) {
                 return new SmtpDataReadResult(SmtpDataReadStatus.MaxSizeExceeded, bytesWritten);
-            }
-
-            if (scan.IsComplete) {
-                return new SmtpDataReadResult(SmtpDataReadStatus.Completed, bytesWritten);
             }
 
             // Only reached without the terminator, so the client closed mid-body.
