@@ -32,6 +32,30 @@ public class SmtpMailTests(ShipApiFixture ship) : IClassFixture<ShipApiFixture>
         }
     }
 
+    /// <summary>
+    /// A role app password that captain@ship.example made for the stationary admin@ship.example signs
+    /// in as the admin account.
+    /// </summary>
+    [Fact]
+    public async Task Sign_in_with_a_role_app_password()
+    {
+        var appPassword = "App-" + Guid.NewGuid().ToString("N");
+        var id = 7000000000L + 900000 + Random.Shared.Next(100000);
+        await ship.Execute("INSERT INTO DV_ROLEAPPPASSWORD (RAP_ROLEAPPPASSWORDID, VES_VESSELID, USR_USERID_CREATOR, USR_USERID_TARGET, " +
+            "RAP_PASSWORD, RAP_CREATED_AT, RAP_LASTUPDATED_AT) VALUES (@id, 7, 7000000002, 7000000001, @hash, now(), now())",
+            ("id", id), ("hash", new Microsoft.AspNetCore.Identity.PasswordHasher<object>().HashPassword(null, appPassword)));
+        try
+        {
+            using var client = await Connect();
+            Assert.StartsWith("235 ", await client.Send(Plain("admin@ship.example", appPassword)));
+            Assert.Equal("250 OK", await client.Send("MAIL FROM:<admin@ship.example>"));
+        }
+        finally
+        {
+            await ship.Execute("DELETE FROM DV_ROLEAPPPASSWORD WHERE RAP_ROLEAPPPASSWORDID = @id", ("id", id));
+        }
+    }
+
     [Fact]
     public async Task Senders_are_the_signed_in_account_or_its_aliases_and_need_a_hire()
     {
