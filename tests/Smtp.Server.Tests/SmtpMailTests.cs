@@ -102,9 +102,10 @@ public class SmtpMailTests(ShipApiFixture ship) : IClassFixture<ShipApiFixture>
         Assert.StartsWith("354 ", await client.Send("DATA"));
         Assert.Equal("250 OK", await client.Send(stuffed + "."));
 
+        string filename = null;
         try
         {
-            var filename = await ship.Scalar<string>("SELECT PEM_FILENAME FROM DV_PENDINGMAIL WHERE PEM_SUBJECT = @s", ("s", subject));
+            filename = await ship.Scalar<string>("SELECT PEM_FILENAME FROM DV_PENDINGMAIL WHERE PEM_SUBJECT = @s", ("s", subject));
             Assert.Equal(Path.Combine(ship.Smtp.Folder, "MimeMessages"), Path.GetDirectoryName(filename));
             var stored = File.ReadAllText(filename);
             Assert.Matches("^Garrato-From: crew@ship.example\r\nGarrato-Recipients: " + recipient +
@@ -125,6 +126,7 @@ public class SmtpMailTests(ShipApiFixture ship) : IClassFixture<ShipApiFixture>
         }
         finally
         {
+            if (filename != null) File.Delete(filename);
             await ship.Execute("DELETE FROM DV_PENDINGMAIL WHERE PEM_SUBJECT = @s", ("s", subject));
             await ship.Execute("DELETE FROM DV_ADDRGROUPMEMBER WHERE ADR_ADDRESSID IN (SELECT ADR_ADDRESSID FROM DV_ADDRESS WHERE ADR_EMAIL = @r)", ("r", recipient));
             await ship.Execute("DELETE FROM DV_ADDRESS WHERE ADR_EMAIL = @r", ("r", recipient));
