@@ -6,53 +6,50 @@ namespace Smtp.Server.Tests;
 
 /// <summary>
 /// The Ship API (013) started from its output folder in console mode as README starts it, on free
-/// ports and the ship database stand-in (SHIPDB_PORT, 5433 by default), and 001 pointed at it. The
-/// vessel's VES_SMTPPORT is set to a free port while 001 starts, so 001 must move there.
+/// ports and a ship database cluster of its own (stubs/ShipDatabase/start.sh on a free port, so no
+/// other suite sees its changes), and 001 pointed at it. The vessel's VES_SMTPPORT is set to a free
+/// port first, so 001 must move there.
 /// </summary>
 public class ShipApiFixture : IAsyncLifetime
 {
     private Process _shipApi;
-    private string _folder;
+    private readonly string _folder = Directory.CreateTempSubdirectory("smtp-ship-api-").FullName;
+    private readonly int _databasePort = SmtpServerProcess.FreePort();
+    private readonly string _databaseFolder = Path.Combine(Path.GetTempPath(), "smtp-shipdb-" + Guid.NewGuid().ToString("N")[..8]);
 
     public SmtpServerProcess Smtp { get; private set; }
     public int SmtpPort { get; private set; }
-    public string DatabaseConnectionString { get; } =
-        $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("SHIPDB_PORT") ?? "5433"};Database=shipdb;Username=g4vessel;Password=g4vessel";
+    public string DatabaseConnectionString =>
+        $"Host=127.0.0.1;Port={_databasePort};Database=shipdb;Username=g4vessel;Password=g4vessel";
 
     /// <summary>The size limit 001 runs with here.</summary>
     public const int MaxMessageSize = 64 * 1024;
 
     public async Task InitializeAsync()
     {
+        await Run("bash", Path.Combine(SmtpServerProcess.RepoRoot(), "stubs", "ShipDatabase", "start.sh"),
+            ("SHIPDB_PORT", _databasePort.ToString()), ("SHIPDB_DIR", _databaseFolder));
+        SmtpPort = SmtpServerProcess.FreePort();
+        await Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", SmtpPort));
+
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
         var shipApiBin = Path.Combine(SmtpServerProcess.RepoRoot(), "013_IxdeTecShipAPI", "bin", configuration, "net10.0");
-        _folder = Directory.CreateTempSubdirectory("ship-api-").FullName;
         var grpcPort = SmtpServerProcess.FreePort();
         var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(shipApiBin, "appsettings.json")))!;
         settings["Kestrel"]!["Endpoints"]!["Http"]!["Url"] = $"http://localhost:{SmtpServerProcess.FreePort()}";
         settings["Kestrel"]!["Endpoints"]!["Grpc"]!["Url"] = $"http://localhost:{grpcPort}";
-        settings["OracleSettings"]!["Port"] = int.Parse(Environment.GetEnvironmentVariable("SHIPDB_PORT") ?? "5433");
+        settings["OracleSettings"]!["Port"] = _databasePort;
         File.WriteAllText(Path.Combine(_folder, "appsettings.json"), settings.ToJsonString());
         await StartShipApi(shipApiBin, grpcPort);
 
-        SmtpPort = SmtpServerProcess.FreePort();
-        var keptPort = await Scalar<int>("SELECT VES_SMTPPORT FROM DV_VESSEL");
-        await Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", SmtpPort));
-        try
+        Smtp = new SmtpServerProcess(new()
         {
-            Smtp = new SmtpServerProcess(new()
-            {
-                ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://localhost:{grpcPort}",
-                ["ServiceAddressOptions__AccessClientAddress"] = $"http://localhost:{SmtpServerProcess.FreePort()}/",
-                ["ServiceAddressOptions__AccessClientGrpcAddress"] = $"http://localhost:{SmtpServerProcess.FreePort()}",
-                ["SmtpServerOptions__MaxMessageSize"] = MaxMessageSize.ToString(),
-            });
-            await Smtp.WaitForListening(SmtpPort, 90);
-        }
-        finally
-        {
-            await Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", keptPort));
-        }
+            ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://localhost:{grpcPort}",
+            ["ServiceAddressOptions__AccessClientAddress"] = $"http://localhost:{SmtpServerProcess.FreePort()}/",
+            ["ServiceAddressOptions__AccessClientGrpcAddress"] = $"http://localhost:{SmtpServerProcess.FreePort()}",
+            ["SmtpServerOptions__MaxMessageSize"] = MaxMessageSize.ToString(),
+        });
+        await Smtp.WaitForListening(SmtpPort, 90);
     }
 
     /// <summary>
@@ -94,13 +91,26 @@ public class ShipApiFixture : IAsyncLifetime
         }
     }
 
-    public Task DisposeAsync()
+    public async Task DisposeAsync()
     {
         Smtp?.Dispose();
-        _shipApi.Kill();
-        _shipApi.WaitForExit();
+        if (_shipApi is { HasExited: false }) _shipApi.Kill();
+        _shipApi?.WaitForExit();
+        await Run("bash", $"-c \"{(Environment.UserName == "root" ? "runuser -u postgres -- " : "")}" +
+            $"/usr/lib/postgresql/15/bin/pg_ctl -D {_databaseFolder} stop -m immediate\"");
+        Directory.Delete(_databaseFolder, true);
         Directory.Delete(_folder, true);
-        return Task.CompletedTask;
+    }
+
+    private static async Task Run(string file, string arguments, params (string, string)[] environment)
+    {
+        var start = new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEndAsync();
+        await process.StandardOutput.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        if (process.ExitCode != 0) throw new Exception($"{file} {arguments}: {await error}");
     }
 
     public async Task<T> Scalar<T>(string sql, params (string Name, object Value)[] parameters)

@@ -40,20 +40,13 @@ public class SmtpMailTests(ShipApiFixture ship) : IClassFixture<ShipApiFixture>
     public async Task Sign_in_with_a_role_app_password()
     {
         var appPassword = "App-" + Guid.NewGuid().ToString("N");
-        var id = 7000000000L + 900000 + Random.Shared.Next(100000);
         await ship.Execute("INSERT INTO DV_ROLEAPPPASSWORD (RAP_ROLEAPPPASSWORDID, VES_VESSELID, USR_USERID_CREATOR, USR_USERID_TARGET, " +
-            "RAP_PASSWORD, RAP_CREATED_AT, RAP_LASTUPDATED_AT) VALUES (@id, 7, 7000000002, 7000000001, @hash, now(), now())",
-            ("id", id), ("hash", new Microsoft.AspNetCore.Identity.PasswordHasher<object>().HashPassword(null, appPassword)));
-        try
-        {
-            using var client = await Connect();
-            Assert.StartsWith("235 ", await client.Send(Plain("admin@ship.example", appPassword)));
-            Assert.Equal("250 OK", await client.Send("MAIL FROM:<admin@ship.example>"));
-        }
-        finally
-        {
-            await ship.Execute("DELETE FROM DV_ROLEAPPPASSWORD WHERE RAP_ROLEAPPPASSWORDID = @id", ("id", id));
-        }
+            "RAP_PASSWORD, RAP_CREATED_AT, RAP_LASTUPDATED_AT) VALUES (7000000900, 7, 7000000002, 7000000001, @hash, now(), now())",
+            ("hash", new Microsoft.AspNetCore.Identity.PasswordHasher<object>().HashPassword(null, appPassword)));
+
+        using var client = await Connect();
+        Assert.StartsWith("235 ", await client.Send(Plain("admin@ship.example", appPassword)));
+        Assert.Equal("250 OK", await client.Send("MAIL FROM:<admin@ship.example>"));
     }
 
     [Fact]
@@ -127,9 +120,6 @@ public class SmtpMailTests(ShipApiFixture ship) : IClassFixture<ShipApiFixture>
         finally
         {
             if (filename != null) File.Delete(filename);
-            await ship.Execute("DELETE FROM DV_PENDINGMAIL WHERE PEM_SUBJECT = @s", ("s", subject));
-            await ship.Execute("DELETE FROM DV_ADDRGROUPMEMBER WHERE ADR_ADDRESSID IN (SELECT ADR_ADDRESSID FROM DV_ADDRESS WHERE ADR_EMAIL = @r)", ("r", recipient));
-            await ship.Execute("DELETE FROM DV_ADDRESS WHERE ADR_EMAIL = @r", ("r", recipient));
         }
     }
 }
