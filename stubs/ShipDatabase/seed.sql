@@ -210,6 +210,13 @@ VALUES (7000000002, 7, 2, 7000000002, 'Iridium', '127.0.0.3', '127.0.0.1', 0, 12
 INSERT INTO DV_CARRIERVESSELCONF (CVC_CARRIERVESSELID, VEQ_VESSELEQUIPMENTID, CVC_DESCRIPTION, CVC_PRIORITY, CVC_ROWSTATUS, CVC_SERVICE,
     CVC_SKIP, CVC_ENABLEPING, CVC_SCHEDULINGALLOWED, CVC_SECUREACTIVATED, CVC_WEB4SEALOWPRIBW, CVC_WEB4SEAMEDIUMPRIBW, CVC_WEB4SEAHIGHPRIBW)
 VALUES (7000000002, 7000000002, 'Iridium', 2, 0, 1, 0, 0, 1, 0, 8, 16, 32);
+-- Hire (issue 10): GetHireByIdQuery looks an id up in DV_HIRE and DV_PREHIRE together, so pre-hire ids are kept
+-- in a range of their own (an approved pre-hire becomes a hire with a DV_HIRE_SEQ id).
+DO $$ BEGIN PERFORM setval('dv_prehire_seq', 500000000); END $$;
+-- HTTP proxy (issue 10): a cloud proxy server and a content filter policy to choose (the settings must name both).
+INSERT INTO DV_SHOREPROXY (SPX_SHOREPROXYID, SPX_DESCRIPTION, SPX_ROWSTATUS) VALUES (1, 'Cloud proxy Europe', 0);
+INSERT INTO DV_W4SFILTERPOLICY (WFP_FILTERPOLICYID, WFP_NAME, WFP_DESC, WFP_REDIRECTTO) VALUES (1, 'Family safe', 'Blocks adult content', NULL);
+INSERT INTO DV_W4SFILTERPOLICYENTRY (WFE_BLOCK, WFP_FILTERPOLICYID) VALUES (1, 1), (0, 1);
 
 -- SMTP server (001): VES_SMTPPORT is 2525 in the vessel row above. A crew member without a hire
 -- (deckhand@ship.example "Deck123!"), whom the SMTP server refuses as a sender.
