@@ -220,6 +220,7 @@ INSERT INTO DV_W4SFILTERPOLICYENTRY (WFE_BLOCK, WFP_FILTERPOLICYID) VALUES (1, 1
 
 -- issue13: the self-service quota purchase (QuotaTransactionCommand, GetTransactionsQuery)
 INSERT INTO DV_TRANSACTIONTYPE (TAT_TRANSACTIONTYPEID, TAT_DESCRIPTION) VALUES (3, 'Self-service');
+
 -- SMTP server (001): VES_SMTPPORT is 2525 in the vessel row above. A crew member without a hire
 -- (deckhand@ship.example "Deck123!"), whom the SMTP server refuses as a sender.
 INSERT INTO DV_USER (USR_USERID, VES_VESSELID, COM_COMPANYID, RAN_RANKID, USR_NAME, USR_EMAIL, USR_CRYPTED_PASSWORD, USR_ROWSTATUS,
