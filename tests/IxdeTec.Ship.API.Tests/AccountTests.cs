@@ -16,7 +16,8 @@ public class AccountTests(ShipApiFixture fixture)
         var users = (await admin.GetFromJsonAsync<JsonArray>("api/v1/Account"))!;
         Assert.Contains(users, u => u!["email"]!.GetValue<string>() == "crew@ship.example");
         var stationary = (await admin.GetFromJsonAsync<JsonArray>("api/v1/Account/Stationary"))!;
-        Assert.Equal(["admin@ship.example"], stationary.Select(u => u!["email"]!.GetValue<string>()));
+        Assert.Contains("admin@ship.example", stationary.Select(u => u!["email"]!.GetValue<string>()));
+        Assert.DoesNotContain("crew@ship.example", stationary.Select(u => u!["email"]!.GetValue<string>()));
         var groups = (await admin.GetFromJsonAsync<JsonArray>("api/v1/Account/Group"))!;
         Assert.Contains(groups, g => g!.ToJsonString().Contains("Officers"));
         Assert.Equal(3, await admin.GetFromJsonAsync<long>("api/v1/Account/Permission/Users"));

@@ -41,7 +41,9 @@ public class GrpcTests(ShipApiFixture fixture)
         Assert.Equal(7000000003, hire.AccountId);
         Assert.True(hire.ToDate.ToDateTime() > DateTime.UtcNow);
         var officers = await account.ListAccountDetailsAsync(new ListAccountDetailsRequest { GroupIds = { 7000000002 } });
-        Assert.Equal(["captain@ship.example"], officers.AccountDtos.Select(a => a.Email));
+        // Other test projects may have added accounts to the group; the crew member is in none of them.
+        Assert.Contains("captain@ship.example", officers.AccountDtos.Select(a => a.Email));
+        Assert.DoesNotContain("crew@ship.example", officers.AccountDtos.Select(a => a.Email));
         Assert.Contains((await account.ListAccountsAsync(new ListAccountsRequest())).AccountDtos, a => a.Email == "crew@ship.example");
         Assert.Equal(8, (await account.GetAccountPasswordPolicyAsync(new GetAccountPasswordPolicyRequest())).MinPasswordLength);
         Assert.True((await account.VerifyAliasAsync(new VerifyAliasRequest { AuthenticatedAsEmail = "captain@ship.example", Alias = "master@ship.example" })).Valid);
