@@ -54,7 +54,6 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-using Transmission.Shared.Extensions;
 
 namespace IxdeTec.Transmission.Client
 {

@@ -20,7 +20,7 @@ public static class AuthenticationHttpClientBuilderExtensions
     /// <summary>
     /// Adds a bearer token from the scoped token retriever to the call metadata.
     /// </summary>
-    public static async Task AddLinkCallCredentials(Metadata metadata, IServiceProvider serviceProvider)
+    public static async Task AddLinkCallCredentials(this Metadata metadata, IServiceProvider serviceProvider)
     {
         // The retriever is scoped, so a fresh scope is created because the credentials callback
         // runs outside any request scope; it is disposed once the token is read.

@@ -214,7 +214,7 @@ public static class ServiceCollectionExtensions
                 grpcChannelOptions.CompressionProviders = new List<global::Grpc.Net.Compression.ICompressionProvider>()
                 {
                     new global::Transmission.Shared.Compression.BrotliCompressionProvider(),
-                    new global::Transmission.Shared.Compression.GZipCompressionProvider(),
+                    new global::Grpc.Net.Compression.GzipCompressionProvider(System.IO.Compression.CompressionLevel.Fastest),
                 };
             });
         }

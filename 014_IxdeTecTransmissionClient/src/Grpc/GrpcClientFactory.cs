@@ -64,7 +64,7 @@ public class GrpcClientFactory<T> : IGrpcClientFactory<T> where T : ClientBase
             CompressionProviders = new List<ICompressionProvider>
             {
                 new BrotliCompressionProvider(),
-                new GZipCompressionProvider()
+                new global::Grpc.Net.Compression.GzipCompressionProvider(System.IO.Compression.CompressionLevel.Fastest)
             },
             UnsafeUseInsecureChannelCallCredentials = uri.Scheme == "http",
             Credentials =

@@ -1,6 +1,5 @@
 using IxdeTec.Client.LiveConnection;
 using IxdeTec.Transmission.Client.Db.Upload;
-using IxdeTec.Transmission.Common.Utilities;
 using System.Linq;
 
 namespace IxdeTec.Transmission.Client.DomainEntities.TransmissionDomain;

@@ -29,7 +29,7 @@ public class RefreshService : IRefreshService
         }
         
         // Saved only after the call succeeds, so a failed fetch leaves the old token in place.
-        var token = await _dpClientService.GetToken(refresh: true);
+        var token = await _dpClientService.GetToken(forceNewToken: true);
 
         authRecord.Token = token;
         await _transmissionClientContext.SaveChangesAsync();

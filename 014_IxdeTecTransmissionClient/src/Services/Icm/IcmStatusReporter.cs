@@ -39,7 +39,7 @@ namespace IxdeTec.Transmission.Client.Services.Icm
 			s.LastSync.MailsReceived = mailsReceived ?? 0;
 			s.LastSync.State = mailsReceived == null
 				? IcmSyncState.Failed
-				: (mailsReceived > 0 ? IcmSyncState.MailsReceived : IcmSyncState.Ok);
+				: (mailsReceived > 0 ? IcmSyncState.Received : IcmSyncState.UpToDate);
 		});
 
 		public Task TransfersChangedAsync(IEnumerable<TransferProgress> transfers) => UpdateAsync(

@@ -171,13 +171,12 @@ public sealed class NetworkCheck(
 
 		if (problems.Count > 0)
 		{
-			// Failures are logged with success: true, meaning the test itself ran. Skipped checks
-			// are not counted as problems.
+			// Failures are logged as a problem. Skipped checks are not counted as problems.
 			await activityLog.AddAsync(
 				"ConnectionTest",
 				problems.Count == 1 ? "Network checks: 1 problem" : $"Network checks: {problems.Count} problems",
 				string.Join("; ", problems.Select(c => $"{c.Title}: {c.Result}")),
-				success: true);
+				isProblem: true);
 		}
 
 		// The report is always sent, even when every check failed or was skipped.

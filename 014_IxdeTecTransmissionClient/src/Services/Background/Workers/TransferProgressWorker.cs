@@ -61,9 +61,9 @@ public class TransferProgressWorker : TransmissionProtocolDependantService
             
             await _activityLog.AddAsync(
                 type: "TransferStalled",
-                title: $"{TransferName(transfer)} stalled",
-                body: $"No progress for 1 min at {progress}",
-                problem: true);
+                message: $"{TransferName(transfer)} stalled",
+                detail: $"No progress for 1 min at {progress}",
+                isProblem: true);
         }
         
         await _status.TransfersChangedAsync(current);
@@ -71,7 +71,7 @@ public class TransferProgressWorker : TransmissionProtocolDependantService
 
     private static string TransferName(TransferProgress transfer)
     {
-        var verb = transfer.Direction == TransferDirection.Send ? "Sending " : "Receiving ";
+        var verb = transfer.Direction == TransferDirection.Upload ? "Sending " : "Receiving ";
         var noun = transfer.Kind == TransferKind.Mail ? "mail" : "settings update";
         return verb + noun;
     }

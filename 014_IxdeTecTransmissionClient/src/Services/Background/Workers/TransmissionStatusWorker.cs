@@ -74,15 +74,15 @@ public class TransmissionStatusWorker : TransmissionProtocolDependantService
         if (connectionStatus)
         {
             await _activityLog.AddAsync(
-                eventCode: "CloudLinkUp",
+                type: "CloudLinkUp",
                 message: "Online");
             return;
         }
 
         // Only a down transition is flagged as an error.
         await _activityLog.AddAsync(
-            eventCode: "CloudLinkDown",
+            type: "CloudLinkDown",
             message: "Offline",
-            isError: true);
+            isProblem: true);
     }
 }

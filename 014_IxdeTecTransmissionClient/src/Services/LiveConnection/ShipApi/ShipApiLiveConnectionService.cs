@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using IxdeTec.Client.LiveConnection.LiveConnection;
+using static IxdeTec.Client.LiveConnection.LiveConnection;
 using IxdeTec.Client.LiveConnection;
 using IxdeTec.Transmission.Client.Services.Icm;
 using global::Client.Common.Grpc;

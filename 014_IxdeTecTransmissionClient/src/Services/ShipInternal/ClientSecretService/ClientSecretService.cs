@@ -32,11 +32,11 @@ public class ClientSecretService : IClientSecretService
         // Every exception is retried after 10 seconds, with no retry limit. Only cancellation ends
         // the wait, so a caller without a token can wait forever for the secret.
         var retry = new RetryPolicy<Exception>(
-            action: "read " + key,
+            operationName: "read " + key,
             logger: this._logger,
             shouldRetry: _ => true,
-            // maxRetries: infinity
-            delaySeconds: _retryDelaySeconds
+            maxRetryAttempts: null,
+            backoffSeconds: _retryDelaySeconds
         );
 
         var clientSecret = await retry.ExecuteAsync(async token =>

@@ -1,6 +1,7 @@
 using System.IO.Pipelines;
 using Client.Common.Extensions;
 using IxdeTec.Transmission.Client.Configurations;
+using IxdeTec.Transmission.Client.Db;
 using IxdeTec.Transmission.Client.DomainEntities.TransmissionDomain;
 using IxdeTec.Transmission.Client.Grpc;
 using IxdeTec.Transmission.Client.Services.Checksum;
@@ -210,7 +211,7 @@ public class DownloadService : IDownloadService
                     RecipientIds = { mailFile.Recipients.Select(x => x.Id) }
                 }
             },
-            UnconfirmedFile unconfirmedFile => unconfirmedFile.Type == FileType.Replication
+            UnconfirmedFile unconfirmedFile => unconfirmedFile.Type == FileType.ReplicationData
                 ? new global::Transmission.Download.VerifyHashRequest
                 {
                     Replication = new global::Transmission.Download.VerifyReplicationHashRequest

@@ -8,6 +8,6 @@ namespace IxdeTec.Transmission.Client.Services.Transmission.Download;
 /// </summary>
 public interface IAvailableFileToDownloadRetriever
 {
-    Task<(IEnumerable<ReplicationFile>, IEnumerable<MailFile>, IEnumerable<UnconfirmedFile>)?> RetrieveAsync(
+    Task<(IEnumerable<ReplicationFile> availableReplications, IEnumerable<MailFile> filteredAvailableMails, IEnumerable<UnconfirmedFile> unconfirmedDownloads)?> RetrieveAsync(
         Carrier carrier, CancellationToken cancellationToken);
 }

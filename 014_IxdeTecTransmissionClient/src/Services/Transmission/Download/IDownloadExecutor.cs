@@ -8,5 +8,5 @@ namespace IxdeTec.Transmission.Client.Services.Transmission.Download;
 public interface IDownloadExecutor
 {
     /// <returns>(Number of downloaded replication files, number of downloaded mail files)</returns>
-    Task<(int, int)?> ExecuteAsync(CancellationToken cancellationToken);
+    Task<(int MailsFetched, int SettingsFetched)?> ExecuteAsync(CancellationToken cancellationToken);
 }

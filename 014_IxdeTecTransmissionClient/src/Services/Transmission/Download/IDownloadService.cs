@@ -7,7 +7,7 @@ namespace IxdeTec.Transmission.Client.Services.Transmission.Download;
 /// </summary>
 public interface IDownloadService
 {
-    Task<(IEnumerable<ReplicationFile>, IEnumerable<MailFile>)> GetAvailableFilesAsync(CancellationToken cancellationToken);
+    Task<(IEnumerable<ReplicationFile> Replications, IEnumerable<MailFile> Mails)> GetAvailableFilesAsync(CancellationToken cancellationToken);
     Task DownloadFileAsync(DownloadFileRequest request, CancellationToken cancellationToken);
     Task<bool> VerifyHash(VerifyDownloadFileHashRequest verifyDownloadFileHashRequest,
         CancellationToken cancellationToken);

@@ -90,7 +90,7 @@ public sealed class TransferRates
         // False sorts before true, so downloads come first. Within each direction, the transfer
         // first seen earliest comes first.
         var ordered = updates
-            .OrderBy(t => t.Progress.Direction != TransferDirection.TransferDirectionDownload)
+            .OrderBy(t => t.Progress.Direction != TransferDirection.Download)
             .ThenBy(t => t.StartedAt)
             .Select(t => t.Progress)
             .ToList();

@@ -208,8 +208,8 @@ namespace IxdeTec.Transmission.Client.Services.Transmission.Upload
                             // The tracker entry is disposed at the end of each attempt's scope,
                             // including when the upload throws.
                             using var transfer = _transferProgress.Start(
-                                TransferDirection.Outbound,
-                                fileToUpload.FileToUploadRecord.FileType == FileType.Mail ? TransferKind.Mail : TransferKind.File,
+                                TransferDirection.Upload,
+                                fileToUpload.FileToUploadRecord.FileType == FileType.Mail ? TransferKind.Mail : TransferKind.Replication,
                                 fileToUpload.FileToUploadRecord.ShipApiFileId.GetValueOrDefault(),
                                 (ulong)fileStream.Length);
 
@@ -272,14 +272,14 @@ namespace IxdeTec.Transmission.Client.Services.Transmission.Upload
         }
 
         /// <summary>
-        /// Persists the upload outcome: Succeeded on success, Pending otherwise.
+        /// Persists the upload outcome: Succeeded on success, Failed otherwise.
         /// </summary>
         private async Task UpdateStateBasedOnUploadResult(FileToUpload fileToUploadRecord, bool uploadEndedSuccessfully)
         {
             // Any outcome that reaches this point without an exception is stored. A false result,
             // from a checksum mismatch, a filter rejection or a mail that hit max retries, becomes
-            // Pending.
-            var newState = uploadEndedSuccessfully ? UploadStatus.Succeeded : UploadStatus.Pending;
+            // Failed.
+            var newState = uploadEndedSuccessfully ? UploadStatus.Succeeded : UploadStatus.Failed;
 
             fileToUploadRecord.FileToUploadRecord.UploadStatus = newState;
 

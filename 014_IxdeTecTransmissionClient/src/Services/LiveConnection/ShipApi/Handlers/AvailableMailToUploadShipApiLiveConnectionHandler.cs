@@ -62,23 +62,22 @@ public class AvailableMailToUploadShipApiLiveConnectionHandler : IShipApiLiveCon
 				// The activity entry is written only for a mail seen for the first time, so
 				// repeats do not count it twice.
 				await _activityLog.AddAsync(
-					activityType: "MailQueued",
-					description: "1 mail in outbox",
-					details:      null,
-					logToIcm: false,
-					initiatedBy: null,
-					mail: IcmActivityLog.Mail(
-						uploadId: domain.FileId,
+					type: "MailQueued",
+					message: "1 mail in outbox",
+					detail:      null,
+					user: null,
+					mails: [IcmActivityLog.Mail(
+						id: domain.FileId,
 						subject:  domain.Subject,
-						sender:   domain.Sender,
+						from:   domain.Sender,
 						to: domain.Recipients.Select(r => r.Address),
-						bytesUploaded: domain.FileSize));
+						sizeBytes: domain.FileSize)]);
 		}
 		else if (fetchedRecord.UploadStatus == UploadStatus.Failed)
 			await ResetUploadSession(fetchedRecord);
 
 		// Every branch ends here, so a duplicate announcement queues the same file again.
-		await _availableMailsChannel.EnqueueAsync(TransmissionDomain.FileToUpload.NewFileToUpload(fetchedRecord, _availableMailToUpload));
+		await _availableMailsChannel.EnqueueAsync(DomainEntities.TransmissionDomain.FileToUpload.NewFileToUpload(fetchedRecord, _availableMailToUpload));
 	}
 
 	/// <summary>

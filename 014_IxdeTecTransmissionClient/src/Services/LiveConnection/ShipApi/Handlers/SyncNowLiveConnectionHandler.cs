@@ -32,11 +32,10 @@ public class SyncNowLiveConnectionHandler : IShipApiLiveConnectionHandler
 
     public async Task HandleAsync(CancellationToken cancellationToken)
     {
-        await _activityLog.AddAsync(activityType: "SyncRequested",
-            description: $"Sync requested by {_syncNow.RequestedBy}",
-            details: null,
-            logToIcm: false,
-            initiatedBy: _syncNow.RequestedBy);
+        await _activityLog.AddAsync(type: "SyncRequested",
+            message: $"Sync requested by {_syncNow.RequestedBy}",
+            detail: null,
+            user: _syncNow.RequestedBy);
         // Arm the Download Queue check so the next consumer pass includes a
         // catch-up request, then enqueue a pass to actually kick it off.
         await _downloadCheck.RequestSyncAsync(_syncNow.RequestedBy);

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 namespace IxdeTec.Transmission.Client.Services.Transmission.Upload.Services;
 
 /// <summary>
-/// Completes an upload according to the file's type: video files are confirmed to the server and
+/// Completes an upload according to the file's type: mail files are confirmed to the server and
 /// replication files are removed locally.
 /// </summary>
 public class UploadStatusService : IUploadStatusService
@@ -32,8 +32,8 @@ public class UploadStatusService : IUploadStatusService
         _logger.LogInformation("[{ClassName}] Confirming successful upload for UploadId: {UploadId}", nameof(SucceededUploadStatusHandler),
             fileToUpload.FileToUploadRecord.UploadId);
         
-        // ShipApiFileId must have a value for video files, or accessing Value throws.
-        if (fileToUpload.FileToUploadRecord.FileType == FileType.VideoSurveillance)
+        // ShipApiFileId must have a value for mail files, or accessing Value throws.
+        if (fileToUpload.FileToUploadRecord.FileType == FileType.Mail)
         {
             await _clientStreamWriterWrapper.WriteAsync(new ClientRequest
             {
