@@ -13,6 +13,7 @@ builder.Services.AddSingleton<CloudState>();
 builder.Services.AddSingleton<IUserIdProvider, InstallationUserIdProvider>();
 builder.Services.AddSignalR().AddMessagePackProtocol();
 builder.Services.AddRequestDecompression();
+builder.AddTransmission();
 
 var app = builder.Build();
 var state = app.Services.GetRequiredService<CloudState>();
@@ -167,6 +168,7 @@ stub.MapGet("livelink/connections", () => state.LiveLinkConnections);
 stub.MapGet("requests", (string path) =>
     state.Requests.Where(x => path == null || x.Path.Contains(path, StringComparison.OrdinalIgnoreCase)));
 
+app.MapTransmission(state);
 app.Run();
 
 /// <summary>LiveLink users are installations, named by the identity behind their token.</summary>
