@@ -25,7 +25,7 @@ public class UploadAvailableMailsWorker : TransmissionProtocolDependantService
         IBackgroundTaskQueue taskQueue,
         IAvailableMailsChannel availableMailsChannel,
         IOptions<BackgroundWorkersOptions> backgroundWorkersOptions,
-        ILogger<UploadAvailableReplicationsWorker> logger) : base(serviceProvider, logger)
+        ILogger<UploadAvailableMailsWorker> logger) : base(serviceProvider, logger)
     {
         _executionInterval = TimeSpan.FromSeconds(backgroundWorkersOptions.Value.UploadAvailableFilesWorkerIntervalSeconds ?? 30);
         _taskQueue = taskQueue;
