@@ -1,0 +1,46 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using IxdeTec.Ship.API.Services.Icm;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace IxdeTec.Transmission.Client.Tests;
+
+public class LiveConnectionTests(TransmissionFixture fixture) : IClassFixture<TransmissionFixture>
+{
+    private IIcmStatusTracker Tracker => fixture.ShipApi.GetRequiredService<IIcmStatusTracker>();
+
+    /// <summary>
+    /// 014 opens the stream once 027 has an installation, the ship API takes it as its connected
+    /// client and answers TransmissionProtocolInfo (which starts 014's transfer workers); stopping
+    /// 014 closes it.
+    /// </summary>
+    [Fact]
+    public async Task ClientOpensTheLiveConnectionAndClosingItDisconnects()
+    {
+        await TransmissionFixture.WaitFor(() => Task.FromResult(Tracker.GetSnapshot().ClientConnected));
+        await TransmissionFixture.WaitFor(() => Task.FromResult(fixture.ClientLog.Any(l => l?.Contains("[UploadAvailableReplicationsWorker] Worker running") == true)));
+
+        fixture.StopClient();
+        await TransmissionFixture.WaitFor(() => Task.FromResult(!Tracker.GetSnapshot().ClientConnected));
+        Assert.NotNull(Tracker.GetSnapshot().ClientDisconnectedAt);
+
+        fixture.StartClient();
+        await TransmissionFixture.WaitFor(() => Task.FromResult(Tracker.GetSnapshot().ClientConnected));
+    }
+
+    /// <summary>The ship API asks the connected client for its activity log and its network checks against the shore.</summary>
+    [Fact]
+    public async Task ShipApiReadsTheClientsActivityAndConnectionTest()
+    {
+        await TransmissionFixture.WaitFor(() => Task.FromResult(Tracker.GetSnapshot().ClientConnected));
+        var icm = fixture.ShipApi.GetRequiredService<IcmClient>();
+
+        var activity = await icm.GetActivityAsync(false, 50, 0, false, false, CancellationToken.None);
+        Assert.Contains(activity.Events, e => e.Type == "ServiceConnected");
+
+        var test = await icm.RunConnectionTestAsync(CancellationToken.None);
+        Assert.NotNull(test);
+        Assert.Equal(["dns", "tcp", "tls", "http2"], test.Checks.Select(c => c.Id));
+        Assert.All(test.Checks, c => Assert.Equal("pass", c.Status));
+    }
+}

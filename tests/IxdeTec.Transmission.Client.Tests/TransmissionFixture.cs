@@ -1,0 +1,231 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using IxdeTec.Ship.API;
+using IxdeTec.Ship.API.Background;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IxdeTec.Transmission.Client.Tests;
+
+/// <summary>
+/// A run as README starts it, on free ports: the cloud stand-in with its https endpoint (a
+/// certificate made for the run, trusted by the run's processes through SSL_CERT_FILE) and 027 with
+/// the https cloud base address and an installation, as processes; the ship API through its own
+/// Program and Startup on the ship database stand-in (SHIPDB_PORT, default 5433); 014 as a process
+/// in its own folder.
+/// </summary>
+public class TransmissionFixture : IAsyncLifetime
+{
+    private readonly List<Process> _processes = [];
+    private WebApplicationFactory<Startup> _shipApi;
+    public string Folder { get; } = Directory.CreateTempSubdirectory("transmission-").FullName;
+    public string CloudUrl { get; private set; }
+    public string ShoreUrl { get; private set; }
+    public string LinkUrl { get; private set; }
+    public string ShipApiRestUrl { get; private set; }
+    public string ShipApiGrpcUrl { get; private set; }
+    public IServiceProvider ShipApi => _shipApi.Services;
+    public string DataDir => Path.Combine(Folder, "shipdata");
+    /// <summary>What 014 printed (its console log).</summary>
+    public ConcurrentQueue<string> ClientLog { get; } = new();
+    public HttpClient Cloud { get; private set; }
+    public string ShoreFolder => Path.Combine(Folder, "shore");
+    public string ClientFolder => Path.Combine(Folder, "client");
+    public string Certificate => Path.Combine(Folder, "shore.crt");
+    public Process Client { get; private set; }
+
+    public async Task InitializeAsync()
+    {
+        MakeCertificate();
+        CloudUrl = $"http://localhost:{FreePort()}/";
+        ShoreUrl = $"https://localhost:{FreePort()}/";
+        Start("stubs/Cloud", "Cloud.dll", null, new()
+        {
+            ["Kestrel__Endpoints__Http__Url"] = CloudUrl,
+            ["Kestrel__Endpoints__Https__Url"] = ShoreUrl,
+            ["Kestrel__Endpoints__Https__Protocols"] = "Http1AndHttp2",
+            ["Kestrel__Endpoints__Https__Certificate__Path"] = Certificate,
+            ["Kestrel__Endpoints__Https__Certificate__KeyPath"] = Path.Combine(Folder, "shore.key"),
+            ["Transmission__Folder"] = ShoreFolder,
+        });
+        Cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
+        await WaitFor(async () => (await Cloud.GetAsync("stub/livelink/connections")).IsSuccessStatusCode);
+        (await Cloud.PostAsJsonAsync("stub/installations", new { Identity = "ship-one", Password = "secret", Name = "Ship One" })).EnsureSuccessStatusCode();
+
+        LinkUrl = $"http://localhost:{FreePort()}/";
+        Start("027_LanvoTecClientAPI", "LanvoTec.Client.API.dll", $"-c --database {Path.Combine(Folder, "lanvotec.sqlite3")}", new()
+        {
+            ["Kestrel__Endpoints__Http__Url"] = LinkUrl,
+            ["CloudBaseUrl"] = ShoreUrl,
+        });
+        var link = new HttpClient { BaseAddress = new Uri(LinkUrl) };
+        await WaitFor(async () => (await link.PutAsJsonAsync("InstallationInfo",
+            new { Identity = "ship-one", Password = "secret", Name = "Ship One", BlobStorageLocation = "/data/blobs" })).IsSuccessStatusCode);
+
+        Directory.CreateDirectory(DataDir);
+        await File.WriteAllTextAsync(Path.Combine(Directory.GetCurrentDirectory(), ".version"), "1.0.0\n");
+        // Swagger reads the XML documentation beside the entry assembly, which is the test host here.
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "IxdeTec.Ship.API.xml"),
+            Path.ChangeExtension(System.Reflection.Assembly.GetEntryAssembly()!.Location, "xml"), true);
+        ShipApiRestUrl = $"http://localhost:{FreePort()}/";
+        ShipApiGrpcUrl = $"http://localhost:{FreePort()}/";
+        _shipApi = new ShipApiFactory(this);
+        _shipApi.UseKestrel();
+        _shipApi.StartServer();
+
+        Directory.CreateDirectory(ClientFolder);
+        File.Copy(Path.Combine(Bin("014_IxdeTecTransmissionClient"), "appsettings.json"), Path.Combine(ClientFolder, "appsettings.json"));
+        StartClient();
+    }
+
+    /// <summary>Starts 014 from its folder (again, after StopClient).</summary>
+    public void StartClient()
+    {
+        Client = Start("014_IxdeTecTransmissionClient", "IxdeTec.Transmission.Client.dll", null, new()
+        {
+            ["Kestrel__Endpoints__Http__Url"] = $"http://localhost:{FreePort()}/",
+            ["ServiceOptions__IxdeTecShipApiAddress"] = ShipApiGrpcUrl.TrimEnd('/'),
+            ["ServiceOptions__LinkClientAddress"] = LinkUrl.TrimEnd('/'),
+            ["BackgroundWorkersOptions__ShipApiLiveConnectionWorkerIntervalSeconds"] = "2",
+            ["BackgroundWorkersOptions__UploadAvailableFilesWorkerIntervalSeconds"] = "2",
+            ["BackgroundWorkersOptions__DownloadAvailableFilesWorkerIntervalSeconds"] = "2",
+            ["BackgroundWorkersOptions__TransmissionStatusWorkerIntervalSeconds"] = "2",
+            ["TransmissionOptions__UploadRetryIntervalSeconds"] = "1",
+        }, ClientFolder);
+        Client.OutputDataReceived += (_, line) => ClientLog.Enqueue(line.Data);
+    }
+
+    public void StopClient()
+    {
+        Client.Kill(true);
+        Client.WaitForExit();
+        _processes.Remove(Client);
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_shipApi != null) await _shipApi.DisposeAsync();
+        foreach (var process in Enumerable.Reverse(_processes))
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+    }
+
+    /// <summary>Starts a program from its build folder (or the given one), with the run's certificate trusted.</summary>
+    protected Process Start(string project, string dll, string arguments, Dictionary<string, string> environment, string workingDirectory = null)
+    {
+        var bin = Bin(project);
+        var start = new ProcessStartInfo("dotnet", $"{Path.Combine(bin, dll)} {arguments}")
+        {
+            WorkingDirectory = workingDirectory ?? bin, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        start.Environment["SSL_CERT_FILE"] = Certificate;
+        foreach (var (key, value) in environment) start.Environment[key] = value;
+        var process = Process.Start(start)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        _processes.Add(process);
+        return process;
+    }
+
+    public static string Bin(string project)
+    {
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+        return Path.Combine(RepoRoot(), project, "bin", configuration, "net10.0");
+    }
+
+    private void MakeCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(1));
+        File.WriteAllText(Certificate, certificate.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(Folder, "shore.key"), key.ExportPkcs8PrivateKeyPem());
+    }
+
+    public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            try
+            {
+                if (await condition()) return;
+            }
+            catch (Exception) when (DateTime.UtcNow < until)
+            {
+            }
+
+            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
+            await Task.Delay(250);
+        }
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
+        return dir.FullName;
+    }
+
+    private class ShipApiFactory(TransmissionFixture fixture) : WebApplicationFactory<Startup>
+    {
+        /// <summary>Program's own host builder (appsettings.json, logging, Kestrel, Startup).</summary>
+        protected override IHostBuilder CreateHostBuilder() =>
+            (IHostBuilder)typeof(Program).GetMethod("CreateHostBuilder", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+                .Invoke(null, null);
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["Kestrel:Endpoints:Http:Url"] = fixture.ShipApiRestUrl,
+                ["Kestrel:Endpoints:Grpc:Url"] = fixture.ShipApiGrpcUrl,
+                ["Kestrel:Endpoints:Grpc:Protocols"] = "Http2",
+                ["OracleSettings:Host"] = "127.0.0.1",
+                ["OracleSettings:Port"] = Environment.GetEnvironmentVariable("SHIPDB_PORT") ?? "5433",
+                ["OracleSettings:SID"] = "shipdb",
+                ["OracleSettings:Username"] = "g4vessel",
+                ["OracleSettings:Password"] = "g4vessel",
+                ["ServiceAddressOptions:LinkClientAddress"] = fixture.LinkUrl.TrimEnd('/'),
+                // 022 is not started: the REST sign-in is not used here
+                ["ServiceAddressOptions:AccessClientAddress"] = "http://localhost:5005",
+                ["ServiceAddressOptions:AccessClientGrpcAddress"] = "http://localhost:5006",
+                ["NetworkControl:Ping:IP"] = "127.0.0.1",
+                ["GatewaySpeedListener:BindAddress"] = "127.0.0.1",
+                ["DataDir"] = fixture.DataDir,
+            }));
+            // The service manager's UDP port (4592) is fixed in code; another ship API on this
+            // machine may hold it.
+            builder.ConfigureServices(services =>
+                services.Remove(services.Single(s => s.ImplementationType == typeof(ServiceManagerUdpWorker))));
+        }
+    }
+}
