@@ -5,7 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace IxdeTec.Transmission.Client.Tests;
 
-public class LiveConnectionTests(TransmissionFixture fixture) : IClassFixture<TransmissionFixture>
+[Collection(nameof(TransmissionCollection))]
+public class LiveConnectionTests(TransmissionFixture fixture)
 {
     private IIcmStatusTracker Tracker => fixture.ShipApi.GetRequiredService<IIcmStatusTracker>();
 

@@ -17,6 +17,9 @@ using Microsoft.Extensions.Hosting;
 
 namespace IxdeTec.Transmission.Client.Tests;
 
+[CollectionDefinition(nameof(TransmissionCollection))]
+public class TransmissionCollection : ICollectionFixture<TransmissionFixture>;
+
 /// <summary>
 /// A run as README starts it, on free ports: the cloud stand-in with its https endpoint (a
 /// certificate made for the run, trusted by the run's processes through SSL_CERT_FILE) and 027 with
@@ -114,6 +117,7 @@ public class TransmissionFixture : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        await File.WriteAllLinesAsync(Path.Combine(Folder, "client.log"), ClientLog);
         if (_shipApi != null) await _shipApi.DisposeAsync();
         foreach (var process in Enumerable.Reverse(_processes))
         {
