@@ -175,6 +175,7 @@ stub.MapGet("requests", (string path) =>
 
 app.MapLinkTransfer(state);
 app.MapTransmission(state);
+app.MapNetworkControl();
 
 app.Run();
 
