@@ -66,21 +66,14 @@ public class TransmissionFixture : IAsyncLifetime
         (await Cloud.PostAsJsonAsync("stub/installations", new { Identity = "ship-one", Password = "secret", Name = "Ship One" })).EnsureSuccessStatusCode();
 
         LinkUrl = $"http://localhost:{FreePort()}/";
-        Process StartLink() => Start("027_LanvoTecClientAPI", "LanvoTec.Client.API.dll", $"-c --database {Path.Combine(Folder, "lanvotec.sqlite3")}", new()
+        Start("027_LanvoTecClientAPI", "LanvoTec.Client.API.dll", $"-c --database {Path.Combine(Folder, "lanvotec.sqlite3")}", new()
         {
             ["Kestrel__Endpoints__Http__Url"] = LinkUrl,
             ["CloudBaseUrl"] = ShoreUrl,
         });
-        var first = StartLink();
         var link = new HttpClient { BaseAddress = new Uri(LinkUrl) };
         await WaitFor(async () => (await link.PutAsJsonAsync("InstallationInfo",
             new { Identity = "ship-one", Password = "secret", Name = "Ship One", BlobStorageLocation = "/data/blobs" })).IsSuccessStatusCode);
-        // 027 takes the installation id from the cloud when its LiveLink connects; started again
-        // with the installation stored, as on a ship, it has it at once.
-        first.Kill(true);
-        first.WaitForExit();
-        _processes.Remove(first);
-        StartLink();
         await WaitFor(async () => (await link.GetAsync("InstallationInfo/InstallationId")).IsSuccessStatusCode);
 
         Directory.CreateDirectory(DataDir);
