@@ -228,13 +228,9 @@ public class TransmissionFixture : IAsyncLifetime
                 ["DataDir"] = fixture.DataDir,
             }));
             // The service manager's UDP port (4592) is fixed in code; another ship API on this
-            // machine may hold it. Another ship API (the ship API tests) may also run on the same
-            // database at the same time: the workers that change gateways and the default carrier stay off.
-            Type[] off = [typeof(ServiceManagerUdpWorker), typeof(NetworkControlGatewayWorker), typeof(IxdeTec.Ship.API.Background.OneTime.SetDefaultCarrierIdWorker)];
+            // machine may hold it.
             builder.ConfigureServices(services =>
-            {
-                foreach (var worker in services.Where(s => off.Contains(s.ImplementationType)).ToList()) services.Remove(worker);
-            });
+                services.Remove(services.Single(s => s.ImplementationType == typeof(ServiceManagerUdpWorker))));
         }
     }
 }
