@@ -14,6 +14,7 @@ builder.Services.AddSingleton<IUserIdProvider, InstallationUserIdProvider>();
 // 027 sends a keep-alive every 1.5 minutes: keep a client twice that long after its last message.
 builder.Services.AddSignalR(o => o.ClientTimeoutInterval = TimeSpan.FromMinutes(3)).AddMessagePackProtocol();
 builder.Services.AddRequestDecompression();
+builder.AddTransmission();
 
 var app = builder.Build();
 var state = app.Services.GetRequiredService<CloudState>();
@@ -173,6 +174,7 @@ stub.MapGet("requests", (string path) =>
     state.Requests.Where(x => path == null || x.Path.Contains(path, StringComparison.OrdinalIgnoreCase)));
 
 app.MapLinkTransfer(state);
+app.MapTransmission(state);
 app.MapNetworkControl();
 app.MapTermsAndConditions();
 app.MapCrewAuth();
