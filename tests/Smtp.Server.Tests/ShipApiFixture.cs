@@ -102,7 +102,7 @@ public class ShipApiFixture : IAsyncLifetime
         Directory.Delete(_folder, true);
     }
 
-    private static async Task Run(string file, string arguments, params (string, string)[] environment)
+    internal static async Task Run(string file, string arguments, params (string, string)[] environment)
     {
         var start = new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var (name, value) in environment) start.Environment[name] = value;

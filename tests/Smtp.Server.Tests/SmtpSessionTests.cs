@@ -1,5 +1,5 @@
-// The tests share 001's output folder (MimeMessages/, which each start cleans up): one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The tests share 001's output folder (MimeMessages/, which each start cleans up): one at a time
+// (the assembly's CollectionBehavior comes with the linked BranoLin/IdentityProviderFixture.cs).
 
 namespace Smtp.Server.Tests;
 
