@@ -21,6 +21,24 @@ public class SmtpMailTests(ShipApiFixture ship) : IClassFixture<ShipApiFixture>
     }
 
     [Fact]
+    public async Task The_listening_port_moves_when_VES_SMTPPORT_changes()
+    {
+        var moved = SmtpServerProcess.FreePort();
+        try
+        {
+            await ship.Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", moved));
+            await ship.Smtp.WaitForListening(moved, 60);
+            using var client = ship.Smtp.Connect();
+            Assert.Equal("220 Smtp.Server", await client.ReadLine());
+        }
+        finally
+        {
+            await ship.Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", ship.SmtpPort));
+            await ship.Smtp.WaitForListening(ship.SmtpPort, 60);
+        }
+    }
+
+    [Fact]
     public async Task Sign_in_with_the_account_password()
     {
         using (var client = await Connect())

@@ -9,8 +9,9 @@ namespace IxdeTec.Client.Shared.Infrastructure;
 
 /// <summary>
 /// Asks the Ship API for the port kept for this server and points the Kestrel endpoint
-/// "KestrelListenUrl" at it, through the program's CustomConfigurationSource. Retries until the
-/// Ship API answers; a port of 0 means none is kept and leaves the endpoint as it is.
+/// "KestrelListenUrl" at it, through the program's CustomConfigurationSource, and asks again every
+/// few seconds so a changed port moves the endpoint; a port of 0 means none is kept and leaves the
+/// endpoint as it is.
 /// </summary>
 public class KestrelPortUpdateService : BackgroundService
 {
@@ -40,11 +41,10 @@ public class KestrelPortUpdateService : BackgroundService
                 var reply = await _client.GetKestrelPortAsync(
                     new KestrelPort.GetKestrelPortRequest { ServerName = _serverName },
                     cancellationToken: stoppingToken);
-                if (reply.Port > 0)
+                if (reply.Port > 0 && _configuration[ListenUrlKey] != $"http://*:{reply.Port}")
                     SetListenUrl($"http://*:{reply.Port}");
-                else
+                else if (reply.Port <= 0)
                     _logger.LogWarning("No Kestrel port is set for {ServerName}", _serverName);
-                return;
             }
             catch (RpcException e)
             {
