@@ -92,7 +92,7 @@ public class MailTransferTests(TransmissionFixture fixture)
     /// Network Control on or off (the seed has it on): off, the ship API's current carrier is the
     /// default one, as the upload and download sieves ask for it.
     /// </summary>
-    private static Task NetworkControl(bool enabled) => Database(db => db.ExecuteAsync(
+    internal static Task NetworkControl(bool enabled) => Database(db => db.ExecuteAsync(
         "UPDATE DV_DUACORECONFIG SET DUA_PRAUTOSTART = :enabled", new { enabled = enabled ? 1 : 0 }));
 
     /// <summary>A crew mail waiting to go (status 7) with its MIME file in the data folder.</summary>
