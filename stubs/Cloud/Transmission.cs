@@ -197,6 +197,8 @@ public class DownloadStandIn(TransmissionFolders folders) : Download.DownloadBas
             {
                 ChunkData = new ChunkData { Bytes = ByteString.CopyFrom(buffer, 0, read), Index = index }
             });
+            // A file "hold" in the folder keeps the download after this chunk until it is removed.
+            while (File.Exists(Path.Combine(folders.Root, "hold"))) await Task.Delay(100, context.CancellationToken);
         }
     }
 

@@ -44,4 +44,33 @@ public class LiveConnectionTests(TransmissionFixture fixture)
         Assert.Equal(["dns", "tcp", "tls", "http2"], test.Checks.Select(c => c.Id));
         Assert.All(test.Checks, c => Assert.Equal("pass", c.Status));
     }
+    /// <summary>
+    /// A download in progress (the shore holding it after its first chunk) shows in the ship API's
+    /// status with the bytes received, and leaves it once it is done.
+    /// </summary>
+    [Fact]
+    public async Task TransferProgressReachesTheShipApi()
+    {
+        var hold = Path.Combine(fixture.ShoreFolder, "hold");
+        try
+        {
+            await MailTransferTests.NetworkControl(false);
+            var offers = Directory.CreateDirectory(Path.Combine(fixture.ShoreFolder, "offers", "replication")).FullName;
+            await File.WriteAllTextAsync(hold, "");
+            await File.WriteAllBytesAsync(Path.Combine(offers, "9101"), new byte[300_000]);
+
+            await TransmissionFixture.WaitFor(() => Task.FromResult(Tracker.GetSnapshot().Transfers.Any(t => t.BytesDone == 65536)));
+            var transfer = Tracker.GetSnapshot().Transfers.Single();
+            Assert.Equal(("download", "replication"), (transfer.Direction, transfer.Kind));
+
+            File.Delete(hold);
+            await TransmissionFixture.WaitFor(() => Task.FromResult(File.Exists(Path.Combine(fixture.DataDir, "tempdir", "inb", "000000000000009101"))));
+            await TransmissionFixture.WaitFor(() => Task.FromResult(Tracker.GetSnapshot().Transfers.Count == 0));
+        }
+        finally
+        {
+            File.Delete(hold);
+            await MailTransferTests.NetworkControl(true);
+        }
+    }
 }
