@@ -81,6 +81,35 @@ public class MailTransferTests(TransmissionFixture fixture)
         }
     }
 
+    /// <summary>
+    /// With the periodic download check an hour apart, a file offered after 014's first check
+    /// comes down on 027's Transmission.Client.AvailableMails notification.
+    /// </summary>
+    [Fact]
+    public async Task AvailableMailsNotificationTriggersADownloadCheck()
+    {
+        try
+        {
+            await NetworkControl(false);
+            fixture.StopClient();
+            var started = DateTime.UtcNow;
+            fixture.StartClient(new() { ["BackgroundWorkersOptions__DownloadAvailableFilesWorkerIntervalSeconds"] = "3600" });
+            var tracker = fixture.ShipApi.GetRequiredService<IxdeTec.Ship.API.Services.Icm.IIcmStatusTracker>();
+            await TransmissionFixture.WaitFor(() => Task.FromResult(tracker.GetSnapshot().LastSuccessfulCheckAt > started));
+
+            var offers = Directory.CreateDirectory(Path.Combine(fixture.ShoreFolder, "offers", "replication")).FullName;
+            await File.WriteAllBytesAsync(Path.Combine(offers, "9201"), RandomBytes(10_000, 4));
+            await fixture.Cloud.PostAsJsonAsync("stub/livelink/notify", new { topic = "Transmission.Client.AvailableMails", message = "" });
+            await TransmissionFixture.WaitFor(() => Task.FromResult(File.Exists(Path.Combine(fixture.DataDir, "tempdir", "inb", "000000000000009201"))));
+        }
+        finally
+        {
+            fixture.StopClient();
+            fixture.StartClient();
+            await NetworkControl(true);
+        }
+    }
+
     private static byte[] RandomBytes(int length, int seed)
     {
         var bytes = new byte[length];

@@ -92,10 +92,10 @@ public class TransmissionFixture : IAsyncLifetime
         StartClient();
     }
 
-    /// <summary>Starts 014 from its folder (again, after StopClient).</summary>
-    public void StartClient()
+    /// <summary>Starts 014 from its folder (again, after StopClient), with other settings if given.</summary>
+    public void StartClient(Dictionary<string, string> settings = null)
     {
-        Client = Start("014_IxdeTecTransmissionClient", "IxdeTec.Transmission.Client.dll", null, new()
+        var environment = new Dictionary<string, string>
         {
             ["Kestrel__Endpoints__Http__Url"] = $"http://localhost:{FreePort()}/",
             ["ServiceOptions__IxdeTecShipApiAddress"] = ShipApiGrpcUrl.TrimEnd('/'),
@@ -105,7 +105,9 @@ public class TransmissionFixture : IAsyncLifetime
             ["BackgroundWorkersOptions__DownloadAvailableFilesWorkerIntervalSeconds"] = "2",
             ["BackgroundWorkersOptions__TransmissionStatusWorkerIntervalSeconds"] = "2",
             ["TransmissionOptions__UploadRetryIntervalSeconds"] = "1",
-        }, ClientFolder);
+        };
+        foreach (var (key, value) in settings ?? []) environment[key] = value;
+        Client = Start("014_IxdeTecTransmissionClient", "IxdeTec.Transmission.Client.dll", null, environment, ClientFolder);
         Client.OutputDataReceived += (_, line) => ClientLog.Enqueue(line.Data);
     }
 
