@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Text.Json.Nodes;
 using IxdeTec.Ship.API.Services.Icm;
 using Microsoft.Extensions.DependencyInjection;
@@ -12,21 +13,47 @@ public class LiveConnectionTests(TransmissionFixture fixture)
 
     /// <summary>
     /// 014 opens the stream once 027 has an installation, the ship API takes it as its connected
-    /// client and answers TransmissionProtocolInfo (which starts 014's transfer workers); stopping
-    /// 014 closes it.
+    /// client, records the live connection and answers TransmissionProtocolInfo (which starts 014's
+    /// transfer workers); /ws/status shows it, and stopping 014 closes it there.
     /// </summary>
     [Fact]
     public async Task ClientOpensTheLiveConnectionAndClosingItDisconnects()
     {
-        await TransmissionFixture.WaitFor(() => Task.FromResult(Tracker.GetSnapshot().ClientConnected));
-        await TransmissionFixture.WaitFor(() => Task.FromResult(fixture.ClientLog.Any(l => l?.Contains("[UploadAvailableReplicationsWorker] Worker running") == true)));
+        try
+        {
+            await MailTransferTests.NetworkControl(false);
+            var (_, cookies) = await fixture.SignIn();
+            using var socket = new ClientWebSocket();
+            socket.Options.Cookies = cookies;
+            await socket.ConnectAsync(new Uri(fixture.ShipApiRestUrl.Replace("http://", "ws://") + "ws/status"), CancellationToken.None);
 
-        fixture.StopClient();
-        await TransmissionFixture.WaitFor(() => Task.FromResult(!Tracker.GetSnapshot().ClientConnected));
-        Assert.NotNull(Tracker.GetSnapshot().ClientDisconnectedAt);
+            var status = await NextStatus(socket, s => s["Icm"]!["ClientConnected"]!.GetValue<bool>() && s["Status"] != null);
+            Assert.Null(status["EndTime"]?.GetValue<DateTime?>());
+            await TransmissionFixture.WaitFor(() => Task.FromResult(fixture.ClientLog.Any(l => l?.Contains("[UploadAvailableReplicationsWorker] Worker running") == true)));
 
-        fixture.StartClient();
+            fixture.StopClient();
+            status = await NextStatus(socket, s => !s["Icm"]!["ClientConnected"]!.GetValue<bool>());
+            Assert.NotNull(status["Icm"]!["ClientDisconnectedAt"]?.GetValue<DateTime?>());
+        }
+        finally
+        {
+            if (fixture.Client.HasExited) fixture.StartClient();
+            await MailTransferTests.NetworkControl(true);
+        }
         await TransmissionFixture.WaitFor(() => Task.FromResult(Tracker.GetSnapshot().ClientConnected));
+    }
+
+    /// <summary>The next message of the status socket that meets the condition.</summary>
+    private static async Task<JsonObject> NextStatus(ClientWebSocket socket, Func<JsonObject, bool> condition)
+    {
+        var buffer = new byte[1 << 20];
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        while (true)
+        {
+            var message = await socket.ReceiveAsync(buffer, timeout.Token);
+            var status = JsonNode.Parse(buffer.AsSpan(0, message.Count))!.AsObject();
+            if (condition(status)) return status;
+        }
     }
 
     /// <summary>The ship API asks the connected client for its activity log and its network checks against the shore.</summary>

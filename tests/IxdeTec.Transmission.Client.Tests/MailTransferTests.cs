@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Dapper;
 using IxdeTec.Ship.Common.Oracle;
@@ -38,6 +39,30 @@ public class MailTransferTests(TransmissionFixture fixture)
         finally
         {
             await Database(db => db.ExecuteAsync("DELETE FROM DV_OUTBOUNDMAIL WHERE OBM_OUTBOUNDMAILID IN (7100000001, 7100000002)"));
+            await NetworkControl(true);
+        }
+    }
+
+    /// <summary>
+    /// A mail put in after a periodic offer (the ship API's upload worker runs every 20 s) is
+    /// offered at once on a datagram to the service manager's UDP port.
+    /// </summary>
+    [Fact]
+    public async Task ServiceManagerDatagramOffersWaitingMailsAtOnce()
+    {
+        try
+        {
+            await NetworkControl(false);
+            await Mail(7100000011, 100);
+            await TransmissionFixture.WaitFor(() => Task.FromResult(fixture.ClientLog.Any(l => l?.Contains("OutBoundMailId: 7100000011,") == true)), 30);
+            await Mail(7100000012, 100);
+            using var udp = new UdpClient();
+            await udp.SendAsync(new byte[] { 1 }, 1, "127.0.0.1", IxdeTec.Ship.Application.ServiceConstants.ServiceManagerUdpPortNumber);
+            await TransmissionFixture.WaitFor(() => Task.FromResult(fixture.ClientLog.Any(l => l?.Contains("OutBoundMailId: 7100000012,") == true)), 10);
+        }
+        finally
+        {
+            await Database(db => db.ExecuteAsync("DELETE FROM DV_OUTBOUNDMAIL WHERE OBM_OUTBOUNDMAILID IN (7100000011, 7100000012)"));
             await NetworkControl(true);
         }
     }

@@ -22,8 +22,7 @@ public class ManualConnectTests(TransmissionFixture fixture)
         try
         {
             await MailTransferTests.NetworkControl(false);
-            var rest = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(fixture.ShipApiRestUrl) };
-            (await rest.PostAsJsonAsync("api/v1/Authentication/Login", new { username = "admin@ship.example", password = "Admin123!" })).EnsureSuccessStatusCode();
+            var (rest, _) = await fixture.SignIn();
 
             Assert.True((await rest.GetFromJsonAsync<JsonObject>("api/v1/ManualConnect/InstantMode"))!["turnedOn"]!.GetValue<bool>());
             await TransmissionFixture.WaitFor(async () =>

@@ -37,6 +37,8 @@ public class TransmissionFixture : IAsyncLifetime
     public string LinkUrl { get; private set; }
     public string ShipApiRestUrl { get; private set; }
     public string ShipApiGrpcUrl { get; private set; }
+    /// <summary>022, where 014 introspects bearer tokens; started by StartIdentityProvider.</summary>
+    public string IdentityUrl { get; } = $"http://localhost:{FreePort()}/";
     public IServiceProvider ShipApi => _shipApi.Services;
     public string DataDir => Path.Combine(Folder, "shipdata");
     /// <summary>What 014 printed (its console log).</summary>
@@ -46,6 +48,7 @@ public class TransmissionFixture : IAsyncLifetime
     public string ClientFolder => Path.Combine(Folder, "client");
     public string Certificate => Path.Combine(Folder, "shore.crt");
     public Process Client { get; private set; }
+    public string ClientUrl { get; private set; }
 
     public async Task InitializeAsync()
     {
@@ -95,11 +98,13 @@ public class TransmissionFixture : IAsyncLifetime
     /// <summary>Starts 014 from its folder (again, after StopClient), with other settings if given.</summary>
     public void StartClient(Dictionary<string, string> settings = null)
     {
+        ClientUrl = $"http://localhost:{FreePort()}/";
         var environment = new Dictionary<string, string>
         {
-            ["Kestrel__Endpoints__Http__Url"] = $"http://localhost:{FreePort()}/",
+            ["Kestrel__Endpoints__Http__Url"] = ClientUrl,
             ["ServiceOptions__IxdeTecShipApiAddress"] = ShipApiGrpcUrl.TrimEnd('/'),
             ["ServiceOptions__LinkClientAddress"] = LinkUrl.TrimEnd('/'),
+            ["ServiceOptions__AccessClientAddress"] = IdentityUrl.TrimEnd('/'),
             ["BackgroundWorkersOptions__ShipApiLiveConnectionWorkerIntervalSeconds"] = "2",
             ["BackgroundWorkersOptions__UploadAvailableFilesWorkerIntervalSeconds"] = "2",
             ["BackgroundWorkersOptions__DownloadAvailableFilesWorkerIntervalSeconds"] = "2",
@@ -109,6 +114,35 @@ public class TransmissionFixture : IAsyncLifetime
         foreach (var (key, value) in settings ?? []) environment[key] = value;
         Client = Start("014_IxdeTecTransmissionClient", "IxdeTec.Transmission.Client.dll", null, environment, ClientFolder);
         Client.OutputDataReceived += (_, line) => ClientLog.Enqueue(line.Data);
+    }
+
+    /// <summary>
+    /// Starts 022 in a folder of its own (its database there), on the ship API and 027 of this run,
+    /// and waits for its sign-in page.
+    /// </summary>
+    public async Task StartIdentityProvider()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Folder, "identity")).FullName;
+        File.Copy(Path.Combine(Bin("022_BranoLinClient"), "appsettings.json"), Path.Combine(folder, "appsettings.json"), true);
+        Start("022_BranoLinClient", "BranoLin.Client.dll", null, new()
+        {
+            ["Kestrel__Endpoints__Http__Url"] = IdentityUrl,
+            ["Kestrel__Endpoints__Grpc__Url"] = $"http://localhost:{FreePort()}/",
+            ["ServiceAddressOptions__LinkClientAddress"] = LinkUrl.TrimEnd('/'),
+            ["ServiceAddressOptions__ShipApiGrpcAddress"] = ShipApiGrpcUrl,
+            ["ServiceAddressOptions__LinkTransferAddress"] = $"http://localhost:{FreePort()}/",
+        }, folder);
+        using var http = new HttpClient { BaseAddress = new Uri(IdentityUrl) };
+        await WaitFor(async () => (await http.GetAsync(".well-known/openid-configuration")).IsSuccessStatusCode);
+    }
+
+    /// <summary>A REST client of the ship API signed in (cookie) as the ship's admin.</summary>
+    public async Task<(HttpClient Http, CookieContainer Cookies)> SignIn()
+    {
+        var cookies = new CookieContainer();
+        var rest = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { BaseAddress = new Uri(ShipApiRestUrl) };
+        (await rest.PostAsJsonAsync("api/v1/Authentication/Login", new { username = "admin@ship.example", password = "Admin123!" })).EnsureSuccessStatusCode();
+        return (rest, cookies);
     }
 
     public void StopClient()
@@ -229,10 +263,19 @@ public class TransmissionFixture : IAsyncLifetime
                 ["GatewaySpeedListener:BindAddress"] = "127.0.0.1",
                 ["DataDir"] = fixture.DataDir,
             }));
-            // The service manager's UDP port (4592) is fixed in code; another ship API on this
-            // machine may hold it.
+            // The service manager's UDP port (4592) is fixed in code; its listener stays out when
+            // another ship API on this machine holds it.
             builder.ConfigureServices(services =>
-                services.Remove(services.Single(s => s.ImplementationType == typeof(ServiceManagerUdpWorker))));
+            {
+                try
+                {
+                    new UdpClient(new IPEndPoint(IPAddress.Any, IxdeTec.Ship.Application.ServiceConstants.ServiceManagerUdpPortNumber)).Dispose();
+                }
+                catch (SocketException)
+                {
+                    services.Remove(services.Single(s => s.ImplementationType == typeof(ServiceManagerUdpWorker)));
+                }
+            });
         }
     }
 }
