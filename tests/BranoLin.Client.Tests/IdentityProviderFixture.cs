@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using BranoLin.Client;
 using Microsoft.AspNetCore.Hosting;
@@ -35,23 +34,23 @@ public class IdentityProviderFixture : IAsyncLifetime
     public string GrpcUrl { get; private set; }
     public string ShipApiUrl { get; private set; }
     public string ShipApiGrpcUrl { get; private set; }
-    public string LinkTransferUrl { get; protected set; } = "http://localhost:" + FreePort();
+    public string LinkTransferUrl { get; protected set; } = "http://localhost:" + TestRun.FreePort();
     public HttpClient Cloud { get; private set; }
     public HttpClient LinkClient { get; private set; }
     public IServiceProvider Services => _factory.Services;
 
     public async Task InitializeAsync()
     {
-        Url = $"http://localhost:{FreePort()}/";
-        GrpcUrl = $"http://localhost:{FreePort()}/";
-        CloudUrl = $"http://localhost:{FreePort()}/";
+        Url = $"http://localhost:{TestRun.FreePort()}/";
+        GrpcUrl = $"http://localhost:{TestRun.FreePort()}/";
+        CloudUrl = $"http://localhost:{TestRun.FreePort()}/";
         StartProcess(Path.Combine("stubs", "Cloud"), "Cloud.dll", new() { ["Kestrel__Endpoints__Http__Url"] = CloudUrl });
         Cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
         await WaitFor(async () => (await Cloud.GetAsync("stub/livelink/connections")).IsSuccessStatusCode);
         var identity = "ship-" + Guid.NewGuid().ToString("N")[..8];
         (await Cloud.PostAsJsonAsync("stub/installations", new { identity, password = "secret", name = "Ship One" })).EnsureSuccessStatusCode();
 
-        LinkClientUrl = $"http://localhost:{FreePort()}/";
+        LinkClientUrl = $"http://localhost:{TestRun.FreePort()}/";
         StartProcess("027_LanvoTecClientAPI", "LanvoTec.Client.API.dll", new()
         {
             ["Kestrel__Endpoints__Http__Url"] = LinkClientUrl,
@@ -83,7 +82,7 @@ public class IdentityProviderFixture : IAsyncLifetime
     private async Task StartLinkTransfer()
     {
         var folder = Directory.CreateTempSubdirectory("branolin-tests-link-transfer-").FullName;
-        File.Copy(Path.Combine(ProgramFolder("009_MidaTec"), "appsettings.json"), Path.Combine(folder, "appsettings.json"));
+        File.Copy(Path.Combine(TestRun.ProgramFolder("009_MidaTec"), "appsettings.json"), Path.Combine(folder, "appsettings.json"));
         StartProcess("009_MidaTec", "MidaTec.dll", new()
         {
             ["Kestrel__Endpoints__Http__Url"] = LinkTransferUrl,
@@ -99,10 +98,10 @@ public class IdentityProviderFixture : IAsyncLifetime
     /// </summary>
     private async Task StartShipApi()
     {
-        var own = Path.Combine(RepoRoot(), "013_IxdeTecShipAPI", "appsettings.json");
+        var own = Path.Combine(TestRun.RepoRoot(), "013_IxdeTecShipAPI", "appsettings.json");
         var settings = File.Exists(own) ? JsonNode.Parse(File.ReadAllText(own))!.AsObject() : new JsonObject();
-        ShipApiUrl = $"http://localhost:{FreePort()}/";
-        ShipApiGrpcUrl = $"http://localhost:{FreePort()}/";
+        ShipApiUrl = $"http://localhost:{TestRun.FreePort()}/";
+        ShipApiGrpcUrl = $"http://localhost:{TestRun.FreePort()}/";
         var folder = Directory.CreateTempSubdirectory("branolin-tests-ship-api-").FullName;
         settings["Kestrel"] = new JsonObject
         {
@@ -168,21 +167,13 @@ public class IdentityProviderFixture : IAsyncLifetime
         }
     }
 
-    /// <summary>The build folder of a program of the repository (the configuration of this test build).</summary>
-    private static string ProgramFolder(string folder)
-    {
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        return Path.Combine(RepoRoot(), folder, "bin", configuration, "net10.0");
-    }
-
     /// <summary>Starts a program of the repository from its build folder, as README does.</summary>
     private Process StartProcess(string folder, string dll, Dictionary<string, string> environment, string arguments = "",
         string workingDirectory = null, System.Collections.Concurrent.ConcurrentQueue<string> output = null)
     {
-        var start = new ProcessStartInfo("dotnet", Path.Combine(ProgramFolder(folder), dll) + " " + arguments)
+        var start = new ProcessStartInfo("dotnet", Path.Combine(TestRun.ProgramFolder(folder), dll) + " " + arguments)
         {
-            WorkingDirectory = workingDirectory ?? ProgramFolder(folder),
+            WorkingDirectory = workingDirectory ?? TestRun.ProgramFolder(folder),
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
@@ -227,40 +218,9 @@ public class IdentityProviderFixture : IAsyncLifetime
         }
     }
 
-    public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 20)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            try
-            {
-                if (await condition()) return;
-            }
-            catch (Exception e) when (e is not ProcessExited && DateTime.UtcNow < until)
-            {
-            }
-            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
-            await Task.Delay(200);
-        }
-    }
+    public static Task WaitFor(Func<Task<bool>> condition, int seconds = 20) => TestRun.WaitFor(condition, seconds, e => e is not ProcessExited);
 
     private sealed class ProcessExited : Exception;
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    public static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
-        return dir.FullName;
-    }
 
     private class Factory(IdentityProviderFixture fixture) : WebApplicationFactory<Startup>
     {

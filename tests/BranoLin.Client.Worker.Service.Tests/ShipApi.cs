@@ -22,7 +22,7 @@ public sealed class ShipApi(string grpcUrl, string linkClientAddress) : WebAppli
         // 013's Swagger reads the XML documentation beside the entry assembly, which is the test host here
         var entry = System.Reflection.Assembly.GetEntryAssembly()!.Location;
         File.Copy(Path.Combine(AppContext.BaseDirectory, "IxdeTec.Ship.API.xml"), Path.ChangeExtension(entry, "xml"), true);
-        var api = new ShipApi($"http://localhost:{LanvoTec.Client.API.Tests.ClientApiFixture.FreePort()}", linkClientAddress);
+        var api = new ShipApi($"http://localhost:{TestRun.FreePort()}", linkClientAddress);
         api.UseKestrel();
         api.StartServer();
         return api;
@@ -51,6 +51,6 @@ public sealed class ShipApi(string grpcUrl, string linkClientAddress) : WebAppli
             ["OracleSettings:Username"] = "g4vessel",
             ["OracleSettings:Password"] = "g4vessel",
             ["ServiceAddressOptions:LinkClientAddress"] = linkClientAddress,
-            ["ServiceAddressOptions:AccessClientAddress"] = $"http://localhost:{LanvoTec.Client.API.Tests.ClientApiFixture.FreePort()}",
+            ["ServiceAddressOptions:AccessClientAddress"] = $"http://localhost:{TestRun.FreePort()}",
         }); });
 }

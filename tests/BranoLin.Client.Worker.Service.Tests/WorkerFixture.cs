@@ -29,7 +29,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
     public JobRecorder Runs { get; } = new();
     public ConcurrentQueue<string> ConnectedClients { get; } = new();
     public string DirectoryFile { get; } = Path.Combine(Path.GetTempPath(), $"ad-{Guid.NewGuid():N}.json");
-    protected virtual string ShipApiGrpcAddress => $"http://localhost:{FreePort()}";
+    protected virtual string ShipApiGrpcAddress => $"http://localhost:{TestRun.FreePort()}";
 
     /// <summary>What the cloud holds for GarratoDorranoOnPrem before 012 starts (null: nothing).</summary>
     protected virtual object InitialConfig => null;

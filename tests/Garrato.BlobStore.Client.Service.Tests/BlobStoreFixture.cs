@@ -24,10 +24,8 @@ public sealed class BlobStoreFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(Root);
-        var upstreamPort = FreePort();
-        var repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var stub = Path.Combine(repo, "stubs/BlobStoreUpstream/bin", configuration, "net10.0");
+        var upstreamPort = TestRun.FreePort();
+        var stub = TestRun.ProgramFolder("stubs/BlobStoreUpstream");
         var psi = new ProcessStartInfo("dotnet",
             [Path.Combine(stub, "BlobStoreUpstream.dll"), "--urls", $"http://localhost:{upstreamPort}", "--Store", Path.Combine(Root, "upstream/")])
         { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = stub };
@@ -35,7 +33,7 @@ public sealed class BlobStoreFixture : IAsyncLifetime
         _upstream.BeginOutputReadLine();
         _upstream.BeginErrorReadLine();
 
-        var tokenPort = FreePort();
+        var tokenPort = TestRun.FreePort();
         _tokens = new HttpListener();
         _tokens.Prefixes.Add($"http://localhost:{tokenPort}/");
         _tokens.Start();
@@ -49,7 +47,7 @@ public sealed class BlobStoreFixture : IAsyncLifetime
             }
         });
 
-        var port = FreePort();
+        var port = TestRun.FreePort();
         ServiceUri = new Uri($"http://localhost:{port}");
         Environment.SetEnvironmentVariable("Kestrel__Endpoints__Grpc__Url", ServiceUri.ToString());
         Environment.SetEnvironmentVariable("LinkClientUrl", $"http://localhost:{tokenPort}");
@@ -123,15 +121,6 @@ public sealed class BlobStoreFixture : IAsyncLifetime
         await maintenance.SetDeleteTimeOfZeroRefCountChunksAsync(DateTime.UtcNow.AddMinutes(-1));
         Assert.True(await maintenance.RemoveZeroRefCountChunksAsync() > 0);
         await maintenance.RemoveUnusedBlobFilesAsync();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using Grpc.Core;
 using IxdeTec.Client.KestrelPort;
 using IxdeTec.Client.Shared.Configuration;
@@ -21,7 +20,7 @@ namespace IxdeTec.Client.Tests;
 public class KestrelPortServer : IAsyncLifetime
 {
     private WebApplication _app;
-    public int AnsweredPort { get; } = FreePort();
+    public int AnsweredPort { get; } = TestRun.FreePort();
     public ConcurrentQueue<string> AskedNames { get; } = new();
     public string Address => _app.Urls.First();
 
@@ -37,15 +36,6 @@ public class KestrelPortServer : IAsyncLifetime
     }
 
     public async Task DisposeAsync() => await _app.DisposeAsync();
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private class FixedKestrelPort(KestrelPortServer server) : KestrelPortBase
     {

@@ -18,8 +18,7 @@ public class ImapBackupTests(ShipApiFixture ship) : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var bin = AppContext.BaseDirectory.TrimEnd('/');
-        var startPackBin = Path.Combine(ShipApiFixture.RepoRoot(), "stubs", "StartPack", "bin", Path.GetFileName(Path.GetDirectoryName(bin)), "net10.0");
+        var startPackBin = TestRun.ProgramFolder("stubs/StartPack");
         var start = new ProcessStartInfo("dotnet", $"StartPack.dll --backup-dir {_backupDir}") { WorkingDirectory = startPackBin, RedirectStandardOutput = true };
         start.Environment["SHIPDB_PORT"] = Environment.GetEnvironmentVariable("SHIPDB_PORT") ?? "5433";
         _startPack = Process.Start(start);

@@ -14,11 +14,9 @@ public class NetworkControlStandIn : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
         var start = new ProcessStartInfo("dotnet", "NetworkControl.dll")
         {
-            WorkingDirectory = Path.Combine(ShipApiFixture.RepoRoot(), "stubs", "NetworkControl", "bin", configuration, "net10.0"),
+            WorkingDirectory = TestRun.ProgramFolder("stubs/NetworkControl"),
             RedirectStandardOutput = true
         };
         start.Environment["SHIPDB_PORT"] = ShipApiFixture.DatabasePort;

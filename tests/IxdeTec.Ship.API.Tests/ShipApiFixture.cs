@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Dapper;
@@ -57,13 +56,10 @@ public class ShipApiFixture : IAsyncLifetime
         File.Copy(Path.Combine(AppContext.BaseDirectory, "IxdeTec.Ship.API.xml"),
             Path.ChangeExtension(Assembly.GetEntryAssembly()!.Location, "xml"), true);
 
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-
-        CloudUrl = $"http://localhost:{FreePort()}/";
+        CloudUrl = $"http://localhost:{TestRun.FreePort()}/";
         var cloud = new ProcessStartInfo("dotnet", "Cloud.dll")
         {
-            WorkingDirectory = Path.Combine(RepoRoot(), "stubs", "Cloud", "bin", configuration, "net10.0"),
+            WorkingDirectory = TestRun.ProgramFolder("stubs/Cloud"),
             RedirectStandardOutput = true
         };
         cloud.Environment["Kestrel__Endpoints__Http__Url"] = CloudUrl;
@@ -77,19 +73,19 @@ public class ShipApiFixture : IAsyncLifetime
         // The ship's service manager stand-in (manual connect), started as README does.
         var serviceManager = new ProcessStartInfo("dotnet", "ServiceManager.dll")
         {
-            WorkingDirectory = Path.Combine(RepoRoot(), "stubs", "ServiceManager", "bin", configuration, "net10.0"),
+            WorkingDirectory = TestRun.ProgramFolder("stubs/ServiceManager"),
             RedirectStandardOutput = true
         };
-        ServiceManager = new HttpClient { BaseAddress = new Uri($"http://localhost:{FreePort()}/") };
+        ServiceManager = new HttpClient { BaseAddress = new Uri($"http://localhost:{TestRun.FreePort()}/") };
         serviceManager.Environment["Kestrel__Endpoints__Http__Url"] = ServiceManager.BaseAddress.ToString();
         _serviceManager = Start(serviceManager);
         await WaitFor(async () => (await ServiceManager.GetAsync("stub/requests")).IsSuccessStatusCode);
 
-        ClientUrl = $"http://localhost:{FreePort()}/";
+        ClientUrl = $"http://localhost:{TestRun.FreePort()}/";
         var client = new ProcessStartInfo("dotnet",
             $"LanvoTec.Client.API.dll -c --database {Path.Combine(DataDir, "client.sqlite3")}")
         {
-            WorkingDirectory = Path.Combine(RepoRoot(), "027_LanvoTecClientAPI", "bin", configuration, "net10.0"),
+            WorkingDirectory = TestRun.ProgramFolder("027_LanvoTecClientAPI"),
             RedirectStandardOutput = true
         };
         client.Environment["Kestrel__Endpoints__Http__Url"] = ClientUrl;
@@ -99,8 +95,8 @@ public class ShipApiFixture : IAsyncLifetime
         await WaitFor(async () => (await Client.PutAsJsonAsync("InstallationInfo",
             new { Identity = identity, Password = "secret", Name = "MV Example", BlobStorageLocation = "/data/blobs" })).IsSuccessStatusCode);
 
-        RestUrl = $"http://localhost:{FreePort()}/";
-        GrpcUrl = $"http://localhost:{FreePort()}/";
+        RestUrl = $"http://localhost:{TestRun.FreePort()}/";
+        GrpcUrl = $"http://localhost:{TestRun.FreePort()}/";
         _factory = new Factory(this);
         _factory.UseKestrel();
         _factory.StartServer();
@@ -163,22 +159,7 @@ public class ShipApiFixture : IAsyncLifetime
         UPDATE DV_HIRE SET HIR_TO = TRUNC(get_utc_date()) + 90 WHERE HIR_HIREID = 7000000002;
         DELETE FROM DV_ADDRESS WHERE ADR_EMAIL LIKE '%@test.example'"));
 
-    public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 30)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            try
-            {
-                if (await condition()) return;
-            }
-            catch (Exception) when (DateTime.UtcNow < until)
-            {
-            }
-            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
-            await Task.Delay(200);
-        }
-    }
+    public static Task WaitFor(Func<Task<bool>> condition, int seconds = 30) => TestRun.WaitFor(condition, seconds);
 
     private static Process Start(ProcessStartInfo start)
     {
@@ -186,22 +167,6 @@ public class ShipApiFixture : IAsyncLifetime
         process.OutputDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
         return process;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    public static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
-        return dir.FullName;
     }
 
     private class Factory(ShipApiFixture fixture) : WebApplicationFactory<Startup>

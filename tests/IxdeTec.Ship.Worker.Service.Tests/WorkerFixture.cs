@@ -37,8 +37,8 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
     public string MailStore => Path.Combine(Root, "mailstore") + "/";
     public string WorkerDir => Path.Combine(Root, "worker");
     public string DbDir => Path.Combine(Root, "db");
-    public int DbPort { get; } = FreePort();
-    public int SmtpPort { get; } = FreePort();
+    public int DbPort { get; } = TestRun.FreePort();
+    public int SmtpPort { get; } = TestRun.FreePort();
     public ConcurrentQueue<string> Relayed { get; } = new();
     public JsonArray LogUploads { get; private set; }
     public IServiceProvider WorkerServices { get; private set; }
@@ -46,7 +46,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
     protected override async Task BeforeStart()
     {
         Directory.CreateDirectory(Root);
-        await Run("bash", Path.Combine(RepoRoot(), "stubs", "ShipDatabase", "start.sh"), ("SHIPDB_PORT", DbPort.ToString()), ("SHIPDB_DIR", DbDir));
+        await Run("bash", Path.Combine(TestRun.RepoRoot(), "stubs", "ShipDatabase", "start.sh"), ("SHIPDB_PORT", DbPort.ToString()), ("SHIPDB_DIR", DbDir));
 
         var smtpServices = new SmtpServer.ComponentModel.ServiceProvider();
         smtpServices.Add(new RelayStore(Relayed));
@@ -92,8 +92,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
         // Link 14.2 as 008's version report gives it to 027.
         (await Api.PutAsJsonAsync("service/info", new { ServiceName = "LanvoTec", Version = "14.2.0", AssemblyProductVersion = "14.2.0" })).EnsureSuccessStatusCode();
 
-        var bin = Path.Combine(RepoRoot(), "021_IxdeTecShipWorkerService", "bin",
-            Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))), "net10.0");
+        var bin = TestRun.ProgramFolder("021_IxdeTecShipWorkerService");
         await Run("cp", $"-r {bin}/. {WorkerDir}");
         // What an earlier start from the build folder left there belongs to that start.
         File.Delete(Path.Combine(WorkerDir, "cleanupJob.json"));

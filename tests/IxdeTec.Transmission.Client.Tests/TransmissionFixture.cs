@@ -38,7 +38,7 @@ public class TransmissionFixture : IAsyncLifetime
     public string ShipApiRestUrl { get; private set; }
     public string ShipApiGrpcUrl { get; private set; }
     /// <summary>022, where 014 introspects bearer tokens; started by StartIdentityProvider.</summary>
-    public string IdentityUrl { get; } = $"http://localhost:{FreePort()}/";
+    public string IdentityUrl { get; } = $"http://localhost:{TestRun.FreePort()}/";
     public IServiceProvider ShipApi => _shipApi.Services;
     public string DataDir => Path.Combine(Folder, "shipdata");
     /// <summary>What 014 printed (its console log).</summary>
@@ -53,8 +53,8 @@ public class TransmissionFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         MakeCertificate();
-        CloudUrl = $"http://localhost:{FreePort()}/";
-        ShoreUrl = $"https://localhost:{FreePort()}/";
+        CloudUrl = $"http://localhost:{TestRun.FreePort()}/";
+        ShoreUrl = $"https://localhost:{TestRun.FreePort()}/";
         Start("stubs/Cloud", "Cloud.dll", null, new()
         {
             ["Kestrel__Endpoints__Http__Url"] = CloudUrl,
@@ -68,7 +68,7 @@ public class TransmissionFixture : IAsyncLifetime
         await WaitFor(async () => (await Cloud.GetAsync("stub/livelink/connections")).IsSuccessStatusCode);
         (await Cloud.PostAsJsonAsync("stub/installations", new { Identity = "ship-one", Password = "secret", Name = "Ship One" })).EnsureSuccessStatusCode();
 
-        LinkUrl = $"http://localhost:{FreePort()}/";
+        LinkUrl = $"http://localhost:{TestRun.FreePort()}/";
         Start("027_LanvoTecClientAPI", "LanvoTec.Client.API.dll", $"-c --database {Path.Combine(Folder, "lanvotec.sqlite3")}", new()
         {
             ["Kestrel__Endpoints__Http__Url"] = LinkUrl,
@@ -84,21 +84,21 @@ public class TransmissionFixture : IAsyncLifetime
         // Swagger reads the XML documentation beside the entry assembly, which is the test host here.
         File.Copy(Path.Combine(AppContext.BaseDirectory, "IxdeTec.Ship.API.xml"),
             Path.ChangeExtension(System.Reflection.Assembly.GetEntryAssembly()!.Location, "xml"), true);
-        ShipApiRestUrl = $"http://localhost:{FreePort()}/";
-        ShipApiGrpcUrl = $"http://localhost:{FreePort()}/";
+        ShipApiRestUrl = $"http://localhost:{TestRun.FreePort()}/";
+        ShipApiGrpcUrl = $"http://localhost:{TestRun.FreePort()}/";
         _shipApi = new ShipApiFactory(this);
         _shipApi.UseKestrel();
         _shipApi.StartServer();
 
         Directory.CreateDirectory(ClientFolder);
-        File.Copy(Path.Combine(Bin("014_IxdeTecTransmissionClient"), "appsettings.json"), Path.Combine(ClientFolder, "appsettings.json"));
+        File.Copy(Path.Combine(TestRun.ProgramFolder("014_IxdeTecTransmissionClient"), "appsettings.json"), Path.Combine(ClientFolder, "appsettings.json"));
         StartClient();
     }
 
     /// <summary>Starts 014 from its folder (again, after StopClient), with other settings if given.</summary>
     public void StartClient(Dictionary<string, string> settings = null)
     {
-        ClientUrl = $"http://localhost:{FreePort()}/";
+        ClientUrl = $"http://localhost:{TestRun.FreePort()}/";
         var environment = new Dictionary<string, string>
         {
             ["Kestrel__Endpoints__Http__Url"] = ClientUrl,
@@ -123,14 +123,14 @@ public class TransmissionFixture : IAsyncLifetime
     public async Task StartIdentityProvider()
     {
         var folder = Directory.CreateDirectory(Path.Combine(Folder, "identity")).FullName;
-        File.Copy(Path.Combine(Bin("022_BranoLinClient"), "appsettings.json"), Path.Combine(folder, "appsettings.json"), true);
+        File.Copy(Path.Combine(TestRun.ProgramFolder("022_BranoLinClient"), "appsettings.json"), Path.Combine(folder, "appsettings.json"), true);
         Start("022_BranoLinClient", "BranoLin.Client.dll", null, new()
         {
             ["Kestrel__Endpoints__Http__Url"] = IdentityUrl,
-            ["Kestrel__Endpoints__Grpc__Url"] = $"http://localhost:{FreePort()}/",
+            ["Kestrel__Endpoints__Grpc__Url"] = $"http://localhost:{TestRun.FreePort()}/",
             ["ServiceAddressOptions__LinkClientAddress"] = LinkUrl.TrimEnd('/'),
             ["ServiceAddressOptions__ShipApiGrpcAddress"] = ShipApiGrpcUrl,
-            ["ServiceAddressOptions__LinkTransferAddress"] = $"http://localhost:{FreePort()}/",
+            ["ServiceAddressOptions__LinkTransferAddress"] = $"http://localhost:{TestRun.FreePort()}/",
         }, folder);
         using var http = new HttpClient { BaseAddress = new Uri(IdentityUrl) };
         await WaitFor(async () => (await http.GetAsync(".well-known/openid-configuration")).IsSuccessStatusCode);
@@ -166,7 +166,7 @@ public class TransmissionFixture : IAsyncLifetime
     /// <summary>Starts a program from its build folder (or the given one), with the run's certificate trusted.</summary>
     protected Process Start(string project, string dll, string arguments, Dictionary<string, string> environment, string workingDirectory = null)
     {
-        var bin = Bin(project);
+        var bin = TestRun.ProgramFolder(project);
         var start = new ProcessStartInfo("dotnet", $"{Path.Combine(bin, dll)} {arguments}")
         {
             WorkingDirectory = workingDirectory ?? bin, RedirectStandardOutput = true, RedirectStandardError = true
@@ -180,12 +180,6 @@ public class TransmissionFixture : IAsyncLifetime
         process.BeginErrorReadLine();
         _processes.Add(process);
         return process;
-    }
-
-    public static string Bin(string project)
-    {
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        return Path.Combine(RepoRoot(), project, "bin", configuration, "net10.0");
     }
 
     private void MakeCertificate()
@@ -202,39 +196,7 @@ public class TransmissionFixture : IAsyncLifetime
         File.WriteAllText(Path.Combine(Folder, "shore.key"), key.ExportPkcs8PrivateKeyPem());
     }
 
-    public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 60)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            try
-            {
-                if (await condition()) return;
-            }
-            catch (Exception) when (DateTime.UtcNow < until)
-            {
-            }
-
-            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
-            await Task.Delay(250);
-        }
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    public static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
-        return dir.FullName;
-    }
+    public static Task WaitFor(Func<Task<bool>> condition, int seconds = 60) => TestRun.WaitFor(condition, seconds);
 
     private class ShipApiFactory(TransmissionFixture fixture) : WebApplicationFactory<Startup>
     {

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using LanvoTec.Client.API;
 using LanvoTec.Client.API.Extensions;
@@ -44,11 +43,9 @@ public class ClientApiFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var cloudPort = FreePort();
+        var cloudPort = TestRun.FreePort();
         CloudUrl = $"http://localhost:{cloudPort}/";
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        var cloudBin = Path.Combine(RepoRoot(), "stubs", "Cloud", "bin", configuration, "net10.0");
+        var cloudBin = TestRun.ProgramFolder("stubs/Cloud");
         var start = new ProcessStartInfo("dotnet", "Cloud.dll") { WorkingDirectory = cloudBin, RedirectStandardOutput = true };
         start.Environment["Kestrel__Endpoints__Http__Url"] = CloudUrl;
         _cloud = Process.Start(start);
@@ -61,7 +58,7 @@ public class ClientApiFixture : IAsyncLifetime
 
         await BeforeStart();
 
-        var apiPort = FreePort();
+        var apiPort = TestRun.FreePort();
         ApiUrl = $"http://localhost:{apiPort}/";
         Program.ApplicationOptions = new ApplicationOptions { DatabaseName = Path.Combine(Path.GetTempPath(), $"lanvotec-{Guid.NewGuid():N}.sqlite3") };
         _factory = new Factory(this);
@@ -93,38 +90,7 @@ public class ClientApiFixture : IAsyncLifetime
     public Task WaitForLiveLink() =>
         WaitFor(async () => await Api.GetFromJsonAsync<bool>("liveLinkNotification"), 40);
 
-    public static async Task WaitFor(Func<Task<bool>> condition, int seconds = 20)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (true)
-        {
-            try
-            {
-                if (await condition()) return;
-            }
-            catch (Exception) when (DateTime.UtcNow < until)
-            {
-            }
-            if (DateTime.UtcNow > until) throw new TimeoutException("condition not met in " + seconds + " s");
-            await Task.Delay(200);
-        }
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    public static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
-        return dir.FullName;
-    }
+    public static Task WaitFor(Func<Task<bool>> condition, int seconds = 20) => TestRun.WaitFor(condition, seconds);
 
     private class Factory(ClientApiFixture fixture) : WebApplicationFactory<Startup>
     {

@@ -124,7 +124,7 @@ public class ClientApiTests(MainFixture fx) : IClassFixture<MainFixture>
         var cloudPort = new Uri(fx.CloudUrl).Port;
         var tcp = await fx.Api.GetFromJsonAsync<JsonObject>($"health/tcp?ipAddress=127.0.0.1&portNo={cloudPort}");
         Assert.True(tcp!["connectionEstablished"]!.GetValue<bool>());
-        var closed = await fx.Api.GetFromJsonAsync<JsonObject>($"health/tcp?ipAddress=127.0.0.1&portNo={ClientApiFixture.FreePort()}");
+        var closed = await fx.Api.GetFromJsonAsync<JsonObject>($"health/tcp?ipAddress=127.0.0.1&portNo={TestRun.FreePort()}");
         Assert.False(closed!["connectionEstablished"]!.GetValue<bool>());
         Assert.Equal(HttpStatusCode.BadRequest, (await fx.Api.GetAsync("health/tcp?ipAddress=nonsense&portNo=1")).StatusCode);
 
@@ -134,7 +134,7 @@ public class ClientApiTests(MainFixture fx) : IClassFixture<MainFixture>
 
         var testUrl = new Uri("http://cloud.test/api/dp-client-public-api/v1/Health");
         Assert.True((await fx.ClientService.TestHttpProxyConnection(testUrl, new Uri(fx.CloudUrl), default)).Value);
-        var deadProxy = new Uri($"http://127.0.0.1:{ClientApiFixture.FreePort()}");
+        var deadProxy = new Uri($"http://127.0.0.1:{TestRun.FreePort()}");
         Assert.False((await fx.ClientService.TestHttpProxyConnection(testUrl, deadProxy, default)).Value);
     }
 

@@ -72,9 +72,7 @@ public class DesktopNotificationTests(TrayDesktop desktop) : IClassFixture<TrayD
     [Fact]
     public void Launcher_stops_at_its_windows_version_check_here()
     {
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin))!;
-        var launcher = Path.Combine(ClientApiFixture.RepoRoot(), "018_LanvoTecDesktopNotificationStart", "bin", configuration, "net10.0", "LanvoTec.DesktopNotification.Startup.dll");
+        var launcher = Path.Combine(TestRun.ProgramFolder("018_LanvoTecDesktopNotificationStart"), "LanvoTec.DesktopNotification.Startup.dll");
         using var process = Process.Start("dotnet", launcher)!;
         Assert.True(process.WaitForExit(30000));
         Assert.Equal(3, process.ExitCode);

@@ -66,9 +66,7 @@ public class TrayDesktop : IAsyncLifetime
     /// <summary>Starts 007 under Mono from a copy of its build folder, with 027 as its ShipClientUrl.</summary>
     public async Task<TrayApp> StartTrayApp()
     {
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        var build = Path.Combine(ClientApiFixture.RepoRoot(), "007_LanvoTecDesktopNotification", "bin", configuration!, "net48");
+        var build = TestRun.ProgramFolder("007_LanvoTecDesktopNotification", "net48");
         var folder = Directory.CreateTempSubdirectory("desktop-notification-").FullName;
         foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
         {

@@ -35,7 +35,7 @@ public class LinkTransferFixture : ClientApiFixture
                     Owner = Guid.NewGuid(),
                     ProviderName = name,
                     CarrierType = new { Id = Guid.NewGuid(), Type = "VSAT" },
-                    IpAndPort = new { Id = Guid.NewGuid(), Ip = "127.0.0.1", Port = FreePort() }
+                    IpAndPort = new { Id = Guid.NewGuid(), Ip = "127.0.0.1", Port = TestRun.FreePort() }
                 }
             };
             (await Cloud.PutAsJsonAsync($"stub/installations/{Identity}/carriers", carrier)).EnsureSuccessStatusCode();
@@ -88,11 +88,9 @@ public sealed class LinkTransferProcess : IDisposable
 
     public async Task<LinkTransferProcess> Start()
     {
-        var testBin = AppContext.BaseDirectory.TrimEnd('/');
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        var bin = Path.Combine(ClientApiFixture.RepoRoot(), "009_MidaTec", "bin", configuration, "net10.0");
+        var bin = TestRun.ProgramFolder("009_MidaTec");
         File.Copy(Path.Combine(bin, "appsettings.json"), Path.Combine(_folder, "appsettings.json"), true);
-        var url = $"http://localhost:{ClientApiFixture.FreePort()}/";
+        var url = $"http://localhost:{TestRun.FreePort()}/";
         var start = new ProcessStartInfo("dotnet", [Path.Combine(bin, "MidaTec.dll"), "--console"])
         {
             WorkingDirectory = _folder,

@@ -104,7 +104,7 @@ public class LinkTransferTests(LinkTransferFixture fx) : IClassFixture<LinkTrans
 
         // First run without a LanvoTec client: no carrier, nothing is sent.
         Guid pending, cancelled;
-        using (var offline = await new LinkTransferProcess(folder, $"http://localhost:{ClientApiFixture.FreePort()}").Start())
+        using (var offline = await new LinkTransferProcess(folder, $"http://localhost:{TestRun.FreePort()}").Start())
         {
             Assert.Single(Directory.GetFiles(Path.Combine(folder, "journals"), "journal.9-*.bad"));
             Assert.False(File.Exists(Path.Combine(folder, "journals", "journal.9")));
@@ -139,7 +139,7 @@ public class LinkTransferTests(LinkTransferFixture fx) : IClassFixture<LinkTrans
     {
         var folder = LinkTransferFixture.NewFolder();
         var journals = Path.Combine(folder, "journals");
-        var offlineClient = $"http://localhost:{ClientApiFixture.FreePort()}";
+        var offlineClient = $"http://localhost:{TestRun.FreePort()}";
         try
         {
             // 150 tasks of 2.1 MB: 100 entries in journal.1 (210 MB), 50 in journal.2 (105 MB).

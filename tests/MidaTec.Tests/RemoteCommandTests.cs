@@ -34,8 +34,8 @@ public class RemoteCommandTests(LinkTransferFixture fx) : IClassFixture<LinkTran
                 ["OracleSettings:Password"] = "g4vessel",
                 ["ServiceAddressOptions:LinkClientAddress"] = linkClient,
                 ["ServiceAddressOptions:LinkTransferAddress"] = linkTransfer,
-                ["ServiceAddressOptions:AccessClientAddress"] = $"http://localhost:{ClientApiFixture.FreePort()}",
-                ["ServiceAddressOptions:AccessClientGrpcAddress"] = $"http://localhost:{ClientApiFixture.FreePort()}",
+                ["ServiceAddressOptions:AccessClientAddress"] = $"http://localhost:{TestRun.FreePort()}",
+                ["ServiceAddressOptions:AccessClientGrpcAddress"] = $"http://localhost:{TestRun.FreePort()}",
             }));
     }
 

@@ -11,7 +11,7 @@ namespace Smtp.Server.Tests;
 /// </summary>
 public class IdentityProviderSmtpFixture : IdentityProviderFixture, IAsyncLifetime
 {
-    private readonly int _databasePort = SmtpServerProcess.FreePort();
+    private readonly int _databasePort = TestRun.FreePort();
     private readonly string _databaseFolder = Path.Combine(Path.GetTempPath(), "smtp-shipdb-" + Guid.NewGuid().ToString("N")[..8]);
 
     public SmtpServerProcess Smtp { get; private set; }
@@ -20,10 +20,10 @@ public class IdentityProviderSmtpFixture : IdentityProviderFixture, IAsyncLifeti
 
     public new async Task InitializeAsync()
     {
-        await ShipApiFixture.Run("bash", Path.Combine(SmtpServerProcess.RepoRoot(), "stubs", "ShipDatabase", "start.sh"),
+        await ShipApiFixture.Run("bash", Path.Combine(TestRun.RepoRoot(), "stubs", "ShipDatabase", "start.sh"),
             ("SHIPDB_PORT", _databasePort.ToString()), ("SHIPDB_DIR", _databaseFolder));
         Environment.SetEnvironmentVariable("SHIPDB_PORT", _databasePort.ToString());
-        var smtpPort = SmtpServerProcess.FreePort();
+        var smtpPort = TestRun.FreePort();
         await Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", smtpPort));
 
         await base.InitializeAsync();

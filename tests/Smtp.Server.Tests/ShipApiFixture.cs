@@ -14,7 +14,7 @@ public class ShipApiFixture : IAsyncLifetime
 {
     private Process _shipApi;
     private readonly string _folder = Directory.CreateTempSubdirectory("smtp-ship-api-").FullName;
-    private readonly int _databasePort = SmtpServerProcess.FreePort();
+    private readonly int _databasePort = TestRun.FreePort();
     private readonly string _databaseFolder = Path.Combine(Path.GetTempPath(), "smtp-shipdb-" + Guid.NewGuid().ToString("N")[..8]);
 
     public SmtpServerProcess Smtp { get; private set; }
@@ -27,16 +27,15 @@ public class ShipApiFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await Run("bash", Path.Combine(SmtpServerProcess.RepoRoot(), "stubs", "ShipDatabase", "start.sh"),
+        await Run("bash", Path.Combine(TestRun.RepoRoot(), "stubs", "ShipDatabase", "start.sh"),
             ("SHIPDB_PORT", _databasePort.ToString()), ("SHIPDB_DIR", _databaseFolder));
-        SmtpPort = SmtpServerProcess.FreePort();
+        SmtpPort = TestRun.FreePort();
         await Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", SmtpPort));
 
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        var shipApiBin = Path.Combine(SmtpServerProcess.RepoRoot(), "013_IxdeTecShipAPI", "bin", configuration, "net10.0");
-        var grpcPort = SmtpServerProcess.FreePort();
+        var shipApiBin = TestRun.ProgramFolder("013_IxdeTecShipAPI");
+        var grpcPort = TestRun.FreePort();
         var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(shipApiBin, "appsettings.json")))!;
-        settings["Kestrel"]!["Endpoints"]!["Http"]!["Url"] = $"http://localhost:{SmtpServerProcess.FreePort()}";
+        settings["Kestrel"]!["Endpoints"]!["Http"]!["Url"] = $"http://localhost:{TestRun.FreePort()}";
         settings["Kestrel"]!["Endpoints"]!["Grpc"]!["Url"] = $"http://localhost:{grpcPort}";
         settings["OracleSettings"]!["Port"] = _databasePort;
         File.WriteAllText(Path.Combine(_folder, "appsettings.json"), settings.ToJsonString());
@@ -45,8 +44,8 @@ public class ShipApiFixture : IAsyncLifetime
         Smtp = new SmtpServerProcess(new()
         {
             ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://localhost:{grpcPort}",
-            ["ServiceAddressOptions__AccessClientAddress"] = $"http://localhost:{SmtpServerProcess.FreePort()}/",
-            ["ServiceAddressOptions__AccessClientGrpcAddress"] = $"http://localhost:{SmtpServerProcess.FreePort()}",
+            ["ServiceAddressOptions__AccessClientAddress"] = $"http://localhost:{TestRun.FreePort()}/",
+            ["ServiceAddressOptions__AccessClientGrpcAddress"] = $"http://localhost:{TestRun.FreePort()}",
             ["SmtpServerOptions__MaxMessageSize"] = MaxMessageSize.ToString(),
         });
         await Smtp.WaitForListening(SmtpPort, 90);

@@ -23,7 +23,7 @@ public class SmtpMailTests(ShipApiFixture ship) : IClassFixture<ShipApiFixture>
     [Fact]
     public async Task The_listening_port_moves_when_VES_SMTPPORT_changes()
     {
-        var moved = SmtpServerProcess.FreePort();
+        var moved = TestRun.FreePort();
         try
         {
             await ship.Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", moved));

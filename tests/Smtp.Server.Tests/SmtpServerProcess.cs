@@ -77,27 +77,7 @@ public sealed class SmtpServerProcess : IDisposable
     }
 
     /// <summary>001's output folder, of the configuration the tests are built in.</summary>
-    public static string OutputFolder()
-    {
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        return Path.Combine(RepoRoot(), "001_SmtpServer", "bin", configuration, "net10.0");
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    public static string RepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Program.sln"))) dir = dir.Parent;
-        return dir.FullName;
-    }
+    public static string OutputFolder() => TestRun.ProgramFolder("001_SmtpServer");
 }
 
 /// <summary>An SMTP client speaking one line and reading one reply line at a time.</summary>

@@ -12,7 +12,7 @@ public class SmtpSessionTests : IDisposable
     private readonly SmtpServerProcess _server = new(new()
     {
         ["SmtpServerOptions__ConnectionTimeoutInSeconds"] = "2",
-        ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://127.0.0.1:{SmtpServerProcess.FreePort()}",
+        ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://127.0.0.1:{TestRun.FreePort()}",
     });
 
     public void Dispose() => _server.Dispose();
@@ -60,7 +60,7 @@ public class SmtpCleanupTests
         File.WriteAllText(stale, "Subject: left over\r\n\r\n");
         using var server = new SmtpServerProcess(new()
         {
-            ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://127.0.0.1:{SmtpServerProcess.FreePort()}",
+            ["ServiceAddressOptions__ShipApiGrpcAddress"] = $"http://127.0.0.1:{TestRun.FreePort()}",
         });
         await server.WaitForListening();
         for (var i = 0; i < 50 && File.Exists(stale); i++) await Task.Delay(100);
