@@ -61,6 +61,9 @@ public class SignInTests(ShipApiFixture fixture)
             Assert.Equal(HttpStatusCode.Unauthorized, forced.StatusCode);
             Assert.Contains("ResetPassword", await forced.Content.ReadAsStringAsync());
             Assert.False(await rest.GetFromJsonAsync<bool>("api/v1/Authentication/IsLoggedIn"));
+            // Without the check it is not signed in either.
+            Assert.Equal(HttpStatusCode.NotFound, (await Login(rest, "crew@ship.example", "Crew123!")).StatusCode);
+            Assert.False(await rest.GetFromJsonAsync<bool>("api/v1/Authentication/IsLoggedIn"));
         }
         finally
         {

@@ -119,7 +119,7 @@ public class LoginQueryHandler : BaseHandler, IRequestHandler<LoginQuery, LoginR
             response = response with { LoginResult = LoginResult.ForceChangePassword };
         }
 
-        if (query.HttpContext != null)
+        if (query.HttpContext != null && response.LoginResult == LoginResult.Success)
         {
             await SignIn(query.HttpContext, user, credentials.IsAppPassword ? credentials.CreatorAccountId : user.Id, query.RememberMe);
         }
