@@ -95,6 +95,11 @@ public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn network
             Assert.Contains("terms and conditions", await unaccepted.Content.ReadAsStringAsync());
             await terms.UpdateTermsAndConditions(string.Empty, string.Empty);
 
+            // Network Control down: 503 and no logged-on row, so the retry logs in again once it is back.
+            await networkControl.DisposeAsync();
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await crew.PostAsync(Api + $"Login?ipAddress=10.0.0.43&carrierVesselId={Gateway}", null)).StatusCode);
+            Assert.Equal(0, await ShipApiFixture.Database(db => db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM DV_LOGIN WHERE LOG_IPADDRESS = '10.0.0.43'")));
+            await networkControl.InitializeAsync();
             Assert.Equal(HttpStatusCode.OK, (await crew.PostAsync(Api + $"Login?ipAddress=10.0.0.43&carrierVesselId={Gateway}", null)).StatusCode);
         }
         finally

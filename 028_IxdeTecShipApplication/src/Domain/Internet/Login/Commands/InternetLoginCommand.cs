@@ -83,7 +83,10 @@ public class InternetLoginHandler(DbConnection dbConnection, IMediator mediator,
 
         var (_, refreshError) = await networkControlClient.RefreshFromDb(cancellationToken);
         if (refreshError != null)
+        {
+            await _dbConnection.ExecuteAsync("DELETE FROM DV_LOGIN WHERE LOG_LOGINID = :loginId", new { loginId });
             return ErrorResult.Failure<long?>(refreshError);
+        }
 
         return ErrorResult.Success<long?>(loginId);
     }
