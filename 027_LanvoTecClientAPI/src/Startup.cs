@@ -50,7 +50,8 @@ public class Startup
         services.AddScoped<ICryptographyService, CryptographyService>();
         services.AddTransient<IWindowsService, WindowsService>();
 
-        services.AddHostedService<LiveLinkListenerService>();
+        services.AddSingleton<LiveLinkListenerService>();
+        services.AddHostedService(provider => provider.GetRequiredService<LiveLinkListenerService>());
         services.AddHostedService<CarrierDetectionService>();
         services.AddHostedService<RuntimeInformationService>();
         services.AddHostedService<KeyRotationService>();

@@ -35,6 +35,7 @@ public class InstallationTests(NoInstallationFixture fx) : IClassFixture<NoInsta
     public async Task A_second_installation_replaces_the_first_with_its_service_versions_and_keys()
     {
         (await fx.Api.PutAsJsonAsync("InstallationInfo", new { fx.Identity, Password = ClientApiFixture.Password, Name = "Ship One" })).EnsureSuccessStatusCode();
+        await fx.WaitForLiveLink();
         await fx.ClientService.PutServiceInformation("1.0.0", "First.Service", "1.0.0", default);
         using (var scope = fx.Services.CreateScope())
         {
@@ -42,7 +43,8 @@ public class InstallationTests(NoInstallationFixture fx) : IClassFixture<NoInsta
         }
 
         var second = "ship-" + Guid.NewGuid().ToString("N")[..8];
-        (await fx.Cloud.PostAsJsonAsync("stub/installations", new { Identity = second, Password = "other", Name = "Ship Two" })).EnsureSuccessStatusCode();
+        var registered = await fx.Cloud.PostAsJsonAsync("stub/installations", new { Identity = second, Password = "other", Name = "Ship Two" });
+        var secondId = (await registered.Content.ReadFromJsonAsync<JsonObject>())!["installationId"]!.GetValue<string>();
         var put = await fx.Api.PutAsJsonAsync("InstallationInfo", new { Identity = second, Password = "other", Name = "Ship Two" });
 
         Assert.Equal(HttpStatusCode.Created, put.StatusCode);
@@ -52,6 +54,14 @@ public class InstallationTests(NoInstallationFixture fx) : IClassFixture<NoInsta
         await fx.ClientService.PutServiceInformation("2.0.0", "First.Service", "2.0.0", default);
         Assert.Equal("2.0.0", (await fx.ClientService.GetServiceInformation("First.Service", default)).Value.Version);
         await ClientApiFixture.WaitFor(async () => (await fx.CloudRequests("/v1/serviceInfo/service")).Any(r => r!["identity"]?.GetValue<string>() == second));
+
+        // LiveLink reconnects as the new installation: its id is read, and a push addressed to it arrives.
+        await ClientApiFixture.WaitFor(async () =>
+        {
+            await fx.Cloud.PostAsJsonAsync($"stub/livelink/notify?identity={second}", new { topic = "InstallationChanged", message = "{\"Name\":\"Ship Two Renamed\"}" });
+            return await fx.Api.GetStringAsync("InstallationInfo/name") == "Ship Two Renamed";
+        }, 60);
+        Assert.Equal(secondId, await fx.Api.GetStringAsync("InstallationInfo/installationId"));
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using LanvoTec.Client.API.HostedServices.LiveLink;
 using LanvoTec.Client.API.Infrastructure.Entities;
 using LanvoTec.Client.API.Repositories;
 using Microsoft.AspNetCore.Http;
@@ -16,11 +17,14 @@ namespace LanvoTec.Client.API.Controllers
     {
         private readonly InstallationRepository _installationRepository;
         private readonly ILogger<InstallationInfoController> _logger;
+        private readonly LiveLinkListenerService _liveLinkListenerService;
 
-        public InstallationInfoController(InstallationRepository installationRepository, ILogger<InstallationInfoController> logger)
+        public InstallationInfoController(InstallationRepository installationRepository, ILogger<InstallationInfoController> logger,
+            LiveLinkListenerService liveLinkListenerService)
         {
             _installationRepository = installationRepository;
             _logger = logger;
+            _liveLinkListenerService = liveLinkListenerService;
         }
 
         [HttpPut]
@@ -43,6 +47,7 @@ namespace LanvoTec.Client.API.Controllers
             installation.Password = Convert.ToBase64String(passwordAsBytes);
 
             await _installationRepository.SetInstallation(installation);
+            _liveLinkListenerService.Reconnect();
 
             return CreatedAtAction(nameof(StoreInstallation), installation);
         }

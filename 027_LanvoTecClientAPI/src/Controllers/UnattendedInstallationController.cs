@@ -1,4 +1,5 @@
 using LanvoTec.Client.API.Exceptions;
+using LanvoTec.Client.API.HostedServices.LiveLink;
 using LanvoTec.Client.API.Infrastructure.Entities;
 using LanvoTec.Client.API.Repositories;
 using LanvoTec.Client.API.Services.UnattendedInstallation;
@@ -15,16 +16,19 @@ public class UnattendedInstallationController : ControllerBase
     private readonly InstallationRepository _installationRepository;
     private readonly IUnattendedInstallationService _unattendedInstallationService;
     private readonly ILogger<UnattendedInstallationController> _logger;
+    private readonly LiveLinkListenerService _liveLinkListenerService;
 
     public UnattendedInstallationController(
         InstallationRepository installationRepository,
         ILogger<UnattendedInstallationController> logger,
-        IUnattendedInstallationService unattendedInstallationService
+        IUnattendedInstallationService unattendedInstallationService,
+        LiveLinkListenerService liveLinkListenerService
     )
     {
         _installationRepository = installationRepository;
         _logger = logger;
         _unattendedInstallationService = unattendedInstallationService;
+        _liveLinkListenerService = liveLinkListenerService;
     }
 
     /// <summary>
@@ -74,6 +78,7 @@ public class UnattendedInstallationController : ControllerBase
                     InstallationId = res.InstallationId
                 }
             );
+            _liveLinkListenerService.Reconnect();
 
             return Ok(res);
         }

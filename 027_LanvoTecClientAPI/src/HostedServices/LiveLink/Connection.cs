@@ -99,6 +99,9 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
             }
         }
 
+        /// <summary>Wakes the waiting thread as a server close does, which stops the connection.</summary>
+        public void Close() => _liveLinkConnectionClosed.Cancel();
+
         private HubConnection CreateHubConnection()
         {
             var liveLinkConnection = new HubConnectionBuilder()

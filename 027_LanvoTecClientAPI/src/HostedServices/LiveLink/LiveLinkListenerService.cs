@@ -23,6 +23,7 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
         private readonly IServiceProvider _serviceProvider;
         private readonly IJsonSerializer _jsonSerializer;
         private readonly ILogger<LiveLinkListenerService> _logger;
+        private Connection _connection;
 
         public LiveLinkListenerService(
             IServiceProvider serviceProvider,
@@ -53,7 +54,7 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
                     await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
                     continue;
                 }
-                var connection = new Connection(scope.ServiceProvider.GetRequiredService<IAuthService>(), scope.ServiceProvider.GetRequiredService<IConnectionStatusProvider>(), _logger, liveLinkUrl);
+                var connection = _connection = new Connection(scope.ServiceProvider.GetRequiredService<IAuthService>(), scope.ServiceProvider.GetRequiredService<IConnectionStatusProvider>(), _logger, liveLinkUrl);
                 connection.Notification += EventHandler;
                 await connection.WaitForNotificationsAsync(cancellationToken);
 
@@ -73,6 +74,12 @@ namespace LanvoTec.Client.API.HostedServices.LiveLink
                 }
             }
         }
+
+        /// <summary>
+        /// Ends the current connection after a new installation is stored, so the loop reconnects with
+        /// its token and publishes its installation info.
+        /// </summary>
+        public void Reconnect() => _connection?.Close();
 
         /// <summary>
         /// async void because it is an event handler; every exception must be caught here or the
