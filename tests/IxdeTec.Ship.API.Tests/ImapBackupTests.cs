@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json.Nodes;
@@ -91,5 +92,11 @@ public class ImapBackupTests(ShipApiFixture ship) : IAsyncLifetime
         Assert.False((bool)missing["success"]);
         Assert.Contains("/nonexistent.zip", (string)missing["reason"]);
         Directory.Delete(Path.GetDirectoryName(message), true);
+
+        // With the service down the list is unavailable, as backup and restore are.
+        _startPack.Kill();
+        _startPack.WaitForExit();
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await admin.GetAsync("api/v1/Imap/Backup/ListFiles")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await admin.PutAsync("api/v1/Imap/:Backup", null)).StatusCode);
     }
 }

@@ -114,7 +114,7 @@ public class ImapController : BaseController
 
     [CanRead(Permission.System)]
     public Task<ActionResult<IEnumerable<ImapBackupFileDto>>> GetImapBackupDirectoryFiles(CancellationToken cancellationToken)
-        => SendQuery(new GetImapBackupFilesQuery(), cancellationToken);
+        => SendCommand<IEnumerable<ImapBackupFileDto>>(new GetImapBackupFilesQuery(), cancellationToken);
 
     /// <summary>
     /// Gets IMAP restore progress updates via WebSocket connection

@@ -20,7 +20,7 @@ namespace IxdeTec.Ship.Application.Domain.Imap;
 public class StartPackHandler(ILogger<StartPackHandler> logger) :
     IRequestHandler<ImapBackup, (ImapResponseDto, ErrorResult)>,
     IRequestHandler<ImapRestore, (ImapResponseDto, ErrorResult)>,
-    IRequestHandler<GetImapBackupFilesQuery, IEnumerable<ImapBackupFileDto>>,
+    IRequestHandler<GetImapBackupFilesQuery, (IEnumerable<ImapBackupFileDto>, ErrorResult)>,
     IRequestHandler<GetImapRestoreState, (long progress, ErrorResult error)>,
     IRequestHandler<GetImapBackupState, (bool running, ErrorResult error)>,
     IRequestHandler<ImapRestoreProgress, bool>
@@ -34,13 +34,20 @@ public class StartPackHandler(ILogger<StartPackHandler> logger) :
     public Task<(ImapResponseDto, ErrorResult)> Handle(ImapRestore request, CancellationToken cancellationToken)
         => Start("RESTORE " + request.ArchivePath, cancellationToken);
 
-    public async Task<IEnumerable<ImapBackupFileDto>> Handle(GetImapBackupFilesQuery request, CancellationToken cancellationToken)
+    public async Task<(IEnumerable<ImapBackupFileDto>, ErrorResult)> Handle(GetImapBackupFilesQuery request, CancellationToken cancellationToken)
     {
-        var answer = await Send("LIST", cancellationToken);
-        return answer[1..]
-            .Where(path => path.Length > 0)
-            .Select(path => new ImapBackupFileDto { Path = Path.GetDirectoryName(path)!, FileName = Path.GetFileName(path) })
-            .ToList();
+        try
+        {
+            var answer = await Send("LIST", cancellationToken);
+            return ErrorResult.Success<IEnumerable<ImapBackupFileDto>>(answer[1..]
+                .Where(path => path.Length > 0)
+                .Select(path => new ImapBackupFileDto { Path = Path.GetDirectoryName(path)!, FileName = Path.GetFileName(path) })
+                .ToList());
+        }
+        catch (SocketException e)
+        {
+            return ErrorResult.Failure<IEnumerable<ImapBackupFileDto>>(Unreachable(e));
+        }
     }
 
     public async Task<(long progress, ErrorResult error)> Handle(GetImapRestoreState request, CancellationToken cancellationToken)

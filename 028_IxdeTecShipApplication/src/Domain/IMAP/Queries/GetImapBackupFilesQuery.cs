@@ -9,5 +9,5 @@ namespace IxdeTec.Ship.Application.Domain.Imap.Queries
     /// <summary>
     /// Takes no parameters; yields the list of backup files.
     /// </summary>
-    public class GetImapBackupFilesQuery : IRequest<IEnumerable<ImapBackupFileDto>>;
+    public class GetImapBackupFilesQuery : IRequest<(IEnumerable<ImapBackupFileDto>, ErrorResult)>;
 }
