@@ -31,7 +31,8 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public ToastContentBuilder AddText(string text)
         {
-            _texts.Add(text);
+            // A missing text is shown as empty.
+            _texts.Add(text ?? "");
             return this;
         }
 

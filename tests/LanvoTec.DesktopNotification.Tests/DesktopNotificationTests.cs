@@ -39,13 +39,15 @@ public class DesktopNotificationTests(TrayDesktop desktop) : IClassFixture<TrayD
         var link = await app.WaitFor("Toast shown");
         (await desktop.Api.Api.PostAsJsonAsync("notification", new { Title = "garrato link", Content = "other", Location = "not a uri" })).EnsureSuccessStatusCode();
         var other = await app.WaitFor("Toast shown", 2);
+        (await desktop.Api.Api.PostAsJsonAsync("notification", new { Content = "untitled" })).EnsureSuccessStatusCode();
+        Assert.StartsWith("Toast shown: title \"\", text \"untitled\"", await app.WaitFor("Toast shown", 3));
 
         // Logos are files under 007's working folder; the title match is exact, so a different case is unknown.
         Assert.StartsWith("Toast shown: title \"Garrato Link\", text \"2 files sent\", logo /", link);
         Assert.EndsWith("/icons/Link.ico, protocol https://portal.example/link", link);
         Assert.StartsWith("Toast shown: title \"garrato link\", text \"other\", logo /", other);
         Assert.EndsWith("/icons/Garrato.ico, protocol ", other);
-        Assert.Equal(2, app.Output.Count(l => l.Contains("Received publish desktop notification")));
+        Assert.Equal(3, app.Output.Count(l => l.Contains("Received publish desktop notification")));
     }
 
     [Fact]
