@@ -93,6 +93,7 @@ public class MailTests(ShipApiFixture ship)
         Assert.NotEmpty(await captain.GetFromJsonAsync<JsonArray>("api/v1/Mail/FromShip/Me/Summary?days=7"));
         Assert.NotEmpty(await captain.GetFromJsonAsync<JsonArray>("api/v1/Mail/ToShip/Me/Summary?days=7"));
         Assert.NotEmpty(await admin.GetFromJsonAsync<JsonArray>("api/v1/Mail/ToShip/Summary?days=7"));
-        Assert.True(await captain.GetFromJsonAsync<bool>("api/v1/Mail/NeedsApproval") is true or false);
+        // The Crew group needs approval; the answer is the same for every user.
+        Assert.True(await captain.GetFromJsonAsync<bool>("api/v1/Mail/NeedsApproval"));
     }
 }
