@@ -46,7 +46,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
     protected override async Task BeforeStart()
     {
         Directory.CreateDirectory(Root);
-        await Run("bash", Path.Combine(TestRun.RepoRoot(), "stubs", "ShipDatabase", "start.sh"), ("SHIPDB_PORT", DbPort.ToString()), ("SHIPDB_DIR", DbDir));
+        await TestRun.StartShipDatabase(DbPort, DbDir);
 
         var smtpServices = new SmtpServer.ComponentModel.ServiceProvider();
         smtpServices.Add(new RelayStore(Relayed));
@@ -93,7 +93,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
         (await Api.PutAsJsonAsync("service/info", new { ServiceName = "LanvoTec", Version = "14.2.0", AssemblyProductVersion = "14.2.0" })).EnsureSuccessStatusCode();
 
         var bin = TestRun.ProgramFolder("021_IxdeTecShipWorkerService");
-        await Run("cp", $"-r {bin}/. {WorkerDir}");
+        await TestRun.Run("cp", $"-r {bin}/. {WorkerDir}");
         // What an earlier start from the build folder left there belongs to that start.
         File.Delete(Path.Combine(WorkerDir, "cleanupJob.json"));
         if (Directory.Exists(Path.Combine(WorkerDir, "logs"))) Directory.Delete(Path.Combine(WorkerDir, "logs"), true);
@@ -151,7 +151,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
         if (_worker is { HasExited: false }) _worker.Kill();
         await _smtpStop.CancelAsync();
         await base.DisposeAsync();
-        await Run("bash", $"-c \"{(Environment.UserName == "root" ? "runuser -u postgres -- " : "")}/usr/lib/postgresql/15/bin/pg_ctl -D {DbDir} stop -m immediate\"");
+        await TestRun.StopShipDatabase(DbDir);
         Directory.Delete(Root, true);
     }
 
@@ -188,16 +188,6 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
             Size = new FileInfo(PendingFile(name)).Length, File = PendingFile(name), Name = name, MessageId = $"<{name}@ship.example>" });
     }
 
-    private static async Task Run(string file, string arguments, params (string, string)[] environment)
-    {
-        var start = new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var (name, value) in environment) start.Environment[name] = value;
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        await process.StandardOutput.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        if (process.ExitCode != 0) throw new Exception($"{file} {arguments}: {await error}");
-    }
 }
 
 /// <summary>The SMTP relay receiver: keeps each message it is sent.</summary>

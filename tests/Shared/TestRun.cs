@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
@@ -5,8 +6,8 @@ namespace Tests.Shared;
 
 /// <summary>
 /// What the test projects that start the repository's programs share (tests/Directory.Build.props
-/// compiles it into each): a free loopback port, the repository's folders, and waiting for a
-/// condition.
+/// compiles it into each): a free loopback port, the repository's folders, waiting for a
+/// condition, and a ship database cluster of a test's own.
 /// </summary>
 public static class TestRun
 {
@@ -53,4 +54,23 @@ public static class TestRun
             await Task.Delay(200);
         }
     }
+
+    /// <summary>Runs a program to its end; a non-zero exit throws with what it wrote to stderr.</summary>
+    public static async Task Run(string file, string arguments, params (string, string)[] environment)
+    {
+        var start = new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        using var process = Process.Start(start)!;
+        var error = process.StandardError.ReadToEndAsync();
+        await process.StandardOutput.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        if (process.ExitCode != 0) throw new Exception($"{file} {arguments}: {await error}");
+    }
+
+    /// <summary>A ship database cluster of its own (stubs/ShipDatabase/start.sh) in the folder, on the port.</summary>
+    public static Task StartShipDatabase(int port, string folder) =>
+        Run("bash", Path.Combine(RepoRoot(), "stubs", "ShipDatabase", "start.sh"), ("SHIPDB_PORT", port.ToString()), ("SHIPDB_DIR", folder));
+
+    public static Task StopShipDatabase(string folder) =>
+        Run("bash", $"-c \"{(Environment.UserName == "root" ? "runuser -u postgres -- " : "")}/usr/lib/postgresql/15/bin/pg_ctl -D {folder} stop -m immediate\"");
 }

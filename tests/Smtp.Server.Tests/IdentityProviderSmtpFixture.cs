@@ -20,8 +20,7 @@ public class IdentityProviderSmtpFixture : IdentityProviderFixture, IAsyncLifeti
 
     public new async Task InitializeAsync()
     {
-        await ShipApiFixture.Run("bash", Path.Combine(TestRun.RepoRoot(), "stubs", "ShipDatabase", "start.sh"),
-            ("SHIPDB_PORT", _databasePort.ToString()), ("SHIPDB_DIR", _databaseFolder));
+        await TestRun.StartShipDatabase(_databasePort, _databaseFolder);
         Environment.SetEnvironmentVariable("SHIPDB_PORT", _databasePort.ToString());
         var smtpPort = TestRun.FreePort();
         await Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", smtpPort));
@@ -41,8 +40,7 @@ public class IdentityProviderSmtpFixture : IdentityProviderFixture, IAsyncLifeti
     {
         Smtp?.Dispose();
         await base.DisposeAsync();
-        await ShipApiFixture.Run("bash", $"-c \"{(Environment.UserName == "root" ? "runuser -u postgres -- " : "")}" +
-            $"/usr/lib/postgresql/15/bin/pg_ctl -D {_databaseFolder} stop -m immediate\"");
+        await TestRun.StopShipDatabase(_databaseFolder);
         Directory.Delete(_databaseFolder, true);
     }
 

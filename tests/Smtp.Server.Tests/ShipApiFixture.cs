@@ -27,8 +27,7 @@ public class ShipApiFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await Run("bash", Path.Combine(TestRun.RepoRoot(), "stubs", "ShipDatabase", "start.sh"),
-            ("SHIPDB_PORT", _databasePort.ToString()), ("SHIPDB_DIR", _databaseFolder));
+        await TestRun.StartShipDatabase(_databasePort, _databaseFolder);
         SmtpPort = TestRun.FreePort();
         await Execute("UPDATE DV_VESSEL SET VES_SMTPPORT = @port", ("port", SmtpPort));
 
@@ -95,21 +94,9 @@ public class ShipApiFixture : IAsyncLifetime
         Smtp?.Dispose();
         if (_shipApi is { HasExited: false }) _shipApi.Kill();
         _shipApi?.WaitForExit();
-        await Run("bash", $"-c \"{(Environment.UserName == "root" ? "runuser -u postgres -- " : "")}" +
-            $"/usr/lib/postgresql/15/bin/pg_ctl -D {_databaseFolder} stop -m immediate\"");
+        await TestRun.StopShipDatabase(_databaseFolder);
         Directory.Delete(_databaseFolder, true);
         Directory.Delete(_folder, true);
-    }
-
-    internal static async Task Run(string file, string arguments, params (string, string)[] environment)
-    {
-        var start = new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var (name, value) in environment) start.Environment[name] = value;
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        await process.StandardOutput.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        if (process.ExitCode != 0) throw new Exception($"{file} {arguments}: {await error}");
     }
 
     public async Task<T> Scalar<T>(string sql, params (string Name, object Value)[] parameters)
