@@ -31,8 +31,8 @@ public class GrpcBlobStoreClient
         var buffer = bufferData.AsMemory(0, 32768);
         var totalRead = 0L;
         var message = new StoreRequest();
-        // On cancellation the loop exits quietly and the upload is still completed below, so a
-        // cancelled call can still store a partial stream.
+        // On cancellation the loop exits and the call throws below before the upload is
+        // completed, so a cancelled call does not store a partial stream.
         while (!cancellationToken.IsCancellationRequested)
         {
             var bytesRead = await stream.ReadAsync(buffer, cancellationToken);
@@ -48,6 +48,7 @@ public class GrpcBlobStoreClient
         }
 
 
+        cancellationToken.ThrowIfCancellationRequested();
         // Closing the request stream tells the server no more chunks follow; the response is only
         // awaited after this.
         await request.RequestStream.CompleteAsync();
