@@ -80,7 +80,7 @@ public class Program
         });
 
     internal static string GetContentRoot()
-        => Directory.GetCurrentDirectory();
+        => AppContext.BaseDirectory;
 
     /// <summary>
     /// Only the user SID is compared. The principal built here is not used in the check.
