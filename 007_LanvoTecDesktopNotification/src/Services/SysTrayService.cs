@@ -34,15 +34,17 @@ public class SysTrayService : BackgroundService
             contextMenu.Items.Add("Exit", null, OnExit);
             _notifyIcon.ContextMenuStrip = contextMenu;
 
-            // Blocks until ExitThread is called on this thread, so the cancellation callback below
-            // is only registered after the loop has ended.
-            Application.Run();
-            
+            ApplicationContext applicationContext = new ApplicationContext();
+
             stoppingToken.Register(() =>
             {
                 _notifyIcon.Visible = false;
-                Application.ExitThread();
+                applicationContext.ExitThread();
             });
+
+            // Blocks until the message loop of this thread is ended, either by the Exit item or by
+            // the cancellation callback above.
+            Application.Run(applicationContext);
         }, stoppingToken);
     }
     
