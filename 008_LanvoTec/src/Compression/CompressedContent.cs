@@ -81,6 +81,7 @@ namespace LanvoTec.Compression
               {
                   if (compressedStream != null)
                       compressedStream.Dispose();
+                  tsk.GetAwaiter().GetResult();
               });
         }
     }
