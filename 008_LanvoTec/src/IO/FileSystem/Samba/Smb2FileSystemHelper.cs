@@ -165,7 +165,7 @@ namespace LanvoTec.IO.FileSystem.Samba
             var folderExists = await DirectoryExists(fsPath, cancellationToken);
 
             fsPath = FixPath(fsPath);
-            string[] pathParts = fsPath.Split(Path.DirectorySeparatorChar);
+            string[] pathParts = fsPath.Split('\\');
             if (folderExists == false)
                 await CreateFolders(pathParts, cancellationToken);
         }
@@ -321,7 +321,7 @@ namespace LanvoTec.IO.FileSystem.Samba
                     accessMask,
                     0,
                     shareAccess,
-                    CreateDisposition.FILE_OPEN_IF,
+                    CreateDisposition.FILE_OPEN,
                     CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SEQUENTIAL_ONLY,
                     null,
                     token);
@@ -736,9 +736,9 @@ namespace LanvoTec.IO.FileSystem.Samba
                 // already exists. For parts ["a","b","c"] where only "a" exists, it checks
                 // "a\b\c", then "a\b", then "a", and queues "a\b\c" and "a\b".
                 var pathParts = path.Take(path.Length - i).ToArray();
-                // Path.Combine joins with the platform separator, matching the split on
-                // Path.DirectorySeparatorChar in CreateFolder.
-                var pathString = Path.Combine(pathParts);
+                // string.Join uses the backslash separator, matching the split in
+                // CreateFolder.
+                var pathString = string.Join("\\", pathParts);
                 bool exists = await InternalDirectoryExists(fs, pathString, cancellationToken);
                 if (exists)
                     break;
@@ -751,7 +751,7 @@ namespace LanvoTec.IO.FileSystem.Samba
             directoriesToCreate.Reverse();
             foreach (var p in directoriesToCreate)
             {
-                var pathString = Path.Combine(p);
+                var pathString = string.Join("\\", p);
                 await InternalCreateFolder(fs, pathString, cancellationToken);
             }
         }
@@ -1024,7 +1024,7 @@ namespace LanvoTec.IO.FileSystem.Samba
             // The extra 1 skips the separator after the share name, and a trailing separator is
             // dropped below. For example "\\srv\data\a\b\" becomes "a\b", the share-relative form
             // that the file store calls take.
-            var path = fullPath.Substring(neededStart.Length+1);
+            var path = fullPath.Substring(Math.Min(neededStart.Length + 1, fullPath.Length));
             if (path.EndsWith("\\"))
                 path = path.Substring(0, path.Length - 1);
 
