@@ -35,9 +35,9 @@ namespace LanvoTec.Serilog
             hostBuilder.ConfigureAppConfiguration((hc, cfg) =>
             {
                 // Builds the configuration seen so far only to read the default level; a missing
-                // key yields the enum default, Verbose.
+                // key keeps the switch's current level.
                 var configuration = cfg.Build();
-                levelSwitch.MinimumLevel = configuration.GetValue<LogEventLevel>("Serilog:MinimumLevel:Default");
+                levelSwitch.MinimumLevel = configuration.GetValue("Serilog:MinimumLevel:Default", levelSwitch.MinimumLevel);
             });
 
 #pragma warning disable 618
