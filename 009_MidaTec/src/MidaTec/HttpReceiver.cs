@@ -54,7 +54,7 @@ public class HttpReceiver : ControllerBase, INotificationHandler<LanvoTecCarrier
             if (headers.Keys.Contains("Garrato-Transfer-Carrier-Blacklist"))
             {
                 var blacklistedCarriers = headers["Garrato-Transfer-Carrier-Blacklist"];
-                availableCarriers = availableCarriers.Where(carrier => !blacklistedCarriers.Contains(carrier.ToString())).ToArray();
+                availableCarriers = availableCarriers.Where(carrier => !blacklistedCarriers.Any(entry => Guid.TryParse(entry, out var id) && id == carrier)).ToArray();
             }
 
             if (_configuredCarriers.Length == 0)
