@@ -378,7 +378,11 @@ namespace MidaTec
             await _dictionaryLock.WaitAsync();
             try
             {
-                await MarkAsDone(task);
+                // A cancelled task was already counted as done when it was cancelled.
+                if (!task.Cancellation.IsCancellationRequested)
+                {
+                    await MarkAsDone(task);
+                }
                 task.Sent = true;
             }
             finally
@@ -405,6 +409,7 @@ namespace MidaTec
                     }
                 }
                 // Flush all internal structures
+                Dictionary<Guid, TransferTask> previous = this._dictionary;
                 this._dictionary = new Dictionary<Guid, TransferTask>();
                 this._journals = new Dictionary<int, Journal>();
                 this._journalMap = new Dictionary<Guid, int>();
@@ -412,6 +417,14 @@ namespace MidaTec
                 this._emptyTableWaitHandles = new Dictionary<Guid, EventWaitHandle>();
                 // prelocked is required here because both locks are already held.
                 await RebuildFromJournal(prelocked: true);
+                // Tasks held by a carrier keep their original object, so cancellation reaches them.
+                foreach(Guid id in _inTransit)
+                {
+                    if (_dictionary.ContainsKey(id) && previous.TryGetValue(id, out TransferTask? held))
+                    {
+                        _dictionary[id] = held;
+                    }
+                }
 
                 // Rip the ones that didn't get sent yet until we have less than 300mb left
                 long sum = 0;
@@ -421,7 +434,7 @@ namespace MidaTec
                 foreach(var oj in _journals.OrderByDescending(kv=>kv.Key))
                 {
                     sum += oj.Value.stream!.Length;
-                    if (sum > 300_000_000)
+                    if (sum > 300_000_000 && oj.Key != _currentJournal)
                     {
                         string filePath = oj.Value.stream!.Name;
                         oj.Value.stream!.Close();
