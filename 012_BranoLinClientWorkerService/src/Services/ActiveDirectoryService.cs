@@ -501,7 +501,9 @@ public class ActiveDirectoryService : IDisposable
     /// </summary>
     private static string GetSamAccountName(string email)
     {
-        return email.Split('@')[0];
+        // The directory limits user logon names to 20 characters.
+        var localPart = email.Split('@')[0];
+        return localPart.Length > 20 ? localPart[..20] : localPart;
     }
 
     /// <summary>
