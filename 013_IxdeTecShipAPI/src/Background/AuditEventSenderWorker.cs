@@ -74,7 +74,7 @@ public class AuditEventSenderWorker : BackgroundService
                     nameof(AuditEventSenderWorker),
                     auditEvent.EventType.Name, sw.ElapsedMilliseconds);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 _logger.LogInformation("[{ClassName}] Stopping background service.", nameof(AuditEventSenderWorker));
                 break; // stop entire service
