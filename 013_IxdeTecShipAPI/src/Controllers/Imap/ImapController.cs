@@ -254,16 +254,20 @@ public class ImapController : BaseController
     [Audit("IMAP folder access modified", true)]
     public async Task<IActionResult> EditImapFolderAccess([FromRoute] long id, [FromBody] CreateImapFolderAccessDto dto, CancellationToken cancellationToken)
     {
-        // The folder is looked up from the body's FolderId, not from the access record named by
-        // the route id.
+        // The folder is looked up from the body's FolderId, and the current folder is looked up
+        // from the access record named by the route id.
         var folder = await _mediator.Send(new GetImapFolderQuery
         {
             FolderId = dto.FolderId
         }, cancellationToken);
+        var currentFolder = await _mediator.Send(new GetImapFolderQuery
+        {
+            FolderAccessId = id
+        }, cancellationToken);
 
-        // The owner is checked against the folder named in the new body, so the request is refused
-        // unless the caller owns that folder.
-        if (GetAuthenticatedUser().Id != folder.UserId)
+        // The owner is checked against both the folder named in the new body and the folder the
+        // record belongs to, so the request is refused unless the caller owns both.
+        if (GetAuthenticatedUser().Id != folder.UserId || GetAuthenticatedUser().Id != currentFolder?.UserId)
         {
             return Forbid();
         }
