@@ -95,5 +95,18 @@ public class MailTests(ShipApiFixture ship)
         Assert.NotEmpty(await admin.GetFromJsonAsync<JsonArray>("api/v1/Mail/ToShip/Summary?days=7"));
         // The Crew group needs approval; the answer is the same for every user.
         Assert.True(await captain.GetFromJsonAsync<bool>("api/v1/Mail/NeedsApproval"));
+
+        // Officers who may view outbound mail but not inbound mail still list the mail sent from the ship.
+        await ShipApiFixture.Database(db => db.ExecuteAsync("DELETE FROM DV_PERMISSIONFUNCTION WHERE USG_USERGROUPID = 7000000002 AND FUN_FUNCTIONID = 13"));
+        try
+        {
+            var outboundOnly = await ship.SignedIn("captain@ship.example", "Captain123!");
+            Assert.Contains(await outboundOnly.GetFromJsonAsync<JsonArray>($"api/v1/Mail/FromShip/Mail?From={from}&To={to}"), m => (string)m["subject"] == "Noon report");
+        }
+        finally
+        {
+            await ShipApiFixture.Database(db => db.ExecuteAsync(
+                "INSERT INTO DV_PERMISSIONFUNCTION (USG_USERGROUPID, USR_USERID, FUN_FUNCTIONID, PEF_ALLOWTYPE) VALUES (7000000002, NULL, 13, 1)"));
+        }
     }
 }

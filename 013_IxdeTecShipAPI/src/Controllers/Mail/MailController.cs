@@ -169,7 +169,7 @@ namespace IxdeTec.Ship.API.Controllers.Mail
         }
 
         [HttpGet("FromShip/Mail")]
-        [CanRead(Permission.ViewInboundMail)]
+        [CanRead(Permission.ViewInboundMail, Permission.ViewOutboundMail)]
         public async Task<ActionResult<IEnumerable<MailDto>>> ListMail([FromQuery] MailListFilterDto filter, CancellationToken cancellationToken)
         {
             IEnumerable<MailDto> response;
