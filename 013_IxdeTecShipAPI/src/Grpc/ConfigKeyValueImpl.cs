@@ -24,9 +24,14 @@ public class ConfigKeyValueImpl : ConfigKeyValue.ConfigKeyValueBase
         var (clientDetails, error) =
             await _mediator.Send(new GenerateClientSecretsCommand(request.ClientIds));
 
-        // Both a handler error and an empty result produce an empty reply, so the caller cannot
-        // tell a failure from having nothing to return.
-        if (error is not null || !clientDetails.Any())
+        // A handler error is reported to the caller as a gRPC error; an empty result produces an
+        // empty reply.
+        if (error is not null)
+        {
+            throw new RpcException(new Status(StatusCode.Internal, "Failed to generate client secrets."));
+        }
+
+        if (!clientDetails.Any())
         {
             return new GenerateClientSecretsReply();
         }
