@@ -85,6 +85,7 @@ public class MailTests(ShipApiFixture ship)
 
         // Through 003's dispatcher.
         Assert.Contains(await admin.GetFromJsonAsync<JsonArray>($"api/v1/Mail/FromShip/Mail?From={from}&To={to}"), m => (string)m["subject"] == "Noon report");
+        Assert.Contains(await admin.GetFromJsonAsync<JsonArray>($"api/v1/Mail/FromShip/Mail?From={from}"), m => (string)m["subject"] == "Noon report");
         Assert.Contains(await admin.GetFromJsonAsync<JsonArray>("api/v1/Mail/FromShip/Summary?days=7"), m => (string)m["subject"] == "Noon report");
         Assert.Contains(await admin.GetFromJsonAsync<JsonArray>($"api/v1/Mail/ToShip/Mail?From={from}&To={to}"), m => (string)m["subject"] == "Voyage orders");
         // Through MediatR.

@@ -21,6 +21,6 @@ public class MailListFilterValidator : AbstractValidator<MailListFilterDto>
         var fromUtc = from.AsUtc();
         // Equal instants pass, so a one-moment window is allowed; comparing in UTC keeps differing
         // date kinds from skewing the order.
-        return fromUtc is not null && toUtc is not null && fromUtc.Value <= toUtc.Value;
+        return toUtc is null || (fromUtc is not null && fromUtc.Value <= toUtc.Value);
     }
 }
