@@ -39,9 +39,11 @@ public class ClientRequestStreamWriterWrapper : IClientStreamWriterWrapper<Clien
 
     public async Task WriteAsync(ClientRequest message, CancellationToken cancellationToken)
     {
+        var acquired = false;
         try
         {
             await _semaphore.WaitAsync(cancellationToken);
+            acquired = true;
 
             // With no stream set, the message is dropped without error.
             if (_requestStream is not null)
@@ -57,7 +59,10 @@ public class ClientRequestStreamWriterWrapper : IClientStreamWriterWrapper<Clien
         }
         finally
         {
-            _semaphore.Release();
+            if (acquired)
+            {
+                _semaphore.Release();
+            }
         }
     }
 }
