@@ -69,7 +69,7 @@ public class GrpcClientFactory<T> : IGrpcClientFactory<T> where T : ClientBase
             UnsafeUseInsecureChannelCallCredentials = uri.Scheme == "http",
             Credentials =
                 uri.Scheme == "http"
-                    ? null
+                    ? ChannelCredentials.Create(ChannelCredentials.Insecure, callCredentials)
                     : ChannelCredentials.Create(new SslCredentials(), callCredentials)
         };
 
