@@ -83,9 +83,9 @@ public class InstallationMonitoringWorker : BackgroundService
                 return;
             }
 
-            // The retrieved id is also written to the cache here. The previously cached value is
-            // held in a local above so the comparison still sees the old id.
-            var (linkInstallationId, _) = await linkInstallationDetailsRetriever.GetLinkInstallationIdAsync(updateCache: true);
+            // The retrieved id is not written to the cache here; it is stored only after a successful
+            // upsert, so the comparison still sees the old id on later runs.
+            var (linkInstallationId, _) = await linkInstallationDetailsRetriever.GetLinkInstallationIdAsync(updateCache: false);
             // A null result is treated as "no change" rather than as a removed installation.
             if (linkInstallationId.HasValue
                 && linkInstallationId.Value != alreadyCachedLinkInstallationId.Value)
