@@ -224,6 +224,10 @@ namespace IxdeTec.Transmission.Client.Services.Transmission.Upload
                                 var hash = await ChecksumCalculator.ComputeMd5ForFileAsync(filePath);
                                 hashMatch = await _uploadService.VerifyHashAsync(uploadId, hash, _callDeadlineSeconds);
                             }
+                            else
+                            {
+                                throw new InvalidOperationException("Upload did not succeed");
+                            }
                         }
                         else
                         {
