@@ -141,9 +141,9 @@ public class UploadService : IUploadService
 
             _logger.LogUploadedChunkInfo(nameof(UploadService), chunk.Index.ToString(), uploadFileRequest.UploadId.ToString());
             await rpc.RequestStream.WriteAsync(new UploadInChunksRequestV2 { ChunkData = chunk }, cancellationToken);
-            // The count grows by the bytes read, not from the chunk start, so after a mid-chunk
-            // resume it can run past the true position.
-            alreadyUploadedBytesCount += (ulong)read;
+            // The count is the chunk start plus the bytes read, so after a mid-chunk resume it
+            // matches the true position.
+            alreadyUploadedBytesCount = index * ChunkSize + (ulong)read;
             uploadFileRequest.Progress?.Report(alreadyUploadedBytesCount);
         }
 
