@@ -32,7 +32,7 @@ public class RijandelEncryptionProvider : IEncryptionProvider
             throw new Exception("Failed to get array from memory");
         }
         
-        var outputBuffer = encryptor.TransformFinalBlock(segment.Array!, 0, data.Length);
+        var outputBuffer = encryptor.TransformFinalBlock(segment.Array!, segment.Offset, data.Length);
         var finalOutput = MemoryPool<byte>.Shared.Rent(outputBuffer.Length + 2);
         finalOutput.Memory.Span[0] = 0;
         finalOutput.Memory.Span[1] = 1;
@@ -66,7 +66,7 @@ public class RijandelEncryptionProvider : IEncryptionProvider
         
         var transformer = _aes.CreateDecryptor();
         var finalSize = 0;
-        var readPos = 2;
+        var readPos = segment.Offset + 2;
         do
         {
             var outputSize =
@@ -74,9 +74,9 @@ public class RijandelEncryptionProvider : IEncryptionProvider
                     finalSize);
             finalSize += outputSize;
             readPos += transformer.InputBlockSize;
-        } while (readPos < segment.Count - notUsed - transformer.InputBlockSize);
+        } while (readPos < segment.Offset + segment.Count - notUsed - transformer.InputBlockSize);
         
-        var finalBlockBuffer = transformer.TransformFinalBlock(segment.Array!, readPos, segment.Count - readPos);
+        var finalBlockBuffer = transformer.TransformFinalBlock(segment.Array!, readPos, segment.Offset + segment.Count - readPos);
         finalBlockBuffer.CopyTo(outputBuffer, finalSize);
         finalSize += finalBlockBuffer.Length;
 
