@@ -64,7 +64,7 @@ public class Chunker : IDisposable
 
         await reader.CompleteAsync();
 
-        if (nextLevelAwaiter is {IsCompleted: false})
+        if (nextLevelAwaiter != null)
         {
             await nextLevelAwaiter;
         }
