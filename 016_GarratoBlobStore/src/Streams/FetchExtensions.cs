@@ -76,9 +76,15 @@ public static class FetchExtensions
         {
             // Chunks that fail to decrypt are kept as stored; a second copy of the same hash
             // overwrites the first.
-            chunkDic[x.ChunkInformation.Hash] = encryptionProvider.Decrypt(x.Data.Memory, out var decrypted)
-                ? decrypted
-                : x.Data;
+            if (encryptionProvider.Decrypt(x.Data.Memory, out var decrypted))
+            {
+                x.Data.Dispose();
+                chunkDic[x.ChunkInformation.Hash] = decrypted;
+            }
+            else
+            {
+                chunkDic[x.ChunkInformation.Hash] = x.Data;
+            }
         }
 
         var duplicates = hashList.FindDuplicates();
