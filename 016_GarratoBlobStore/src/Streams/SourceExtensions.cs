@@ -40,8 +40,13 @@ public static class SourceExtensions
             var producer = new HashListProducer();
 
             return chunk =>
-                producer.GetHashListForLevel(chunk.Data.Memory)
-                    .Select(y => new ChunkInformation(y, (short)(chunk.ChunkInformation.Level - 1)));
+            {
+                var hashes = producer.GetHashListForLevel(chunk.Data.Memory)
+                    .Select(y => new ChunkInformation(y, (short)(chunk.ChunkInformation.Level - 1)))
+                    .ToList();
+                chunk.Dispose();
+                return hashes;
+            };
         });
     }
 
