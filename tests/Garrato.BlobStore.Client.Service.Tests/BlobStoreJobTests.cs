@@ -34,7 +34,7 @@ public sealed class BlobStoreJobTests(BlobStoreFixture store)
     [Fact]
     public void Store_recursive_stores_every_file_of_the_tree_and_counts_repeated_chunks()
     {
-        store.WriteFile("tree/a.bin", 5_000);
+        store.WriteFile("tree/report[draft].bin", 5_000);
         store.WriteFile("tree/deeper/zeros.bin", 200_000, n => new byte[n]);
 
         var printed = store.Cli("store", Path.Combine(store.Root, "files/tree"), "--recursive");

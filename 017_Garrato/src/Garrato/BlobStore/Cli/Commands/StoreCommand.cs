@@ -78,20 +78,20 @@ public sealed class StoreCommand : AsyncCommand<StoreSettings>
         // A new gRPC channel is created for every file.
         var client = ClientFactory.CreateClient(settings.Uri!);
 
-        AnsiConsole.MarkupLine($"Storing file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()}).");
+        AnsiConsole.MarkupLine($"Storing file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()}).");
 
         await using var stream = fileInfo.OpenRead();
 
         var report = await client.StoreFile(stream, Guid.NewGuid());
 
         AnsiConsole.MarkupLine(
-            $"Stored file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{s.Elapsed.Humanize(precision: 1)}[/]");
+            $"Stored file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{s.Elapsed.Humanize(precision: 1)}[/]");
 
         // Push results are only drained; the enumeration has to be fully consumed for the push to
         // run to completion.
         if (settings.Sync)
         {
-            AnsiConsole.MarkupLine($"Syncing file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()}).");
+            AnsiConsole.MarkupLine($"Syncing file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()}).");
             // The stopwatch is restarted so that the sync message reports only the push time.
             s.Reset();
             s.Start();
@@ -104,7 +104,7 @@ public sealed class StoreCommand : AsyncCommand<StoreSettings>
             s.Stop();
 
             AnsiConsole.MarkupLine(
-                $"Synced file [yellow]{fileInfo.FullName}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{s.Elapsed.Humanize(precision: 1)}[/]");
+                $"Synced file [yellow]{Markup.Escape(fileInfo.FullName)}[/] ({fileInfo.Length.Bytes()}). Operation took [yellow]{s.Elapsed.Humanize(precision: 1)}[/]");
         }
 
         s.Stop();

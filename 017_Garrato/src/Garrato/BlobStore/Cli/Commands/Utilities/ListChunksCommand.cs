@@ -103,7 +103,7 @@ public class ListChunksCommand : AsyncCommand<ListChunksSettings>
                 await csvWriter.NextRecordAsync();
             }
 
-            AnsiConsole.MarkupLine($"Wrote information to [yellow]{settings.Output.FullName}[/]");
+            AnsiConsole.MarkupLine($"Wrote information to [yellow]{Markup.Escape(settings.Output.FullName)}[/]");
 
             return 0;
         }
