@@ -66,6 +66,6 @@ internal class Program
         });
         // Spectre parses args, binds the settings type of the chosen command and returns its exit
         // code.
-        await app.RunAsync(args);
+        Environment.ExitCode = await app.RunAsync(args);
     }
 }
