@@ -96,10 +96,11 @@ public class MongoDbBlobStorePersistence : IBlobStorePersistence
             chunkCount++;
         }
 
-        await _storePipeline.ExecuteAsync(async (state, ct) =>
-        {
-            await collection.BulkWriteAsync(state, null, ct);
-        }, updates, cancellationToken);
+        if (updates.Count > 0)
+            await _storePipeline.ExecuteAsync(async (state, ct) =>
+            {
+                await collection.BulkWriteAsync(state, null, ct);
+            }, updates, cancellationToken);
 
         stopwatch.Stop();
         // Record metrics
