@@ -91,6 +91,10 @@ public class MailStorageCleanupService(
                             catchUpInfo.RowsProcessed = catchUpInfo.RowsProcessed + duplicateMails.Count();
                             await File.WriteAllTextAsync(_filePath, JsonSerializer.Serialize(catchUpInfo));
                         }
+                        else
+                        {
+                            await Task.Delay(TimeSpan.FromSeconds(10), stoppingToken);
+                        }
                     }
                 }
 
