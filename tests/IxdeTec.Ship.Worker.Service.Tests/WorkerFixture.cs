@@ -14,6 +14,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using SmtpServer;
+using SmtpServer.Mail;
 using SmtpServer.Protocol;
 using SmtpServer.Storage;
 
@@ -190,13 +191,13 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
 
 }
 
-/// <summary>The SMTP relay receiver: keeps each message it is sent.</summary>
+/// <summary>The SMTP relay receiver: keeps each message it is sent, after a line with its envelope recipients.</summary>
 public class RelayStore(ConcurrentQueue<string> relayed) : MessageStore
 {
     public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction,
         ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
     {
-        relayed.Enqueue(System.Text.Encoding.UTF8.GetString(buffer.ToArray()));
+        relayed.Enqueue(string.Join(",", transaction.To.Select(to => to.AsAddress())) + "\n" + System.Text.Encoding.UTF8.GetString(buffer.ToArray()));
         return Task.FromResult(SmtpResponse.Ok);
     }
 }

@@ -38,6 +38,7 @@ public class WorkerTests(WorkerFixture fx) : IClassFixture<WorkerFixture>
         Assert.Equal(1, await db.ExecuteScalarAsync<long>("SELECT count(*) FROM DV_IMAPFOLDERACCESS WHERE USR_USERID = 7000000001"));
         Assert.True(File.Exists(Path.Combine(fx.DataDir, "smtp", "indir", "7000000001", "m1.eml")));
         Assert.Contains(fx.Relayed, m => m.Contains("Subject: Crew to admin and shore"));
+        Assert.All(fx.Relayed.Where(m => m.Contains("Subject: Crew to admin and shore")), m => Assert.StartsWith("admin@ship.example\n", m));
         Assert.Equal(14, await db.ExecuteScalarAsync<int>("SELECT OBM_STATUS FROM DV_OUTBOUNDMAIL WHERE OBM_FILENAME = @f", new { f = fx.PendingFile("m1") }));
         Assert.Contains("Garrato-Recipients: friend@shore.example\n", await File.ReadAllTextAsync(fx.PendingFile("m1")));
 

@@ -39,6 +39,13 @@ public class DistributeMailOnShipCommandHandler : IRequestHandler<DistributeMail
             // transaction, so a failure leaves no partial IMAP entry.
             await using var transaction = await _dbConnection.BeginTransactionAsync(cancellationToken);
 
+            // Inbox folders are resolved before any data is written, because creating a folder
+            // sequence commits implicitly.
+            foreach(var account in request.Accounts.Where(x => x.ImapEnabled))
+            {
+                await GetFolderId(account.Id);
+            }
+
             // The file storage entry is obtained before the try block. If a new file was created
             // for it, that file is deleted when any later step fails.
             var (fileStorageId, fullFilePath, fileCreated) = await _mediator.Send(new InsertIntoFileStorage(request.PendingMail.Filename));
@@ -113,7 +120,7 @@ public class DistributeMailOnShipCommandHandler : IRequestHandler<DistributeMail
         using var client = new MailKit.Net.Smtp.SmtpClient();
         // The connection is opened without SSL.
         await client.ConnectAsync(smtpRelaySettings.Host, smtpRelaySettings.ForwardPort, false, cancellationToken);
-        await client.SendAsync(message, cancellationToken);
+        await client.SendAsync(message, message.Sender ?? message.From.Mailboxes.FirstOrDefault(), new[] { MailboxAddress.Parse(account.Email) }, cancellationToken);
         await client.DisconnectAsync(true, cancellationToken);
         _logger.LogInformation("Sent mail to SMTP relay");
     }
