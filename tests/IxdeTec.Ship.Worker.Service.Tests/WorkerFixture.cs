@@ -62,7 +62,7 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
         await Db("UPDATE DV_FILESTORAGEHOST SET FSH_HOSTPATH = @MailStore", new { MailStore });
 
         // MailSorterJob: the way 028's AddNewPendingMail writes them, files with the Garrato headers.
-        await PendingMail("m1", "crew@ship.example", "admin@ship.example,friend@shore.example", "Crew to admin and shore", "Hello admin.");
+        await PendingMail("m1", "crew@ship.example", "admin@ship.example,friend@shore.example", "Crew to admin and shore", "Hello admin, caf\u00e9.");
         await PendingMail("m2", "captain@ship.example", "friend@shore.example", "Noon position", "Position 10N 20W.");
         await PendingMail("m3", "captain@ship.example", "friend@shore.example", "Big report", new string('x', 12000));
         await PendingMail("m4", null, null, "No routing headers", "Body");
@@ -180,7 +180,8 @@ public class WorkerFixture : ClientApiFixture, IAsyncLifetime
         await File.WriteAllTextAsync(PendingFile(name), headers +
             $"From: {from ?? "someone@ship.example"}\r\nTo: {recipients ?? "admin@ship.example"}\r\nSubject: {subject}\r\n" +
             $"Message-ID: <{name}@ship.example>\r\nMIME-Version: 1.0\r\nContent-Type: multipart/alternative; boundary=\"b1\"\r\n\r\n" +
-            $"--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n{body}\r\n--b1\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<p>{body}</p>\r\n--b1--\r\n");
+            $"--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n{body}\r\n--b1\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<p>{body}</p>\r\n--b1--\r\n",
+            System.Text.Encoding.Latin1);
         await Db("""
                  INSERT INTO DV_PENDINGMAIL (PEM_PENDINGMAILID, VES_VESSELID, USR_USERID, PEM_FROM, PEM_TO, PEM_SUBJECT, PEM_TIME, PEM_SIZE,
                      PEM_STATUS, PEM_FILENAME, PEM_DUALOGMAILID, PEM_MIMEMESSAGEID)

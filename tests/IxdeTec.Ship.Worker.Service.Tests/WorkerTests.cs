@@ -40,7 +40,8 @@ public class WorkerTests(WorkerFixture fx) : IClassFixture<WorkerFixture>
         Assert.Contains(fx.Relayed, m => m.Contains("Subject: Crew to admin and shore"));
         Assert.All(fx.Relayed.Where(m => m.Contains("Subject: Crew to admin and shore")), m => Assert.StartsWith("admin@ship.example\n", m));
         Assert.Equal(14, await db.ExecuteScalarAsync<int>("SELECT OBM_STATUS FROM DV_OUTBOUNDMAIL WHERE OBM_FILENAME = @f", new { f = fx.PendingFile("m1") }));
-        Assert.Contains("Garrato-Recipients: friend@shore.example\n", await File.ReadAllTextAsync(fx.PendingFile("m1")));
+        Assert.Contains("Garrato-Recipients: friend@shore.example\r\n", await File.ReadAllTextAsync(fx.PendingFile("m1")));
+        Assert.Contains((byte)0xE9, await File.ReadAllBytesAsync(fx.PendingFile("m1")));
 
         // m2 fits the captain's carrier limit: queued for transmission.
         Assert.Equal(7, await db.ExecuteScalarAsync<int>("SELECT OBM_STATUS FROM DV_OUTBOUNDMAIL WHERE OBM_FILENAME = @f", new { f = fx.PendingFile("m2") }));

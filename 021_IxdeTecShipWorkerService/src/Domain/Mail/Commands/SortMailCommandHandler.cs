@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text;
 using MediatR;
 using Microsoft.Extensions.Logging;
 using MimeKit;
@@ -125,7 +126,7 @@ public class SortMailCommandHandler:IRequestHandler<SortMailCommand>
             var xFrom = mime.Headers["Garrato-From"];
             // Recipients are lowercased so they compare equal to the lowercased account addresses
             // and aliases below.
-            var xTo = mime.Headers["Garrato-Recipients"]?.Split(',')?.Where(x => x != null)?.Select(x => x.ToLower());
+            var xTo = mime.Headers["Garrato-Recipients"]?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)?.Where(x => x != null)?.Select(x => x.ToLower());
 
             // Without both headers there is no sender or recipient list to route by, so the mail
             // is failed at once rather than retried.
@@ -243,7 +244,7 @@ public class SortMailCommandHandler:IRequestHandler<SortMailCommand>
     {
         // The header is edited as raw text, matching the first line that starts with the name; a
         // folded continuation line stays as it is.
-        var lines = (await File.ReadAllLinesAsync(filename)).ToList();
+        var lines = (await File.ReadAllTextAsync(filename, Encoding.Latin1)).Split('\n').ToList();
         var headerIndex = lines.FindIndex(line => line.StartsWith("Garrato-Recipients: ", StringComparison.OrdinalIgnoreCase));
 
         if (headerIndex == -1)
@@ -262,8 +263,8 @@ public class SortMailCommandHandler:IRequestHandler<SortMailCommand>
         var filteredRecipients = recipients.Select(x => x.ToLower()).Except(emails).ToArray();
         
         // If every recipient was onboard, the header is left with an empty value.
-        lines[headerIndex] = "Garrato-Recipients: " + string.Join(",", filteredRecipients);
+        lines[headerIndex] = "Garrato-Recipients: " + string.Join(",", filteredRecipients) + (headerLine.EndsWith('\r') ? "\r" : "");
 
-        await File.WriteAllLinesAsync(filename, lines);
+        await File.WriteAllTextAsync(filename, string.Join('\n', lines), Encoding.Latin1);
     }
 }
