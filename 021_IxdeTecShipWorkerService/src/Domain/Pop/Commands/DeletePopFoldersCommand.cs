@@ -32,11 +32,10 @@ public class DeletePopFoldersCommandHandler : IRequestHandler<DeletePopFoldersCo
     var isPop3Supported = await IsPop3Supported();
     if (isPop3Supported)
     {
-      // Unlike the other branch, this one does not check that the folder exists before enumerating
-      // it.
+      // Like the other branch, this one enumerates the folder only if it exists.
       var pop3Dir = new DirectoryInfo(Path.Combine(Utils.GetRegistryDataDir(), "smtp", "indir"));
       var usersWithPop3Enabled = await UsersWithPop3Enabled();
-      foreach (var folder in pop3Dir.EnumerateDirectories())
+      foreach (var folder in pop3Dir.Exists ? pop3Dir.EnumerateDirectories() : Enumerable.Empty<DirectoryInfo>())
       {
         // Folders whose names are not numeric are left alone.
         if (long.TryParse(folder.Name, out var userId) && !usersWithPop3Enabled.Contains(userId))
