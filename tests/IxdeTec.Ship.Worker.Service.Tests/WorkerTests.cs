@@ -226,6 +226,17 @@ public class WorkerTests(WorkerFixture fx) : IClassFixture<WorkerFixture>
             }
         }
 
+        // A retry that succeeds puts the original trigger back as well.
+        foreach (var error in new[] { new JobExecutionException("database down"), null })
+        {
+            var context = new JobExecutionContextImpl(scheduler,
+                new TriggerFiredBundle(job, (IOperableTrigger)current, null, false, DateTimeOffset.UtcNow, null, null, null), null);
+            await handler.JobToBeExecuted(context, default);
+            await handler.JobWasExecuted(context, error, default);
+            current = Assert.Single(await scheduler.GetTriggersOfJob(job.Key));
+        }
+        Assert.Equal(original.Key, current.Key);
+
         await scheduler.Shutdown();
     }
 }

@@ -50,13 +50,16 @@ public class JobFailureHandler:IJobListener
       {
          // Means Job has completed successfully. Reset the Jobdatamap for the next time the job runs
          context.JobDetail.JobDataMap.Put(Constants.NumTriesKey, 0);
+         // A retry trigger fired, so put the original trigger back.
+         if (_originalTriggers.TryGetValue(context.JobDetail.Key.Name, out var firstTrigger) && !firstTrigger.Key.Equals(context.Trigger.Key))
+            await context.Scheduler.RescheduleJob(context.Trigger.Key, firstTrigger, default);
          return;
       }
 
       var numTries = context.JobDetail.JobDataMap.GetIntValue(Constants.NumTriesKey);
 
-      // The cast gives null if the original trigger was not a SimpleTriggerImpl.
-      var originalTrigger = _originalTriggers[context.JobDetail.Key.Name] as SimpleTriggerImpl;
+      // The trigger recorded on the job's first run, of whatever kind it is.
+      var originalTrigger = _originalTriggers[context.JobDetail.Key.Name];
 
       // With MaxRetries 3, a job gives up on the fourth failed attempt and goes back to its
       // original trigger.
