@@ -74,7 +74,7 @@ public static class MimeUtils
          {
             // Uses the parser's current position when the sender is a MimeParser, and falls back
             // to the event's EndOffset otherwise.
-            offset.End = sender is MimeParser mp ? mp.Position : args.EndOffset;
+            offset.End = start + (sender is MimeParser mp ? mp.Position : args.EndOffset);
          }
       };
 
