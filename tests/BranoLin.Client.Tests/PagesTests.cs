@@ -127,6 +127,11 @@ public class PagesTests(IdentityProviderFixture fx)
         await browser.Submit(("Input.Button", "ForgotPassword"));
         Assert.Equal("/Account/ForgotPassword", browser.Address.AbsolutePath);
 
+        // Sent without a name, the page stays and says the user is not valid.
+        await browser.Submit(("Input.Button", "Submit"));
+        Assert.Equal("/Account/ForgotPassword", browser.Address.AbsolutePath);
+        Assert.Contains("Invalid user", browser.Html);
+
         await browser.Submit(("Input.Username", email), ("Input.Button", "Submit"));
         Assert.Equal("/Account/ForgotPassword/RequestSent", browser.Address.AbsolutePath);
         // The seeded approver: Ship Admin's group may write function 51 (approving password resets).

@@ -116,7 +116,7 @@ namespace BranoLin.Client.Pages.Account.ChooseRole
                     await HttpContext.SignInAsync(claimsPrincipal, authenticationProperties);
 
                     // LocalRedirect throws if ReturnUrl is not a local URL.
-                    return LocalRedirect(Input.ReturnUrl);
+                    return LocalRedirect(string.IsNullOrEmpty(Input.ReturnUrl) ? "~/" : Input.ReturnUrl);
                 }
             }
 
