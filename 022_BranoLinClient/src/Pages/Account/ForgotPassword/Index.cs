@@ -47,7 +47,7 @@ namespace BranoLin.Client.Pages.Account.ForgotPassword
             {
                 await _accountClient.RequestPasswordChangeAsync(new RequestPasswordChangeRequest
                 {
-                    Email = Input?.Username
+                    Email = Input?.Username ?? string.Empty
                 });
             }
             catch (RpcException e)
