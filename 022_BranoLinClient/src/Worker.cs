@@ -50,8 +50,9 @@ public class Worker(
     }
     
     /// <summary>
-    /// Order matters. A missing secret returns early, which skips every later client and both
-    /// scopes but still counts as a success, so there is no retry.
+    /// Order matters. A missing webmail secret throws so the pass is retried. A missing secret for a
+    /// later client returns early, which skips every later client and both scopes but still counts
+    /// as a success, so there is no retry.
     /// </summary>
     private async Task Initialize(CancellationToken cancellationToken)
     {
@@ -70,7 +71,7 @@ public class Worker(
         if (string.IsNullOrEmpty(rouncubeClientSecret))
         {
             _logger.LogError("Client secret for roundcube not found");
-            return;
+            throw new InvalidOperationException("Client secret for roundcube not found");
         }
 
         var roundcubeApplication = new OpenIddictApplicationDescriptor
