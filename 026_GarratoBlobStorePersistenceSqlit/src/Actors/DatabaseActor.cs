@@ -324,6 +324,7 @@ public sealed class DatabaseActor : ReceiveActor
             return 0;
         }
 
+        var committed = false;
         try
         {
             var processedChunks = 0;
@@ -367,20 +368,22 @@ public sealed class DatabaseActor : ReceiveActor
                     truncatedChunkFilePaths.PartialDbPath);
 
                 _dbProvider.CommitTransaction(transaction);
+                committed = true;
             }
 
-            // The original is deleted only after commit. The dead rows, now pointing at the new
-            // path with stale offsets, are removed afterwards.
-            _fileService.Delete(originalChunkFilePaths.FilePath);
+            // After commit the dead rows, now pointing at the new path with stale offsets, are
+            // removed first, and the original is deleted last.
             _dbProvider.DeleteZeroRefCountChunksWithPartialPathToContainerEqualTo(truncatedChunkFilePaths.PartialDbPath);
+            _fileService.Delete(originalChunkFilePaths.FilePath);
 
             return zeroRefChunks.Count;
         }
         catch (Exception ex)
         {
-            // On failure only the partial new file is removed. The original and its rows stay as
-            // they were.
-            _fileService.Delete(truncatedChunkFilePaths.FilePath);
+            // On failure before commit only the partial new file is removed, and the original and
+            // its rows stay as they were. After commit the new file is kept, since rows point at it.
+            if (!committed)
+                _fileService.Delete(truncatedChunkFilePaths.FilePath);
             _logger.Warning(ex, $"Truncation of chunks file '{partialOriginalFilePath}' aborted due to unhandled exception.");
             return 0;
         }
