@@ -244,7 +244,11 @@ public class SqliteProvider : ISqliteProvider
         {
             end = db.Length;
         }
-        Directory.CreateDirectory(Path.GetDirectoryName(db[begin..end]));
+        var directory = Path.GetDirectoryName(db[begin..end]);
+        if (!string.IsNullOrEmpty(directory))
+        {
+            Directory.CreateDirectory(directory);
+        }
 
         // This connection is never opened and is not used by the table steps below, which each
         // create their own.
@@ -350,15 +354,16 @@ public class SqliteProvider : ISqliteProvider
             SELECT 1 FROM sqlite_master WHERE type = 'table' AND name = 'Blob' AND sql LIKE '%LastRequested%';
             """
         );
-        // The rebuilt Blob table comes from CREATE TABLE AS, so it loses the primary key and the
-        // NOT NULL constraints. It also has no RefCount or DeleteTime, and the next two steps add
+        // The rebuilt Blob table keeps the primary key and the NOT NULL constraints. It has no
+        // RefCount or DeleteTime, and the next two steps add
         // those back.
         if (lastRequestToDeleteTimeResult is not null && lastRequestToDeleteTimeResult != DBNull.Value)
         {
             await connection.ExecuteAsync("DROP TABLE IF EXISTS BlobBackupOnMigrate");
             await connection.ExecuteAsync("CREATE TABLE IF NOT EXISTS BlobBackupOnMigrate AS SELECT Key, PartialPathToContainer, Offset, StoreLength, PlainLength FROM Blob");
             await connection.ExecuteAsync("DROP TABLE IF EXISTS Blob");
-            await connection.ExecuteAsync("CREATE TABLE Blob AS SELECT * FROM BlobBackupOnMigrate");
+            await connection.ExecuteAsync("CREATE TABLE Blob (Key TEXT PRIMARY KEY, PartialPathToContainer TEXT NOT NULL, Offset INTEGER NOT NULL, StoreLength INTEGER NOT NULL, PlainLength INTEGER)");
+            await connection.ExecuteAsync("INSERT INTO Blob (Key, PartialPathToContainer, Offset, StoreLength, PlainLength) SELECT Key, PartialPathToContainer, Offset, StoreLength, PlainLength FROM BlobBackupOnMigrate");
         }
 
         // Version 11.3.2 --RefCount migration
