@@ -56,6 +56,7 @@ namespace LanvoTec.Client.API.HostedServices.CarrierDetection
           {
             await _carrierDetectionContainer.SetUnknownCarrier();
           }
+          _currentProvider = null;
           _hasReportedNoCarriers = true;
           await Task.Delay(delay, stoppingToken);
           continue;
