@@ -274,7 +274,6 @@ namespace LanvoTec.Client.API.HostedServices.UpdateServices
                 else
                 {
                     _logger.LogWarning("Got installer with type " + update.Type + ", the client cannot fetch this installer.");
-                    return;
                 }
             }
         }
