@@ -32,10 +32,10 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
       _logger.LogInformation("Restarting service {service}", serviceName);
       try
       {
-        await Stop(serviceName, waiteTime, cancellationToken);
+        var stopped = await Stop(serviceName, waiteTime, cancellationToken);
         await Task.Delay(_defaultWaitOnRestart, cancellationToken);
-        await Start(serviceName, waiteTime, cancellationToken);
-        return true;
+        var started = await Start(serviceName, waiteTime, cancellationToken);
+        return stopped && started;
       }
       catch (Exception e)
       {
