@@ -130,7 +130,7 @@ public class NetworkService : INetworkService
 
             return true;
         }
-        catch (TaskCanceledException)
+        catch (TaskCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }
