@@ -1,3 +1,4 @@
+using Dapper;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
@@ -14,6 +15,19 @@ public class FileTransferTests(ShipApiFixture ship)
         // The seeded files of today: 4096 bytes from the ship, 8192 to it.
         Assert.Equal(4096, (long)(await admin.GetFromJsonAsync<JsonObject>("api/v1/FileTransfer/Transfers?days=7&direction=FromShip"))["totalSize"]);
         Assert.Equal(8192, (long)(await admin.GetFromJsonAsync<JsonObject>("api/v1/FileTransfer/Transfers?days=7&direction=ToShip"))["totalSize"]);
+        // A second file from the ship, on another day of the window, is counted with the first.
+        await ShipApiFixture.Database(db => db.ExecuteAsync(
+            "INSERT INTO DV_THIRDPARTYOUTFILE (TOF_VESSELTIME, TOF_FILESIZE, TOF_STATUS) VALUES (TRUNC(get_utc_date()) - 1, 1024, 0)"));
+        try
+        {
+            var fromShip = await admin.GetFromJsonAsync<JsonObject>("api/v1/FileTransfer/Transfers?days=7&direction=FromShip");
+            Assert.Equal(5120, (long)fromShip["totalSize"]);
+            Assert.Equal(2, (long)fromShip["numberOfMessages"]);
+        }
+        finally
+        {
+            await ShipApiFixture.Database(db => db.ExecuteAsync("DELETE FROM DV_THIRDPARTYOUTFILE WHERE TOF_FILESIZE = 1024"));
+        }
 
         var tag = Guid.NewGuid().ToString("N")[..8];
         var configurations = new (string Direction, object Create, Func<string, object> Edit)[]

@@ -22,25 +22,25 @@ namespace IxdeTec.Ship.Application.Domain.FileTransfer.Queries
                 // Only files with status 0 are counted. With FileTransferDays = 7 the bound is
                 // TRUNC(utc date) - 6, so files after midnight six days ago are counted.
                 var sql = @"SELECT count(*) as NumberOfMessages,
-                 tof.tof_vesseltime as Time,
+                 MAX(tof.tof_vesseltime) as Time,
                  SUM(tof.tof_filesize) TotalSize
                  FROM dv_thirdpartyoutfile tof
                  WHERE tof.tof_status = 0
                  and tof.tof_vesseltime > TRUNC(get_utc_date()) - (:FileTransferDays- 1)
-                 GROUP BY tof.tof_vesseltime";
-                // Rows are grouped per exact vessel time and only the first group is returned. The
+                 HAVING count(*) > 0";
+                // All rows in the window are aggregated into one row with the latest vessel time. The
                 // result is null when no file is in the window.
                 return _dbConnection.QueryFirstOrDefaultAsync<FileTransferDto>(sql, new { query.FileTransferDays });
             }
             else
             {
                 var sql = @"SELECT count(*) as NumberOfMessages,
-                 tif.tif_vesseltime as Time,
+                 MAX(tif.tif_vesseltime) as Time,
                  SUM(tif.tif_filesize) TotalSize
                  FROM dv_thirdpartyinfile tif
                  WHERE tif.tif_status = 0
                  and tif.tif_vesseltime > TRUNC(get_utc_date()) - (:FileTransferDays - 1)
-                 GROUP BY tif.tif_vesseltime";
+                 HAVING count(*) > 0";
                 return _dbConnection.QueryFirstOrDefaultAsync<FileTransferDto>(sql, new { query.FileTransferDays });
             }
         }
