@@ -111,5 +111,10 @@ public class HireTests(ShipApiFixture ship)
         Assert.Equal(today, (DateTime)(await crew.GetFromJsonAsync<JsonArray>("api/v1/Hire/Me/ListHire")).Single(h => (long)h["id"] == running)["toDate"]);
         Assert.NotNull(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew"));
         Assert.NotNull(await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/Next"));
+
+        // Ended today, with the next period booked: the member is still listed once among the next hires.
+        var nextHires = (await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/Next"))!.Count;
+        await Create(today.AddDays(2));
+        Assert.Equal(nextHires, (await admin.GetFromJsonAsync<JsonArray>("api/v1/Hire/Crew/Next"))!.Count);
     }
 }

@@ -62,7 +62,7 @@ public class GetNextHireHandler : BaseHandler, IRequestHandler<GetNextHireQuery,
                                                                     FROM DV_HIRE dh2
                                                                     WHERE dh2.USR_USERID = du.USR_USERID
                                                                           AND dh2.HIR_FROM < dh.HIR_FROM
-                                                                          AND dh2.HIR_TO > get_utc_date())
+                                                                          AND dh2.HIR_TO >= TRUNC(get_utc_date()))
                             ) uh
                             LEFT OUTER JOIN DV_PREHIRE dp ON dp.USR_USERID = uh.USR_USERID
                                                           AND dp.PHI_APPROVESTATUS = 0
