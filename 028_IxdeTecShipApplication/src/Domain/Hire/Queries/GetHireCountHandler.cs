@@ -18,8 +18,8 @@ public class GetHireCountHandler : BaseHandler, IRequestHandler<GetHireCountQuer
         // joins leave, so a user with no hire covering today adds nothing. Pre-hires count only
         // while awaiting approval (status 0). Every date is compared with today's UTC date, time
         // cut off.
-        var sql = @"SELECT COUNT(dh.HIR_HIREID) HireCount,
-                               COUNT(dp.PHI_PREHIREID) PreHireCount
+        var sql = @"SELECT COUNT(DISTINCT dh.HIR_HIREID) HireCount,
+                               COUNT(DISTINCT dp.PHI_PREHIREID) PreHireCount
                         FROM DV_USER du
                         LEFT JOIN DV_HIRE dh ON du.USR_USERID = dh.USR_USERID
                                              AND TRUNC(get_utc_date()) BETWEEN dh.HIR_FROM AND dh.HIR_TO
