@@ -87,14 +87,14 @@ namespace IxdeTec.Ship.Application.Domain.Internet.Quota.Queries
 
 		private Task<IEnumerable<UserDto>> GetUsersThatCanPurchase(int offset, int maxSize)
 		{
-			// Here ROWNUM is taken in the same query as the ORDER BY. That makes the numbering
-			// independent of the name order.
+			// Here the row number is computed with ROW_NUMBER over the name order, so the
+			// numbering follows the name order.
 			var sql = @"SELECT *
                         FROM (
                             SELECT du.USR_USERID Id,
                                    du.USR_NAME Username,
                                    du.USR_EMAIL Email,
-                                   ROWNUM AS rownumber
+                                   ROW_NUMBER() OVER (ORDER BY du.USR_NAME ASC) AS rownumber
                             FROM DV_HIRE dh
                             INNER JOIN DV_USER du ON dh.USR_USERID = du.USR_USERID
                             WHERE du.USR_ROWSTATUS = 0
