@@ -25,8 +25,8 @@ public class GetTrafficUsagePerDayHandler : BaseHandler, IRequestHandler<GetTraf
             trafficWhere = "WHERE TRUNC(dt.TRA_FROM) > TRUNC(get_utc_date()) - :Days";
             infoWhere = "WHERE TRUNC(dt2.TRS_DATE) > TRUNC(get_utc_date()) - :Days";
         }
-        // Rows are grouped by the raw TRA_FROM and TRS_DATE, so one day can yield several rows per
-        // method. UNION, unlike UNION ALL, also drops rows that repeat exactly.
+        // Rows are grouped by the day of TRA_FROM and TRS_DATE, so each branch yields one row per day
+        // and method. UNION, unlike UNION ALL, also drops rows that repeat exactly.
         var sql = $@"SELECT *
                          FROM (
                              SELECT TRUNC(dt.TRA_FROM) DateTime,
@@ -36,7 +36,7 @@ public class GetTrafficUsagePerDayHandler : BaseHandler, IRequestHandler<GetTraf
                              FROM DV_TRAFFIC dt
                              LEFT JOIN DV_CARRIERVESSELCONF dc ON dc.CVC_CARRIERVESSELID = dt.CVC_CARRIERVESSELID
                              {trafficWhere}
-                             GROUP BY dt.TRA_FROM, dc.CVC_DESCRIPTION
+                             GROUP BY TRUNC(dt.TRA_FROM), dc.CVC_DESCRIPTION
                              UNION
                              SELECT TRUNC(dt2.TRS_DATE) DateTime,
                                     SUM(dt2.TRS_BYTESFROMVESSEL) BytesFrom,
@@ -45,7 +45,7 @@ public class GetTrafficUsagePerDayHandler : BaseHandler, IRequestHandler<GetTraf
                              FROM DV_TRAFFICSUM dt2
                              LEFT JOIN DV_CARRIERVESSELCONF dc2 ON dc2.CVC_CARRIERVESSELID = dt2.CVC_CARRIERVESSELID
                              {infoWhere}
-                             GROUP BY dt2.TRS_DATE, dc2.CVC_DESCRIPTION
+                             GROUP BY TRUNC(dt2.TRS_DATE), dc2.CVC_DESCRIPTION
                          ) ORDER BY DateTime";
 
         // Dapper binds Days by name to :Days in both branches of the union.
