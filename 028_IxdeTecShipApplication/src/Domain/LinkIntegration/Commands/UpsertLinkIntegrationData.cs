@@ -52,10 +52,11 @@ namespace IxdeTec.Ship.Application.Domain.LinkIntegration.Commands
             catch (Exception e)
             {
                 _logger.LogError("[{ClassName}] Unexpected error happened during upsert of link integration data, ExceptionMessage: {ExceptionMessage}", nameof(UpsertLinkIntegrationDataHandler), e.Message);
+                throw;
             }
             
-            // Success is returned even when the upsert failed, so callers cannot tell the two
-            // apart.
+            // Success is returned only when the upsert completed; failures are rethrown to the
+            // caller.
             return ErrorResult.Success();
         }
     }
