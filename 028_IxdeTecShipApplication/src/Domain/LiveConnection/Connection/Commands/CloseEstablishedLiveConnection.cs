@@ -74,11 +74,12 @@ public class CloseEstablishedLiveConnectionHandler : BaseHandler, IRequestHandle
               WHERE dc.CON_CONNECTIONID = :Id
             """;
 
-        // This only logs; the end time is still overwritten and the row updated for a connection
-        // that is already closed.
+        // A connection that is already closed is only logged; its end time and row are left
+        // untouched.
         if (liveConnection.Status != ConnectionStatus.ConnectionInProgress)
         {
             _logger.LogInformation("[{ClassName}] Connection id: {ConnectionId} is already closed.", nameof(CloseEstablishedLiveConnectionHandler), liveConnection.Id);
+            return;
         }
 
         liveConnection.EndTime = endTime;
