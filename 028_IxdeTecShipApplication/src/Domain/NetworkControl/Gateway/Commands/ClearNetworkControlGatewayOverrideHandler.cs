@@ -92,6 +92,11 @@ public class ClearNetworkControlGatewayOverrideHandler : BaseHandler, IRequestHa
         // The first gateway returned for the IP is used; an empty list gives null here.
         var gateway = gateways.Item1.FirstOrDefault();
 
+        if (gateway == null)
+        {
+            return ErrorResult.Failure<bool>(HttpStatusCode.BadRequest, "Invalid gateway provided");
+        }
+
         if (!gateway.AllowOverride)
         {
             _logger.LogWarning("[{Command}] Override not allowed for gateway with carrier vessel ID: '{CarrierVesselId}'",
