@@ -94,9 +94,8 @@ public class SetNetworkControlGatewayHandler : BaseHandler, IRequestHandler<SetN
         }
         else
         {
-            // Null fields in the command keep the stored Override and Online, but the expiration
-            // is dropped unless this call forces the gateway, e.g. a plain enable on a forced
-            // gateway keeps Override true with no expiration.
+            // Null fields in the command keep the stored Override, Online and expiration; the
+            // expiration is dropped when this call explicitly clears the override.
             await _gatewayStateRepository.Update(new GatewayState
             {
                 GatewayMacAddress = cmd.GatewayMac,
@@ -104,7 +103,9 @@ public class SetNetworkControlGatewayHandler : BaseHandler, IRequestHandler<SetN
                 Override = cmd.Override.HasValue ? cmd.Override : gateway.Override,
                 Enable = cmd.Enable,
                 Online = cmd.Online.HasValue ? cmd.Online : gateway.Online,
-                OverrideExpiration = cmd.Override.GetValueOrDefault() ? cmd.OverrideExpiration : null
+                OverrideExpiration = cmd.Override.HasValue
+                    ? (cmd.Override.Value ? cmd.OverrideExpiration : null)
+                    : gateway.OverrideExpiration
             });
         }
     }
