@@ -57,11 +57,12 @@ public class ChangeRoutePriorityHandler : BaseHandler, IRequestHandler<ChangeRou
     
     private async Task<ErrorResult> DecreasePriority(Route route, IEnumerable<Route> routes)
     {
-        // Only 999 is treated as the bottom; the band above 1000 has no lower bound check here.
+        // 999 is the bottom of the first band; any route with no lower-ranked neighbour is also the bottom.
         if (route.Priority == 999) return ErrorResult.Failure(HttpStatusCode.BadRequest, "Already maximum priority");
         
-        // Swaps with the route ranked one lower, e.g. 5 trades with 6; First throws on a gap.
-        var previousRoute = routes.First(r => r.Priority == (route.Priority + 1));
+        // Swaps with the route ranked one lower, e.g. 5 trades with 6.
+        var previousRoute = routes.FirstOrDefault(r => r.Priority == (route.Priority + 1));
+        if (previousRoute == null) return ErrorResult.Failure(HttpStatusCode.BadRequest, "Already maximum priority");
 
         var success = await SetPriority(route.Id, previousRoute.Priority);
         if (success) success = await SetPriority(previousRoute.Id, route.Priority);
