@@ -18,12 +18,12 @@ public class ApproversOfRequestPasswordHandler(DbConnection dbConnection) : Base
                             FROM DV_USER du
                             LEFT JOIN DV_HIRE dh ON dh.USR_USERID = du.USR_USERID
                             LEFT JOIN DV_PERMISSIONFUNCTION dp
-                                ON dp.USR_USERID = du.USR_USERID
+                                ON (dp.USR_USERID = du.USR_USERID
                                 OR (USG_USERGROUPID IN
                                     (SELECT dugm.USG_USERGROUPID
                                      FROM DV_USERGROUPMEMBER dugm
                                      INNER JOIN DV_USERGROUP dug ON dugm.USG_USERGROUPID = dug.USG_USERGROUPID
-                                     WHERE NVL(dug.USG_ROWSTATUS, 0) = 0 AND dugm.USR_USERID = du.usr_userid))
+                                     WHERE NVL(dug.USG_ROWSTATUS, 0) = 0 AND dugm.USR_USERID = du.usr_userid)))
                                 AND dp.PEF_ALLOWTYPE = 2
                                 AND dp.FUN_FUNCTIONID = 51
                             WHERE (du.VES_VESSELID = :vesselId
