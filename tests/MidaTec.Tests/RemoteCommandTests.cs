@@ -64,7 +64,7 @@ public class RemoteCommandTests(LinkTransferFixture fx) : IClassFixture<LinkTran
             if (DateTime.UtcNow - pushed > TimeSpan.FromSeconds(5))
             {
                 pushed = DateTime.UtcNow;
-                await Push(select, "SELECT VES_NAME FROM DV_VESSEL");
+                await Push(select, "SELECT VES_NAME FROM DV_VESSEL WHERE VES_NAME = 'MV Example'");
             }
             received = await fx.Received("email-command-response");
             return Answer(received, select) != null;

@@ -53,6 +53,9 @@ internal static partial class HandleRemoteQuerySqlNormalizer
     [GeneratedRegex(@"\s+")]
     private static partial Regex WhitespaceRegex();
 
+    [GeneratedRegex(@"'[^']*'|""[^""]*""|[^'""]+")]
+    private static partial Regex QuotedOrPlainRegex();
+
     public static string Normalize(string sql)
     {
         if (string.IsNullOrWhiteSpace(sql))
@@ -62,7 +65,7 @@ internal static partial class HandleRemoteQuerySqlNormalizer
         sql = MultiLineCommentRegex().Replace(sql, "");
         sql = WhitespaceRegex().Replace(sql, " ");
 
-        sql = sql.ToUpperInvariant();
+        sql = QuotedOrPlainRegex().Replace(sql, m => m.Value[0] is '\'' or '"' ? m.Value : m.Value.ToUpperInvariant());
 
         return sql.Trim();
     }
