@@ -73,6 +73,27 @@ public class NetworkControlTests(ShipApiFixture fixture, NetworkControlStandIn n
         gateway = Assert.Single((await admin.GetFromJsonAsync<JsonArray>(Api + "Gateway"))!)!;
         Assert.NotEqual(true, gateway["overridden"]?.GetValue<bool?>());
         Assert.Contains($"127.0.0.1,{Mac},1,7000000001,VSAT", await NetworkControlStandIn.Send("ListGateways"));
+
+        // With sixty more gateways Network Control's list is longer than one read, and every gateway is still listed.
+        await ShipApiFixture.Database(db => db.ExecuteAsync("""
+            INSERT INTO DV_VESSELEQUIPMENT (VEQ_VESSELEQUIPMENTID, VES_VESSELID, CAT_CARRIERID, MDV_MODEMVESSELID, VEQ_DESCRIPTION, VEQ_EQUIPMENTIP,
+                VEQ_GATEWAYIP, VEQ_ROWSTATUS, VEQ_COMTIMEOUT, VEQ_FAILOVERINITASONLINE, VEQ_FAILOVERAUTOTEST, VEQ_FAILOVEROVERRIDE)
+            SELECT 7100000000 + g, 7, 1, 7000000001, 'Gateway ' || g, '10.2.0.' || g, '10.1.0.' || g, 0, 60, 1, 0, 0 FROM generate_series(1, 60) g;
+            INSERT INTO DV_CARRIERVESSELCONF (CVC_CARRIERVESSELID, VEQ_VESSELEQUIPMENTID, CVC_DESCRIPTION, CVC_PRIORITY, CVC_ROWSTATUS, CVC_SERVICE,
+                CVC_SKIP, CVC_ENABLEPING, CVC_SCHEDULINGALLOWED, CVC_SECUREACTIVATED, CVC_WEB4SEALOWPRIBW, CVC_WEB4SEAMEDIUMPRIBW, CVC_WEB4SEAHIGHPRIBW)
+            SELECT 7100000000 + g, 7100000000 + g, 'Gateway ' || g, 10 + g, 0, 8, 0, 1, 1, 1, 256, 512, 1024 FROM generate_series(1, 60) g
+            """));
+        try
+        {
+            Assert.StartsWith("OK", await NetworkControlStandIn.Send("RefreshFromDb"));
+            Assert.Equal(61, (await admin.GetFromJsonAsync<JsonArray>(Api + "Gateway"))!.Count);
+        }
+        finally
+        {
+            await ShipApiFixture.Database(db => db.ExecuteAsync(
+                "DELETE FROM DV_CARRIERVESSELCONF WHERE CVC_CARRIERVESSELID > 7100000000; DELETE FROM DV_VESSELEQUIPMENT WHERE VEQ_VESSELEQUIPMENTID > 7100000000"));
+            await NetworkControlStandIn.Send("RefreshFromDb");
+        }
     }
 
     [Fact]

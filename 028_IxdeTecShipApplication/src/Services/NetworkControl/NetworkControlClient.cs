@@ -24,7 +24,7 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
     private readonly IConfiguration _configuration;
     private readonly ILogger<NetworkControlClient> _logger;
     private readonly DbConnection _dbConnection;
-    private readonly TcpClient _client;
+    private TcpClient _client;
 
     private string _hostname = string.Empty;
     /// <summary>
@@ -37,8 +37,8 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
 
     public NetworkControlClient(IConfiguration configuration, ILogger<NetworkControlClient> logger, DbConnection dbConnection)
     {
-        // A single TcpClient is created for the client's lifetime; once closed it cannot
-        // reconnect, so ConnectAsync after Dispose lands in the ObjectDisposedException branch.
+        // A TcpClient cannot reconnect once closed, so ConnectAsync replaces it with a fresh one;
+        // ConnectAsync after Dispose lands in the ObjectDisposedException branch.
         _client = new TcpClient
         {
             ReceiveTimeout = _receiveTimeout,
@@ -89,6 +89,16 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
             // The hostname is resolved from the database row on every new connection attempt.
             _hostname = GetNetworkControlHost(ip);
 
+            if (!_disposedValue)
+            {
+                _client.Close();
+                _client = new TcpClient
+                {
+                    ReceiveTimeout = _receiveTimeout,
+                    SendTimeout = _sendTimeout,
+                };
+            }
+
             await _client.ConnectAsync(_hostname, _port, cancellationToken);
 
             return (_client.Connected, ErrorResult.Success());
@@ -130,17 +140,22 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
 
             await stream.WriteAsync(commandBytes, cancellationToken);
 
-            // The loop body always breaks after the first read, so only what one ReadAsync returns
-            // (at most 2048 bytes) forms the reply; a longer reply, or one split across TCP
-            // segments, arrives truncated.
+            // Reads until the header line and the number of data lines it announces have arrived,
+            // or the peer closes the connection.
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             while (true)
             {
                 int readBytes = await stream.ReadAsync(buffer, cancellationToken);
-                // Decodes only the bytes actually read; a zero-byte read (peer closed) yields an
-                // empty string, which the reply parsers receive as-is.
-                stringResult += Encoding.UTF8.GetString(buffer, 0, readBytes);
+                // Decodes only the bytes actually read, keeping partial characters for the next
+                // read; a zero-byte read (peer closed) ends the loop with what has arrived.
+                char[] chars = new char[decoder.GetCharCount(buffer, 0, readBytes)];
+                decoder.GetChars(buffer, 0, readBytes, chars, 0);
+                stringResult += new string(chars);
                 _logger.LogDebug("[{NetworkControlClient}] Received {received} bytes, current result: {stringResult}", nameof(NetworkControlClient), readBytes, stringResult);
-                break;
+                if (readBytes == 0 || IsReplyComplete(stringResult))
+                {
+                    break;
+                }
             }
         }
         catch (Exception ex) when (ex is SocketException or InvalidOperationException)
@@ -153,6 +168,23 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
         }
 
         return stringResult;
+    }
+
+    private static bool IsReplyComplete(string reply)
+    {
+        int headerEnd = reply.IndexOf("\r\n", StringComparison.Ordinal);
+        if (headerEnd < 0)
+        {
+            return false;
+        }
+
+        string[] header = reply[..headerEnd].Split(" ");
+        if (header.Length < 3 || !int.TryParse(header[2], out int numberOfLines))
+        {
+            return true;
+        }
+
+        return reply.Split("\r\n").Length - 1 >= numberOfLines + 1;
     }
 
     public async Task<(bool, ErrorResult)> RefreshFromDb(CancellationToken cancellationToken)
