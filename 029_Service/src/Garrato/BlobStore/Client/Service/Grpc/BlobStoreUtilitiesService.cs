@@ -96,6 +96,11 @@ public sealed class BlobStoreUtilitiesService(
         // The reader is started before the stream runs. Otherwise the stream would block once the
         // channel holds 16 items, and Run would never finish.
         var grpcTask = WriteToGrpc(channel.Reader, responseStream, cts.Token);
+        _ = grpcTask.ContinueWith(
+            t => channel.Writer.TryComplete(t.Exception),
+            CancellationToken.None,
+            TaskContinuationOptions.NotOnRanToCompletion,
+            TaskScheduler.Default);
         hashSource.RealiseAllHashes(blobInformation.Level, _blobStorePersistence, new RijandelEncryptionProvider())
             .ToMaterialized(
                 Sink.FromWriter(channel.Writer, true),
