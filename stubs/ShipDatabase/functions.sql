@@ -122,7 +122,7 @@ CREATE FUNCTION days_between(a timestamp, b timestamp) RETURNS numeric
     LANGUAGE sql IMMUTABLE AS $$ SELECT EXTRACT(EPOCH FROM a OPERATOR(pg_catalog.-) b) / 86400 $$;
 CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = timestamp, FUNCTION = days_between);
 
--- Hire (issue 10): a pre-hire starts pending (PHI_APPROVESTATUS 0, what the pending lists read); an approved one
+-- Hire: a pre-hire starts pending (PHI_APPROVESTATUS 0, what the pending lists read); an approved one
 -- (status 1) becomes the user's sign-on period in DV_HIRE, with an id in the ship's scheme.
 ALTER TABLE DV_PREHIRE ALTER COLUMN PHI_APPROVESTATUS SET DEFAULT 0;
 CREATE FUNCTION prehire_approved() RETURNS trigger LANGUAGE plpgsql AS $$

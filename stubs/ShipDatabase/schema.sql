@@ -780,7 +780,7 @@ CREATE SEQUENCE DV_VESSELEQUIPMENT_SEQ;
 CREATE SEQUENCE DV_WEB4SEARULEDEST_SEQ;
 CREATE SEQUENCE DV_WEB4SEARULE_SEQ;
 
--- Ship API (issue 9): columns that only the added handlers read.
+-- Ship API: columns that only the added handlers read.
 -- How many devices a group's members may log on to the Internet at once (BaseHandler.GetMaxNumberOfDevices).
 ALTER TABLE DV_USERGROUP ADD COLUMN USG_MAXDEVICES INTEGER;
 -- Ship worker (021): the per-user statistics key it composes (year, day, vessel, user id) runs past
@@ -789,7 +789,7 @@ ALTER TABLE DV_MAILUSERSTATISTICS ALTER COLUMN MUS_USERSTATID TYPE NUMERIC;
 -- The ship's IMO number and installation date (GetShipInfoQuery).
 ALTER TABLE DV_VESSEL ADD COLUMN VES_IMONUMBER VARCHAR(4000);
 ALTER TABLE DV_VESSEL ADD COLUMN VES_INSTALLATIONDATE TIMESTAMP;
--- Network Control (issue 12): the DHCP servers (ranges) with their options and leases, and the sequences
+-- Network Control: the DHCP servers (ranges) with their options and leases, and the sequences
 -- of the rows the ship API creates (routes, firewall rules and their destinations, DHCP rows).
 CREATE TABLE DV_DHCPRANGE (
   DHR_DHCPRANGEID BIGINT,
@@ -817,7 +817,7 @@ CREATE SEQUENCE DV_OLADESTINATION_SEQ;
 CREATE SEQUENCE DV_DHCPRANGE_SEQ;
 CREATE SEQUENCE DV_DHCPOPTION_SEQ;
 CREATE SEQUENCE DV_DHCPLEASE_SEQ;
--- Ship API connections (issue 11): the cloud connection schedule (GetCloudSettingsQuery, GetNextConnectQuery)
+-- Ship API connections: the cloud connection schedule (GetCloudSettingsQuery, GetNextConnectQuery)
 -- and the connection each mail moved with (GetConnectionMailsQuery, GetConnectionHistoryQuery).
 ALTER TABLE DV_VESSEL ADD COLUMN VES_SCHEDULINGMETHOD INTEGER;
 ALTER TABLE DV_VESSEL ADD COLUMN VES_CONNECTINTERVAL INTEGER;
@@ -833,12 +833,12 @@ CREATE TABLE DV_VESSELSCHEDULE (
 CREATE SEQUENCE DV_VESSELSCHEDULE_SEQ;
 ALTER TABLE DV_INBOUNDMAIL ADD COLUMN CON_CONNECTIONID BIGINT;
 ALTER TABLE DV_OUTBOUNDMAIL ADD COLUMN CON_CONNECTIONID BIGINT;
--- IMAP folder access (issue 10): a folder may be shared with an account group as well as with a user.
+-- IMAP folder access: a folder may be shared with an account group as well as with a user.
 ALTER TABLE DV_IMAPFOLDERACCESS ADD COLUMN USG_USERGROUPID BIGINT;
 
--- issue13: Internet login ids
+-- Internet login ids
 CREATE SEQUENCE DV_LOGIN_SEQ;
 CREATE SEQUENCE DV_TRANSACTION_SEQ;
 
--- issue13: the accepted terms and conditions revision is a string (AcceptTermsAndConditions, VerifyTermsAndConditionsQuery)
+-- The accepted terms and conditions revision is a string (AcceptTermsAndConditions, VerifyTermsAndConditionsQuery)
 ALTER TABLE DV_USER ALTER COLUMN USR_TACAPPROVED TYPE VARCHAR(4000);

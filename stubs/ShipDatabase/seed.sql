@@ -178,7 +178,7 @@ BEGIN
     END LOOP;
 END $$;
 
--- Ship API (issue 9): the ship's IMO number and installation date, and its antivirus application:
+-- Ship API: the ship's IMO number and installation date, and its antivirus application:
 -- a to-ship file transfer into the folder "Antivirus" of the data folder.
 UPDATE DV_VESSEL SET VES_IMONUMBER = '9074729', VES_INSTALLATIONDATE = TIMESTAMP '2024-03-01 00:00:00',
     TPI_AVTHIRDPARTYINID = 7000000002;
@@ -190,7 +190,7 @@ INSERT INTO DV_FUNCTION (FUN_FUNCTIONID, FUN_FUNCTIONNAME) VALUES (51, 'ApproveR
 INSERT INTO DV_PERMISSIONFUNCTION (USG_USERGROUPID, USR_USERID, FUN_FUNCTIONID, PEF_ALLOWTYPE) VALUES (7000000001, NULL, 51, 2);
 -- Received-mail addresses go to the address book when USR_ADDRCPTTOADDRBOOK is 2 (IsAddressSavingEnabledQuery).
 UPDATE DV_USER SET USR_ADDRCPTTOADDRBOOK = 2 WHERE USR_ADDRCPTTOADDRBOOK = 1;
--- Network Control (issue 12): the DHCP option types (their DHCP option codes) and the ship's DHCP server
+-- Network Control: the DHCP option types (their DHCP option codes) and the ship's DHCP server
 -- on the crew network, holding the seeded lease.
 INSERT INTO DV_DHCPOPTIONTYPE (DOT_DHCPOPTIONTYPEID, DOT_DESCRIPTION)
 VALUES (3, 'Router'), (6, 'Domain Name Server'), (15, 'Domain Name'), (42, 'NTP Servers');
@@ -199,7 +199,7 @@ VALUES (7000000001, '10.0.0.1', 1, '10.0.0.100', '10.0.0.200', '255.255.255.0', 
 INSERT INTO DV_DHCPOPTION (DHO_DHCPOPTIONID, DHR_DHCPRANGEID, DOT_DHCPOPTIONTYPEID, DHO_VALUE) VALUES (7000000001, 7000000001, 3, '10.0.0.1');
 UPDATE DV_DHCPLEASE SET DHR_DHCPRANGEID = 7000000001;
 
--- Ship API carriers (issue 11): a second, least-cost-routing carrier (service 1, priority 2) beside the VSAT.
+-- Ship API carriers: a second, least-cost-routing carrier (service 1, priority 2) beside the VSAT.
 INSERT INTO DV_CARRIER (CAT_CARRIERID, CAT_CARRIERNAME) VALUES (2, 'Iridium');
 INSERT INTO DV_MODEMCONFIG (MCF_MODEMID, CAT_CARRIERID, MCF_MODEMTYPE) VALUES (2, 2, 'Iridium');
 INSERT INTO DV_MODEMVESSEL (MDV_MODEMVESSELID, MCF_MODEMID, MDV_MANUFACTURER, MDV_MODEL, MDV_IPHOSTNAME, MDV_IPPORT, MDV_COMMANDTIMEOUT)
@@ -210,15 +210,15 @@ VALUES (7000000002, 7, 2, 7000000002, 'Iridium', '127.0.0.3', '127.0.0.1', 0, 12
 INSERT INTO DV_CARRIERVESSELCONF (CVC_CARRIERVESSELID, VEQ_VESSELEQUIPMENTID, CVC_DESCRIPTION, CVC_PRIORITY, CVC_ROWSTATUS, CVC_SERVICE,
     CVC_SKIP, CVC_ENABLEPING, CVC_SCHEDULINGALLOWED, CVC_SECUREACTIVATED, CVC_WEB4SEALOWPRIBW, CVC_WEB4SEAMEDIUMPRIBW, CVC_WEB4SEAHIGHPRIBW)
 VALUES (7000000002, 7000000002, 'Iridium', 2, 0, 1, 0, 0, 1, 0, 8, 16, 32);
--- Hire (issue 10): GetHireByIdQuery looks an id up in DV_HIRE and DV_PREHIRE together, so pre-hire ids are kept
+-- Hire: GetHireByIdQuery looks an id up in DV_HIRE and DV_PREHIRE together, so pre-hire ids are kept
 -- in a range of their own (an approved pre-hire becomes a hire with a DV_HIRE_SEQ id).
 DO $$ BEGIN PERFORM setval('dv_prehire_seq', 500000000); END $$;
--- HTTP proxy (issue 10): a cloud proxy server and a content filter policy to choose (the settings must name both).
+-- HTTP proxy: a cloud proxy server and a content filter policy to choose (the settings must name both).
 INSERT INTO DV_SHOREPROXY (SPX_SHOREPROXYID, SPX_DESCRIPTION, SPX_ROWSTATUS) VALUES (1, 'Cloud proxy Europe', 0);
 INSERT INTO DV_W4SFILTERPOLICY (WFP_FILTERPOLICYID, WFP_NAME, WFP_DESC, WFP_REDIRECTTO) VALUES (1, 'Family safe', 'Blocks adult content', NULL);
 INSERT INTO DV_W4SFILTERPOLICYENTRY (WFE_BLOCK, WFP_FILTERPOLICYID) VALUES (1, 1), (0, 1);
 
--- issue13: the self-service quota purchase (QuotaTransactionCommand, GetTransactionsQuery)
+-- The self-service quota purchase (QuotaTransactionCommand, GetTransactionsQuery)
 INSERT INTO DV_TRANSACTIONTYPE (TAT_TRANSACTIONTYPEID, TAT_DESCRIPTION) VALUES (3, 'Self-service');
 
 -- SMTP server (001): VES_SMTPPORT is 2525 in the vessel row above. A crew member without a hire
