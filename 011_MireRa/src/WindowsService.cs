@@ -29,7 +29,7 @@ namespace MireRa
 
         }
 
-        public static async Task<bool> Restart(string serviceName, TimeSpan waiteTime, CancellationToken cancellationToken)
+        public static async Task<bool> Restart(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
         {
             Log("[{0}] Restarting service", serviceName);
 
@@ -41,11 +41,11 @@ namespace MireRa
 
             try
             {
-                await Stop(serviceName, waiteTime, cancellationToken);
+                await Stop(serviceName, waitTime, cancellationToken);
 
                 await Task.Delay(_defaultWaitOnRestart, cancellationToken);
             
-                await Start(serviceName, waiteTime, cancellationToken);
+                await Start(serviceName, waitTime, cancellationToken);
 
                 return true;
             }
@@ -61,7 +61,7 @@ namespace MireRa
             return await Start(serviceName, _defaultWaitTime, cancellationToken);
         }
         
-        public static async Task<bool> Start(string serviceName, TimeSpan waiteTime, CancellationToken cancellationToken)
+        public static async Task<bool> Start(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
         {
             // Yield makes the blocking controller calls below run after the caller has its task,
             // so the caller's loop can queue every service.
@@ -91,7 +91,7 @@ namespace MireRa
 
                 sc.Start();
 
-                if (WaitForStatus(sc, ServiceControllerStatus.Running, waiteTime, cancellationToken))
+                if (WaitForStatus(sc, ServiceControllerStatus.Running, waitTime, cancellationToken))
                 {
                     Log("[{0}] Service is Running", serviceName);
                     return true;
@@ -118,9 +118,9 @@ namespace MireRa
         /// Stops a Service. If it fails to stop, it will attempt to force stop it
         /// </summary>
         /// <param name="serviceName">The service to stop</param>
-        /// <param name="waiteTime">The time it will wait for the service to get to state Stopped</param>        
+        /// <param name="waitTime">The time it will wait for the service to get to state Stopped</param>        
         /// <returns>True if the service was stopped</returns>
-        public static async Task<bool> Stop(string serviceName, TimeSpan waiteTime, CancellationToken cancellationToken)
+        public static async Task<bool> Stop(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
         {
             // Yield so callers collecting several stops get their tasks before this blocks.
             await Task.Yield();
@@ -146,7 +146,7 @@ namespace MireRa
 
                 sc.Stop();
 
-                if (WaitForStatus(sc, ServiceControllerStatus.Stopped, waiteTime, cancellationToken))
+                if (WaitForStatus(sc, ServiceControllerStatus.Stopped, waitTime, cancellationToken))
                 {
                     Log("[{0}] Service is stopped", serviceName);
                     return true;

@@ -67,8 +67,8 @@ public class Worker(
 
         // The lookup uses First, so an id absent from the reply throws and triggers a retry. Only
         // a null or empty secret reaches the check below.
-        var rouncubeClientSecret = FindClientSecretFor("roundcube", clientSecretsResponse);
-        if (string.IsNullOrEmpty(rouncubeClientSecret))
+        var roundcubeClientSecret = FindClientSecretFor("roundcube", clientSecretsResponse);
+        if (string.IsNullOrEmpty(roundcubeClientSecret))
         {
             _logger.LogError("Client secret for roundcube not found");
             throw new InvalidOperationException("Client secret for roundcube not found");
@@ -77,7 +77,7 @@ public class Worker(
         var roundcubeApplication = new OpenIddictApplicationDescriptor
         {
             ClientId = "roundcube",
-            ClientSecret = rouncubeClientSecret,
+            ClientSecret = roundcubeClientSecret,
             ClientType = "confidential",
             ConsentType = "implicit",
             Permissions = { 
@@ -107,7 +107,7 @@ public class Worker(
             await openIddictApplicationManager.PopulateAsync(roundcubeDbConfig, roundcubeApplication);
             // This overload passes the secret in plain form so the manager can store it freshly,
             // which keeps the webmail secret in step with the configuration service.
-            await openIddictApplicationManager.UpdateAsync(roundcubeDbConfig, rouncubeClientSecret, cancellationToken);
+            await openIddictApplicationManager.UpdateAsync(roundcubeDbConfig, roundcubeClientSecret, cancellationToken);
         }
         else
         {

@@ -13,5 +13,5 @@ public interface ISyncPullClient
     /// Each yielded item is either a (long, long) progress pair or a final SyncReport; callers must
     /// handle both cases.
     /// </summary>
-    public IAsyncEnumerable<SyncReturnValues> Pull(Guid blobStoreId, bool force, Guid correlatinId, CancellationToken cancellationToken);
+    public IAsyncEnumerable<SyncReturnValues> Pull(Guid blobStoreId, bool force, Guid correlationId, CancellationToken cancellationToken);
 }

@@ -199,7 +199,7 @@ namespace LanvoTec.RunAsService
             }
             else
             {
-                foreach (var (hostBuilder, hostc) in hostBuilders)
+                foreach (var (hostBuilder, hostAction) in hostBuilders)
                 {
                     hostBuilder.ConfigureServices((hostContext, services) =>
                     {
@@ -212,8 +212,8 @@ namespace LanvoTec.RunAsService
                     // instance afterwards.
                     var consoleLifeTime = host.Services.GetRequiredService<IServiceLifetime>();
 
-                    if (hostc != null)
-                        await hostc(host);
+                    if (hostAction != null)
+                        await hostAction(host);
 
                     await host.RunAsync();
 
@@ -254,7 +254,7 @@ namespace LanvoTec.RunAsService
                 try
                 {
                     // hostBuilders must not be null here; null would throw before any host runs.
-                    foreach (var (hostBuilderTuple, hostcTuple) in hostBuilders)
+                    foreach (var (hostBuilderTuple, hostActionTuple) in hostBuilders)
                     {
                         hostBuilderTuple.ConfigureServices((hostContext, services) =>
                         {
@@ -267,8 +267,8 @@ namespace LanvoTec.RunAsService
                         serviceBaseLifeTime.ApplicationLifetime = secondaryHost.Services.
                                GetRequiredService<IHostApplicationLifetime>();
 
-                        if (hostcTuple != null)
-                            await hostcTuple(secondaryHost);
+                        if (hostActionTuple != null)
+                            await hostActionTuple(secondaryHost);
 
                         await secondaryHost.RunAsync();
 
@@ -286,7 +286,7 @@ namespace LanvoTec.RunAsService
             }
             else
             {
-                foreach (var (hostBuilderTuple, hostcTuple) in hostBuilders)
+                foreach (var (hostBuilderTuple, hostActionTuple) in hostBuilders)
                 {
                     hostBuilderTuple.ConfigureServices((hostContext, services) =>
                     {
@@ -298,8 +298,8 @@ namespace LanvoTec.RunAsService
                     var consoleLifeTime = secondaryHost.Services.
                            GetRequiredService<IServiceLifetime>();
 
-                    if (hostcTuple != null)
-                        await hostcTuple(secondaryHost);
+                    if (hostActionTuple != null)
+                        await hostActionTuple(secondaryHost);
 
                     await secondaryHost.RunAsync();
 

@@ -228,11 +228,11 @@ namespace IxdeTec.Ship.API.Grpc
 
         public override async Task<ListDisabledOrDeletedAccountsReply> ListDisabledOrDeletedAccounts(ListDisabledOrDeletedAccountsRequest request, ServerCallContext context) 
         {
-            var accounIds = await _mediator.Send(new GetDisabledOrDeletedAccountsQuery(), context.CancellationToken);
+            var accountIds = await _mediator.Send(new GetDisabledOrDeletedAccountsQuery(), context.CancellationToken);
 
             return new ListDisabledOrDeletedAccountsReply
             {
-                AccountIds = { accounIds }
+                AccountIds = { accountIds }
             };
         }
 

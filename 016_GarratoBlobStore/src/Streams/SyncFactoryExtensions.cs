@@ -56,9 +56,9 @@ internal static class SyncFactoryExtensions
         // give 4 concurrent batches.
         return source.SelectAsync(Math.Max(1, Environment.ProcessorCount / 2), async x =>
         {
-            var chuncks = x as IReadOnlyCollection<ChunkInformation> ?? x.ToList();
-            var results = new Dictionary<string, ByteChunk>(chuncks.Count);
-            var lookup = chuncks.DistinctBy(x => x.Hash)
+            var chunks = x as IReadOnlyCollection<ChunkInformation> ?? x.ToList();
+            var results = new Dictionary<string, ByteChunk>(chunks.Count);
+            var lookup = chunks.DistinctBy(x => x.Hash)
                 .ToDictionary(k => k.HashOfHash, v => v.Hash);
             // The exception is captured and rethrown after the loop so the original stack trace is
             // kept.
@@ -79,11 +79,11 @@ internal static class SyncFactoryExtensions
 
             // A hash that appears more than once in the batch has only one fetched buffer, so
             // every use of it is given its own copy.
-            var duplicates = chuncks
+            var duplicates = chunks
                 .Select(x => x.HashOfHash)
                 .FindDuplicates();
-            var returnResult = new List<ByteChunk>(chuncks.Count);
-            foreach (var chunk in chuncks)
+            var returnResult = new List<ByteChunk>(chunks.Count);
+            foreach (var chunk in chunks)
             {
                 var hash = chunk.HashOfHash;
                 if (!results.TryGetValue(hash, out var byteChunk))

@@ -292,15 +292,15 @@ public sealed class DatabaseActor : ReceiveActor
             var groupedZeroRefdbChunks = _dbProvider.GetZeroRefCountExpiredDeleteTimeChunks()
                 .GroupBy(c => c.PartialPathToContainer)
                 .ToDictionary(c => c.Key, c => c.ToList());
-            int removedEmphemeralChunkCount = 0;
+            int removedEphemeralChunkCount = 0;
             foreach (var item in groupedZeroRefdbChunks.Keys.Select((v, i) => new { v, i }))
             {
                 _logger.Info($"Truncating ({item.i + 1} of {groupedZeroRefdbChunks.Count}) chunk file path:{item.v} with known {groupedZeroRefdbChunks[item.v].Count} zero refcount chunks.");
                 // Containers are handled one after another. A container that is skipped or fails
                 // adds 0 and does not stop the rest.
-                removedEmphemeralChunkCount += await TruncateChunk(item.v, groupedZeroRefdbChunks[item.v]);
+                removedEphemeralChunkCount += await TruncateChunk(item.v, groupedZeroRefdbChunks[item.v]);
             }
-            Sender.Tell(new Responses.Success(removedEmphemeralChunkCount));
+            Sender.Tell(new Responses.Success(removedEphemeralChunkCount));
         }
         catch (Exception ex)
         {

@@ -153,7 +153,7 @@ public class FileService : IFileService
         File.Copy(fromFilePath, toFilePath);
     }
 
-    public void CopyWithoutParts(string sourceFilePath, string destFilePath, IList<ChunkPositionDto> partsToOmmit)
+    public void CopyWithoutParts(string sourceFilePath, string destFilePath, IList<ChunkPositionDto> partsToOmit)
     {
         if (!File.Exists(sourceFilePath))
         {
@@ -169,15 +169,15 @@ public class FileService : IFileService
             // FileMode.Create overwrites any existing destination file.
             using var destStream = new FileStream(destFilePath, FileMode.Create, FileAccess.Write);
 
-            foreach (var ommit in partsToOmmit.OrderBy(c => c.Offset))
+            foreach (var omittedPart in partsToOmit.OrderBy(c => c.Offset))
             {
                 // Copies the bytes between the current read position and the start of the next
                 // omitted part. The parts are sorted by offset so this count is never negative.
                 // For example, at position 0 with a part at offset 100 and length 20, it copies
                 // 100 bytes and then skips to 120.
-                CopyPart(sourceStream, destStream, ommit.Offset - sourceStream.Position, buffer);
+                CopyPart(sourceStream, destStream, omittedPart.Offset - sourceStream.Position, buffer);
 
-                sourceStream.Seek(ommit.Length, SeekOrigin.Current);
+                sourceStream.Seek(omittedPart.Length, SeekOrigin.Current);
             }
 
             // Passes the full file length as an upper bound. CopyPart stops at end of file, so

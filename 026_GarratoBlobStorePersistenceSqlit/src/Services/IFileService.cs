@@ -17,7 +17,7 @@ public interface IFileService
     /// <summary>
     /// Copies the source while leaving out the byte ranges of the given chunk positions.
     /// </summary>
-    void CopyWithoutParts(string sourceFilePath, string destFilePath, IList<ChunkPositionDto> partsToOmmit);
+    void CopyWithoutParts(string sourceFilePath, string destFilePath, IList<ChunkPositionDto> partsToOmit);
     void Create(string filePath);
     void Delete(string sourceFilePath);
     string[] ListFiles(string path, string pattern, bool includeSubdirectories);

@@ -36,16 +36,16 @@ public class NetworkTestService : INetworkTestService
     /// </summary>
     public async Task<bool> CanConnectToHost(string host, int port)
     {
-        var (isHostNameResolved, ipAdresses) = await ResolveDns(host);
+        var (isHostNameResolved, ipAddresses) = await ResolveDns(host);
         if (!isHostNameResolved) return false;
 
-        var connectionSuccessful = await TryConnection(ipAdresses, port);
+        var connectionSuccessful = await TryConnection(ipAddresses, port);
         if (!connectionSuccessful) return false;
 
         return true;
     }
 
-    private async Task<(bool isHostNameResolved, IPAddress[] ipAdresses)> ResolveDns(string hostname)
+    private async Task<(bool isHostNameResolved, IPAddress[] ipAddresses)> ResolveDns(string hostname)
     {
         // A literal address skips DNS. The round-trip check still sends strings like "1", which
         // parse as addresses but are not in canonical form, through DNS.

@@ -10,12 +10,12 @@ public class MailListFilterValidator : AbstractValidator<MailListFilterDto>
     public MailListFilterValidator()
     {
         RuleFor(x => x.From)
-            .Must((filter, from) => ValidtateFromBeforeTo(filter, from))
+            .Must((filter, from) => ValidateFromBeforeTo(filter, from))
             .When(x => x.From != null)
             .WithMessage("'From' must not be after 'To'.");
     }
 
-    private bool ValidtateFromBeforeTo(MailListFilterDto filter, DateTime? from)
+    private bool ValidateFromBeforeTo(MailListFilterDto filter, DateTime? from)
     {
         var toUtc = filter.To.AsUtc();
         var fromUtc = from.AsUtc();

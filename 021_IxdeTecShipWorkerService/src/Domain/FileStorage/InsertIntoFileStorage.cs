@@ -72,7 +72,7 @@ public class InsertIntoFileStorageHandler(IMediator _mediator, DbConnection _dbC
 
         try
         {
-            const string storeInfraStructureFileFiletStorage =
+            const string storeInfrastructureFileInFileStorage =
                 """
                 INSERT INTO DV_FILESTORAGE
                     (FIS_FILESTORAGEID, FSH_FILESTORAGEHOSTID, FIS_LOCATION, FIS_SIZE, FIS_CREATED)
@@ -91,7 +91,7 @@ public class InsertIntoFileStorageHandler(IMediator _mediator, DbConnection _dbC
             param.Add("UtcNow", DateTime.UtcNow);
             param.Add("Id", dbType: System.Data.DbType.Int64, direction: System.Data.ParameterDirection.Output);
 
-            await _dbConnection.ExecuteAsync(storeInfraStructureFileFiletStorage, param);
+            await _dbConnection.ExecuteAsync(storeInfrastructureFileInFileStorage, param);
 
             _logger.LogDebug("Inserted file into DV_FILESTORAGE with ID: {FileStorageId}, Location: {Location}, Size: {Size}",
                 param.Get<long>("Id"), partialPath, fileInfo.Length);

@@ -27,14 +27,14 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
       return result;
     }
 
-    public async Task<bool> Restart(string serviceName, TimeSpan waiteTime, CancellationToken cancellationToken)
+    public async Task<bool> Restart(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
     {
       _logger.LogInformation("Restarting service {service}", serviceName);
       try
       {
-        var stopped = await Stop(serviceName, waiteTime, cancellationToken);
+        var stopped = await Stop(serviceName, waitTime, cancellationToken);
         await Task.Delay(_defaultWaitOnRestart, cancellationToken);
-        var started = await Start(serviceName, waiteTime, cancellationToken);
+        var started = await Start(serviceName, waitTime, cancellationToken);
         return stopped && started;
       }
       catch (Exception e)
@@ -50,7 +50,7 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
       return result;
     }
 
-    public async Task<bool> Start(string serviceName, TimeSpan waiteTime, CancellationToken cancellationToken)
+    public async Task<bool> Start(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
     {
       _logger.LogInformation("Starting service {service}", serviceName);
       try
@@ -64,7 +64,7 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
         }
 
         sc.Start();
-        var isReady = await WaitForStatus(sc, ServiceControllerStatus.Running, waiteTime, cancellationToken);
+        var isReady = await WaitForStatus(sc, ServiceControllerStatus.Running, waitTime, cancellationToken);
 
         if (isReady)
         {
@@ -89,7 +89,7 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
       return result;
     }
 
-    public async Task<bool> Stop(string serviceName, TimeSpan waiteTime, CancellationToken cancellationToken)
+    public async Task<bool> Stop(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
     {
       _logger.LogInformation("Stopping service {service}", serviceName);
       try
@@ -102,7 +102,7 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
         }
 
         sc.Stop();
-        var isClosed = await WaitForStatus(sc, ServiceControllerStatus.Stopped, waiteTime, cancellationToken);
+        var isClosed = await WaitForStatus(sc, ServiceControllerStatus.Stopped, waitTime, cancellationToken);
         if (isClosed)
         {
           _logger.LogInformation("Service {service} is stopped", serviceName);

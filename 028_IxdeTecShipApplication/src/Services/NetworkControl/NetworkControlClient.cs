@@ -378,12 +378,12 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
     {
         string result = responseInfo.ResponseMsg.Split(": ").Last();
 
-        var splittedResult = result.Split(" ");
+        var splitResult = result.Split(" ");
 
         SetGatewayResponseDto responseDto = new()
         {
-            GatewayIp = splittedResult[0],
-            Approved = splittedResult[1] == "1"
+            GatewayIp = splitResult[0],
+            Approved = splitResult[1] == "1"
         };
 
         return responseDto;

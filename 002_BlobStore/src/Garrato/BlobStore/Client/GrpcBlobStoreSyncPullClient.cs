@@ -28,7 +28,7 @@ public sealed class GrpcBlobStoreSyncPullClient : ISyncPullClient
 
     public async IAsyncEnumerable<SyncReturnValues> Pull(Guid blobStoreId, bool force, Guid correlationId, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        ulong dataTransfered = 0;
+        ulong dataTransferred = 0;
         var metadata = new global::Grpc.Core.Metadata { { "X-Correlation-Id", correlationId.ToString() } };
         // The call gets a fixed six-hour deadline, after which gRPC ends it whatever the progress.
         using var serverStream = pullClient.Pull(metadata, DateTime.UtcNow.AddHours(6));
@@ -49,7 +49,7 @@ public sealed class GrpcBlobStoreSyncPullClient : ISyncPullClient
                     {
                         // Sizes are logged in decimal kilobytes, so 2,500,000 bytes shows as 2500
                         // kB.
-                        logger.LogDebug($"Transfered {dataTransfered / 1000} kB, progress {pullStream.Progress.BytesTransferred / 1000} kB of {pullStream.Progress.TotalBytes / 1000} kB");
+                        logger.LogDebug($"Transfered {dataTransferred / 1000} kB, progress {pullStream.Progress.BytesTransferred / 1000} kB of {pullStream.Progress.TotalBytes / 1000} kB");
                         yield return (pullStream.Progress.TotalBytes, pullStream.Progress.BytesTransferred);
                         break;
                     }
@@ -79,7 +79,7 @@ public sealed class GrpcBlobStoreSyncPullClient : ISyncPullClient
                                     var owner = MemoryPool<byte>.Shared.Rent(i.Data.Memory.Length);
                                     i.Data.Memory.CopyTo(owner.Memory);
                                     var memoryBuffer = new MemoryBuffer(owner, i.Data.Memory.Length);
-                                    dataTransfered += (ulong)i.Data.Memory.Length;
+                                    dataTransferred += (ulong)i.Data.Memory.Length;
 
                                     // Level -1 marks a received chunk whose level is not known
                                     // from the transfer message.

@@ -474,9 +474,9 @@ namespace LanvoTec.IO.FileSystem.Samba
             return streamResult;
         }
 
-        private async Task<long> GetFileInfo(ISMBFileStore filstore, FileStatus fileStatus, object handle, string path, CancellationToken cancellationToken)
+        private async Task<long> GetFileInfo(ISMBFileStore fileStore, FileStatus fileStatus, object handle, string path, CancellationToken cancellationToken)
         {
-            (var status, var information) = await filstore.GetFileInformationAsync(handle, FileInformationClass.FileAllInformation, cancellationToken);
+            (var status, var information) = await fileStore.GetFileInformationAsync(handle, FileInformationClass.FileAllInformation, cancellationToken);
             if (status != NTStatus.STATUS_SUCCESS)
                 throw new Samba2Exception(
                     status,

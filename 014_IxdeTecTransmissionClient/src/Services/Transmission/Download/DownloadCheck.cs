@@ -29,7 +29,7 @@ public sealed class DownloadCheck
         // Reads and clears the flag in one atomic step, so a request made during this run is kept
         // for the next one.
         bool sync = Interlocked.Exchange(ref _syncRequested, 0) == 1;
-        (int MailsRecived, int SettingsReceived)? received = null;
+        (int MailsReceived, int SettingsReceived)? received = null;
         try
         {
             // A fresh scope per run gives each check its own database context and scoped services.
@@ -42,10 +42,10 @@ public sealed class DownloadCheck
         {
             // Runs even when initialization or download throws; received then stays null and no
             // mail count is reported.
-            await _status.CheckFinishedAsync(sync, received?.MailsRecived);
+            await _status.CheckFinishedAsync(sync, received?.MailsReceived);
         }
 
-        (int MailsRecived, int SettingsReceived) result;
+        (int MailsReceived, int SettingsReceived) result;
         if (received.HasValue) {
             result = received.GetValueOrDefault();
         } else {
@@ -56,10 +56,10 @@ public sealed class DownloadCheck
         // The check-completed entry is logged only for runs that a sync request started.
         if (sync)
             await _activityLog.AddAsync("CheckCompleted", "Checked Garrato Cloud");
-        if (result.MailsRecived > 0)
-            await _activityLog.AddAsync("MailReceived", result.MailsRecived == 1
+        if (result.MailsReceived > 0)
+            await _activityLog.AddAsync("MailReceived", result.MailsReceived == 1
                 ? "Received 1 mail"
-                : $"Received {result.MailsRecived} mails");
+                : $"Received {result.MailsReceived} mails");
         if (result.SettingsReceived > 0)
             await _activityLog.AddAsync("SettingsReceived", "Received settings update", result.SettingsReceived == 1
                 ? "1 file"

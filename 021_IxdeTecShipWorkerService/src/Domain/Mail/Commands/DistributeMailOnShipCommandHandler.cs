@@ -243,13 +243,13 @@ VALUES (
 )";
 
             // Create a sequence for the folder ids
-            var createForlderIdSeqSql =
+            var createFolderIdSeqSql =
 $"CREATE SEQUENCE G4VESSEL.IMAPFOLDER_{folderId} START WITH 1 INCREMENT BY 1 MINVALUE 1 MAXVALUE 4294967295 NOCACHE";
             // The per-folder sequence is created before the inbox row that refers to its
             // numbering, so any message added to this folder can draw a UID at once. On Oracle,
             // CREATE SEQUENCE commits implicitly, so a later failure cannot roll back work done
             // before it in the enclosing transaction.
-            await _dbConnection.ExecuteAsync(createForlderIdSeqSql);
+            await _dbConnection.ExecuteAsync(createFolderIdSeqSql);
 
             await _dbConnection.ExecuteAsync(createInboxSql, new
             {

@@ -136,11 +136,11 @@ namespace IxdeTec.Ship.Application.Domain.Password.Commands
             var hasher = new PasswordHasher<User>(_phoOptions);
             string hashedAndSaltedPwd = hasher.HashPassword(new User(), newPassword);
 
-            var sqlChangemPassword = $@"UPDATE DV_USER 
+            var sqlChangePassword = $@"UPDATE DV_USER 
                         SET USR_HASHEDANDSALTEDPWD = :password   
                         WHERE USR_USERID = :id";
 
-            return await _dbConnection.ExecuteAsync(sqlChangemPassword, new { password = hashedAndSaltedPwd, id = id });
+            return await _dbConnection.ExecuteAsync(sqlChangePassword, new { password = hashedAndSaltedPwd, id = id });
         }
 
         private async Task<int> ResetForceChangePassword(long id)

@@ -69,11 +69,11 @@ namespace IxdeTec.Ship.Application.Domain.Password.ResetPassword.Commands
             var hasher = new PasswordHasher<UserDto>(_phoOptions);
             string hashedAndSaltedPwd = hasher.HashPassword(new UserDto(), user.Email);
 
-            var sqlChangemPassword = $@"UPDATE DV_USER
+            var sqlChangePassword = $@"UPDATE DV_USER
                         SET USR_HASHEDANDSALTEDPWD = :password
                         WHERE USR_USERID = :Id";
 
-            return await _dbConnection.ExecuteAsync(sqlChangemPassword, new { password = hashedAndSaltedPwd, Id = user.Id });
+            return await _dbConnection.ExecuteAsync(sqlChangePassword, new { password = hashedAndSaltedPwd, Id = user.Id });
         }
 
 
