@@ -46,7 +46,7 @@ public static class HashingTools
         var bytes = new byte[full.Length];
         var span = new Span<byte>(bytes);
         Encoding.UTF8.GetBytes(full, span);
-        return ComputeHashStr((ReadOnlySpan<byte>)span);
+        return ComputeHashStr(span);
     }
 
     public static IEnumerable<string> CreateHashOfHash(this IEnumerable<string> hashes)

@@ -58,8 +58,7 @@ public sealed class Dispatcher : IDispatcher
 
 	public Task Send(IRequest request, CancellationToken cancellationToken = default)
 	{
-		// Throws InvalidCastException if the request does not also implement IRequest<Unit>.
-		return Send<Unit>((IRequest<Unit>)request, cancellationToken);
+		return Send<Unit>(request, cancellationToken);
 	}
 
 	private abstract class HandlerWrapperBase

@@ -77,7 +77,7 @@ namespace IxdeTec.Ship.Common.Domain.NetworkControl
                     ?.GetValue(UdpSpeedReportPortKey);
                 // Only a DWORD value reads back as int; a port stored as a string or QWORD is
                 // treated as not configured.
-                return value is int port ? port : (int?)null;
+                return value is int port ? port : null;
             }
             catch
             {

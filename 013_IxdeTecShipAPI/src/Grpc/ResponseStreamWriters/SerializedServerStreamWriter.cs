@@ -21,8 +21,8 @@ public sealed class SerializedServerStreamWriter<T> : IServerStreamWriter<T>
 
     public WriteOptions WriteOptions
     {
-        get => ((IAsyncStreamWriter<T>)_inner).WriteOptions;
-        set => ((IAsyncStreamWriter<T>)_inner).WriteOptions = value;
+        get => _inner.WriteOptions;
+        set => _inner.WriteOptions = value;
     }
 
     public Task WriteAsync(T message) => WriteAsync(message, CancellationToken.None);
@@ -34,7 +34,7 @@ public sealed class SerializedServerStreamWriter<T> : IServerStreamWriter<T>
         await _writeLock.WaitAsync(cancellationToken);
         try
         {
-            await ((IAsyncStreamWriter<T>)_inner).WriteAsync(message, CancellationToken.None);
+            await _inner.WriteAsync(message, CancellationToken.None);
         }
         finally
         {

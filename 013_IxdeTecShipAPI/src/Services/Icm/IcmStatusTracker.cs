@@ -248,7 +248,7 @@ public class IcmStatusTracker : BackgroundService, IIcmStatusTracker
             done,
             total,
             t.HasBytesPerSecond ? (long)t.BytesPerSecond : null,
-            t.HasSecondsLeft ? (int)t.SecondsLeft : null,
+            t.HasSecondsLeft ? t.SecondsLeft : null,
             t.Stalled);
     }
 }
