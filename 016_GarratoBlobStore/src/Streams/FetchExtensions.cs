@@ -38,8 +38,7 @@ public static class FetchExtensions
     {
         return source.SelectAsync<IEnumerable<string>, IEnumerable<MemoryBuffer>, T>(1, async hashes =>
         {
-            var result = await FetchAndSortChunks(blobStorePersistence, encryptionProvider, hashes).ToListAsync();
-            return result;
+            return await FetchAndSortChunks(blobStorePersistence, encryptionProvider, hashes).ToListAsync();
         });
     }
 

@@ -94,8 +94,7 @@ namespace LanvoTec.Client.API.Repositories
                     Finished = false,
                 }).ToArray()
             };
-            var result = await AddUpdates(serviceOrder);
-            return result;
+            return await AddUpdates(serviceOrder);
         }
     }
 }

@@ -237,8 +237,7 @@ public class NetworkControlController(IMediator mediator, ILogger<BaseController
     {
         // The gateway override is cleared by IP alone, whereas setting it also needs the MAC, so
         // the command is responsible for resolving which gateway the IP refers to.
-        var response = await SendCommand(new ClearNetworkControlGatewayOverride { GatewayIp = gatewayIp }, ct);
-        return response;
+        return await SendCommand(new ClearNetworkControlGatewayOverride { GatewayIp = gatewayIp }, ct);
     }
 
     [HttpGet("Router")]

@@ -90,8 +90,7 @@ namespace LanvoTec.Client.API.Services.Cryptography
           writer.Write(data);
           writer.Flush();
           cryptoStream.FlushFinalBlock();
-          var result = memoryStream.ToArray();
-          return result;
+          return memoryStream.ToArray();
         }
       }
     }

@@ -23,8 +23,7 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
 
     public async Task<bool> Restart(string serviceName, CancellationToken cancellationToken)
     {
-      var result = await Restart(serviceName, _defaultWaitTime, cancellationToken);
-      return result;
+      return await Restart(serviceName, _defaultWaitTime, cancellationToken);
     }
 
     public async Task<bool> Restart(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
@@ -46,8 +45,7 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
 
     public async Task<bool> Start(string serviceName, CancellationToken cancellationToken)
     {
-      var result = await Start(serviceName, _defaultWaitTime, cancellationToken);
-      return result;
+      return await Start(serviceName, _defaultWaitTime, cancellationToken);
     }
 
     public async Task<bool> Start(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)
@@ -85,8 +83,7 @@ namespace LanvoTec.Client.API.Services.HostServiceControl
 
     public async Task<bool> Stop(string serviceName, CancellationToken cancellationToken)
     {
-      var result = await Stop(serviceName, _defaultWaitTime, cancellationToken);
-      return result;
+      return await Stop(serviceName, _defaultWaitTime, cancellationToken);
     }
 
     public async Task<bool> Stop(string serviceName, TimeSpan waitTime, CancellationToken cancellationToken)

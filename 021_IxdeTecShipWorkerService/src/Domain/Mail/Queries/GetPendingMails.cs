@@ -35,7 +35,6 @@ public class GetPendingMailsHandler(DbConnection dbConnection)
 FROM DV_PENDINGMAIL
 WHERE PEM_STATUS = 0";
         
-        var result = await dbConnection.QueryAsync<PendingMailEntity>(sql);
-        return result;
+        return await dbConnection.QueryAsync<PendingMailEntity>(sql);
     }
 }

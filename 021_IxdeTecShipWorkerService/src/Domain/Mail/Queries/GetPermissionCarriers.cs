@@ -32,7 +32,6 @@ WHERE NVL(dc.CVC_ROWSTATUS, 0) = 0
   	 WHERE NVL(ug.USG_ROWSTATUS, 0) = 0 AND LOWER(usr.USR_EMAIL) = LOWER(:Email))";
 
         // Passing the request object binds its Email property to :Email.
-        var result = await dbConnection.QueryAsync<Entities.Mail.PermissionCarrierEntity>(sql, request);
-        return result;
+        return await dbConnection.QueryAsync<Entities.Mail.PermissionCarrierEntity>(sql, request);
     }
 }

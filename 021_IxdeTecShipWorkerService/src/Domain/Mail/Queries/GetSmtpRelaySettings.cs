@@ -26,7 +26,6 @@ public class GetSmtpRelaySettingsHandler : IRequestHandler<GetSmtpRelaySettings,
 FROM dv_vessel";
         // QueryFirstAsync throws when the table is empty, so this call fails if no vessel row
         // exists.
-        var result = await _dbConnection.QueryFirstAsync<IxdeTec.Ship.Worker.Service.Entities.Mail.SmtpRelaySettings>(sql);
-        return result;
+        return await _dbConnection.QueryFirstAsync<IxdeTec.Ship.Worker.Service.Entities.Mail.SmtpRelaySettings>(sql);
     }
 }
