@@ -104,7 +104,7 @@ public class UploadService : IUploadService
     {
         var stream = uploadFileRequest.Source;
         // A single buffer is reused for every chunk; its size matches ChunkSize.
-        var buffer = new Memory<byte>(new byte[65536]);
+        var buffer = new Memory<byte>(new byte[ChunkSize]);
         var last = false;
         
         uploadFileRequest.Progress?.Report(alreadyUploadedBytesCount);

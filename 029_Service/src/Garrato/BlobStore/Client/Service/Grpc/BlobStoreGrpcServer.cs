@@ -249,8 +249,8 @@ public sealed class BlobStoreGrpcServer : Garrato.BlobStore.Grpc.BlobStore.BlobS
 
                 var options = new SyncFactoryOptions
                 {
-                    TransferChunkBatchSize = blobStoreOptions.TransferChunkBatchSize ?? 256,
-                    ChunkExistenceBatchSize = blobStoreOptions.ChunkExistenceBatchSize ?? 512
+                    TransferChunkBatchSize = blobStoreOptions.TransferChunkBatchSize ?? ApplicationConstants.TransferChunkBatchSize,
+                    ChunkExistenceBatchSize = blobStoreOptions.ChunkExistenceBatchSize ?? ApplicationConstants.ChunkExistenceBatchSize
                 };
                 var factory = new SyncFactory(blobStorePersistence, dispatcher, encryptionProvider, options, logger);
                 // The kill switch sits between the sync source and a sink that ignores every

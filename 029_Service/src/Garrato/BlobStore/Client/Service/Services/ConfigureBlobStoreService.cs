@@ -83,8 +83,8 @@ public class ConfigureBlobStoreService : IHostedService
 
         // Values already set in BlobStoreOptions are kept; otherwise ApplicationOptions, then the
         // defaults 256 and 512.
-        configuration.TransferChunkBatchSize ??= _options.TransferChunkBatchSize ?? 256;
-        configuration.ChunkExistenceBatchSize ??= _options.ChunkExistenceBatchSize ?? 512;
+        configuration.TransferChunkBatchSize ??= _options.TransferChunkBatchSize ?? ApplicationConstants.TransferChunkBatchSize;
+        configuration.ChunkExistenceBatchSize ??= _options.ChunkExistenceBatchSize ?? ApplicationConstants.ChunkExistenceBatchSize;
     }
 
     private async Task<Uri> GetBasePath(BlobStoreOptions configuration, ILanvoTecClientService clientService)
