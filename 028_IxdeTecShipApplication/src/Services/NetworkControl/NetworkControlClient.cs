@@ -39,11 +39,7 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
     {
         // A TcpClient cannot reconnect once closed, so ConnectAsync replaces it with a fresh one;
         // ConnectAsync after Dispose lands in the ObjectDisposedException branch.
-        _client = new TcpClient
-        {
-            ReceiveTimeout = _receiveTimeout,
-            SendTimeout = _sendTimeout,
-        };
+        _client = CreateClient();
         _configuration = configuration;
         _logger = logger;
         _dbConnection = dbConnection;
@@ -64,6 +60,12 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
             return (false, ErrorResult.Failure(HttpStatusCode.InternalServerError, "Failed to communicate with database"));
         }
     }
+
+    private TcpClient CreateClient() => new TcpClient
+    {
+        ReceiveTimeout = _receiveTimeout,
+        SendTimeout = _sendTimeout,
+    };
 
     public async Task<(bool, ErrorResult)> ConnectAsync(CancellationToken cancellationToken)
     {
@@ -92,11 +94,7 @@ public class NetworkControlClient : INetworkControlClient, IDisposable
             if (!_disposedValue)
             {
                 _client.Close();
-                _client = new TcpClient
-                {
-                    ReceiveTimeout = _receiveTimeout,
-                    SendTimeout = _sendTimeout,
-                };
+                _client = CreateClient();
             }
 
             await _client.ConnectAsync(_hostname, _port, cancellationToken);
