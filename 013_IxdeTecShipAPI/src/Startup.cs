@@ -286,7 +286,7 @@ public class Startup
         });
 
         app.UseCors(builder =>
-            builder.SetIsOriginAllowed(_ => true)
+            builder.WithOrigins(Configuration.GetSection("CorsOrigins").Get<string[]>() ?? [])
                 .AllowAnyHeader()
                 .AllowCredentials()
                 .AllowAnyMethod()

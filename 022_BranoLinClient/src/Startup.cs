@@ -323,7 +323,7 @@ public class Startup
                 builder.UseStaticFiles();
                 builder.UseCors(c =>
                 {
-                    c.SetIsOriginAllowed(_ => true)
+                    c.WithOrigins(Configuration.GetSection("CorsOrigins").Get<string[]>() ?? [])
                     .AllowAnyHeader()
                     .AllowCredentials()
                     .AllowAnyMethod();

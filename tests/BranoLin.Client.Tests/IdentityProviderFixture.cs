@@ -126,8 +126,7 @@ public class IdentityProviderFixture : IAsyncLifetime
 
         using var channel = Grpc.Net.Client.GrpcChannel.ForAddress(ShipApiGrpcUrl);
         var ship = new IxdeTec.Client.Ship.Ship.ShipClient(channel);
-        // 013 stops when a fixed port of its own (the service manager's UDP port) is held by another
-        // 013 on this machine; it is started again until it stays up.
+        // Should 013 exit at start, it is started again until it stays up.
         var until = DateTime.UtcNow.AddMinutes(5);
         while (true)
         {

@@ -46,6 +46,9 @@ public class PagesTests(IdentityProviderFixture fx)
         }));
         Assert.Equal(HttpStatusCode.OK, refreshed.StatusCode);
         Assert.NotEqual(accessToken, (string)(await refreshed.Content.ReadFromJsonAsync<JsonObject>())!["access_token"]);
+        // A page on another site that calls in is not let read the answer.
+        var crossSite = new HttpRequestMessage(HttpMethod.Get, ".well-known/openid-configuration") { Headers = { { "Origin", "http://elsewhere.example" } } };
+        Assert.False((await http.SendAsync(crossSite)).Headers.Contains("Access-Control-Allow-Origin"));
 
         var userInfo = await UserInfo(accessToken);
         Assert.Equal("7000000003", (string)userInfo["sub"]);

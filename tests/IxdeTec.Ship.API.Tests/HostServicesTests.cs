@@ -1,8 +1,11 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using IxdeTec.Ship.API.Background;
 using IxdeTec.Ship.API.Hubs;
+using IxdeTec.Ship.Application;
 using IxdeTec.Ship.Application.Cache;
 using IxdeTec.Ship.Application.Dtos.LiveConnection;
 using Microsoft.AspNetCore.SignalR;
@@ -51,6 +54,25 @@ public class HostServicesTests(ShipApiFixture fixture)
         Assert.Equal("Garrato IxdeTec Ship API", document["info"]!["title"]!.GetValue<string>());
         Assert.NotNull(document["paths"]!["/api/v1/Authentication/Login"]);
         Assert.Contains("Gets ship name.", document.ToJsonString());
+
+        // A page on another site that calls in is not let read the answer.
+        var crossSite = new HttpRequestMessage(HttpMethod.Get, "swagger/v1/swagger.json") { Headers = { { "Origin", "http://elsewhere.example" } } };
+        Assert.False((await anonymous.SendAsync(crossSite)).Headers.Contains("Access-Control-Allow-Origin"));
+    }
+
+    [Fact]
+    public async Task ServiceManagerWorkerKeepsPollingWhileItsPortIsTaken()
+    {
+        // Another program holds the service manager's UDP port, so the listener cannot bind it.
+        UdpClient holder = null;
+        try { holder = new UdpClient(new IPEndPoint(IPAddress.Any, ServiceConstants.ServiceManagerUdpPortNumber)); }
+        catch (SocketException) { }
+        using var held = holder;
+        var worker = new ServiceManagerUdpWorker(fixture.Services, NullLogger<ServiceManagerUdpWorker>.Instance);
+        await worker.StartAsync(CancellationToken.None);
+        await Task.Delay(500);
+        Assert.False(worker.ExecuteTask!.IsCompleted);
+        await worker.StopAsync(CancellationToken.None);
     }
 
     [Fact]

@@ -223,11 +223,19 @@ public class InternetTests(ShipApiFixture fixture, NetworkControlStandIn network
             var predicted = (await crew.GetFromJsonAsync<JsonObject>(Api + "Traffic/Me/PredictedUsage"))!;
             Assert.True(predicted["usageRatePerHour"]!.GetValue<double>() > 0);
             Assert.NotNull(predicted["estimatedEmptyTime"]);
+
+            // A summary row for today that repeats the detailed total exactly still adds to the day.
+            var dayTraffic = $"FROM DV_TRAFFIC WHERE CVC_CARRIERVESSELID = {Gateway} AND TRUNC(TRA_FROM) = TRUNC(get_utc_date())";
+            var (perDayNow, dayBytes) = (await DailyFrom(), await ShipApiFixture.Database(db => db.ExecuteScalarAsync<long>($"SELECT SUM(TRA_BYTESFROMVESSEL) {dayTraffic}")));
+            await ShipApiFixture.Database(db => db.ExecuteAsync($@"INSERT INTO DV_TRAFFICSUM (USR_USERID, CVC_CARRIERVESSELID, TRS_DATE, TRS_BYTESFROMVESSEL, TRS_BYTESTOVESSEL)
+                SELECT 7000000003, {Gateway}, TRUNC(get_utc_date()), SUM(TRA_BYTESFROMVESSEL), SUM(TRA_BYTESTOVESSEL) {dayTraffic}"));
+            Assert.Equal(perDayNow + dayBytes, await DailyFrom());
         }
         finally
         {
             await ShipApiFixture.Database(db => db.ExecuteAsync(
                 "DELETE FROM DV_TRAFFIC WHERE USR_USERID = 7000000003 AND TRA_BYTESFROMVESSEL = 1048576 AND TRA_BYTESTOVESSEL = 3145728"));
+            await ShipApiFixture.Database(db => db.ExecuteAsync("DELETE FROM DV_TRAFFICSUM WHERE TRS_DATE = TRUNC(get_utc_date())"));
             await DeleteLogins();
         }
     }

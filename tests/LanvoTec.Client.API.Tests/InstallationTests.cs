@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using LanvoTec.Client.API.Infrastructure.Entities;
 using LanvoTec.Client.API.Repositories;
+using LanvoTec.Client.API.Services.Authentication;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace LanvoTec.Client.API.Tests;
@@ -123,5 +125,22 @@ public class AuthTests(ClientApiFixture fx) : IClassFixture<ClientApiFixture>
 
         var backedOff = await fx.Api.GetAsync("Token");
         Assert.Contains("In back off mode", await backedOff.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_released_waiter_signs_in_alone_before_the_next_caller()
+    {
+        var coordinator = new AuthCoordinator(fx.Services.GetRequiredService<IConfiguration>());
+        await coordinator.StartAuth();
+        var waiter = coordinator.StartAuth();
+        coordinator.SetAuthComplete();
+        await waiter;
+
+        // The waiter now holds the turn, so a new caller waits for its SetAuthComplete.
+        var next = coordinator.StartAuth();
+        await Task.Delay(200);
+        Assert.False(next.IsCompleted);
+        coordinator.SetAuthComplete();
+        await next;
     }
 }

@@ -24,7 +24,14 @@ namespace LanvoTec.RunAsService
         {
             return hostBuilder.ConfigureServices((hostContext, services) =>
             {
-                services.AddSingleton<IHostLifetime, ServiceBaseLifetime>();
+                // Built with the host's lifetime and its dispatcher thread started, as
+                // ConfigureHostForWindowsService does, because WaitForStartAsync needs both.
+                services.AddSingleton<IHostLifetime>(provider =>
+                {
+                    var serviceBaseLifeTime = new ServiceBaseLifetime { ApplicationLifetime = provider.GetRequiredService<IHostApplicationLifetime>() };
+                    new Thread(serviceBaseLifeTime.Run).Start();
+                    return serviceBaseLifeTime;
+                });
             });
         }
 
@@ -244,10 +251,11 @@ namespace LanvoTec.RunAsService
                 services.AddSingleton(serviceInfo ?? new ServiceInfo());
             });
 
+            ServiceBaseLifetime? serviceBaseLifeTime = null;
             if (isService == true)
             {
                 // isService 标记为服务模式 // 第二种方式 以服务方式运行时，添加 HostBuilder
-                var serviceBaseLifeTime = new ServiceBaseLifetime();
+                serviceBaseLifeTime = new ServiceBaseLifetime();
                 var t = new Thread(serviceBaseLifeTime.Run);
                 t.Start(); // 使用线程是因为 .Net4 ServiceBase.Run 在项目启动过程调试时状态不好，故采取线程方式予以规避。
 
@@ -310,8 +318,9 @@ namespace LanvoTec.RunAsService
                 }
             }
 
-            // Reached only when every additional host ended with a controlled stop.
-            var host = hostBuilder.Build();
+            // Reached only when every additional host ended with a controlled stop. In service mode
+            // the main host keeps the same lifetime, so its stop also ends the dispatcher thread.
+            var host = serviceBaseLifeTime != null ? ConfigureHostForWindowsService(hostBuilder, serviceBaseLifeTime) : hostBuilder.Build();
 
             if (hostAction != null)
                 await hostAction(host);

@@ -23,8 +23,16 @@ public class ServiceManagerUdpWorker : BackgroundService
     {
         while (!cancellationToken.IsCancellationRequested)
         {
-            // An exception here is not caught and ends ExecuteAsync, which stops the loop.
-            await DoWorkAsync(cancellationToken);
+            // A failed start, such as the port being in use, is logged and tried again next round.
+            try
+            {
+                await DoWorkAsync(cancellationToken);
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                _logger.LogError("[{ClassName}] Could not start listening, retrying in 30 seconds. Exception: {Exception}",
+                    nameof(ServiceManagerUdpWorker), ex);
+            }
             await Task.Delay(_pollingMillisecondsInterval, cancellationToken);
         }
     }

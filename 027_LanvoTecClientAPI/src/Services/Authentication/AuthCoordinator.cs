@@ -44,7 +44,8 @@ namespace LanvoTec.Client.API.Services.Authentication
             lock(_lock)
             {
                 // The first caller after a completed round installs a new pending source and
-                // proceeds; later callers get that pending task and wait until SetAuthComplete.
+                // proceeds; later callers wait until SetAuthComplete and then ask for a turn
+                // again, so each caller completes only the round it started.
                 if (_waitForAuthComplete.Task.IsCompleted)
                 {
                     _waitForAuthComplete = new TaskCompletionSource<bool>();
@@ -52,7 +53,7 @@ namespace LanvoTec.Client.API.Services.Authentication
                 }
                 else
                 {
-                    return _waitForAuthComplete.Task;
+                    return _waitForAuthComplete.Task.ContinueWith(_ => StartAuth()).Unwrap();
                 }
             }
         }

@@ -9,9 +9,9 @@ public interface ILinkWindowsProcessManager
     /// <summary>
     /// Each tuple pairs a success flag with a message string.
     /// </summary>
-    Task<(bool, string)> StartOrInstallLinkAsync();
+    Task<(bool Succeeded, string ErrorMessage)> StartOrInstallLinkAsync();
 
-    Task<(bool, string)> UpdateLinkAsync();
+    Task<(bool Succeeded, string ErrorMessage)> UpdateLinkAsync();
 
     #endregion
 }

@@ -45,9 +45,9 @@ public class ShipApiLiveConnectionService : IShipApiLiveConnectionService
         // From here on, handlers reply through this wrapper instead of holding the stream
         // themselves.
         _clientStreamWriterWrapper.Set(call.RequestStream, cancellationToken);
-		await _icmStatus.SendAsync();
 		try
 		{
+			await _icmStatus.SendAsync();
 			// Messages are handled one at a time, so a slow handler delays every later server
 			// message.
 			while (await call.ResponseStream.MoveNext(cancellationToken))

@@ -115,15 +115,15 @@ public class DeleteDuplicateMailsCommandHandler(
                                 {
                                     FileStorageId = duplicateMail.FileStorageId
                                 });
-                                // The file is deleted before the commit; if the commit then fails,
-                                // the rows roll back but the file is already gone.
+                                // The file is deleted only after the commit, so a failed commit
+                                // leaves both the rows and the file as they were.
+                                await transaction.CommitAsync(cancellationToken);
                                 File.Delete(duplicateMail.Path);
 
                                 // Size and count rise only for files actually removed, so the log
                                 // shows bytes freed.
                                 deletedSize += duplicateMail.FileSize;
                                 deletedCount++;
-                                await transaction.CommitAsync(cancellationToken);
                             }
                         }
                         catch (Exception e)

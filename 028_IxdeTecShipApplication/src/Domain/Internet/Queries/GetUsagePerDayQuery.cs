@@ -25,10 +25,9 @@ namespace IxdeTec.Ship.Application.Domain.Internet.Queries
                 usageDays = 30;
             }
   
-            // Combines detailed rows from DV_TRAFFIC with summary rows from DV_TRAFFICSUM. UNION
-            // drops rows that are exact duplicates, so two identical day/carrier totals collapse
-            // into one. The strict ">" keeps only days after today minus :days; with 30 that is
-            // the last 30 days including today.
+            // Combines detailed rows from DV_TRAFFIC with summary rows from DV_TRAFFICSUM. UNION ALL
+            // keeps both when a day/carrier total is the same in each. The strict ">" keeps only
+            // days after today minus :days; with 30 that is the last 30 days including today.
             string sqlString = @"SELECT * FROM ( 
 	             select 
 	             ROUND((TRUNC(tra.tra_from,'DD')))
@@ -42,7 +41,7 @@ namespace IxdeTec.Ship.Application.Domain.Internet.Queries
 	             group by  
 	              TRUNC(tra.tra_from,'DD'), 
 	              cvc.cvc_description
-	             UNION 
+	             UNION ALL
 	             select  
 	             ROUND((TRUNC(trs.trs_date,'DD'))) datetime,
 	              sum(trs.trs_bytesfromvessel) bytesfrom,  

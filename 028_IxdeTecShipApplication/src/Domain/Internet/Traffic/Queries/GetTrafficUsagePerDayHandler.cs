@@ -26,7 +26,7 @@ public class GetTrafficUsagePerDayHandler : BaseHandler, IRequestHandler<GetTraf
             infoWhere = "WHERE TRUNC(dt2.TRS_DATE) > TRUNC(get_utc_date()) - :Days";
         }
         // Rows are grouped by the day of TRA_FROM and TRS_DATE, so each branch yields one row per day
-        // and method. UNION, unlike UNION ALL, also drops rows that repeat exactly.
+        // and method. UNION ALL keeps a row from each table even when the two repeat exactly.
         var sql = $@"SELECT *
                          FROM (
                              SELECT TRUNC(dt.TRA_FROM) DateTime,
@@ -37,7 +37,7 @@ public class GetTrafficUsagePerDayHandler : BaseHandler, IRequestHandler<GetTraf
                              LEFT JOIN DV_CARRIERVESSELCONF dc ON dc.CVC_CARRIERVESSELID = dt.CVC_CARRIERVESSELID
                              {trafficWhere}
                              GROUP BY TRUNC(dt.TRA_FROM), dc.CVC_DESCRIPTION
-                             UNION
+                             UNION ALL
                              SELECT TRUNC(dt2.TRS_DATE) DateTime,
                                     SUM(dt2.TRS_BYTESFROMVESSEL) BytesFrom,
                                     SUM(dt2.TRS_BYTESTOVESSEL) BytesTo,
