@@ -24,8 +24,8 @@ namespace LanvoTec.RunAsService
         {
             return hostBuilder.ConfigureServices((hostContext, services) =>
             {
-                // Built with the host's lifetime and its dispatcher thread started, as
-                // ConfigureHostForWindowsService does, because WaitForStartAsync needs both.
+                // Built with the host's lifetime and its dispatcher thread started, as RunServiceAsync
+                // and ConfigureHostForWindowsService do, because WaitForStartAsync needs both.
                 services.AddSingleton<IHostLifetime>(provider =>
                 {
                     var serviceBaseLifeTime = new ServiceBaseLifetime { ApplicationLifetime = provider.GetRequiredService<IHostApplicationLifetime>() };
